@@ -1,0 +1,9 @@
+namespace VELVERO.BrameLia.Server.Domain.Model
+{
+    public abstract class TestModel
+    {
+        protected TestModel()
+        {
+        }
+    }
+}

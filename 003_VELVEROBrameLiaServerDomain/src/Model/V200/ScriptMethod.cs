@@ -1,0 +1,48 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using VELVERO.BrameLia.Server.Domain;
+using VELVERO.BrameLia.Server.Domain.Model;
+using Newtonsoft.Json;
+
+namespace VELVERO.BrameLia.Server.Domain.Model.V200
+{
+    public class ScriptMethod
+    {
+        [Range(minimum: 1, maximum: int.MaxValue)]
+        [JsonProperty(Required = Required.Always)]
+        public int Id { get; set; }
+
+        [JsonProperty(Required = Required.AllowNull)]
+        public string GlobalId { get; set; }
+
+        [JsonProperty(Required = Required.AllowNull)]
+        public string Imports { get; set; }
+
+        [JsonProperty(Required = Required.Always)]
+        public string Name { get; set; }
+
+        [JsonProperty(Required = Required.AllowNull)]
+        public string Description { get; set; }
+
+        [JsonProperty(Required = Required.Always)]
+        public string Body { get; set; }
+
+        [DataType(DataType.DateTime)]
+        [JsonProperty(Required = Required.AllowNull)]
+        public DateTime CreatedAt { get; set; }
+
+        public static ScriptMethod FromDomainObject(VELVERO.BrameLia.Server.Domain.ScriptMethod domainObject)
+        {
+            return new ScriptMethod()
+            {
+                Id = domainObject.ScriptMethodId,
+                GlobalId = domainObject.GlobalId,
+                Imports = domainObject.Imports,
+                Name = domainObject.Name,
+                Description = domainObject.Description ?? "",
+                Body = domainObject.Body,
+                CreatedAt = domainObject.CreatedAt
+            };
+        }
+    }
+}

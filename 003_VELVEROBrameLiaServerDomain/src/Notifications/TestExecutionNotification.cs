@@ -1,0 +1,18 @@
+namespace VELVERO.BrameLia.Server.Domain.Notifications
+{
+    public abstract class TestExecutionNotification : Notification
+    {
+        
+        public int TestId { get; set; }
+        
+        public string TestName { get; set; }
+
+        public long RunId { get; set; }
+
+        public RunTypeEnum RunType { get; set; }
+
+        public string CommandId { get; set; }
+
+
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Design;
+using Microsoft.Extensions.Configuration;
+
+namespace VELVERO.BrameLia.Server.Domain
+{
+    public class TemporaryDomainContextFactory : IDesignTimeDbContextFactory<DomainContext>
+    {
+        public DomainContext CreateDbContext(string[] args)
+        {
+            var rootPath = Directory.GetCurrentDirectory();
+            var normalizedPath = Path.GetFullPath(rootPath);
+            while (normalizedPath.ToLower().EndsWith(@"source\") == false)
+            {
+                normalizedPath = Path.GetFullPath(normalizedPath + @"..\");
+            }
+
+            var configFilePath = Path.GetFullPath(normalizedPath + @"VELVERO.BrameLia.Server\appsettings.json");
+            var configFilePathDev = Path.GetFullPath(normalizedPath + $@"VELVERO.BrameLia.Server\appsettings.{System.Environment.UserName}.json");
+            Console.WriteLine($"Using config: {configFilePath}");
+            Console.WriteLine($"Using personal config: {configFilePathDev}");
+            var builder = new ConfigurationBuilder().AddJsonFile(configFilePath, true, true).AddJsonFile(configFilePathDev, true, true);
+            var config = builder.Build();
+
+            Console.WriteLine(string.IsNullOrEmpty(config["Database:Connection"]) ? "No database connection configured." : "Database connection configured.");
+            var tempOptionsBuilder = new DbContextOptionsBuilder<DomainContext>();
+            tempOptionsBuilder.UseSqlServer(config["Database:Connection"]);
+
+            tempOptionsBuilder.EnableSensitiveDataLogging(true);
+
+            return new DomainContext(tempOptionsBuilder.Options, null);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace VELVERO.BrameLia.Server.Engine.Alerts
+{
+    public enum EventGroups
+    {
+        Execution,
+
+        Issues
+    }
+}

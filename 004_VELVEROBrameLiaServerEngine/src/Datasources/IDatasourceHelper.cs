@@ -1,0 +1,10 @@
+using VELVERO.BrameLia.Server.Domain;
+using System.Threading.Tasks;
+
+namespace VELVERO.BrameLia.Server.Engine.Datasources
+{
+    public interface IDatasourceHelper
+    {
+        Task<Datasource> WipeConnectionStringAsync(Datasource datasource);
+    }
+}

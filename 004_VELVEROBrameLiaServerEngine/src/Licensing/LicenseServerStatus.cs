@@ -1,0 +1,8 @@
+namespace VELVERO.BrameLia.Server.Engine.Licensing
+{
+    public enum LicenseServerStatus
+    {
+        Online,
+        Offline
+    }
+}

@@ -1,0 +1,6 @@
+namespace VELVERO.BrameLia.Server.Engine.Messages
+{
+	public class SuiteSchedulingCreated : SuiteSchedulingMessage
+	{
+	}
+}

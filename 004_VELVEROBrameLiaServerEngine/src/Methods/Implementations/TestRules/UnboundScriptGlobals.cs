@@ -1,0 +1,9 @@
+using VELVERO.BrameLia.Server.Engine.Scripting;
+
+namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
+{
+	public class UnboundScriptGlobals : ExecuteScriptGlobalBase
+	{
+		public UnboundScriptGlobals() { }
+	}
+}

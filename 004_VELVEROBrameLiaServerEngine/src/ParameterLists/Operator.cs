@@ -1,0 +1,8 @@
+namespace VELVERO.BrameLia.Server.Engine.ParameterLists
+{
+    public enum Operator
+    {
+        Equals = 1,
+        Contains = 2
+    }
+}

@@ -1,0 +1,9 @@
+namespace VELVERO.BrameLia.Server.Engine.Results
+{
+    public enum MessageType
+    {
+        Info,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,8 @@
+namespace VELVERO.BrameLia.Pipes
+{
+    public class AssemblyInfo
+    {
+        public AssemblyInfo()
+        { }
+    }
+}

@@ -1,0 +1,8 @@
+namespace VELVERO.BrameLia.Pipes
+{
+    public class ParameterValue
+    {
+        public string Name { get; set; }
+        public object Value { get; set; }
+    }
+}
