@@ -102,7 +102,7 @@ namespace VELVERO.BrameLia.Server.Domain
         {
             technologyLazy = new Lazy<string>(() =>
             {
-                if (this.Type == DatasourceType.AdoNetDB)
+                if (this.Type == DatasourceType.OleDb)
                 {
                     var conString = new OleDbConnectionStringBuilder(this.ConnectionStringProtected);
                     return conString.Provider?.ToUpper();

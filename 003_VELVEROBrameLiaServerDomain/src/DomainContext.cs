@@ -1,5 +1,4 @@
 using VELVERO.BrameLia.Server.Domain.Statistics;
-using VELVERO.BrameLia.Server.Domain.Statistics.Test;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;

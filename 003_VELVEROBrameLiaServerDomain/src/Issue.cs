@@ -30,7 +30,6 @@ namespace VELVERO.BrameLia.Server.Domain
         public string Title { get; set; }
 
         [Required(AllowEmptyStrings = true)]
-        [Column(TypeName = "nvarchar(MAX)")]
         public string Description { get; set; }
 
         [Required]

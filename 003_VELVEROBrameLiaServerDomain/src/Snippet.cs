@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using VELVERO.BrameLia.Server.Domain.Domain;
 using Newtonsoft.Json;
 
 namespace VELVERO.BrameLia.Server.Domain

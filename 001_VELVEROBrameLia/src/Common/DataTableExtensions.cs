@@ -1,0 +1,23 @@
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace VELVERO.BrameLia.Common
+{
+    public static class DataTableExtensions
+    {
+        /// <summary>
+        /// Writes the table as {"columns": [{"name", "type"}], "rows": [[values]]}; <see cref="StringExtensions.FromJson"/> reads it back.
+        /// </summary>
+        public static JObject ToJson(this DataTable table)
+        {
+            return new JObject
+            {
+                ["columns"] = new JArray(table.Columns.Cast<DataColumn>()
+                    .Select(c => new JObject { ["name"] = c.ColumnName, ["type"] = c.DataType.FullName })),
+                ["rows"] = new JArray(table.Rows.Cast<DataRow>()
+                    .Select(r => new JArray(r.ItemArray.Select(v => v == null || v is System.DBNull ? JValue.CreateNull() : JToken.FromObject(v)))))
+            };
+        }
+    }
+}
