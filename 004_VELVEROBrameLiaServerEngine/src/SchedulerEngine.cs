@@ -68,14 +68,14 @@ namespace VELVERO.BrameLia.Server.Engine
 
             initializeObservers();
 
-            scheduler = new StdSchedulerFactory().GetScheduler();
+            scheduler = new StdSchedulerFactory().GetScheduler().Result;
             scheduler.JobFactory = jobFactory;
 
             // register listeners
             var suiteJobListener = componentContext.ResolveKeyed<IJobListener>("ExecuteSuite");
             scheduler.ListenerManager.AddJobListener(suiteJobListener, GroupMatcher<JobKey>.GroupEquals("SuiteSchedulings"));
 
-            scheduler.Start();
+            scheduler.Start().Wait();
 
             try
             {
@@ -234,7 +234,7 @@ namespace VELVERO.BrameLia.Server.Engine
                                                         .Build();
 
                                                     // Schedule job with trigger
-                                                    scheduler.ScheduleJob(job, trigger);
+                                                    scheduler.ScheduleJob(job, trigger).Wait();
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -302,17 +302,17 @@ namespace VELVERO.BrameLia.Server.Engine
                                             {
                                                 var jobKey = this.buildSuiteJobKey(suiteId, suiteSchedulingId);
 
-                                                if (scheduler.CheckExists(jobKey))
+                                                if (scheduler.CheckExists(jobKey).Result)
                                                 {
                                                     // Check if the job is currently executed
                                                     // and cancel the job if it is running
-                                                    var executingJobs = scheduler.GetCurrentlyExecutingJobs();
+                                                    var executingJobs = scheduler.GetCurrentlyExecutingJobs().Result;
                                                     foreach (var job in executingJobs.Where(j => j.JobDetail.Key.Equals(jobKey)))
                                                     {
-                                                        scheduler.Interrupt(job.FireInstanceId);
+                                                        scheduler.Interrupt(job.FireInstanceId).Wait();
                                                     }
 
-                                                    scheduler.DeleteJob(jobKey);
+                                                    scheduler.DeleteJob(jobKey).Wait();
                                                 }
                                             });
         }
@@ -338,7 +338,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         .WithIdentity(jobKey)
                         .Build();
             // Schedule ReloadLicensesJob
-            scheduler.ScheduleJob(job, trigger);
+            scheduler.ScheduleJob(job, trigger).Wait();
         }
 
         private void scheduleCleanupCommandStoreJob()
@@ -353,7 +353,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         .WithIdentity(jobKey)
                         .Build();
             // Schedule CleanupCommandStoreJob
-            scheduler.ScheduleJob(job, trigger);
+            scheduler.ScheduleJob(job, trigger).Wait();
         }
 
         #region IDisposable Support
@@ -361,7 +361,7 @@ namespace VELVERO.BrameLia.Server.Engine
         public void Dispose()
         {
             if (!scheduler.IsShutdown)
-                scheduler.Shutdown();
+                scheduler.Shutdown().Wait();
         }
 
         #endregion IDisposable Support

@@ -262,7 +262,7 @@ namespace VELVERO.BrameLia.Server.Engine
 
             // create context options
             var builderOptions = new DbContextOptionsBuilder<DomainContext>();
-            builderOptions.UseSqlServer(configuration["Database:Connection"]);
+            builderOptions.UseSqlite(configuration["Database:Connection"]);
 
             // load all methods from storage and register the corresponding implementation types
             var context = new DomainContext(builderOptions.Options, environmentInfo);

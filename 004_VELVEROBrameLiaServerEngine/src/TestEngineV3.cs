@@ -28,7 +28,6 @@ using VELVERO.BrameLia.Server.Engine.Results;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Workspaces;
 using VELVERO.BrameLia.Server.Engine.Snippets;
-using VELVERO.BrameLia.Server.Engine.Persistence;
 using VELVERO.BrameLia.Server.Engine.ParameterLists;
 using System.Data;
 using System.Globalization;
@@ -1453,7 +1452,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 catch (NotLicensedException lex)
                 {
                     testResult = domainContext.TestResults.First(tr => tr.TestResultId.Equals(testResult.TestResultId));
-                    testResult.StatusId = (int)TestResultStatusEnum.CompletedException;
+                    testResult.StatusId = (int)TestResultStatusEnum.Exception;
                     testResult.Exception = lex.Message;
                     domainContext.SaveChanges();
                     testResult = domainContext.TestResults.AsNoTracking().First(tr => tr.TestResultId.Equals(testResult.TestResultId));
@@ -1468,7 +1467,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 catch (Exception ex)
                 {
                     testResult = domainContext.TestResults.First(tr => tr.TestResultId.Equals(testResult.TestResultId));
-                    testResult.StatusId = (int)TestResultStatusEnum.CompletedException;
+                    testResult.StatusId = (int)TestResultStatusEnum.Exception;
                     testResult.Exception = ex.Message ?? ex.ToString();
                     domainContext.SaveChanges();
                     testResult = domainContext.TestResults.AsNoTracking().First(tr => tr.TestResultId.Equals(testResult.TestResultId));
@@ -1759,7 +1758,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 catch (NotLicensedException lex)
                 {
                     testResult = domainContext.TestResults.First(tr => tr.TestResultId.Equals(testResult.TestResultId));
-                    testResult.StatusId = (int)TestResultStatusEnum.CompletedException;
+                    testResult.StatusId = (int)TestResultStatusEnum.Exception;
                     testResult.Exception = lex.Message;
                     domainContext.SaveChanges();
                     testResult = domainContext.TestResults.AsNoTracking().First(tr => tr.TestResultId.Equals(testResult.TestResultId));
@@ -1774,7 +1773,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 catch (Exception ex)
                 {
                     testResult = domainContext.TestResults.First(tr => tr.TestResultId.Equals(testResult.TestResultId));
-                    testResult.StatusId = (int)TestResultStatusEnum.CompletedException;
+                    testResult.StatusId = (int)TestResultStatusEnum.Exception;
                     testResult.Exception = ex.Message ?? ex.ToString();
                     domainContext.SaveChanges();
                     testResult = domainContext.TestResults.AsNoTracking().First(tr => tr.TestResultId.Equals(testResult.TestResultId));
@@ -2381,7 +2380,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 logger.Error(pex, "The TestResult {TestResultId} couldn't be evaluated because prerequisites are not met!", testResult.TestResultId);
                 evaluateResult = new EvaluateTestResult()
                 {
-                    Status = TestResultStatusEnum.CompletedException,
+                    Status = TestResultStatusEnum.Exception,
                     Exception = pex
                 };
             }
@@ -2390,7 +2389,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 logger.Error(ex, "An Exception occured while evaluating the TestResult {TestResultId}!", testResult.TestResultId);
                 evaluateResult = new EvaluateTestResult()
                 {
-                    Status = TestResultStatusEnum.CompletedException,
+                    Status = TestResultStatusEnum.Exception,
                     Exception = ex
                 };
             }

@@ -12,22 +12,13 @@ namespace VELVERO.BrameLia.Server.Engine
     using VELVERO.BrameLia.Server.Domain;
     using VELVERO.BrameLia.Server.Engine.Datasources;
     using VELVERO.BrameLia.Server.Engine.Exceptions;
-    using VELVERO.BrameLia.Server.Engine.Formulas;
-    using VELVERO.BrameLia.Server.Engine.JsonSchemaCreator;
     using VELVERO.BrameLia.Server.Engine.Helpers;
-    using VELVERO.BrameLia.Server.Engine.Managers;
     using VELVERO.BrameLia.Server.Engine.Messages;
     using VELVERO.BrameLia.Server.Engine.Notifications;
-    using VELVERO.BrameLia.Server.Engine.Referencing;
     using VELVERO.BrameLia.Server.Engine.Results;
     using VELVERO.BrameLia.Server.Engine.Services;
     using VELVERO.BrameLia.Server.Engine.Scripting;
-    using VELVERO.BrameLia.Server.Engine.Snapshoting;
-    using VELVERO.BrameLia.Server.Engine.Vocabs;    
     using VELVERO.BrameLia.Server.Engine.Workspaces;
-    using VELVERO.BrameLia.Server.Engine.Loggings;
-    using VELVERO.BrameLia.Server.Test.Helpers;
-    using VELVERO.BrameLia.Server.Engine.Schemas;
 
     public class TestEngineV4 : ITestEngine
     {
@@ -62,7 +53,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 var datasource = await datasourceService.GetDatasourceByIdAsync(datasourceId, true);
 
                 var queryEngineFactory = innerLifetimeScope.Resolve<IQueryEngineFactory>();
-                var queryEngine = queryEngineFactory.Get(datasource);
+                var queryEngine = queryEngineFactory.Get(datasource, null);
                 
                 var canConnect = false;
                 Exception exception = null;
@@ -138,6 +129,22 @@ namespace VELVERO.BrameLia.Server.Engine
             }
         }
 
+        /// <summary>
+        /// This engine takes probes; suites run on the registered <see cref="ITestEngine"/> (<see cref="TestEngineV3"/>).
+        /// </summary>
+        public Task ExecuteSuiteAsync(int suiteId, RunTypeEnum runType, string commandId, CancellationToken cancellationToken = default)
+        {
+            return lifetimeScope.Resolve<ITestEngine>().ExecuteSuiteAsync(suiteId, runType, commandId, cancellationToken);
+        }
+
+        /// <summary>
+        /// This engine takes probes; tests run on the registered <see cref="ITestEngine"/> (<see cref="TestEngineV3"/>).
+        /// </summary>
+        public Task ExecuteTestAsync(int testId, RunTypeEnum runType, string commandId, CancellationToken cancellationToken = default)
+        {
+            return lifetimeScope.Resolve<ITestEngine>().ExecuteTestAsync(testId, runType, commandId, cancellationToken);
+        }
+
         public async Task<bool> CanTestConnectivityAsync(int datasourceId, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (var innerLifetimeScope = this.lifetimeScope.BeginLifetimeScope())
@@ -146,7 +153,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 var datasource = await datasourceService.GetDatasourceByIdAsync(datasourceId, true);
 
                 var queryEngineFactory = innerLifetimeScope.Resolve<IQueryEngineFactory>();
-                var queryEngine = queryEngineFactory.Get(datasource);
+                var queryEngine = queryEngineFactory.Get(datasource, null);
 
                 return queryEngine.CanTestConnectivity;
             }
@@ -299,7 +306,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 var queryEngine = queryEngineFactory.Get(datasource, dynamicProbe.Item2.Query);
 
                 var result = await queryEngine.TakeProbeAsync(datasource, dynamicProbe.Item1, dynamicProbe.Item2, 
-                    options, workspace, mode: mode, permanentStorageUri: permanentStorageUri, takeRows: maxRows, cancellationToken: cancellationToken);
+                    options, workspace, mode: mode, permanentStorageUri: permanentStorageUri, maxRows: maxRows, cancellationToken: cancellationToken);
 
                 return result;
             }

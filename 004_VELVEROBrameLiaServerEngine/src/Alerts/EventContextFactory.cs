@@ -5,7 +5,6 @@ using VELVERO.BrameLia.Server.Engine.Services;
 using VELVERO.BrameLia.Server.Engine.Methods;
 using System.Linq;
 using System.Threading.Tasks;
-using VELVERO.BrameLia.Server.Engine.Extensions;
 using System;
 
 namespace VELVERO.BrameLia.Server.Engine.Alerts
@@ -70,10 +69,10 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
             var eventScope = EventScopes.NA;
             switch((RunScopeEnum)run.RunScopeId)
             {
-                case RunScopeEnum.Check:
+                case RunScopeEnum.Test:
                     eventScope = EventScopes.TestStandalone;
                     break;
-                case RunScopeEnum.Validate:
+                case RunScopeEnum.Suite:
                     eventScope = EventScopes.TestInSuite;
                     break;
                 default:
@@ -125,8 +124,8 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
                 return null;
 
             var statusses = testResults.Select(tr => (TestResultStatusEnum)tr.StatusId).ToList();
-            var executedCount = statusses.Count(s => s == TestResultStatusEnum.Successful || s == TestResultStatusEnum.Failed || s == TestResultStatusEnum.Error);
-            var successfulCount = statusses.Count(s => s == TestResultStatusEnum.Successful);
+            var executedCount = statusses.Count(s => s == TestResultStatusEnum.Success || s == TestResultStatusEnum.Failed || s == TestResultStatusEnum.Error);
+            var successfulCount = statusses.Count(s => s == TestResultStatusEnum.Success);
             var failedCount = statusses.Count(s => s == TestResultStatusEnum.Failed);
             var errorCount = statusses.Count(s => s == TestResultStatusEnum.Error);
             var successRate = executedCount > 0 ? (float)successfulCount / (float)executedCount * 100 : 1;

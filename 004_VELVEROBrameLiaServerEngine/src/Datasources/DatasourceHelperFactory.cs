@@ -18,14 +18,14 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
             IDatasourceHelper result = null;
             switch (datasource.Type)
             {
-                case DatasourceType.BrameLia: // BrameLia
-                case DatasourceType.SqlServer: // SqlServer
+                case DatasourceType.Rest: // Rest
+                case DatasourceType.Dataverse: // Dataverse
                 case DatasourceType.OleDb: // OleDb
-                case DatasourceType.Erp: // Erp
+                case DatasourceType.Sap: // Sap
                 case DatasourceType.Excel: // Excel
                 case DatasourceType.Odbc: // Odbc
                 case DatasourceType.Teradata: // Teradata
-                case DatasourceType.Sqlite: // Sqlite
+                case DatasourceType.Textfile: // Textfile
                     result = lifetimeScope.ResolveKeyed<IDatasourceHelper>(datasource.Type);
                     if (result == null)
                     {

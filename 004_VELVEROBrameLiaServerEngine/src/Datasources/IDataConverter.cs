@@ -9,13 +9,13 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
         /// </summary>
         /// <param name="type">The type.</param>
         /// <returns>Abstraction.</returns>
-        (Type, Func<object, object>) GetAbstractionFromType(Type type);
+        (Type conversionType, Func<object, object> conversionFunc) GetAbstractionFromType(Type type);
 
         /// <summary>
         /// Gets the abstraction from value.
         /// </summary>
         /// <param name="value">The value.</param>
         /// <returns>Abstraction.</returns>
-        (Type, Func<object, object>) GetAbstractionFromValue(object value);
+        (Type conversionType, Func<object, object> conversionFunc) GetAbstractionFromValue(object value);
     }
 }

@@ -19,10 +19,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
              IQueryEngine retVal = null;
             switch (datasource.Type)
             {
-                case DatasourceType.ODP:
+                case DatasourceType.OleDb:
                     retVal = this.resolveOledbQueryEngine(datasource);
                     break;
-                case DatasourceType.SAP:
+                case DatasourceType.Sap:
                     retVal = this.resolveSapQueryEngine(query);
                     break;
                 default:

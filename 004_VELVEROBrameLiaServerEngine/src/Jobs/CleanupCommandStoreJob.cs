@@ -1,13 +1,13 @@
 using VELVERO.BrameLia.Server.Engine.Commands;
-using VELVERO.BrameLia.Server.Engine.Queries;
 using Quartz;
 using Serilog;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace VELVERO.BrameLia.Server.Engine.Jobs
 {
     [DisallowConcurrentExecution]
-    public class CleanupCommandStoreJob : IJob, IInterruptableJob
+    public class CleanupCommandStoreJob : IJob
     {
         private readonly ILogger logger;
         private readonly ICommandDispatcher commandDispatcher;
@@ -18,10 +18,10 @@ namespace VELVERO.BrameLia.Server.Engine.Jobs
             this.commandDispatcher = commandDispatcher;
         }
 
-        public void Execute(IJobExecutionContext context)
+        public async Task Execute(IJobExecutionContext context)
         {
             logger.Verbose("Executing CleanupCommandStore Job.");
-            cancellationTokenSource = new CancellationTokenSource();
+            cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
             commandDispatcher.CleanupCommandStoreAsync(cancellationTokenSource.Token).Wait();
         }
 

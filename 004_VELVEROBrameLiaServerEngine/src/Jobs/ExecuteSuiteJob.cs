@@ -1,7 +1,6 @@
 using Autofac;
 using VELVERO.BrameLia.Server.Domain;
 using VELVERO.BrameLia.Server.Engine.Commands;
-using VELVERO.BrameLia.Server.Engine.Queries;
 using VELVERO.BrameLia.Server.Engine.Services;
 using Quartz;
 using System;
@@ -12,7 +11,7 @@ using System.Threading.Tasks;
 namespace VELVERO.BrameLia.Server.Engine.Jobs
 {
     [DisallowConcurrentExecution]
-    public class ExecuteSuiteJob : IJob, IInterruptableJob
+    public class ExecuteSuiteJob : IJob
     {
         private readonly ILifetimeScope lifetimeScope;
         private IJobExecutionContext context;
@@ -27,7 +26,7 @@ namespace VELVERO.BrameLia.Server.Engine.Jobs
             this.lifetimeScope = lifetimeScope;
         }
 
-        public void Execute(IJobExecutionContext context)
+        public async Task Execute(IJobExecutionContext context)
         {
             try
             {

@@ -1,5 +1,7 @@
 using Quartz;
 using Serilog;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace VELVERO.BrameLia.Server.Engine.Jobs
 {
@@ -20,16 +22,18 @@ namespace VELVERO.BrameLia.Server.Engine.Jobs
             }
         }
 
-        public void JobExecutionVetoed(IJobExecutionContext context)
+        public Task JobExecutionVetoed(IJobExecutionContext context, CancellationToken cancellationToken = default)
         {
+            return Task.CompletedTask;
         }
 
-        public void JobToBeExecuted(IJobExecutionContext context)
+        public Task JobToBeExecuted(IJobExecutionContext context, CancellationToken cancellationToken = default)
         {
             logger.Information("The job {Key} is about to be executed with FireInstanceId {FireInstanceId}.", context.JobDetail.Key, context.FireInstanceId);
+            return Task.CompletedTask;
         }
 
-        public void JobWasExecuted(IJobExecutionContext context, JobExecutionException jobException)
+        public Task JobWasExecuted(IJobExecutionContext context, JobExecutionException jobException, CancellationToken cancellationToken = default)
         {
             if (jobException == null)
             {
@@ -39,6 +43,7 @@ namespace VELVERO.BrameLia.Server.Engine.Jobs
             {
                 logger.Error(jobException, "The job {Key} with FireInstanceId {FireInstanceId} failed.", context.JobDetail.Key, context.FireInstanceId);
             }
+            return Task.CompletedTask;
         }
     }
 }

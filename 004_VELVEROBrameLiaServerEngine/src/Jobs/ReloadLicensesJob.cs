@@ -2,11 +2,12 @@ using VELVERO.BrameLia.Server.Engine.Services;
 using Quartz;
 using Serilog;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace VELVERO.BrameLia.Server.Engine.Jobs
 {
     [DisallowConcurrentExecution]
-    public class ReloadLicensesJob : IJob, IInterruptableJob
+    public class ReloadLicensesJob : IJob
     {
         private readonly ILogger logger;
         private readonly Licensing.ILicensingContext licensingContext;
@@ -17,10 +18,10 @@ namespace VELVERO.BrameLia.Server.Engine.Jobs
             this.licensingContext = licensingContext;
         }
 
-        public void Execute(IJobExecutionContext context)
+        public async Task Execute(IJobExecutionContext context)
         {
             logger.Verbose("Executing ReloadLicenses Job.");
-            cancellationTokenSource = new CancellationTokenSource();
+            cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
             licensingContext.ReloadAsync(cancellationTokenSource.Token).Wait();
         }
 

@@ -4,7 +4,9 @@ using VELVERO.BrameLia.Server.Domain.Model;
 using VELVERO.BrameLia.Server.Domain.Model.V200;
 using VELVERO.BrameLia.Server.Engine.Packaging.Validation;
 using VELVERO.BrameLia.Server.Engine.Results;
-using Newtonsoft.Json.Schema;
+using NJsonSchema;
+using TestModel = VELVERO.BrameLia.Server.Domain.Model.V200.TestModel;
+using ModelInfo = VELVERO.BrameLia.Server.Domain.Model.ModelInfo;
 
 namespace VELVERO.BrameLia.Server.Engine.Migrations
 {
@@ -12,7 +14,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
     {
         Task<TestModel> ExportAsync();
         Task<MigrationInfo> GetMigrationInfoAsync(string json);
-        Task<JSchema> GetSchemaAsync(ModelVersion version);
+        Task<JsonSchema> GetSchemaAsync(ModelVersion version);
         Task ImportAsync(string json, MigrationEngine.ImportOptions options = null);
         Task<ModelInfo> GetModelInfoAsync(string json);
         Task<bool> ValidateJsonAsync(string json, IList<string> messages);

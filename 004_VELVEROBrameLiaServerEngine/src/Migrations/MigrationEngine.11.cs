@@ -3,13 +3,15 @@ using VELVERO.BrameLia.Server.Domain;
 using VELVERO.BrameLia.Server.Domain.Model;
 using VELVERO.BrameLia.Server.Domain.Model.V200;
 using Microsoft.EntityFrameworkCore.Storage;
-using Newtonsoft.Json.Schema;
-using Newtonsoft.Json.Schema.Generation;
+using NJsonSchema;
+using NJsonSchema.NewtonsoftJson.Generation;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
+using TestModel = VELVERO.BrameLia.Server.Domain.Model.V200.TestModel;
 
 namespace VELVERO.BrameLia.Server.Engine.Migrations
 {
@@ -19,23 +21,23 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
     /// </summary>
     public partial class MigrationEngine : IMigrationEngine
     {
-        public Task<JSchema> GetSchemaAsync(ModelVersion version)
+        public Task<JsonSchema> GetSchemaAsync(ModelVersion version)
         {
-            JSchemaGenerator generator = new JSchemaGenerator();
-            generator.ContractResolver = new CamelCasePropertyNamesContractResolver();
+            var generatorSettings = new NewtonsoftJsonSchemaGeneratorSettings();
+            generatorSettings.SerializerSettings = new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() };
 
-            JSchema schema = null;
-            if (version == ModelVersion.v200)
+            JsonSchema schema = null;
+            if (version == ModelVersion.V200)
             {
-                schema = generator.Generate(typeof(TestModel));
-                schema.Id = new Uri("https://bramelia.example/schemas/bramelia/model/V200");
+                schema = JsonSchema.FromType(typeof(TestModel), generatorSettings);
+                schema.Id = "https://bramelia.example/schemas/bramelia/model/V200";
             }
             else
             {
                 throw new Exception($"An invalid version '{version.ToString()}' was detected!");
             }
 
-            schema.Type = JSchemaType.Object;
+            schema.Type = JsonObjectType.Object;
 
             return Task.FromResult(schema);
         }

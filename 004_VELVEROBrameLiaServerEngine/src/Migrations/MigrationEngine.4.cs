@@ -3,9 +3,6 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
   using System;
   using System.Collections.Generic;
   using System.Linq;
-  using VELVERO.BrameLia.Server.Common;
-  using VELVERO.BrameLia.Server.Common.Constants.Meta;
-  using VELVERO.BrameLia.Server.Common.Constants.Role;
   using VELVERO.BrameLia.Server.Domain;
   using Model = VELVERO.BrameLia.Server.Domain.Model;
   public partial class MigrationEngine: IMigrationEngine

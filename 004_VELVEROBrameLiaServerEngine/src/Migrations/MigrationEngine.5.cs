@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using VELVERO.BrameLia.Domain.Interfaces;
-using VELVERO.BrameLia.Server.Common.Exceptions;
-using VELVERO.BrameLia.Server.Common.Interfaces;
 using VELVERO.BrameLia.Server.Domain;
-using VELVERO.BrameLia.Server.Domain.Constants;
 using VELVERO.BrameLia.Server.Domain.Model.V200;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Serilog;
-using Test = VELVERO.BrameLia.Domain.Test;
 
 namespace VELVERO.BrameLia.Server.Engine.Migrations
 {

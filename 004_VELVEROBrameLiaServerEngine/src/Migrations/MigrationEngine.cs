@@ -1,12 +1,10 @@
 using Autofac;
-using VELVERO.BrameLia.Common.Migrations;
 using VELVERO.BrameLia.Server.Domain.Model;
 using VELVERO.BrameLia.Server.Domain.Model.V200;
 using VELVERO.BrameLia.Server.Engine.Results;
 using VELVERO.BrameLia.Server.Engine.Factories;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Schema;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -88,8 +86,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             try
             {
                 var schema = await this.GetSchemaAsync(ModelVersion.V200);
-                IList<string> errorMessages;
-                var isValid = JObject.Parse(json).IsValid(schema, out errorMessages);
+                IList<string> errorMessages = schema.Validate(json).Select(error => error.ToString()).ToList();
+                var isValid = errorMessages.Count == 0;
                 if (messages != null && errorMessages != null)
                 {
                     foreach (var errorMessage in errorMessages)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
+using System.Linq;
 using VELVERO.BrameLia.Server.Engine.ParameterLists;
 
 namespace VELVERO.BrameLia.Server.Engine.Scripting
@@ -30,13 +29,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
         public ExecutionOptionsBuilder(ExecutionOptions options)
         {
-            using (var stream = new MemoryStream())
-            {
-                var formatter = new BinaryFormatter();
-                formatter.Serialize(stream, options);
-                stream.Position = 0;
-                options = (ExecutionOptions)formatter.Deserialize(stream);
-            }
+            options = copy(options);
 
             parameters = options.Parameters;
             comment = options.Comment;
@@ -98,15 +91,25 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                 ParameterListFilters = parameterListFilters
             };
 
-            using (var stream = new MemoryStream())
-            {
-                var formatter = new BinaryFormatter();
-                formatter.Serialize(stream, options);
-                stream.Position = 0;
-                options = (ExecutionOptions)formatter.Deserialize(stream);
-            }
+            options = copy(options);
 
             return options;
+        }
+
+        // a copy that shares nothing the builder changes (the parameter values themselves are kept)
+        private static ExecutionOptions copy(ExecutionOptions options)
+        {
+            return new ExecutionOptions
+            {
+                Parameters = options.Parameters == null ? null : new Dictionary<string, object>(options.Parameters),
+                Comment = options.Comment,
+                ParameterListFilters = options.ParameterListFilters?.ToDictionary(f => f.Key, f => f.Value == null ? null : new ParameterListFilter
+                {
+                    FieldName = f.Value.FieldName,
+                    Values = f.Value.Values == null ? null : new List<object>(f.Value.Values),
+                    Operator = f.Value.Operator
+                })
+            };
         }
     }
 }

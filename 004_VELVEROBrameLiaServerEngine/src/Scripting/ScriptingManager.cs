@@ -57,7 +57,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
         public async Task<ScriptMethod> GetScriptMethodByNameAsync(String name, Boolean throwOnError = true)
         {
-            var scriptMethod = await this.domainContext.ScriptMethods.FirstOrDefaultAsync(sm => sm.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase) && !sm.IsDeleted);
+            var scriptMethod = await this.domainContext.ScriptMethods.FirstOrDefaultAsync(sm => sm.Name.ToLower() == name.ToLower() && !sm.IsDeleted);
             if (scriptMethod == null && throwOnError)
                 throw new NotExistsException($"A scriptmethod with the name '{name}' doesn't exist!");
 
@@ -66,7 +66,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
         public async Task<ScriptMethod> GetScriptMethodByGlobalIdAsync(String globalId, Boolean throwOnError = true)
         {
-            var scriptMethod = await this.domainContext.ScriptMethods.FirstOrDefaultAsync(sm => sm.GlobalId.Equals(globalId, StringComparison.InvariantCultureIgnoreCase) && !sm.IsDeleted);
+            var scriptMethod = await this.domainContext.ScriptMethods.FirstOrDefaultAsync(sm => sm.GlobalId.ToLower() == globalId.ToLower() && !sm.IsDeleted);
             if (scriptMethod == null && throwOnError)
                 throw new NotExistsException($"A scriptmethod with the global ID '{globalId}' doesn't exist!");
 
@@ -89,12 +89,12 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
             var scriptMethod = new ScriptMethod { GlobalId = globalId, Name = name, Description = description, Imports = imports, Body = body, CreatedAt = DateTime.UtcNow, IsDeleted = false };
             await this.ValidateScriptMethodAsync(scriptMethod);
 
-            if (await this.domainContext.ScriptMethods.AnyAsync(sm => sm.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase) && !sm.IsDeleted))
+            if (await this.domainContext.ScriptMethods.AnyAsync(sm => sm.Name.ToLower() == name.ToLower() && !sm.IsDeleted))
                 throw new AlreadyExistsException($"Another scriptmethod with the name '{name}' already exists!");
 
             if (!String.IsNullOrWhiteSpace(globalId))
             {
-                if (await this.domainContext.ScriptMethods.Where(sm => !String.IsNullOrWhiteSpace(sm.GlobalId)).AnyAsync(sm => sm.GlobalId.Equals(globalId, StringComparison.InvariantCultureIgnoreCase)))
+                if (await this.domainContext.ScriptMethods.Where(sm => !String.IsNullOrWhiteSpace(sm.GlobalId)).AnyAsync(sm => sm.GlobalId.ToLower() == globalId.ToLower()))
                     throw new AlreadyExistsException($"Another scriptmethod with the globalId '{globalId}' already exists!");
             }
 
@@ -125,7 +125,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
             await this.ValidateScriptMethodAsync(scriptMethod);
 
-            if (await this.domainContext.ScriptMethods.AnyAsync(sm => sm.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase) && sm.ScriptMethodId != scriptMethodId && !sm.IsDeleted))
+            if (await this.domainContext.ScriptMethods.AnyAsync(sm => sm.Name.ToLower() == name.ToLower() && sm.ScriptMethodId != scriptMethodId && !sm.IsDeleted))
                 throw new AlreadyExistsException($"Another scriptmethod with the name '{name}' already exists!");
 
             await this.domainContext.SaveChangesAsync();
@@ -529,7 +529,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                     return jsonObj["value"].Value<DateTime>();
                 case ParameterType.Integer:
                     return jsonObj["value"].Value<int>();
-                case ParameterType.Decimal:
+                case ParameterType.Numeric:
                     return jsonObj["value"].Value<decimal>();
                 case ParameterType.Password:
                 case ParameterType.String:

@@ -16,7 +16,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
         public int SucceededCount=>TestResults.Count(i=>i.TestResultStatus == TestResultStatusEnum.Success.ToString().ToLower());
 
-        public int FailedCount=> TestResults.Count(i => i.TestResultStatus == TestResultStatusEnum.Failure.ToString().ToLower());
+        public int FailedCount=> TestResults.Count(i => i.TestResultStatus == TestResultStatusEnum.Failed.ToString().ToLower());
 
         public int ExceptionsCount => TestResults.Count(i => i.TestResultStatus == TestResultStatusEnum.Exception.ToString().ToLower());
         public int NotEnoughProbesCount => TestResults.Count(i => i.TestResultStatus == TestResultStatusEnum.NotEnoughProbes.ToString().ToLower());
@@ -25,7 +25,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
         public int NotEvaluatedCount => TestResults.Count(i => i.TestResultStatus == TestResultStatusEnum.NotEvaluated.ToString().ToLower());
 
-        public int ExecutingCount => TestResults.Count(i => i.TestResultStatus == TestResultStatusEnum.Executing.ToString().ToLower());
+        public int ExecutingCount => TestResults.Count(i => i.TestResultStatus == TestResultStatusEnum.Running.ToString().ToLower());
 
         public int TotalCount => TestResults.Count;
 

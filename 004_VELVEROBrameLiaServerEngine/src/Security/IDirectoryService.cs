@@ -4,6 +4,6 @@ namespace VELVERO.BrameLia.Server.Engine.Security
 {
     public interface IDirectoryService
     {
-        Task<(string Firstname, string Lastname, string Email, string Principalname, string Dn, string Domain)> GetUserInformationAsync(string username);
+        Task<(string Id, string Domainname, string LoginName, string Email, string Firstname, string Lastname)> GetUserInformationAsync(string username);
     }
 }

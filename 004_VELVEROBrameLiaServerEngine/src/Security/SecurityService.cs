@@ -20,7 +20,8 @@ using System.Security.Claims;
 using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
-using static VELVERO.BrameLia.Common.Constants;
+using VELVERO.BrameLia.Common.Constants;
+using Client = IdentityServer4.EntityFramework.Entities.Client;
 
 namespace VELVERO.BrameLia.Server.Engine.Security
 {
@@ -412,7 +413,7 @@ namespace VELVERO.BrameLia.Server.Engine.Security
             return client;
         }
 
-        public async Task<(Client client, string clientSecret)> CreateApiClientAsync(
+        public async Task<(Client Client, string ClearSecret)> CreateApiClientAsync(
             string name,
             string description,
             string clientId,
@@ -623,8 +624,9 @@ namespace VELVERO.BrameLia.Server.Engine.Security
                     debugInfos.AppendLine($"SecurityProtocol = {protocolType}");
                     System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
 
-                    var tokenClient = new TokenClient(tokenEndpointUrl, clientId, clientSecret);
-                    var tokenResponse = await tokenClient.RequestClientCredentialsAsync(scope);
+                    using var httpClient = new System.Net.Http.HttpClient();
+                    var tokenClient = new TokenClient(httpClient, new TokenClientOptions { Address = tokenEndpointUrl, ClientId = clientId, ClientSecret = clientSecret });
+                    var tokenResponse = await tokenClient.RequestClientCredentialsTokenAsync(scope);
 
                     if (tokenResponse.IsError)
                     {

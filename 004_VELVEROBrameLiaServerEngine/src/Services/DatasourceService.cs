@@ -108,7 +108,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         {
           throw new ArgumentNullException(nameof(name));
         }
-        if (type == DatasourceType.Oledb && string.IsNullOrWhiteSpace(connectionString))
+        if (type == DatasourceType.OleDb && string.IsNullOrWhiteSpace(connectionString))
         {
           throw new ArgumentNullException("The connectionString-parameter must be set if the type of the datasource is 'Oledb'!", nameof(connectionString));
         }
@@ -118,27 +118,27 @@ namespace VELVERO.BrameLia.Server.Engine.Services
           {
             throw new ArgumentNullException("The connectionString-parameter must be set if the type of the datasource is 'Teradata'!", nameof(connectionString));
           }
-          dialectId = (int)DslDialectEnum.TeradataDslDialect;
+          dialectId = (int)DialectType.Teradata;
         }
-        if (type == DatasourceType.API)
+        if (type == DatasourceType.Rest)
         {
-          dialectId = (int)DslDialectEnum.RestApiDslDialect;
+          dialectId = (int)DialectType.RestGet;
         }
-        if (type == DatasourceType.SAP)
+        if (type == DatasourceType.Sap)
         {
-          dialectId = (int)DslDialectEnum.SapDslDialect;
+          dialectId = (int)DialectType.SapRfc;
         }
         if (type == DatasourceType.SAPTable)
         {
-          dialectId = (int)DslDialectEnum.SapTableDslDialect;
+          dialectId = (int)DialectType.SapRfc;
         }
         if (type == DatasourceType.AzureDWH)
         {
-          dialectId = (int)DslDialectEnum.AzureDataWarehouseDialect;
+          dialectId = (int)DialectType.Mssql;
         }
         if (type == DatasourceType.Fireboltdb)
         {
-          dialectId = (int)DslDialectEnum.FireboltDbDialect;
+          dialectId = (int)DialectType.Generic;
         }
         if (innerDomainContext.Datasources.Count(s => s.Name.Equals(name) && !s.IsDeleted) > 0)
         {
@@ -205,7 +205,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         {
           throw new ArgumentNullException(nameof(name));
         }
-        if (type == DatasourceType.Oledb && string.IsNullOrWhiteSpace(connectionString))
+        if (type == DatasourceType.OleDb && string.IsNullOrWhiteSpace(connectionString))
         {
           throw new ArgumentNullException("The connectionString-parameter must be set if the type of the datasource is 'Oledb'!", nameof(connectionString));
         }
@@ -213,21 +213,21 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         {
           throw new ArgumentNullException("The connectionString-parameter must be set if the type of the datasource is 'Teradata'!", nameof(connectionString));
         }
-        if (type == DatasourceType.API)
+        if (type == DatasourceType.Rest)
         {
-          dialectId = (int)DslDialectEnum.RestApiDslDialect;
+          dialectId = (int)DialectType.RestGet;
         }
-        if (type == DatasourceType.SAP)
+        if (type == DatasourceType.Sap)
         {
-          dialectId = (int)DslDialectEnum.SapDslDialect;
+          dialectId = (int)DialectType.SapRfc;
         }
         if (type == DatasourceType.AzureDWH)
         {
-          dialectId = (int)DslDialectEnum.AzureDataWarehouseDialect;
+          dialectId = (int)DialectType.Mssql;
         }
         if (type == DatasourceType.Fireboltdb)
         {
-          dialectId = (int)DslDialectEnum.FireboltDbDialect;
+          dialectId = (int)DialectType.Generic;
         }
         if (innerDomainContext.Datasources.Count(s => s.Name.Equals(name) &&
                   !s.IsDeleted && !s.DatasourceId.Equals(datasourceId)) > 0)
@@ -243,7 +243,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         }
         if (type != datasource.Type)
         {
-          if (type == DatasourceType.API)
+          if (type == DatasourceType.Rest)
           {
             connectionString = "{\"endpoint\":\"https://hostname.com/api/\",\"authenticationType\":\"NOAUTH\",\"authenticationKeyPosition\":\"HEADER\"}";
           }
@@ -336,7 +336,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 
       switch (type)
       {
-        case DatasourceType.Oledb:
+        case DatasourceType.OleDb:
         case DatasourceType.Sqloledb:
         case DatasourceType.AzureDWH:
         case DatasourceType.Fireboltdb:
@@ -345,12 +345,12 @@ namespace VELVERO.BrameLia.Server.Engine.Services
           break;
 
         case DatasourceType.Teradata:
-        case DatasourceType.API:
+        case DatasourceType.Rest:
           feature = Feature.HABOOH_DATASOURCES;
           available = this.licensingContext.IsFeatureAvailable(feature.Value);
           break;
 
-        case DatasourceType.SAP:
+        case DatasourceType.Sap:
         case DatasourceType.SAPTable:
           feature = Feature.SAP_DATASOURCES;
           available = this.licensingContext.IsFeatureAvailable(feature.Value);

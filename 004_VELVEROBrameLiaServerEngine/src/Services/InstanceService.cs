@@ -163,10 +163,10 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                 case Domain.ParameterType.Date:
                     return json["value"].Value<DateTime>();
 
-                case Domain.ParameterType.Int:
+                case Domain.ParameterType.Integer:
                     return json["value"].Value<int>();
 
-                case Domain.ParameterType.Decimal:
+                case Domain.ParameterType.Numeric:
                     return json["value"].Value<decimal>();
 
                 case Domain.ParameterType.XML:

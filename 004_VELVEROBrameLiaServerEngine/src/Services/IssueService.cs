@@ -3,13 +3,10 @@ using VELVERO.BrameLia.Common.Constants;
 using VELVERO.BrameLia.Common.Messaging;
 using VELVERO.BrameLia.Server.Domain;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
-using VELVERO.BrameLia.Server.Engine.Extensions;
 using VELVERO.BrameLia.Server.Engine.Licensing;
 using VELVERO.BrameLia.Server.Engine.Messages;
 using VELVERO.BrameLia.Server.Engine.Results;
-using VELVERO.BrameLia.Server.Engine.ScriptEvaluation;
 using VELVERO.BrameLia.Server.Engine.Security;
-using VELVERO.BrameLia.Server.Engine.Utils;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.CodeAnalysis.Scripting;
@@ -72,7 +69,7 @@ public class IssueService : IIssueService {
             case IssueProcessingMode.Test:
                 issues = await processIssueHandlingByTestAsync(testResult, cancellationToken);
                 break;
-            case IssueProcessingMode.Defect:
+            case IssueProcessingMode.QualityDefect:
                 issues = await processIssueHandlingByDefectAsync(testResult, cancellationToken);
                 break;
             case IssueProcessingMode.TestRule:
@@ -477,6 +474,76 @@ public class IssueService : IIssueService {
             }
         }
         return userIds;
+    }
+
+    /// <summary>
+    /// Lists the issues the executing identity may see, filtered, sorted (e.g. "desc(CreatedAt),Title") and paged.
+    /// The list "my" holds the issues of the executing user (assigned to, owned or created by), any other list all of them.
+    /// </summary>
+    public async Task<PagedItemsResult<Issue>> GetIssuesOfListAsync(string listId, string identifier, string title, List<long> issueIds, List<IssueStatus> status, List<IssuePriority> priorities, List<string> createdBy, List<string> ownedBy, List<string> assignedTo, string sortBy, long skip = 0, long take = 10) {
+        checkLicense();
+        bool hasIdentity = await securityService.HasIdentityAsync();
+        var canManageAll = hasIdentity && await securityService.HasClaimAsync(CustomClaimTypes.Action, ActionClaims.Issues_Manage_All);
+        var canManageOwn = hasIdentity && await securityService.HasClaimAsync(CustomClaimTypes.Action, ActionClaims.Issues_Manage_Own);
+        if (hasIdentity && !canManageAll && !canManageOwn) {
+            throw new AccessDeniedException();
+        }
+
+        var query = domainContext.Issues
+            .Include(f => f.CreatedByUser)
+            .Include(f => f.AssignedToUser)
+            .Include(f => f.OwnedByUser)
+            .Where(f => f.DeletedAt == null);
+        var total = await query.LongCountAsync();
+
+        if ("my".Equals(listId, StringComparison.InvariantCultureIgnoreCase) || (hasIdentity && canManageOwn && !canManageAll)) {
+            var executingUserId = await securityService.GetExecutingUserIdAsync();
+            query = query.Where(f => f.AssignedToUserId == executingUserId || f.OwnedByUserId == executingUserId || f.CreatedByUserId == executingUserId);
+        }
+        if (!string.IsNullOrWhiteSpace(identifier)) {
+            query = query.Where(f => EF.Functions.Like(f.Identifier, "%" + identifier + "%"));
+        }
+        if (!string.IsNullOrWhiteSpace(title)) {
+            query = query.Where(f => EF.Functions.Like(f.Title, "%" + title + "%"));
+        }
+        if (issueIds != null && issueIds.Count > 0) {
+            query = query.Where(f => issueIds.Contains(f.IssueId));
+        }
+        if (status != null && status.Count > 0) {
+            query = query.Where(f => status.Contains(f.Status));
+        }
+        if (priorities != null && priorities.Count > 0) {
+            query = query.Where(f => priorities.Contains(f.Priority));
+        }
+        if (createdBy != null && createdBy.Count > 0) {
+            var userIds = await resolveUserSearchStringsAsync(createdBy);
+            query = query.Where(f => userIds.Contains(f.CreatedByUserId));
+        }
+        if (ownedBy != null && ownedBy.Count > 0) {
+            var userIds = await resolveUserSearchStringsAsync(ownedBy);
+            query = query.Where(f => userIds.Contains(f.OwnedByUserId));
+        }
+        if (assignedTo != null && assignedTo.Count > 0) {
+            var userIds = await resolveUserSearchStringsAsync(assignedTo);
+            query = query.Where(f => userIds.Contains(f.AssignedToUserId));
+        }
+        var filteredTotal = await query.LongCountAsync();
+
+        IOrderedQueryable<Issue> orderedQuery = query.OrderByDescending(f => f.IssueId);
+        var sortFields = (sortBy ?? "").Split(',').Select(str => str.Trim()).Where(str => !string.IsNullOrWhiteSpace(str)).ToList();
+        for (var i = 0; i < sortFields.Count; i++) {
+            var descending = sortFields[i].StartsWith("desc(", StringComparison.InvariantCultureIgnoreCase);
+            var sortField = sortFields[i].Contains("(") ? sortFields[i].Substring(sortFields[i].IndexOf('(') + 1).TrimEnd(')') : sortFields[i];
+            var property = typeof(Issue).GetProperties().FirstOrDefault(p => p.Name.Equals(sortField, StringComparison.InvariantCultureIgnoreCase))
+                ?? throw new Exception($"The property '{sortField}' isn't known for sorting issues.");
+            if (i == 0) {
+                orderedQuery = descending ? query.OrderByDescending(f => EF.Property<object>(f, property.Name)) : query.OrderBy(f => EF.Property<object>(f, property.Name));
+            } else {
+                orderedQuery = descending ? orderedQuery.ThenByDescending(f => EF.Property<object>(f, property.Name)) : orderedQuery.ThenBy(f => EF.Property<object>(f, property.Name));
+            }
+        }
+
+        return new PagedItemsResult<Issue>(await orderedQuery.Skip((int)skip).Take((int)take).ToListAsync(), skip, take, total, filteredTotal);
     }
 
     public async Task<List<Issue>> GetIssuesAsync(params long[] issueId) {

@@ -201,7 +201,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         {
 			var scheduling = await this.GetSuiteSchedulingByIdAsync(suiteSchedulingId);
 
-			var cronExists = this.domainContext.SuiteSchedulings.Any(s => s.SuiteId.Equals(scheduling.SuiteId) && s.SuiteSchedulingId != scheduling.SuiteSchedulingId && s.CronExpression.Equals(cronExpression, StringComparison.InvariantCultureIgnoreCase));
+			var cronExists = this.domainContext.SuiteSchedulings.Any(s => s.SuiteId.Equals(scheduling.SuiteId) && s.SuiteSchedulingId != scheduling.SuiteSchedulingId && s.CronExpression.ToLower() == cronExpression.ToLower());
 			if (cronExists)
 				throw new AlreadyExistsException("Another scheduling with the same CRON expression already exists!");
 

@@ -1289,7 +1289,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             // Validate uniqness of global id, if not null
             if (!string.IsNullOrWhiteSpace(globalId))
             {
-                var allTestRules = await domainContext.TestRules.Where(sn => !string.IsNullOrWhiteSpace(sn.GlobalId)).AnyAsync(sn => sn.GlobalId.Equals(globalId, StringComparison.InvariantCultureIgnoreCase));
+                var allTestRules = await domainContext.TestRules.Where(sn => !string.IsNullOrWhiteSpace(sn.GlobalId)).AnyAsync(sn => sn.GlobalId.ToLower() == globalId.ToLower());
 
                 if (allTestRules == true)
                 {
@@ -1552,22 +1552,22 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                     {
                         if (i == 0)
                         {
-                            orderedQuery = query.OrderBy(tr => prop.GetValue(tr));
+                            orderedQuery = query.OrderBy(tr => EF.Property<object>(tr, prop.Name));
                         }
                         else
                         {
-                            orderedQuery = orderedQuery.ThenBy(tr => prop.GetValue(tr));
+                            orderedQuery = orderedQuery.ThenBy(tr => EF.Property<object>(tr, prop.Name));
                         }
                     }
                     else if (sortOrder == "DESC")
                     {
                         if (i == 0)
                         {
-                            orderedQuery = query.OrderByDescending(tr => prop.GetValue(tr));
+                            orderedQuery = query.OrderByDescending(tr => EF.Property<object>(tr, prop.Name));
                         }
                         else
                         {
-                            orderedQuery = orderedQuery.ThenByDescending(tr => prop.GetValue(tr));
+                            orderedQuery = orderedQuery.ThenByDescending(tr => EF.Property<object>(tr, prop.Name));
                         }
                     }
 
@@ -1650,7 +1650,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                 tr.TestResultId < testResult.TestResultId &&
                 // Consider exactly those with status Passed (2), Failed (3), Errornous (4), because only after finished run testing, results are at most comparable.
                 // A warning or error isn't comparable
-                (tr.StatusId == (int)TestResultStatusEnum.Passed || tr.StatusId == (int)TestResultStatusEnum.Failed || tr.StatusId == (int)TestResultStatusEnum.Error))
+                (tr.StatusId == (int)TestResultStatusEnum.Success || tr.StatusId == (int)TestResultStatusEnum.Failed || tr.StatusId == (int)TestResultStatusEnum.Error))
                 .OrderByDescending(tr => tr.TestResultId)
                 .Skip(lag - 1)
                 .Take(1)

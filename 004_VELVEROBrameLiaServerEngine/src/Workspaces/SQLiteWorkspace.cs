@@ -453,7 +453,7 @@ namespace VELVERO.BrameLia.Server.Engine.Workspaces
                     string clrtypename = readerColumns.GetString(2);
                     readerColumns.GetString(3);
 
-                    Type clrtype = TypeExtensions.FindType(clrtypename);
+                    Type clrtype = Common.TypeExtensions.FindType(clrtypename);
 
                     WorkspaceTableColumn column = new WorkspaceTableColumn()
                     {

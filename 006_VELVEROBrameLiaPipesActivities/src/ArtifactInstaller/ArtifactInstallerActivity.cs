@@ -77,7 +77,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
             }
 
             // Snippet or Script
-            if (inputArtifactType == ArtifactType.Script || inputArtifactType == ArtifactType.Snippet)
+            if (inputArtifactType == ArtifactType.ScriptMethod || inputArtifactType == ArtifactType.Snippet)
             {
                 var bodyKv = yamlInputs.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("body", StringComparison.InvariantCultureIgnoreCase));
 

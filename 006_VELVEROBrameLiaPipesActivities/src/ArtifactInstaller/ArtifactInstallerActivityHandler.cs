@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using VELVERO.BrameLia.Pipes;
 using VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers;
 using VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Validation;
+using VELVERO.BrameLia.Pipes.Validation;
 
 namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
 {

@@ -3,7 +3,6 @@ using VELVERO.BrameLia.Server.Domain;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Licensing;
 using VELVERO.BrameLia.Server.Engine.Alerts.Globals;
-using VELVERO.BrameLia.Server.Engine.Extensions;
 using VELVERO.BrameLia.Server.Engine.Services;
 using VELVERO.BrameLia.Server.Engine.Snippets;
 using HandlebarsDotNet;
@@ -136,7 +135,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers
 
                     var attachment = new MimePart("application", "xlsx")
                     {
-                        ContentObject = new ContentObject(fileStream, ContentEncoding.Binary),
+                        Content = new MimeContent(fileStream, ContentEncoding.Binary),
                         ContentDisposition = new ContentDisposition(ContentDisposition.Attachment),
                         ContentTransferEncoding = ContentEncoding.Base64,
                         FileName = Path.GetFileName("Testresults.xlsx")

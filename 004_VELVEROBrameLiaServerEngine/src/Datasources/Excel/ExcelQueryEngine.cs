@@ -2,7 +2,6 @@ using Autofac;
 using VELVERO.BrameLia.Common.Extensions;
 using VELVERO.BrameLia.Common.Security;
 using VELVERO.BrameLia.Common.Time;
-using VELVERO.BrameLia.Domain.Enum;
 using VELVERO.BrameLia.Server.Domain;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Factories;
@@ -86,7 +85,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                 WorkspaceTable table = null;
 
                 // Applying the query parameters to the query
-                string query = helper.ApplyQueryParameters(dynamicProbe.Query, DialectType.Any, options.Parameters);
+                string query = helper.ApplyQueryParameters(dynamicProbe.Query, DialectType.Xlsx, options.Parameters);
 
                 Impersonation impersonation = null;
                 try
@@ -96,7 +95,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
 
                     // The filename needs to be taken from the connection-string and interpolated with the query-parameters
                     string filename = (string)datasource.GetProperty("EXCEL.FILENAME");
-                    filename = helper.ApplyQueryParameters(filename, DialectType.None, options.Parameters);
+                    filename = helper.ApplyQueryParameters(filename, DialectType.Filesystem, options.Parameters);
 
                     // Checking the folder an raising a not-exists exception when necessary
                     String directory = Path.GetDirectoryName(filename);
@@ -331,10 +330,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                     case ProbeExtraction.SpecificColumns:
                         probeValue = dataTableExtractor.ExtractSpecificColumns(dataTable, dynamicProbe);
                         break;
-                    case ProbeExtraction.CompleteDataset:
+                    case ProbeExtraction.AllRows:
                         probeValue = dataTableExtractor.ExtractAllRows(dataTable, dynamicProbe);
                         break;
-                    case ProbeExtraction.SingleLineFunction:
+                    case ProbeExtraction.Function:
                         probeValue = dataTableExtractor.ExtractFunction(dataTable, dynamicProbe);
                         break;
                     

@@ -70,7 +70,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
         public Task<TakeProbeResult> TakeProbeAsync(Datasource datasource, Probe probe, DynamicProbe dynamicProbe, ExecutionOptions options, IWorkspace workspace,
             TakeProbeMode mode = TakeProbeMode.Permanent, string permanentStorageUri = null, int? maxRows = null, CancellationToken cancellationToken = default(CancellationToken))
         {
-            return Task.Factory.StartNew(() =>
+            return Task.Factory.StartNew<TakeProbeResult>(() =>
             {
                 var queryHelper = lifetimeScope.Resolve<QueryHelper>();
                 var dataReaderExtractor = lifetimeScope.Resolve<DataReaderExtractor>();
@@ -128,7 +128,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                                 case ProbeExtraction.Function:
                                     valueObject = dataReaderExtractor.ExtractFunction(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.Undefined:
+                                case ProbeExtraction.NotSet:
                                 case ProbeExtraction.DataFrame:
                                 case ProbeExtraction.NonQuery:
                                 default:

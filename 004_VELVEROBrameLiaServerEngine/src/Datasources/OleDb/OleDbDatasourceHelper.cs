@@ -1,5 +1,4 @@
 using VELVERO.BrameLia.Server.Domain;
-using VELVERO.BrameLia.Server.Engine.Datasources.Oracle;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,4 +1,3 @@
-using VELVERO.BrameLia.Server.Engine.Datasources.Oracle;
 using System;
 using System.Globalization;
 using System.Linq;

@@ -1,5 +1,4 @@
 using VELVERO.BrameLia.Server.Domain;
-using VELVERO.BrameLia.Server.Engine.Datasources.Oracle;
 using VELVERO.BrameLia.Server.Engine.Datasources.OleDb;
 using System.Threading.Tasks;
 

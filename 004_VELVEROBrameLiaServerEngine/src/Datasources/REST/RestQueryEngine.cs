@@ -1,6 +1,5 @@
 using Autofac;
 using VELVERO.BrameLia.Server.Domain;
-using VELVERO.BrameLia.Server.Engine.Datasources.Oracle;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Results;
 using VELVERO.BrameLia.Server.Engine.Scripting;

@@ -50,7 +50,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
 
             String url = endpoint + path;
 
-            url = queryHelper.ApplyQueryParameters(url, DialectType.REST, options.Parameters);
+            url = queryHelper.ApplyQueryParameters(url, DialectType.RestGet, options.Parameters);
 
             String authType = getPropertyValue(jConnectionString, "authenticationType", (String)null);
             String username = getPropertyValue(jConnectionString, "authenticationUsername", (String)null);

@@ -41,7 +41,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
 
             try
             {
-                impersonation = datasource.Impersonate(options.Parameters);
+                impersonation = ImpersonationHelper.Impersonate(datasource, options.Parameters);
 
                 var connectionstring = datasource.ConnectionStringProtected;
                 connectionstring = helper.ApplyConnectionstringParameters(connectionstring, options.Parameters);
@@ -111,7 +111,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
 
                     try
                     {
-                        impersonation = datasource.Impersonate(options.Parameters);
+                        impersonation = ImpersonationHelper.Impersonate(datasource, options.Parameters);
 
                         var connectionstring = datasource.ConnectionStringProtected;
                         connectionstring = helper.ApplyConnectionstringParameters(connectionstring, options.Parameters);
@@ -137,25 +137,25 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                             // The extraction type defines what cells to extract from the query result.
                             switch (dynamicProbe.Extraction)
                             {
-                                case ProbeExtraction.Cell:
+                                case ProbeExtraction.FirstCell:
                                     value = extractor.ExtractFirstCell(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.CellSet:
+                                case ProbeExtraction.SpecificCell:
                                     value = extractor.ExtractSpecificCell(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.CellList:
+                                case ProbeExtraction.SpecificCells:
                                     value = extractor.ExtractSpecificCells(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.Row:
+                                case ProbeExtraction.FirstRow:
                                     value = extractor.ExtractFirstRow(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.RowSet:
+                                case ProbeExtraction.SpecificColumns:
                                     value = extractor.ExtractSpecificColumns(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.Table:
+                                case ProbeExtraction.AllRows:
                                     value = extractor.ExtractAllRows(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.Native:
+                                case ProbeExtraction.Function:
                                     value = extractor.ExtractFunction(reader, dynamicProbe);
                                     break;
                                 default:
@@ -250,7 +250,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                             parameters.Add(instanceParameter.Name, value);
                         }
 
-                        impersonationContext = datasource.Impersonate(parameters);
+                        impersonationContext = ImpersonationHelper.Impersonate(datasource, parameters);
 
                         var connectionstring = datasource.ConnectionStringProtected;
                         connectionstring = helper.ApplyConnectionstringParameters(connectionstring, parameters);
@@ -431,7 +431,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                             parameters.Add(instanceParameter.Name, value);
                         }
 
-                        impersonationContext = datasource.Impersonate(parameters);
+                        impersonationContext = ImpersonationHelper.Impersonate(datasource, parameters);
 
                         var connectionstring = datasource.ConnectionStringProtected;
                         connectionstring = helper.ApplyConnectionstringParameters(connectionstring, parameters);
@@ -564,7 +564,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                             parameters.Add(instanceParameter.Name, value);
                         }
 
-                        impersonationContext = datasource.Impersonate(parameters);
+                        impersonationContext = ImpersonationHelper.Impersonate(datasource, parameters);
 
                         var connectionstring = datasource.ConnectionStringProtected;
                         connectionstring = helper.ApplyConnectionstringParameters(connectionstring, parameters);
@@ -659,7 +659,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                             parameters.Add(instanceParameter.Name, value);
                         }
 
-                        impersonationContext = datasource.Impersonate(parameters);
+                        impersonationContext = ImpersonationHelper.Impersonate(datasource, parameters);
 
                         var connectionstring = datasource.ConnectionStringProtected;
                         connectionstring = helper.ApplyConnectionstringParameters(connectionstring, parameters);

@@ -71,7 +71,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
             try
             {
                 QueryHelper queryHelper = lifetimeScope.Resolve<QueryHelper>();
-                string query = queryHelper.ApplyQueryParameters(dynamicProbe.Query, DialectType.Sqlite, options.Parameters);
+                string query = queryHelper.ApplyQueryParameters(dynamicProbe.Query, DialectType.Csv, options.Parameters);
 
                 Impersonation impersonationContext = null;
                 WorkspaceTable intermediateWorkspaceTable;
@@ -80,7 +80,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                     impersonationContext = ImpersonationHelper.Impersonate(datasource, options.Parameters);
 
                     string filename = (string)datasource.GetProperty("TEXTFILE.FILENAME");
-                    filename = queryHelper.ApplyQueryParameters(filename, DialectType.Ansi, options.Parameters);
+                    filename = queryHelper.ApplyQueryParameters(filename, DialectType.Filesystem, options.Parameters);
                     string path = Path.GetDirectoryName(filename);
                     if (!File.Exists(filename))
                         throw new NotExistsException("The file '" + filename + "' doesn't exists or is not accessible!");
@@ -219,9 +219,9 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                     query = "SELECT * FROM [FILE]";
 
                 //restricted output-size for some extractors
-                if (dynamicProbe.Extraction == ProbeExtraction.FirstCellOnly
-                    || dynamicProbe.Extraction == ProbeExtraction.FirstRowOnly
-                    || dynamicProbe.Extraction == ProbeExtraction.SpecificCellOnly
+                if (dynamicProbe.Extraction == ProbeExtraction.FirstCell
+                    || dynamicProbe.Extraction == ProbeExtraction.FirstRow
+                    || dynamicProbe.Extraction == ProbeExtraction.SpecificCell
                     || dynamicProbe.Extraction == ProbeExtraction.SpecificCells)
                 {
                     maxRows = 1;
@@ -233,11 +233,11 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                 object value = null;
                 switch (dynamicProbe.Extraction)
                 {
-                    case ProbeExtraction.FirstCellOnly:
+                    case ProbeExtraction.FirstCell:
                         value = extractor.ExtractFirstCell(dt, dynamicProbe);
                         break;
 
-                    case ProbeExtraction.SpecificCellOnly:
+                    case ProbeExtraction.SpecificCell:
                         value = extractor.ExtractSpecificCell(dt, dynamicProbe);
                         break;
 
@@ -245,11 +245,11 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                         value = extractor.ExtractSpecificCells(dt, dynamicProbe);
                         break;
 
-                    case ProbeExtraction.FirstRowOnly:
+                    case ProbeExtraction.FirstRow:
                         value = extractor.ExtractFirstRow(dt, dynamicProbe);
                         break;
 
-                    case ProbeExtraction.SpecificColumn:
+                    case ProbeExtraction.SpecificColumns:
                         value = extractor.ExtractSpecificColumns(dt, dynamicProbe);
                         break;
 
@@ -257,7 +257,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                         value = extractor.ExtractAllRows(dt, dynamicProbe);
                         break;
 
-                    case ProbeExtraction.FunctionChain:
+                    case ProbeExtraction.Function:
                         value = extractor.ExtractFunction(dt, dynamicProbe);
                         break;
                 }
@@ -397,7 +397,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
 
                         //get and prepare the properties
                         string filename = (string)datasource.GetProperty("TEXTFILE.FILENAME");
-                        filename = queryHelper.ApplyQueryParameters(filename, DialectType.Ansi, parameters);
+                        filename = queryHelper.ApplyQueryParameters(filename, DialectType.Filesystem, parameters);
                         string path = Path.GetDirectoryName(filename);
                         if (!File.Exists(filename))
                             throw new NotExistsException("The file '" + filename + "' doesn't exists or is not accessible!");

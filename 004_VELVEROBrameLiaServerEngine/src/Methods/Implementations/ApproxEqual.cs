@@ -99,7 +99,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             decimal average;
             TestParameter parameter;
 
-            if (context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatus.Failed).Count() > 0)
+            if (context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Exception).Count() > 0)
             {
                 return Task.FromResult(new EvaluateTestResult
                 {
@@ -120,10 +120,10 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             }
 
 
-            var numericProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatus.Active).Where(pv => pv.ValueNumeric.HasValue).Count();
-            var booleanProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatus.Active).Where(pv => pv.ValueBoolean.HasValue).Count();
-            var dateTimeProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatus.Active).Where(pv => pv.ValueDateTime.HasValue).Count();
-            var stringProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatus.Active).Where(pv => !string.IsNullOrWhiteSpace(pv.ValueString)).Count();
+            var numericProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueNumeric.HasValue).Count();
+            var booleanProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueBoolean.HasValue).Count();
+            var dateTimeProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueDateTime.HasValue).Count();
+            var stringProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => !string.IsNullOrWhiteSpace(pv.ValueString)).Count();
             var probeValuesAttributes = new[]
             {
                 numericProbeValuesAttritbutes,
@@ -147,7 +147,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             decimal maxDeviation = parameter.ValueNumeric.Value;
             if (numericProbeValuesAttritbutes >= 2)
             {
-                var numericProbeValues = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatus.Active).Where(pv => pv.ValueNumeric.HasValue).ToList();
+                var numericProbeValues = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueNumeric.HasValue).ToList();
                 average = numericProbeValues.Average(pv => pv.ValueNumeric.Value);
                 var notWithin = numericProbeValues.Where(pv => 
                     pv.ValueNumeric.Value > average + (average * maxDeviation) || 
@@ -170,7 +170,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
                     });
                 }
 
-                return Task.FromResult(new EvaluateTestResult { Status = TestResultStatusEnum.Succeeded });
+                return Task.FromResult(new EvaluateTestResult { Status = TestResultStatusEnum.Success });
             }
             else
             {

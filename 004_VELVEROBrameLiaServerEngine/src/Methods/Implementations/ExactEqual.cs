@@ -308,11 +308,11 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
 
         private static Task<EvaluateTestResult> evaluateScalarsAsync(TestContext context)
         {
-            int scalarCountNumeric = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Successful).Where(pv => pv.ValueNumeric.HasValue).Select(pv => pv.ValueNumeric.Value).GroupBy(v => v).Count();
-            int scalarCountBoolean = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Successful).Where(pv => pv.ValueBoolean.HasValue).Select(pv => pv.ValueBoolean).GroupBy(v => v).Count();
-            int scalarCountDateTime = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Successful).Where(pv => pv.ValueDateTime.HasValue).Select(pv => pv.ValueDateTime).GroupBy(v => v).Count();
-            int scalarCountString = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Successful).Where(pv => pv.ValueString != null && pv.ValueNumeric == null && pv.ValueBoolean == null && pv.ValueDateTime == null).Select(pv => pv.ValueString).GroupBy(v => v).Count();
-            int scalarCountNull = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Successful).Where(pv => string.IsNullOrWhiteSpace(pv.ValueString) && pv.ValueNumeric == null && pv.ValueBoolean == null && pv.ValueDateTime == null && pv.ValueFormatted == "NULL").Select(pv => pv.ValueFormatted).GroupBy(v => v).Count();
+            int scalarCountNumeric = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueNumeric.HasValue).Select(pv => pv.ValueNumeric.Value).GroupBy(v => v).Count();
+            int scalarCountBoolean = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueBoolean.HasValue).Select(pv => pv.ValueBoolean).GroupBy(v => v).Count();
+            int scalarCountDateTime = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueDateTime.HasValue).Select(pv => pv.ValueDateTime).GroupBy(v => v).Count();
+            int scalarCountString = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueString != null && pv.ValueNumeric == null && pv.ValueBoolean == null && pv.ValueDateTime == null).Select(pv => pv.ValueString).GroupBy(v => v).Count();
+            int scalarCountNull = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => string.IsNullOrWhiteSpace(pv.ValueString) && pv.ValueNumeric == null && pv.ValueBoolean == null && pv.ValueDateTime == null && pv.ValueFormatted == "NULL").Select(pv => pv.ValueFormatted).GroupBy(v => v).Count();
             int scalarCountSum = scalarCountNumeric + scalarCountBoolean + scalarCountDateTime + scalarCountString + scalarCountNull;
 
             // If there are no values, the test could not be evaluated
@@ -331,7 +331,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             {
                 return Task.FromResult(new EvaluateTestResult
                 {
-                    Status = TestResultStatusEnum.Successful
+                    Status = TestResultStatusEnum.Success
                 });
             }
 
@@ -701,7 +701,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
                 });
             }
 
-            return Task.FromResult(new EvaluateTestResult { Status = TestResultStatusEnum.Successful });
+            return Task.FromResult(new EvaluateTestResult { Status = TestResultStatusEnum.Success });
         }
 
         #endregion

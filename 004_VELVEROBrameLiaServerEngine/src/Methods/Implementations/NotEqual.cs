@@ -39,7 +39,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
 
         public Task<EvaluateTestResult> EvaluateTestResultAsync(TestContext context, ExecutionOptions options, CancellationToken cancellationToken)
         {
-            if (context.TestResult.ProbeValues.Count(pv => pv.StatusId == (int)ProbeStatusEnum.Exception) > 0) {
+            if (context.TestResult.ProbeValues.Count(pv => pv.StatusId == (int)ProbeValueStatusEnum.Exception) > 0) {
                 return Task.FromResult(new EvaluateTestResult() {
                     Status = TestResultStatusEnum.Exception,
                     Message = "At least one probe threw an exception.",
@@ -56,26 +56,26 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             }
 
             var numericCount = context.TestResult.ProbeValues
-                .Where(pv => pv.StatusId == (int)ProbeStatusEnum.Valid)
+                .Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success)
                 .Where(pv => pv.ValueNumeric != null)
                 .Select(pv => pv.ValueNumeric.Value)
                 .GroupBy(v => v)
                 .Count();
 
             var booleanCount = context.TestResult.ProbeValues
-                .Where(pv => pv.StatusId == (int)ProbeStatusEnum.Valid)
+                .Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success)
                 .Where(pv => pv.ValueBoolean != null)
                 .GroupBy(pv => pv.ValueBoolean)
                 .Count();
 
             var dateTimeCount = context.TestResult.ProbeValues
-                .Where(pv => pv.StatusId == (int)ProbeStatusEnum.Valid)
+                .Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success)
                 .Where(pv => pv.ValueDateTime != null)
                 .GroupBy(pv => pv.ValueDateTime)
                 .Count();
 
             var stringCount = context.TestResult.ProbeValues
-                .Where(pv => pv.StatusId == (int)ProbeStatusEnum.Valid)
+                .Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success)
                 .Where(pv =>
                     pv.ValueString != null &&
                     pv.ValueNumeric == null &&
@@ -86,7 +86,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
                 .Count();
 
             var nullCount = context.TestResult.ProbeValues
-                .Where(pv => pv.StatusId == (int)ProbeStatusEnum.Valid)
+                .Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success)
                 .Where(pv =>
                     string.IsNullOrWhiteSpace(pv.ValueString) &&
                     pv.ValueNumeric == null &&

@@ -93,7 +93,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
         {
             checkRequiredParameters(context.TestResult);
 
-            if (context.TestResult.ProbeValues.Count(pv => pv.StatusId == (int)ProbeStatusEnum.Exception) > 0)
+            if (context.TestResult.ProbeValues.Count(pv => pv.StatusId == (int)ProbeValueStatusEnum.Exception) > 0)
             {
                 return Task.FromResult(new EvaluateTestResult()
                 {
@@ -114,7 +114,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             }
 
             var maxDuration = (double)getParameter(context.TestResult, "MaxDuration").ValueNumeric.Value;
-            var probeValue = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeStatusEnum.Valid).FirstOrDefault();
+            var probeValue = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).FirstOrDefault();
             if (!probeValue.Duration.HasValue)
             {
                 return Task.FromResult(new EvaluateTestResult()

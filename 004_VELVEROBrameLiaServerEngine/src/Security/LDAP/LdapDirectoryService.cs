@@ -5,10 +5,11 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
-using Domain = System.DirectoryServices.ActiveDirectory.Domain;
 
 namespace VELVERO.BrameLia.Server.Engine.Security.LDAP
 {
+    using Domain = System.DirectoryServices.ActiveDirectory.Domain;
+
     public class LdapDirectoryService : IDirectoryService
     {
         private readonly Serilog.ILogger _logger;
@@ -22,7 +23,7 @@ namespace VELVERO.BrameLia.Server.Engine.Security.LDAP
         /// Gets the information of a user from the LDAP directorx.
         /// </summary>
         /// <param name="loginname">The login name.</param>
-        public Task<(string id, string domainname, string username, string email, string firstname, string lastname)>
+        public Task<(string Id, string Domainname, string LoginName, string Email, string Firstname, string Lastname)>
             GetUserInformationAsync(string loginname)
         {
             _logger.Debug("Getting user information from LDAP for loginname {LoginName}", loginname);

@@ -112,7 +112,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                     case ConflictResolution.Ask:
                         {
                             result.AddInputRequest(
-                                InputType.Option,
+                                InputType.Selection,
                                 "A Datasource with the same name already exists. Choose whether you want to overwrite it, create a new one with a new name, or to skip it.",
                                 $"{globalId}.Update",
                                 "Conflict Resolution",

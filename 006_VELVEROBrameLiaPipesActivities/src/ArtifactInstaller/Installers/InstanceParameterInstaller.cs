@@ -109,7 +109,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                     case ConflictResolution.Ask:
                         {
                             result.AddInputRequest(
-                                InputType.Option,
+                                InputType.Selection,
                                 "An instance parameter with the same name already exists. Choose whether you want to overwrite or skip it.",
                                 $"{globalId}.Update",
                                 "Conflict Resolution",

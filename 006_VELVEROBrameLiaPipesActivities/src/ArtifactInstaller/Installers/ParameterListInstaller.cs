@@ -116,7 +116,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                                 }
                             }
 
-                            validationResult.AddInputRequest(InputType.String, "A parameter list with the same code already exists. The installer will create a new one if you proceed with the installation. Please enter the new code for the new parameter list.", globalId + ".Code", "Code", "Enter a code for the new parameter list.", "CODE", "ALREADYEXISTS", 3, 100, null, null, null, parameterListWithSameCode.Code, newCode);
+                            validationResult.AddInputRequest(InputType.Text, "A parameter list with the same code already exists. The installer will create a new one if you proceed with the installation. Please enter the new code for the new parameter list.", globalId + ".Code", "Code", "Enter a code for the new parameter list.", "CODE", "ALREADYEXISTS", 3, 100, null, null, null, parameterListWithSameCode.Code, newCode);
                         }
 
                         // suggest a new name for the new parameter list
@@ -134,7 +134,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                                 }
                             }
 
-                            validationResult.AddInputRequest(InputType.String, "A parameter list with the same name already exists. The installer will create a new one if you proceed with the installation. Please enter the new name for the new parameter list.", globalId + ".Name", "Name", "Enter a name for the new parameter list.", "NAME", "ALREADYEXISTS", 3, 100, null, null, null, parameterListWithSameName.Name, newName);
+                            validationResult.AddInputRequest(InputType.Text, "A parameter list with the same name already exists. The installer will create a new one if you proceed with the installation. Please enter the new name for the new parameter list.", globalId + ".Name", "Name", "Enter a name for the new parameter list.", "NAME", "ALREADYEXISTS", 3, 100, null, null, null, parameterListWithSameName.Name, newName);
                         }
 
                         break;
@@ -143,7 +143,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         break;
                     case ConflictResolution.Ask:
                         // ask for further input, whether the existing parameter list should be updated, a new one created or the installation should be skipped
-                        validationResult.AddInputRequest(InputType.Options, "A parameter list with the same name or code already exists. Choose whether you want to overwrite it, create a new one with a new name and code, or to skip it.", globalId + ".Update", "Conflict Resolution", "A parameter list with the same name or code already exists. Choose whether you want to overwrite it, create a new one with a new name and code, or to skip it.", "INPUT_REQUEST", null, null, null, null, null, new List<InputOption>() {
+                        validationResult.AddInputRequest(InputType.Selection, "A parameter list with the same name or code already exists. Choose whether you want to overwrite it, create a new one with a new name and code, or to skip it.", globalId + ".Update", "Conflict Resolution", "A parameter list with the same name or code already exists. Choose whether you want to overwrite it, create a new one with a new name and code, or to skip it.", "INPUT_REQUEST", null, null, null, null, null, new List<InputOption>() {
                              new InputOption()
                              {
                                  Id = "Overwrite",

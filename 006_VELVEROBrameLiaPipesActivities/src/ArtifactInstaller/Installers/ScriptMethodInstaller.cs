@@ -6,7 +6,6 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
     using System.Text;
     using System.Threading.Tasks;
 
-    using VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Configuration;
     using VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Validation;
     using VELVERO.BrameLia.Pipes.Validation;
     using VELVERO.BrameLia.Server.Engine.Scripting;
@@ -123,7 +122,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         result.AddWarning("SKIP", "A userdefined method with the same name and or code already exists. The installer will skip installing it if you proceed with the installation.");
                         break;
                     case ConflictResolution.Ask:
-                        result.AddInputRequest(InputType.Select, "A userdefined method with the same name already exists. Choose whether you want to overwrite or skip it.", this.globalId + ".Update", "Conflict Resolution", "A userdefined method with the same name already exists. Choose whether you want to overwrite or skip it.", "INPUT_REQUEST", null, null, null, null, null, new List<InputOption> { new InputOption { Id = "Overwrite", Label = "Overwrite existing userdefined method", Order = 1 }, new InputOption { Id = "Skip", Label = "Skip installation of userdefined method", Order = 2 } });
+                        result.AddInputRequest(InputType.Selection, "A userdefined method with the same name already exists. Choose whether you want to overwrite or skip it.", this.globalId + ".Update", "Conflict Resolution", "A userdefined method with the same name already exists. Choose whether you want to overwrite or skip it.", "INPUT_REQUEST", null, null, null, null, null, new List<InputOption> { new InputOption { Id = "Overwrite", Label = "Overwrite existing userdefined method", Order = 1 }, new InputOption { Id = "Skip", Label = "Skip installation of userdefined method", Order = 2 } });
                         break;
                 }
             }

@@ -6,7 +6,6 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
     using System.Text;
     using System.Threading.Tasks;
 
-    using VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Configuration;
     using VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Validation;
     using VELVERO.BrameLia.Pipes.Validation;
     using VELVERO.BrameLia.Server.Engine.Services;
@@ -134,7 +133,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         result.AddWarning("SKIP", "A suite with the same name already exists. The installer will skip installing the datasource if you proceed with the installation.");
                         break;
                     case ConflictResolution.Ask:
-                        result.AddInputRequest(InputType.Select, "A suite with the same name already exists. Choose whether you want to overwrite it, create a new one with a new name, or to skip it.", this.globalId + ".Update", "Conflict Resolution", "A suite with the same name already exists. Choose whether you want to overwrite it, create a new one with a new name, or to skip it.", "INPUT_REQUEST", null, null, null, null, null, new List<InputOption> { new InputOption { Id = "Overwrite", Label = "Overwrite existing suite", Order = 1 }, new InputOption { Id = "New", Label = "Create a new suite", Order = 2 }, new InputOption { Id = "Skip", Label = "Skip installation of suite", Order = 3 } });
+                        result.AddInputRequest(InputType.Selection, "A suite with the same name already exists. Choose whether you want to overwrite it, create a new one with a new name, or to skip it.", this.globalId + ".Update", "Conflict Resolution", "A suite with the same name already exists. Choose whether you want to overwrite it, create a new one with a new name, or to skip it.", "INPUT_REQUEST", null, null, null, null, null, new List<InputOption> { new InputOption { Id = "Overwrite", Label = "Overwrite existing suite", Order = 1 }, new InputOption { Id = "New", Label = "Create a new suite", Order = 2 }, new InputOption { Id = "Skip", Label = "Skip installation of suite", Order = 3 } });
                         break;
                 }
             }

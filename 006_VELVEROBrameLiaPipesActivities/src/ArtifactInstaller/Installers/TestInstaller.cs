@@ -122,7 +122,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                             }
 
                             result.AddInputRequest(
-                                InputType.String,
+                                InputType.Text,
                                 "A " + artifactLabel + " with the same name already exists. The installer will create a new one with a new name if you proceed with the installation. Enter a name for the new " + artifactLabel + ".",
                                 "" + globalId + ".Name",
                                 "Name",
@@ -144,7 +144,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         break;
                     case ConflictResolution.Ask:
                         result.AddInputRequest(
-                            InputType.Option,
+                            InputType.Selection,
                             "A " + artifactLabel + " with the same name already exists. Choose whether you want to overwrite it, create a new one with a new name, or to skip it.",
                             "" + globalId + ".Update",
                             "Conflict Resolution",
@@ -340,7 +340,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                 int pdDynDatasourceId = 0;
                 string pdDynQuery = null;
                 int pdDynQueryTimeout = 0;
-                ProbeExtraction pdDynExtraction = ProbeExtraction.Scalar;
+                ProbeExtraction pdDynExtraction = ProbeExtraction.FirstCell;
                 string pdDynFunction = null;
                 string pdDynColumn = null;
                 string pdDynIdentityColumn = null;
@@ -529,7 +529,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                 bool rdActive = (bool)ruleDef["Active"];
                 decimal rdFaultTolerance = (decimal)ruleDef["FaultTolerance"];
                 string rdFaultToleranceType_raw = ruleDef["FaultToleranceType"].ToString();
-                FaultToleranceType rdFaultToleranceType = FaultToleranceType.Total;
+                FaultToleranceType rdFaultToleranceType = FaultToleranceType.AbsoluteRows;
                 if (!Enum.TryParse(rdFaultToleranceType_raw, true, out rdFaultToleranceType))
                 {
                     throw new Exception("Couldn't convert the value '" + rdFaultToleranceType_raw + "' to a valid FaultToleranceType-type!");

@@ -160,7 +160,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Script
                     var scriptOptions = ScriptOptions.Default
                               .WithImports(imports)
                               .WithReferences(new Assembly[] {
-                                    typeof(Server.Startup).Assembly,
+                                    typeof(Server.Engine.Startup).Assembly,
                                     typeof(VELVERO.BrameLia.Server.Domain.DomainContext).Assembly
                               });
 

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Autofac;
 using VELVERO.BrameLia.Common.Security;
 using VELVERO.BrameLia.Server.Domain;
+using VELVERO.BrameLia.Server.Engine.Datasources.Odbc;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Results;
 using VELVERO.BrameLia.Server.Engine.Scripting;
@@ -103,7 +104,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
     /// </exception>
     public Task<TakeProbeResult> TakeProbeAsync(Datasource datasource, Probe probe, DynamicProbe dynamicProbe, ExecutionOptions options, IWorkspace workspace, TakeProbeMode mode = TakeProbeMode.Permanent, string permanentStorageUri = null, int? maxRows = null, CancellationToken cancellationToken = default(CancellationToken))
     {
-      return Task.Factory.StartNew(() =>
+      return Task.Factory.StartNew<TakeProbeResult>(() =>
       {
         var helper = lifetimeScope.Resolve<QueryHelper>();
         string queryText = null;
@@ -144,7 +145,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
               //Check conditions
               switch (dynamicProbe.Extraction)
               {
-                case ProbeExtraction.FirstCellOnly:
+                case ProbeExtraction.FirstCell:
                   transientValue = extractFirstCell(reader, dynamicProbe);
                   break;
                 case ProbeExtraction.SpecificCell:
@@ -153,10 +154,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
                 case ProbeExtraction.SpecificCellsPivoted:
                   transientValue = extractSpecificCells(reader, dynamicProbe);
                   break;
-                case ProbeExtraction.FirstRowOnly:
+                case ProbeExtraction.FirstRow:
                   transientValue = extractFirstRow(reader, dynamicProbe);
                   break;
-                case ProbeExtraction.CompleteResult:
+                case ProbeExtraction.AllRows:
                   transientValue = extractAllRows(reader, dynamicProbe);
                   break;
                 default:
@@ -829,7 +830,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
           ColumnName = requestedColumnName,
           Caption = requestedColumnName,
           AllowDBNull = true,
-          DataType = dataTypeDesc.dataType
+          DataType = dataTypeDesc.conversionType
         });
       }
 
@@ -941,7 +942,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
           ColumnName = fieldName,
           Caption = fieldName,
           AllowDBNull = true,
-          DataType = dataTypeDesc.dataType
+          DataType = dataTypeDesc.conversionType
         };
 
         //Is the column part of identity-columns...
@@ -1115,7 +1116,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
           //conditionally select probevalue column (returned by current query-template)
           if (currentColName.ToUpper() == "PROBEVALUE")
           {
-            rvalue = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+            rvalue = OdbcQueryEngineCommons.GetTypedValue(reader, i);
           }
         }
         rowContent.Add(rvalue);
@@ -1148,7 +1149,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
         //conditionally select probevalue column (returned by current query-template)
         if (currentColName.ToUpper() == "PROBEVALUE")
         {
-          rowContent = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+          rowContent = OdbcQueryEngineCommons.GetTypedValue(reader, i);
         }
       }
       return rowContent;

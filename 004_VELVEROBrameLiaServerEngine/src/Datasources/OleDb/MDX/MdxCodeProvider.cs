@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
 {
@@ -7,6 +9,16 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
         public string FormatString(string value)
         {
             return "\"" + value + "\"";
+        }
+
+        public string FormatDateTime(DateTime value)
+        {
+            return "CDate(\"" + value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "\")";
+        }
+
+        public string FormatDate(DateTime value)
+        {
+            return "CDate(\"" + value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "\")";
         }
 
         public string FormatObjectName(string value)

@@ -5,7 +5,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
 {
     public class MdxDataConverter : IDataConverter
     {
-        public (Type targetType, Func<object, object> targetFunc) GetAbstractionFromType(Type fieldType)
+        public (Type conversionType, Func<object, object> conversionFunc) GetAbstractionFromType(Type fieldType)
         {
             if (fieldType == typeof(bool))
             {
@@ -85,7 +85,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             throw new NotSupportedException($"The type '{fieldType.FullName}' is not supported by the MdxDataConverter!");
         }
 
-        public (Type targetType, Func<object, object> targetFunc) GetAbstractionFromValue(object value)
+        public (Type conversionType, Func<object, object> conversionFunc) GetAbstractionFromValue(object value)
         {
             string type = value.GetType().FullName;
 

@@ -180,7 +180,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             var dtFirstResultRow = new DataTable();
             var columnIndizes = new List<int>();
             var columnNames = dynamicProbe.Column.Split(';').Where(tkn => !string.IsNullOrWhiteSpace(tkn)).ToList();
-            var conversionFuncList = new List<(Type, Func<object, object>)>();
+            var conversionFuncList = new List<(Type conversionType, Func<object, object> conversionFunc)>();
             foreach (var columnName in columnNames)
             {
                 var colName = columnName?.Trim();
@@ -331,7 +331,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
 
             var columnIndizes = new List<int>();
             var columnNames = dynamicProbe.Column.Split(';').Where(tkn => !string.IsNullOrWhiteSpace(tkn)).ToList();
-            var conversionFuncList = new List<(Type, Func<object, object>)>();
+            var conversionFuncList = new List<(Type conversionType, Func<object, object> conversionFunc)>();
             foreach (var columnName in columnNames)
             {
                 var colName = columnName?.Trim();

@@ -9,15 +9,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using VELVERO.BrameLia.Common.Security;
-using VELVERO.BrameLia.Domain.Sys;
-using VELVERO.BrameLia.Domain.Utils;
 using VELVERO.BrameLia.Server.Domain;
+using VELVERO.BrameLia.Server.Engine.Datasources.Odbc;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Results;
 using VELVERO.BrameLia.Server.Engine.Scripting;
 using VELVERO.BrameLia.Server.Engine.Security;
 using VELVERO.BrameLia.Server.Engine.Services;
-using VELVERO.BrameLia.Server.Engine.Utils;
 using VELVERO.BrameLia.Server.Engine.Workspaces;
 
 namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
@@ -438,7 +436,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                 resultTable.Columns.Add(column);
             }
 
-            OleDbQueryEngineCommons.CheckIdentityColumnsAvailability(primaryKeys, fieldNames);
+            OdbcQueryEngineCommons.CheckIdentityColumnsAvailability(primaryKeys, fieldNames);
 
             do
             {

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Autofac;
 using VELVERO.BrameLia.Common.Security;
 using VELVERO.BrameLia.Server.Domain;
+using VELVERO.BrameLia.Server.Engine.Datasources.Odbc;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Results;
 using VELVERO.BrameLia.Server.Engine.Scripting;
@@ -139,7 +140,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                                     probeValue = extractor.ExtractSpecificColumns(reader, dynamicProbe);
                                     break;
 
-                                case ProbeExtraction.All:
+                                case ProbeExtraction.AllRows:
                                     probeValue = extractor.ExtractAllRows(reader, dynamicProbe);
                                     break;
 
@@ -300,7 +301,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
 
             if (reader.FieldCount == 1)
             {
-                valueObject = OleDbQueryEngineCommons.GetTypedValue(reader, 0);
+                valueObject = OdbcQueryEngineCommons.GetTypedValue(reader, 0);
             }
             else
             {
@@ -309,7 +310,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                     if (reader.GetName(i).ToUpper() != "PROBEVALUE") 
                         continue;
                     
-                    valueObject = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+                    valueObject = OdbcQueryEngineCommons.GetTypedValue(reader, i);
                 }
             }
             return valueObject;
@@ -411,7 +412,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                 object valueObject = null;
                 if (reader.FieldCount == 1)
                 {
-                    valueObject = OleDbQueryEngineCommons.GetTypedValue(reader, 0);
+                    valueObject = OdbcQueryEngineCommons.GetTypedValue(reader, 0);
                 }
                 else
                 {
@@ -419,7 +420,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                     {
                         if (reader.GetName(i).ToUpper() != "PROBEVALUE") 
                             continue;
-                        valueObject = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+                        valueObject = OdbcQueryEngineCommons.GetTypedValue(reader, i);
                     }
                 }
 

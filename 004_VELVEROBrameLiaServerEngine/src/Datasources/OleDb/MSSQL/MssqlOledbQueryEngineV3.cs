@@ -99,22 +99,22 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         {
                             switch (dynamicProbe.Extraction)
                             {
-                                case ProbeExtraction.AsFirstCell:
+                                case ProbeExtraction.FirstCell:
                                     transientValue = extractor.ExtractFirstCell(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.AsSpecificCell:
+                                case ProbeExtraction.SpecificCell:
                                     transientValue = extractor.ExtractSpecificCell(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.AsSpecificCells:
+                                case ProbeExtraction.SpecificCells:
                                     transientValue = extractor.ExtractSpecificCells(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.AsFirstRow:
+                                case ProbeExtraction.FirstRow:
                                     transientValue = extractor.ExtractFirstRow(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.AsAllRows:
+                                case ProbeExtraction.AllRows:
                                     transientValue = extractor.ExtractAllRows(reader, dynamicProbe);
                                     break;
-                                case ProbeExtraction.AsFunction:
+                                case ProbeExtraction.Function:
                                     transientValue = extractor.ExtractFunction(reader, dynamicProbe);
                                     break;
                                 default:

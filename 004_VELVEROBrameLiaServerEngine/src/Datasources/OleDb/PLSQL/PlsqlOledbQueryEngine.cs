@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Autofac;
 using VELVERO.BrameLia.Common.Security;
 using VELVERO.BrameLia.Server.Domain;
+using VELVERO.BrameLia.Server.Engine.Datasources.Odbc;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Results;
 using VELVERO.BrameLia.Server.Engine.Scripting;
@@ -132,7 +133,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
             int? maxRows = null,
             CancellationToken cancellationToken = new CancellationToken())
         {
-            return Task.Factory.StartNew(() =>
+            return Task.Factory.StartNew<TakeProbeResult>(() =>
             {
                 var queryHelper = lifetimeScope.Resolve<QueryHelper>();
 
@@ -308,7 +309,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
             object firstCell = null;
             if (reader.FieldCount >= 1)
             {
-                firstCell = OleDbQueryEngineCommons.GetTypedValue(reader, 0);
+                firstCell = OdbcQueryEngineCommons.GetTypedValue(reader, 0);
             }
 
             return firstCell;
@@ -349,7 +350,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                 foundProbeColumn = true;
                 if (hasRows)
                 {
-                    value = OleDbQueryEngineCommons.GetTypedValue(reader, probeColumnIndex);
+                    value = OdbcQueryEngineCommons.GetTypedValue(reader, probeColumnIndex);
                 }
             }
             else
@@ -364,7 +365,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                             break;
                         }
 
-                        value = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+                        value = OdbcQueryEngineCommons.GetTypedValue(reader, i);
                         break;
                     }
                 }
@@ -450,7 +451,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                     }
 
                     var tableColumnIndex = columns.IndexOf(dataColumnName.ToUpper());
-                    var value = OleDbQueryEngineCommons.GetTypedValue(reader, j);
+                    var value = OdbcQueryEngineCommons.GetTypedValue(reader, j);
                     row[tableColumnIndex] = value;
                 }
 
@@ -477,7 +478,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                 object value = null;
                 if (hasRows)
                 {
-                    value = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+                    value = OdbcQueryEngineCommons.GetTypedValue(reader, i);
                 }
 
                 var columnDatatype = reader.GetFieldType(i);
@@ -504,7 +505,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
             for (var i = 0; i < reader.FieldCount; i++)
             {
                 var fieldName = reader.GetName(i);
-                var value = OleDbQueryEngineCommons.GetTypedValue(reader,
+                var value = OdbcQueryEngineCommons.GetTypedValue(reader,
                     i);
                 var columnDatatype = reader.GetFieldType(i);
                 var tableColumn = new DataColumn
@@ -527,14 +528,14 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                 table.Columns.Add(tableColumn);
             }
 
-            OleDbQueryEngineCommons.CheckIdentityColumnsAvailability(identityColumns, providedIdentityColumns);
+            OdbcQueryEngineCommons.CheckIdentityColumnsAvailability(identityColumns, providedIdentityColumns);
 
             while (reader.Read())
             {
                 var row = new List<object>();
                 for (var i = 0; i < reader.FieldCount; i++)
                 {
-                    var value = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+                    var value = OdbcQueryEngineCommons.GetTypedValue(reader, i);
                     row.Add(value);
                 }
 
@@ -717,7 +718,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
             object valueObject = null;
             if (reader.FieldCount == 1)
             {
-                valueObject = OleDbQueryEngineCommons.GetTypedValue(reader, 0);
+                valueObject = OdbcQueryEngineCommons.GetTypedValue(reader, 0);
             }
             else
             {
@@ -725,7 +726,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                 {
                     if (reader.GetName(i).ToUpper() == "PROBEVALUE")
                     {
-                        valueObject = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+                        valueObject = OdbcQueryEngineCommons.GetTypedValue(reader, i);
                     }
                 }
             }
@@ -871,7 +872,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                 object valueObject = null;
                 if (reader.FieldCount == 1)
                 {
-                    valueObject = OleDbQueryEngineCommons.GetTypedValue(reader, 0);
+                    valueObject = OdbcQueryEngineCommons.GetTypedValue(reader, 0);
                 }
                 else
                 {
@@ -879,7 +880,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                     {
                         if (reader.GetName(i).ToUpper() == "PROBEVALUE")
                         {
-                            valueObject = OleDbQueryEngineCommons.GetTypedValue(reader, i);
+                            valueObject = OdbcQueryEngineCommons.GetTypedValue(reader, i);
                         }
                     }
                 }

@@ -2,7 +2,6 @@ using Autofac;
 using VELVERO.BrameLia.Common;
 using VELVERO.BrameLia.Server.Domain;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
-using VELVERO.BrameLia.Server.Engine.Probes.QueryEngine;
 using VELVERO.BrameLia.Server.Engine.Scripting;
 using VELVERO.BrameLia.Server.Engine.Services;
 using VELVERO.BrameLia.Server.Engine.Workspaces;

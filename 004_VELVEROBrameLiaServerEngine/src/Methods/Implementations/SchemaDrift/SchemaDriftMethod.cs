@@ -2,6 +2,9 @@ using Autofac;
 using VELVERO.BrameLia.Server.Domain;
 using VELVERO.BrameLia.Server.Domain.Schema;
 using VELVERO.BrameLia.Server.Engine.Datasources;
+using VELVERO.BrameLia.Server.Engine.Exceptions;
+using VELVERO.BrameLia.Server.Engine.Results;
+using VELVERO.BrameLia.Server.Engine.Scripting;
 using VELVERO.BrameLia.Server.Engine.Services;
 using KellermanSoftware.CompareNetObjects;
 using System;
@@ -314,7 +317,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 						previousSchemaInfo.Catalog.Views.Count == 0
 						)
 					{
-						return new EvaluateTestResult { Status = TestResultStatusEnum.OK };
+						return new EvaluateTestResult { Status = TestResultStatusEnum.Success };
 					}
 
 					var drifts = new List<Drift>();
@@ -348,7 +351,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 
 					if (comparisonResult.AreEqual)
 					{
-						return new EvaluateTestResult { Status = TestResultStatusEnum.OK };
+						return new EvaluateTestResult { Status = TestResultStatusEnum.Success };
 					}
 
 					return new EvaluateTestResult { Status = TestResultStatusEnum.Alert, Message = "The schema has changed.", MessageId = 102 };
@@ -405,7 +408,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 			// if its a deleted/added item in the array's property
 			if (diff.ChildPropertyName == "Item")
 			{
-				driftingObject = ((diff.Object1 != null ? diff.Object1.Target : diff.Object2?.Target) as IEnumerator<object>).Current;
+				driftingObject = ((diff.Object1 != null ? diff.Object1 : diff.Object2) as IEnumerator<object>).Current;
 				if (diff.Object1 == null)
 				{
 					driftType = DriftType.Add;
@@ -417,7 +420,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 			}
 			else // if its a simple property of the array item that has changed
 			{
-				driftingObject = diff.ParentObject1.Target ?? diff.ParentObject2.Target;
+				driftingObject = diff.ParentObject1 ?? diff.ParentObject2;
 				switch (lastPart.ToLower())
 				{
 					case "nullable":

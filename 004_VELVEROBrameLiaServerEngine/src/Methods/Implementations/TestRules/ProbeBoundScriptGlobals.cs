@@ -5,6 +5,8 @@ using System.Collections.Generic;
 
 namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 {
+    using Data = VELVERO.BrameLia.Data.Data;
+
     /// <summary>
     /// Hinweis: Die Properties im Global-Object müssen öffentlich sein, weil innerhalb der Scripte darauf zugegriffen wird!
     /// </summary>

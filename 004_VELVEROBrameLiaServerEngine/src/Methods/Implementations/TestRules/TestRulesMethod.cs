@@ -618,10 +618,10 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
             switch (rule.FaultToleranceType)
             {
-                case FaultToleranceType.Absolute:
+                case FaultToleranceType.AbsoluteRows:
                     ruleBreachedTooMuch = defects > rule.FaultTolerance;
                     break;
-                case FaultToleranceType.Relative:
+                case FaultToleranceType.RelativePercentage:
                     ruleBreachedTooMuch = (eachDataRow.Count > 0
                         ? (decimal) defects / (decimal) eachDataRow.Count * 100m
                         : 0m) > rule.FaultTolerance;
