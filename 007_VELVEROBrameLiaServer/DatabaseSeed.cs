@@ -15,13 +15,13 @@ namespace VELVERO.BrameLia.Server
         private const string Implementations = "VELVERO.BrameLia.Server.Engine.Methods.Implementations.";
 
         /// <summary>
-        /// Creates and seeds the database unless it exists already.
+        /// Creates and seeds the database unless it exists already; true when it was created.
         /// </summary>
-        public static void EnsureCreatedAndSeeded(DomainContext domainContext)
+        public static bool EnsureCreatedAndSeeded(DomainContext domainContext)
         {
             if (!domainContext.Database.EnsureCreated())
             {
-                return;
+                return false;
             }
 
             domainContext.TestResultStatus.AddRange(rows<TestResultStatusEnum>().Select(r => new TestResultStatus { TestResultStatusId = r.id, Name = r.name, Description = "" }));
@@ -67,6 +67,7 @@ namespace VELVERO.BrameLia.Server
             }
 
             domainContext.SaveChanges();
+            return true;
         }
 
         private static IEnumerable<(int id, string name)> rows<TEnum>() where TEnum : struct, Enum

@@ -4,17 +4,31 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using IdentityServer4.EntityFramework.DbContexts;
+using MassTransit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Quartz;
+using Quartz.Spi;
 using Serilog;
+using VELVERO.BrameLia.Common.Configuration;
 using VELVERO.BrameLia.Common.Environment;
 using VELVERO.BrameLia.Common.Logging;
+using VELVERO.BrameLia.Common.Messaging;
+using VELVERO.BrameLia.Common.Time;
 using VELVERO.BrameLia.Pipes;
 using VELVERO.BrameLia.Server.Domain;
+using VELVERO.BrameLia.Server.Engine;
+using VELVERO.BrameLia.Server.Engine.Jobs;
+using VELVERO.BrameLia.Server.Engine.Logging;
+using VELVERO.BrameLia.Stubs;
 
 namespace VELVERO.BrameLia.Server
 {
@@ -48,6 +62,7 @@ namespace VELVERO.BrameLia.Server
                 .ReadFrom.Configuration(configuration)
                 .Enrich.WithCaller()
                 .WriteTo.Console()
+                .WriteTo.Memory()
                 .CreateLogger();
             Log.Logger = logger;
             builder.Host.UseSerilog(logger);
@@ -59,30 +74,86 @@ namespace VELVERO.BrameLia.Server
                 WebRoot = builder.Environment.WebRootPath ?? Path.Combine(builder.Environment.ContentRootPath, "wwwroot"),
                 ServerUrls = configuration["server:urls"].Split(';').ToList()
             };
+            DirectoryStandIn.Configuration = configuration;
 
             // the engine reads the methods while registering, so the database exists before the container is built
             var connection = configuration["Database:Connection"];
-            using (var domainContext = new DomainContext(new DbContextOptionsBuilder<DomainContext>().UseSqlite(connection).Options, environmentInfo))
-            {
-                DatabaseSeed.EnsureCreatedAndSeeded(domainContext);
-            }
-            builder.Services.AddDbContext<DomainContext>(options => options.UseSqlite(connection));
+            createDatabase(connection, environmentInfo);
 
+            builder.Services.AddDbContext<DomainContext>(options => options.UseSqlite(connection));
+            builder.Services.Configure<DatabaseOptions>(configuration.GetSection("Database"));
+            builder.Services.AddHttpContextAccessor();
+            builder.Services.AddIdentity<User, Role>()
+                .AddEntityFrameworkStores<DomainContext>()
+                .AddDefaultTokenProviders();
+            builder.Services.AddIdentityServer()
+                .AddDeveloperSigningCredential(true, Path.Combine(environmentInfo.ContentRoot, "tempkey.jwk"))
+                .AddConfigurationStore(options => options.ConfigureDbContext = b => b.UseSqlite(connection))
+                .AddOperationalStore(options => options.ConfigureDbContext = b => b.UseSqlite(connection))
+                .AddClientStore<ConfigurationDbClientStore>()
+                .AddResourceStore<ConfigurationDbResourceStore>();
+            builder.Services.AddMassTransit(bus =>
+            {
+                bus.AddConsumer<PipeWorker>();
+                bus.UsingInMemory((context, cfg) => cfg.ConfigureEndpoints(context));
+            });
+
+            Engine.Startup.Unlock();
             builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
             builder.Host.ConfigureContainer<ContainerBuilder>(container =>
             {
                 container.RegisterLogger(logger);
                 container.RegisterInstance(configuration).As<IConfiguration>().As<IConfigurationRoot>();
                 container.RegisterInstance(environmentInfo).As<IEnvironmentInfo>();
-                container.AddPipes();
+                container.RegisterType<Messenger>().As<IMessenger>().SingleInstance();
+                container.RegisterType<TimeZoneService>();
+
+                Engine.Startup.RegisterComponents(container, configuration, environmentInfo);
+                container.AddPipes(pipes => pipes.RegisterActivities(typeof(Pipes.Activities.Startup).Assembly));
+                Pipes.Activities.Startup.RegisterComponents(container);
+
+                container.RegisterType<IoCJobFactory>().As<IJobFactory>();
+                container.RegisterType<ExecuteSuiteJobListener>().Keyed<IJobListener>("ExecuteSuite");
+                container.RegisterType<ExecuteSuiteJob>();
+                container.RegisterType<ReloadLicensesJob>();
+                container.RegisterType<CleanupCommandStoreJob>();
+                container.RegisterType<SchedulerEngine>().SingleInstance().AutoActivate();
 
                 configureContainer?.Invoke(container);
             });
 
             var app = builder.Build();
+            app.UseIdentityServer();
+            using (var scope = app.Services.CreateScope())
+            {
+                Engine.Startup.MigrateAsync(scope.ServiceProvider).Wait();
+            }
+
             app.Lifetime.ApplicationStarted.Register(() =>
                 logger.Information("VELVERO.BrameLia server is up on {ServerUrls} with the database {Database}", environmentInfo.ServerUrls, connection));
             return app;
+        }
+
+        // the schema of DomainContext and the lookup rows, then the tables of the IdentityServer stores in the same file
+        private static void createDatabase(string connection, IEnvironmentInfo environmentInfo)
+        {
+            using (var domainContext = new DomainContext(new DbContextOptionsBuilder<DomainContext>().UseSqlite(connection).Options, environmentInfo))
+            {
+                if (!DatabaseSeed.EnsureCreatedAndSeeded(domainContext))
+                {
+                    return;
+                }
+            }
+
+            using (var configurationContext = new ConfigurationDbContext(new DbContextOptionsBuilder<ConfigurationDbContext>().UseSqlite(connection).Options, new IdentityServer4.EntityFramework.Options.ConfigurationStoreOptions()))
+            {
+                configurationContext.GetService<IRelationalDatabaseCreator>().CreateTables();
+            }
+
+            using (var persistedGrantContext = new PersistedGrantDbContext(new DbContextOptionsBuilder<PersistedGrantDbContext>().UseSqlite(connection).Options, new IdentityServer4.EntityFramework.Options.OperationalStoreOptions()))
+            {
+                persistedGrantContext.GetService<IRelationalDatabaseCreator>().CreateTables();
+            }
         }
     }
 }

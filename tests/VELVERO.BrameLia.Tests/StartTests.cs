@@ -1,5 +1,9 @@
 using System.Linq;
+using System.Threading.Tasks;
 using Autofac;
+using Quartz;
+using Quartz.Impl;
+using Quartz.Impl.Matchers;
 using VELVERO.BrameLia.Server.Domain;
 using Xunit;
 
@@ -23,6 +27,17 @@ namespace VELVERO.BrameLia.Tests
             Assert.Equal("default", domainContext.Instances.Single(i => i.InstanceId == 1).DisplayName);
             Assert.Single(domainContext.SnippetCategories.Where(c => c.SnippetCategoryId == 1));
             Assert.Equal(new[] { "Admin", "User" }, domainContext.Roles.Select(r => r.Name).OrderBy(n => n).ToArray());
+        }
+
+        [Fact]
+        public async Task TheStartRunsTheSchedulerWithItsSystemJobs()
+        {
+            using var host = new StartHost();
+
+            var scheduler = await new StdSchedulerFactory().GetScheduler();
+            Assert.True(scheduler.IsStarted);
+            var systemJobs = await scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals("System"));
+            Assert.Equal(new[] { "CleanupCommandStore", "ReloadLicenses" }, systemJobs.Select(j => j.Name).OrderBy(n => n).ToArray());
         }
     }
 }

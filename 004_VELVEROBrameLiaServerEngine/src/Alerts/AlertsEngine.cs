@@ -54,6 +54,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 
 		public void Dispose()
 		{
+			actions.CompleteAdding();
 			cancellationTokenSource.Cancel(throwOnFirstException: true);
 		}
 
@@ -691,7 +692,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 		{
 			logger.Debug($"Starting Alerts-Action-Processor (Thread:{{ThreadName}})", Thread.CurrentThread.Name);
 
-			foreach (var action in actions.GetConsumingEnumerable(cancellationTokenSource.Token))
+			foreach (var action in actions.GetConsumingEnumerable())
 			{
 				logger.Debug($"Processing alert action (AlertActionId:{{AlertActionId}}, AlertId:{{AlertId}}, Thread:{{ThreadName}})", action.AlertActionId, action.AlertId, Thread.CurrentThread.Name);
 
