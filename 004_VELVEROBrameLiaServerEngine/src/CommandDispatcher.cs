@@ -59,7 +59,7 @@ namespace VELVERO.BrameLia.Server.Engine
             if (!commandBus.TryAdd(command, 1000))
                 throw new ApplicationException("Cannot add the command to the command bus!");
 
-            while (command.Status != CommandStatus.Succeeded && command.Status != CommandStatus.Failed && command.Status != CommandStatus.Halted && !cancellationToken.IsCancellationRequested)
+            while (command.Status != CommandStatus.Succeeded && command.Status != CommandStatus.Failed && command.Status != CommandStatus.Halted && command.Status != CommandStatus.Canceled && !cancellationToken.IsCancellationRequested)
                 await Task.Delay(100);
         }
 

@@ -4,6 +4,7 @@ using Autofac;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using VELVERO.BrameLia.Server;
+using VELVERO.BrameLia.Server.Engine.Licensing;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -25,11 +26,31 @@ namespace VELVERO.BrameLia.Tests
             App = Program.BuildHost([.. args, .. settings], configureContainer);
         }
 
+        /// <summary>
+        /// The start's composition with the <see cref="TestLicensingContext"/> granting the features.
+        /// </summary>
+        public static StartHost Licensed(params Feature[] features)
+        {
+            return new StartHost(c => c.RegisterInstance(new TestLicensingContext(features)).As<ILicensingContext>());
+        }
+
         public string Folder { get; }
 
         public WebApplication App { get; }
 
         public ILifetimeScope Scope() => App.Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
+
+        public T Resolve<T>() => App.Services.GetRequiredService<ILifetimeScope>().Resolve<T>();
+
+        /// <summary>
+        /// Writes a file into the host's folder and returns its path.
+        /// </summary>
+        public string WriteFile(string name, string content)
+        {
+            var path = Path.Combine(Folder, name);
+            File.WriteAllText(path, content);
+            return path;
+        }
 
         public void Dispose()
         {

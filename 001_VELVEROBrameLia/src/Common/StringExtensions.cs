@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Globalization;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
@@ -58,7 +59,11 @@ namespace VELVERO.BrameLia.Common
                 foreach (var jColumn in jTable["columns"])
                 {
                     var type = TypeExtensions.FindType(jColumn["type"].ToString()) ?? typeof(string);
-                    table.Columns.Add(jColumn["name"].ToString(), type);
+                    var column = table.Columns.Add(jColumn["name"].ToString(), type);
+                    foreach (var property in (jColumn["extendedProperties"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                    {
+                        column.ExtendedProperties[property.Name] = ((JValue)property.Value).Value;
+                    }
                 }
 
                 foreach (JArray jRow in jTable["rows"])

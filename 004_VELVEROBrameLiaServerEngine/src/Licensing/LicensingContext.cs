@@ -423,7 +423,7 @@ namespace VELVERO.BrameLia.Server.Engine.Licensing
             return maxEdition;
         }
 
-        public Edition MaxEdition { get { return maxEditionLazy.Value; } }
+        public Edition MaxEdition { get { checkLoaded(); return maxEditionLazy.Value; } }
 
         private List<Feature> getAvailableFeatures()
         {
@@ -437,7 +437,7 @@ namespace VELVERO.BrameLia.Server.Engine.Licensing
 
             return features;
         }
-        public List<Feature> AvailableFeatures { get { return availableFeaturesLazy.Value; } }
+        public List<Feature> AvailableFeatures { get { checkLoaded(); return availableFeaturesLazy.Value; } }
 
         public bool IsFeatureAvailable(Feature feature)
         {

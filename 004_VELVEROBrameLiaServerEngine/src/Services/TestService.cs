@@ -88,7 +88,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         /// <inheritdoc />
         public async Task<int> CountTestsOfSuiteAsync(int suiteId)
         {
-            return await getTestsOfSuite(suiteId).CountAsync();
+            return getTestsOfSuite(suiteId).Count();
         }
 
         /// <inheritdoc />

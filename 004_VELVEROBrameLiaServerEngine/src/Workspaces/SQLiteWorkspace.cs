@@ -47,7 +47,7 @@ namespace VELVERO.BrameLia.Server.Engine.Workspaces
                     break;
                 case WorkspaceMode.Permanent:
                     string workspaceDirectory = this.getWorkspaceDirectory();
-                    uri = "file:///" + workspaceDirectory + "workspace.sqlite";
+                    uri = new Uri(Path.Combine(workspaceDirectory, "workspace.sqlite")).AbsoluteUri;
                     break;
             }
             
@@ -63,8 +63,8 @@ namespace VELVERO.BrameLia.Server.Engine.Workspaces
             if (String.IsNullOrWhiteSpace(directory))
                 directory = Path.GetTempPath();
 
-            if (!directory.EndsWith("\\"))
-                directory += "\\";
+            if (!directory.EndsWith(Path.DirectorySeparatorChar))
+                directory += Path.DirectorySeparatorChar;
 
             if (!Directory.Exists(directory))
                 Directory.CreateDirectory(directory);

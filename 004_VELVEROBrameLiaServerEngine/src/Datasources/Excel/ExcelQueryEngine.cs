@@ -225,7 +225,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
 
                                                 if (DateUtil.IsCellDateFormatted(cell))
                                                 {
-                                                    dateValue = cell.DateCellValue;
+                                                    dateValue = cell.DateCellValue.Value;
                                                 }
                                                 else
                                                 {
