@@ -142,5 +142,25 @@ namespace VELVERO.BrameLia.Tests
             Assert.Equal(TestResultStatusEnum.Exception, (TestResultStatusEnum)result.StatusId);
             Assert.Contains(result.ProbeValues, pv => pv.StatusId == (int)ProbeValueStatusEnum.Exception && pv.Exception.Contains("nonexistent"));
         }
+
+        [Fact]
+        public async Task ACanceledCommandEndsTheWaitForIt()
+        {
+            using var host = StartHost.Licensed();
+            var rows = string.Join("\n", Enumerable.Range(1, 300000).Select(i => $"{i},{i}.5"));
+            var datasource = await Given.CsvDatasourceAsync(host, "orders", "id,amount\n" + rows + "\n", "id:INT32,amount:DECIMAL");
+            var test = await Given.TestAsync(host, "ExactEqual", datasource, ProbeExtraction.FirstCell, "SELECT COUNT(*) FROM [FILE]", "SELECT 1");
+            var probe = (await host.Resolve<ITestService>().GetProbesOfTestAsync(test.TestId)).First();
+            var dispatcher = host.Resolve<ICommandDispatcher>();
+
+            var command = new TakeProbeTransientCommand { ProbeId = probe.ProbeId };
+            var wait = dispatcher.DispatchCommandAndWaitAsync(command);
+            while (command.Status != CommandStatus.Running)
+                await Task.Delay(10);
+            await dispatcher.CancelCommandAsync(command.Id);
+
+            Assert.Same(wait, await Task.WhenAny(wait, Task.Delay(30000)));
+            Assert.Equal(CommandStatus.Canceled, command.Status);
+        }
     }
 }

@@ -1,0 +1,84 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Autofac;
+using Quartz;
+using Quartz.Impl;
+using VELVERO.BrameLia.Server.Domain;
+using VELVERO.BrameLia.Server.Engine;
+using VELVERO.BrameLia.Server.Engine.Commands;
+using VELVERO.BrameLia.Server.Engine.Exceptions;
+using VELVERO.BrameLia.Server.Engine.Services;
+using Xunit;
+
+namespace VELVERO.BrameLia.Tests
+{
+    public class SuiteTests
+    {
+        private const string Orders = "id,amount\n1,10.5\n2,20\n3,30\n";
+
+        [Fact]
+        public async Task SuitesAndTheirSchedulingsAreCreatedUpdatedReadAndDeleted()
+        {
+            using var host = new StartHost();
+            var suiteService = host.Resolve<ISuiteService>();
+            var suite = await suiteService.CreateSuiteAsync("nightly", "every night", "ExecuteActiveTests();");
+            await suiteService.UpdateSuiteAsync(suite.SuiteId, "nightly run", "every night at two", suite.ControlScript);
+            var scheduling = await suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "two", "", "0 0 2 * * ?", "Europe/Berlin");
+            await suiteService.UpdateSuiteSchedulingAsync(scheduling.SuiteSchedulingId, "three", "", "0 0 3 * * ?", "Europe/Berlin", false);
+
+            var read = await suiteService.GetSuiteByNameAsync("nightly run", true);
+            Assert.Equal("W. Europe Standard Time", read.Schedulings.Single().TimeZoneWindowsId);
+            Assert.False(read.Schedulings.Single().IsActive);
+            await Assert.ThrowsAsync<AlreadyExistsException>(() => suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "again", "", "0 0 3 * * ?", "Europe/Berlin"));
+
+            await suiteService.DeleteSuiteSchedulingAsync(scheduling.SuiteSchedulingId);
+            await suiteService.DeleteSuiteAsync(suite.SuiteId);
+            Assert.Empty(await suiteService.GetAllSuitesAsync());
+        }
+
+        [Fact]
+        public async Task ASuiteRunsItsControlScriptOverItsTests()
+        {
+            using var host = StartHost.Licensed();
+            var datasource = await Given.CsvDatasourceAsync(host, "orders", Orders, "id:INT32,amount:DECIMAL");
+            var passing = await Given.TestAsync(host, "ExactEqual", datasource, ProbeExtraction.FirstCell, "SELECT COUNT(*) FROM [FILE]", "SELECT 3");
+            var failing = await Given.TestAsync(host, "ExactEqual", datasource, ProbeExtraction.FirstCell, "SELECT COUNT(*) FROM [FILE]", "SELECT 4");
+            var suite = await host.Resolve<ISuiteService>().CreateSuiteAsync("nightly", "",
+                "var summary = ExecuteActiveTests(); SetParameter(\"failed\", summary.FailedCount); ExecuteTestsByIds(new List<int> { " + passing.TestId + " });");
+            foreach (var test in new[] { passing, failing })
+                await host.Resolve<ITestService>().AddTestToSuiteAsync(test.TestId, suite.SuiteId);
+
+            var command = new ExecuteSuiteCommand { SuiteId = suite.SuiteId, RunType = RunTypeEnum.Manual };
+            await host.Resolve<ICommandDispatcher>().DispatchCommandAndWaitAsync(command);
+
+            Assert.Null(command.Exception);
+            using var scope = host.Scope();
+            var run = scope.Resolve<DomainContext>().Runs.Single(r => r.RunScopeId == (int)RunScopeEnum.Suite);
+            var results = await host.Resolve<ITestService>().GetTestResultsOfRunAsync(run.RunId);
+            Assert.Equal(new[] { passing.TestId, passing.TestId, failing.TestId }, results.Select(r => r.TestId).OrderBy(id => id));
+            Assert.Equal(2, results.Count(r => r.StatusId == (int)TestResultStatusEnum.Success));
+            Assert.NotNull(run.FinishedAt);
+        }
+
+        [Fact]
+        public async Task ASchedulingFiresItsSuiteWhileOneWithABadCronIsNotScheduled()
+        {
+            using var host = StartHost.Licensed();
+            var suiteService = host.Resolve<ISuiteService>();
+            var suite = await suiteService.CreateSuiteAsync("every second", "", "ExecuteActiveTests();");
+            var bad = await suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "bad", "", "not a cron", "Etc/UTC");
+            var good = await suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "good", "", "* * * * * ?", "Etc/UTC");
+
+            var scheduler = await new StdSchedulerFactory().GetScheduler();
+            using var scope = host.Scope();
+            var domainContext = scope.Resolve<DomainContext>();
+            for (var i = 0; i < 100 && !domainContext.Runs.Any(r => r.RunTypeId == (int)RunTypeEnum.Scheduled); i++)
+                await Task.Delay(100);
+
+            Assert.True(domainContext.Runs.Any(r => r.RunTypeId == (int)RunTypeEnum.Scheduled && r.RunScopeIdentifier == suite.SuiteId));
+            Assert.True(await scheduler.CheckExists(new JobKey($"{suite.SuiteId}.{good.SuiteSchedulingId}", "SuiteSchedulings")));
+            Assert.False(await scheduler.CheckExists(new JobKey($"{suite.SuiteId}.{bad.SuiteSchedulingId}", "SuiteSchedulings")));
+        }
+    }
+}
