@@ -66,6 +66,9 @@ namespace VELVERO.BrameLia.Server
                 domainContext.Roles.Add(new Role(role) { NormalizedName = role.ToUpperInvariant(), RoleType = RoleType.System, Description = role });
             }
 
+            // the system's own user (Common.SystemUserId), recorded as the creator of what the system does by itself (issues)
+            domainContext.Users.Add(new User { Id = Common.Constants.Common.SystemUserId, UserName = "system", NormalizedUserName = "SYSTEM", Fullname = "System", IsEnabled = true });
+
             domainContext.SaveChanges();
             return true;
         }

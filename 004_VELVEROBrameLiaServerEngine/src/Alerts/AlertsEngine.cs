@@ -712,20 +712,20 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 
 					switch (alertHandlerImplementation.RequiredFeature)
 					{
-						case Feature.Webhook:
-							allowed = licensingContext.IsFeatureAvailable(Feature.Webhook);
+						case Feature.WebhookAlerts:
+							allowed = licensingContext.IsFeatureAvailable(Feature.WebhookAlerts);
 							break;
 						case Feature.EmailDelivery:
 							allowed = 
 							(		licensingContext.IsFeatureAvailable(Feature.EmailDelivery) || 
-									licensingContext.IsFeatureAvailable(Feature.AlertEngine) || 
+									licensingContext.IsFeatureAvailable(Feature.Alerting) || 
 									licensingContext.IsFeatureAvailable(Feature.TestManagement)
 							);
 							break;
-						case Feature.AlertEngine:
+						case Feature.Alerting:
 							allowed = 
 							(
-								licensingContext.IsFeatureAvailable(Feature.AlertEngine) || 
+								licensingContext.IsFeatureAvailable(Feature.Alerting) || 
 								licensingContext.IsFeatureAvailable(Feature.TestManagement)
 							);
 							break;
@@ -1381,21 +1381,21 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 
 					switch (handlerImplementation.RequiredFeature)
 					{
-						case Feature.Webhook:
-							allowed = licensingContext.IsFeatureAvailable(Feature.Webhook);
+						case Feature.WebhookAlerts:
+							allowed = licensingContext.IsFeatureAvailable(Feature.WebhookAlerts);
 							break;
 						case Feature.EmailDelivery:
 							allowed =
 							(
 									licensingContext.IsFeatureAvailable(Feature.EmailDelivery) ||
-									licensingContext.IsFeatureAvailable(Feature.AlertEngine) ||
+									licensingContext.IsFeatureAvailable(Feature.Alerting) ||
 									licensingContext.IsFeatureAvailable(Feature.TestManagement)
 							);
 							break;
-						case Feature.AlertEngine:
+						case Feature.Alerting:
 							allowed =
 							(
-								licensingContext.IsFeatureAvailable(Feature.AlertEngine) ||
+								licensingContext.IsFeatureAvailable(Feature.Alerting) ||
 								licensingContext.IsFeatureAvailable(Feature.TestManagement)
 							);
 							break;
@@ -1544,21 +1544,21 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 
 					switch (handlerImplementation.RequiredFeature)
 					{
-						case Feature.Webhook:
-							allowed = licensingContext.IsFeatureAvailable(Feature.Webhook);
+						case Feature.WebhookAlerts:
+							allowed = licensingContext.IsFeatureAvailable(Feature.WebhookAlerts);
 							break;
 						case Feature.EmailDelivery:
 							allowed =
 							(
 									licensingContext.IsFeatureAvailable(Feature.EmailDelivery) ||
-									licensingContext.IsFeatureAvailable(Feature.AlertEngine) ||
+									licensingContext.IsFeatureAvailable(Feature.Alerting) ||
 									licensingContext.IsFeatureAvailable(Feature.TestManagement)
 							);
 							break;
-						case Feature.AlertEngine:
+						case Feature.Alerting:
 							allowed =
 							(
-								licensingContext.IsFeatureAvailable(Feature.AlertEngine) ||
+								licensingContext.IsFeatureAvailable(Feature.Alerting) ||
 								licensingContext.IsFeatureAvailable(Feature.TestManagement)
 							);
 							break;

@@ -23,7 +23,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
                     retVal = this.resolveOledbQueryEngine(datasource);
                     break;
                 case DatasourceType.Sap:
-                    retVal = this.resolveSapQueryEngine(query);
+                    retVal = query == null ? lifetimeScope.ResolveKeyed<IQueryEngine>(SapQueryType.Query) : this.resolveSapQueryEngine(query);
                     break;
                 default:
                     retVal = lifetimeScope.ResolveKeyed<IQueryEngine>(datasource.Type);

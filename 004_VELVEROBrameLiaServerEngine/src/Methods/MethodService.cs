@@ -23,7 +23,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods
         public Task<List<Method>> GetAllMethodsAsync()
         {
             var methods = domainContext.Methods.Include(m => m.Translations).OrderBy(m => m.Sort).ToList();
-            if (!licensingContext.AvailableFeatures.Contains(Feature.UseUnitTesting))
+            if (!licensingContext.AvailableFeatures.Contains(Feature.TestCaseRuleAssignment))
             {
                 var testRulesMethod = methods.First(m => m.UniqueName.Equals("TestRules", StringComparison.InvariantCultureIgnoreCase));
                 methods.Remove(testRulesMethod);

@@ -1118,6 +1118,7 @@ namespace VELVERO.BrameLia.Server.Engine.ParameterLists
 				case "STRING":
 					return typeof(string);
 				case "NUMBER":
+				case "DECIMAL":
 					return typeof(decimal);
 				case "DATETIME":
 					return typeof(DateTime);

@@ -256,7 +256,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
         {
             return Task.Factory.StartNew<String>(() => 
             {
-                var lstMethods = CSharpSyntaxTree.ParseText(body).GetRoot(cancellationToken).DescendantNodes().OfType<MethodDeclarationSyntax>().ToList();
+                var lstMethods = CSharpSyntaxTree.ParseText(body, CSharpParseOptions.Default.WithKind(SourceCodeKind.Script)).GetRoot(cancellationToken).DescendantNodes().OfType<MethodDeclarationSyntax>().ToList();
                 var mainMethod = lstMethods.FirstOrDefault();
                 if (mainMethod == null)
                     throw new NotExistsException("There is no valid methods-declaration in the scriptmethod!");

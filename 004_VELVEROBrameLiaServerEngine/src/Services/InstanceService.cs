@@ -161,6 +161,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                     return json["value"].Value<bool>();
 
                 case Domain.ParameterType.Date:
+                case Domain.ParameterType.DateTime:
                     return json["value"].Value<DateTime>();
 
                 case Domain.ParameterType.Integer:
@@ -170,6 +171,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                     return json["value"].Value<decimal>();
 
                 case Domain.ParameterType.XML:
+                case Domain.ParameterType.Password:
                 case Domain.ParameterType.String:
                     return json["value"].Value<string>();
 

@@ -28,7 +28,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 		public Language ResolveLanguage(CultureInfo culture)
 		{
 			var currentCulture = culture;
-			while (!currentCulture.IsNeutralCulture)
+			while (!currentCulture.IsNeutralCulture && !currentCulture.Equals(CultureInfo.InvariantCulture))
 				currentCulture = currentCulture.Parent;
 
 			switch (currentCulture.Name)

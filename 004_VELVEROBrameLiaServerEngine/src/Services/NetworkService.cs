@@ -13,7 +13,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 
 		public Task<bool> IsTcpPortAvailableAsync(int port)
 		{
-			if (port < 1 && port > 65535)
+			if (port < 1 || port > 65535)
 				throw new ArgumentOutOfRangeException(nameof(port));
 
 			return Task.Factory.StartNew(() =>
