@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using IdentityServer4.EntityFramework.DbContexts;
+using IdentityServer4.EntityFramework.Entities;
 using VELVERO.BrameLia.Server.Domain;
 
 namespace VELVERO.BrameLia.Server
@@ -72,6 +74,26 @@ namespace VELVERO.BrameLia.Server
             domainContext.SaveChanges();
             return true;
         }
+
+        /// <summary>
+        /// The API resource whose scope API clients get their tokens for.
+        /// </summary>
+        public static void SeedConfigurationStore(ConfigurationDbContext configurationContext)
+        {
+            configurationContext.ApiResources.Add(new ApiResource
+            {
+                Name = ApiResourceName,
+                DisplayName = "VELVERO.BrameLia API",
+                Enabled = true,
+                Scopes = new List<ApiScope> { new ApiScope { Name = ApiResourceName, DisplayName = "VELVERO.BrameLia API" } }
+            });
+            configurationContext.SaveChanges();
+        }
+
+        /// <summary>
+        /// The scope of the server's API.
+        /// </summary>
+        public const string ApiResourceName = "bramelia";
 
         private static IEnumerable<(int id, string name)> rows<TEnum>() where TEnum : struct, Enum
         {

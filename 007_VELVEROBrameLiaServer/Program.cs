@@ -148,6 +148,7 @@ namespace VELVERO.BrameLia.Server
             using (var configurationContext = new ConfigurationDbContext(new DbContextOptionsBuilder<ConfigurationDbContext>().UseSqlite(connection).Options, new IdentityServer4.EntityFramework.Options.ConfigurationStoreOptions()))
             {
                 configurationContext.GetService<IRelationalDatabaseCreator>().CreateTables();
+                DatabaseSeed.SeedConfigurationStore(configurationContext);
             }
 
             using (var persistedGrantContext = new PersistedGrantDbContext(new DbContextOptionsBuilder<PersistedGrantDbContext>().UseSqlite(connection).Options, new IdentityServer4.EntityFramework.Options.OperationalStoreOptions()))

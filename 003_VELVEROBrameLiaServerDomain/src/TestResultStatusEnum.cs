@@ -15,8 +15,6 @@ namespace VELVERO.BrameLia.Server.Domain
         NotEnoughProbes = 8,
         DifferentDimensionality = 9,
         Indifferent = 10,
-        Inconclusive = 11,
-        Alert = 12,
-        AlertNotManagedIssue = 13
+        Inconclusive = 11
     }
 }

@@ -282,7 +282,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 					{
 						setPayload(context, schemaInfo);
 
-						return new EvaluateTestResult { Status = TestResultStatusEnum.AlertNotManagedIssue, Message = "There is no previous TestResult.", MessageId = 101 };
+						return new EvaluateTestResult { Status = TestResultStatusEnum.Failed, Message = "There is no previous TestResult.", MessageId = 101 };
 					}
 
 
@@ -299,7 +299,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 					{
 						setPayload(context, schemaInfo);
 
-						return new EvaluateTestResult { Status = TestResultStatusEnum.AlertNotManagedIssue, Message = "There is no previous TestResult.", MessageId = 101 };
+						return new EvaluateTestResult { Status = TestResultStatusEnum.Failed, Message = "There is no previous TestResult.", MessageId = 101 };
 					}
 
 
@@ -354,7 +354,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 						return new EvaluateTestResult { Status = TestResultStatusEnum.Success };
 					}
 
-					return new EvaluateTestResult { Status = TestResultStatusEnum.Alert, Message = "The schema has changed.", MessageId = 102 };
+					return new EvaluateTestResult { Status = TestResultStatusEnum.Failed, Message = "The schema has changed.", MessageId = 102 };
 				}
 				catch (Exception ex)
 				{
@@ -408,7 +408,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 			// if its a deleted/added item in the array's property
 			if (diff.ChildPropertyName == "Item")
 			{
-				driftingObject = ((diff.Object1 != null ? diff.Object1 : diff.Object2) as IEnumerator<object>).Current;
+				driftingObject = diff.Object1 ?? diff.Object2;
 				if (diff.Object1 == null)
 				{
 					driftType = DriftType.Add;
@@ -443,7 +443,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.SchemaDrift
 						driftType = DriftType.OrdinalChange;
 						break;
 
-					case "datatypestring":
+					case "datatype":
 						driftType = DriftType.DatatypeChange;
 						break;
 				}

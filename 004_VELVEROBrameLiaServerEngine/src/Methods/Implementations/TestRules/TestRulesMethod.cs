@@ -388,6 +388,8 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                     Successrate = 0.0m,
                     FaultTolerance = rule.FaultTolerance,
                     FaultToleranceType = rule.FaultToleranceType,
+                    Defects = new List<TestResultDefect>(),
+                    DefectStats = new List<TestResultDefectStats>(),
                     Status = TestRuleResultStatus.Error
                 };
 
@@ -411,6 +413,8 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                     Successrate = 0.0m,
                     FaultTolerance = rule.FaultTolerance,
                     FaultToleranceType = rule.FaultToleranceType,
+                    Defects = new List<TestResultDefect>(),
+                    DefectStats = new List<TestResultDefectStats>(),
                     Status = TestRuleResultStatus.Error
                 };
 
@@ -531,6 +535,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                         {
                             defStat = new TestResultDefectStats()
                             {
+                                TestResult = context.TestResult,
                                 Code = 102,
                                 ProbeValueId = boundProbeValue.ProbeValueId
                             };
