@@ -70,6 +70,7 @@ namespace VELVERO.BrameLia.Pipes
                 await handler.PostExecuteAsync(context);
 
                 _Logger.Debug("Completed activity {ActivityDisplayName} ({ActivityName}).", CurrentActivity.DisplayName, CurrentActivity.Name);
+                await _PublishEndpoint.Publish<IActivityCompletedMessage>(new { ActivityName = CurrentActivity.Name });
                 CurrentActivity = await FindNextActivityWithinScopeAsync();
             }
 
@@ -83,7 +84,8 @@ namespace VELVERO.BrameLia.Pipes
 
             if (index == CurrentActivity.Job.Activities.Count - 1 && index2 == CurrentActivity.Job.Stage.Jobs.Count - 1)
             {
-                return Task.FromResult<Activity>(null);
+                var index3 = PipeRun.Pipe.Stages.IndexOf(CurrentActivity.Stage);
+                return Task.FromResult(index3 < PipeRun.Pipe.Stages.Count - 1 ? PipeRun.Pipe.Stages[index3 + 1].Jobs[0].Activities[0] : null);
             }
 
             if (index == CurrentActivity.Job.Activities.Count - 1 && index2 < CurrentActivity.Job.Stage.Jobs.Count - 1)
@@ -128,8 +130,8 @@ namespace VELVERO.BrameLia.Pipes
 
             await _PublishEndpoint.Publish<IPipeProcessStateChangedMessage>(new
             {
-                OldState = oldState,
-                NewState = State
+                PreviousState = oldState,
+                CurrentState = State
             });
         }
     }

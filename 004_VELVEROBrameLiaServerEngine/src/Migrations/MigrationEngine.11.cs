@@ -25,6 +25,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
         {
             var generatorSettings = new NewtonsoftJsonSchemaGeneratorSettings();
             generatorSettings.SerializerSettings = new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() };
+            // as the schema generator before: open to members of derived types (a model's probes are dynamic or static ones)
+            generatorSettings.AlwaysAllowAdditionalObjectProperties = true;
 
             JsonSchema schema = null;
             if (version == ModelVersion.V200)

@@ -1,4 +1,5 @@
 using Autofac;
+using VELVERO.BrameLia.Common;
 using VELVERO.BrameLia.Server.Domain.Model;
 using VELVERO.BrameLia.Server.Domain.Model.V200;
 using VELVERO.BrameLia.Server.Engine.Results;
@@ -60,7 +61,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 var domainContext = innerLifetimeScope.Resolve<Server.Domain.DomainContext>();
                 var exportModel = new TestModel
-                    { CreatedAt = DateTime.UtcNow, Application = "BiG EVAL", ModelVersion = "2.8.0" };
+                    { CreatedAt = DateTime.UtcNow, Application = "BrameLia", ApplicationVersion = new AppInfo().VersionString, ModelVersion = "2.8.0" };
                 exportModel.Datasources = domainContext.Datasources.Where(ds => !ds.IsDeleted).Select(ds => Server.Domain.Model.V200.Datasource.FromDomainObject(ds)).AsNoTracking().ToList();
                 var tests = domainContext.Tests.Include(t => t.Parameters).Where(t => !t.IsDeleted).AsNoTracking().ToList();
                 var probes = domainContext.Probes.Where(p => !p.IsDeleted).AsNoTracking().ToList();
@@ -224,7 +225,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
         private void getMigrationInfoForTests(TestModel model, MigrationInfo info, DomainContext domainContext)
         {
             var testsComparer = new CompareLogic();
-            testsComparer.Config.MembersToIgnore.AddRange(new List<string> { "Id", "TestId", "Probes", "Parameters", "Rules", "CreatedAt" });
+            testsComparer.Config.MembersToIgnore.AddRange(new List<string> { "Id", "TestId", "Probes", "Parameters", "Rules", "CreatedAt", "IssueProcessing" });
             testsComparer.Config.IgnoreObjectTypes = true;
 
             foreach (var testTuple in this.getExistingTests(model, domainContext, false))

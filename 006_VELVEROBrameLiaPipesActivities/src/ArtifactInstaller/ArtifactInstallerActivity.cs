@@ -554,7 +554,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
                         var faultToleranceKv = yamlRule.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("faultTolerance", StringComparison.InvariantCultureIgnoreCase));
                         if (faultToleranceKv.Key == null)
                         {
-                            dictRule.Add("FaultTolerance", 0);
+                            dictRule.Add("FaultTolerance", 0m);
                         }
                         else
                         {
@@ -564,7 +564,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
                         var faultToleranceTypeKv = yamlRule.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("faultToleranceType", StringComparison.InvariantCultureIgnoreCase));
                         if (faultToleranceTypeKv.Key == null)
                         {
-                            dictRule.Add("FaultToleranceType", "Rows");
+                            dictRule.Add("FaultToleranceType", "AbsoluteRows");
                         }
                         else
                         {

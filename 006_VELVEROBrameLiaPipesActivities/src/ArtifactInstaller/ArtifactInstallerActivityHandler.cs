@@ -72,6 +72,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
                 return validationResult;
             }
 
+            applyConflictResolutionAnswer(context);
             var result = await GetArtifactInstaller().ValidateAsync(this, context);
 
             return result;
@@ -79,7 +80,20 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
 
         public override Task ExecuteAsync(IPipeRunContext context)
         {
+            applyConflictResolutionAnswer(context);
             return GetArtifactInstaller().ExecuteAsync(this, context);
+        }
+
+        /// <summary>
+        /// Takes the answer to the conflict resolution that the installers ask for (parameter "{GlobalId}.Update") as the activity's conflict resolution.
+        /// </summary>
+        private void applyConflictResolutionAnswer(IPipeRunContext context)
+        {
+            var answer = context.GetParameter(Activity.Inputs["GlobalId"] + ".Update");
+            if (answer != null)
+            {
+                Activity.Inputs["ConflictResolution"] = (ConflictResolution)Enum.Parse(typeof(ConflictResolution), answer.Value.ToString(), true);
+            }
         }
     }
 }

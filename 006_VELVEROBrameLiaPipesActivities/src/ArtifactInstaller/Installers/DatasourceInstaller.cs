@@ -68,7 +68,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
             result.ArtifactName = name;
             result.ArtifactDescription = description;
 
-            var datasourceWithSameName = await _DatasourceService.GetDatasourceByNameAsync(name);
+            var datasourceWithSameName = await _DatasourceService.GetDatasourceByNameAsync(name, false);
 
             if (datasourceWithSameName != null)
             {
@@ -94,7 +94,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                                 {
                                     defaultName = $"{datasourceWithSameName.Name}_{number.ToString("#000")}";
 
-                                    var tmpDs = await _DatasourceService.GetDatasourceByNameAsync(defaultName);
+                                    var tmpDs = await _DatasourceService.GetDatasourceByNameAsync(defaultName, false);
 
                                     if (tmpDs == null)
                                         break;
@@ -138,7 +138,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
 
                 _Logger.Information("Installing Datasource {GlobalId}.", globalId);
 
-                var datasource = await _DatasourceService.GetDatasourceByNameAsync(name);
+                var datasource = await _DatasourceService.GetDatasourceByNameAsync(name, false);
 
                 if (datasource != null)
                 {

@@ -87,8 +87,8 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
             validationResult.Payload.Add("Code", code);
 
             // check if the parameter list exists already with the same code and or name, in that case ask in the input what to do, update, create new, or skip
-            var parameterListWithSameCode = await _ParameterListManager.GetParameterListByCodeAsync(code);
-            var parameterListWithSameName = await _ParameterListManager.GetParameterListByNameAsync(name);
+            var parameterListWithSameCode = await _ParameterListManager.GetParameterListByCodeAsync(code, false);
+            var parameterListWithSameName = await _ParameterListManager.GetParameterListByNameAsync(name, false);
 
             if (parameterListWithSameCode != null || parameterListWithSameName != null)
             {
@@ -110,7 +110,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                             {
                                 newCode = parameterListWithSameCode.Code + "_" + i.ToString("#000");
 
-                                if (await _ParameterListManager.GetParameterListByCodeAsync(newCode) == null)
+                                if (await _ParameterListManager.GetParameterListByCodeAsync(newCode, false) == null)
                                 {
                                     break;
                                 }
@@ -128,7 +128,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                             {
                                 newName = parameterListWithSameName.Name + "_" + i.ToString("#000");
 
-                                if (await _ParameterListManager.GetParameterListByNameAsync(newName) == null)
+                                if (await _ParameterListManager.GetParameterListByNameAsync(newName, false) == null)
                                 {
                                     break;
                                 }
@@ -184,8 +184,8 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                 _Logger.Information("Installing ParameterList {GlobalId}.", globalId);
 
                 // check if the parameter list exists already with the same code and or name, in that case handle it according to the conflict resolution
-                var parameterListWithSameCode = await _ParameterListManager.GetParameterListByCodeAsync(code);
-                var parameterListWithSameName = await _ParameterListManager.GetParameterListByNameAsync(name);
+                var parameterListWithSameCode = await _ParameterListManager.GetParameterListByCodeAsync(code, false);
+                var parameterListWithSameName = await _ParameterListManager.GetParameterListByNameAsync(name, false);
 
                 ParameterList parameterList = null;
 
