@@ -911,6 +911,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         run = await finishRunAsync(run.RunId, innerLifetimeScope);
                         //Werte ändern  , inhalte im Suite- Controlscript (Aufruf DataFrames exportieren erst nach Durchführung der Tests möglich)
                         run = await testService.GetRunByIdAsync(run.RunId, true);
+                        stats = (await innerLifetimeScope.Resolve<IStatisticsEngine>().GetTestResultStatisticsAsync(RunScopeEnum.Suite, suiteId, 0, 1)).Items.FirstOrDefault(i => i.RunId == run.RunId);
 
                         Parallel.ForEach(run.TestResults, (testresult) =>
                         {

@@ -67,6 +67,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
                 ev = Events.ExecutionFinished;
 
             var eventScope = EventScopes.NA;
+            Suite suite = null;
             switch((RunScopeEnum)run.RunScopeId)
             {
                 case RunScopeEnum.Test:
@@ -74,6 +75,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
                     break;
                 case RunScopeEnum.Suite:
                     eventScope = EventScopes.TestInSuite;
+                    suite = await this.suiteService.GetSuiteByIdAsync(run.RunScopeIdentifier.Value, false, true);
                     break;
                 default:
                     break;
@@ -89,6 +91,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
                 Run = run,
                 Test = test,
                 TestResult = testResult,
+                Suite = suite,
                 Statistics = statistics
             };
         }

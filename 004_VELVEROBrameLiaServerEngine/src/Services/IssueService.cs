@@ -231,7 +231,7 @@ public class IssueService : IIssueService {
             var issue = await domainContext.Issues.FirstOrDefaultAsync(f => f.Identifier.Equals(identifier));
             if (issue == null && testResult.StatusId == 2) {
                 logger.Verbose("The test-result {TestResultId} was successful and there's no existing issue for the identifier {Identifier}. No need to create an issue.", testResult.TestResultId, identifier);
-                return issues;
+                continue;
             }
 
             var isNew = false;
@@ -354,7 +354,7 @@ public class IssueService : IIssueService {
             var issue = await domainContext.Issues.FirstOrDefaultAsync(f => f.Identifier.Equals(identifier));
             if (issue == null && testResult.StatusId == 2) {
                 logger.Verbose("The test-result {TestResultId} was successful and there's no existing issue for the identifier {Identifier}. No need to create an issue.", testResult.TestResultId, identifier);
-                return issues;
+                continue;
             }
 
             var isNew = false;
