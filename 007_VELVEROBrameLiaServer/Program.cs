@@ -94,6 +94,7 @@ namespace VELVERO.BrameLia.Server
                 .AddResourceStore<ConfigurationDbResourceStore>();
             builder.Services.AddMassTransit(bus =>
             {
+                bus.DisableUsageTelemetry();
                 bus.AddConsumer<PipeWorker>();
                 bus.UsingInMemory((context, cfg) => cfg.ConfigureEndpoints(context));
             });
