@@ -489,7 +489,7 @@ namespace VELVERO.BrameLia.Server.Engine
 
                     foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
                     {
-                        var Value = getInstanceParameterValue(instanceParameter);
+                        var Value = instanceService.GetInstanceParameterValue(instanceParameter);
                         globals.SetParameter.Invoke(instanceParameter.Name, Value);
                     }
 
@@ -861,7 +861,7 @@ namespace VELVERO.BrameLia.Server.Engine
 
                     foreach (var InstanceParameter in await instanceService.GetInstanceParametersAsync(1))
                     {
-                        var Value = getInstanceParameterValue(InstanceParameter);
+                        var Value = instanceService.GetInstanceParameterValue(InstanceParameter);
                         suiteGlobals.SetParameter.Invoke(InstanceParameter.Name, Value);
                     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
@@ -57,6 +58,26 @@ namespace VELVERO.BrameLia.Tests
 
             await instanceService.UnsetInstanceParameterAsync(1, "region");
             await Assert.ThrowsAsync<NotExistsException>(() => instanceService.GetInstanceParameterByNameAsync(1, "region"));
+        }
+
+        [Fact]
+        public async Task ParametersOfEveryTypeAreReadByTextfileQueriesAndTestRuns()
+        {
+            using var host = StartHost.Licensed();
+            var folder = Directory.CreateDirectory(Path.Combine(host.Folder, "Grüße aus Graz")).FullName;
+            File.WriteAllText(Path.Combine(folder, "orders.csv"), "id,amount\n1,10\n2,20\n");
+            var instanceService = host.Resolve<IInstanceService>();
+            await instanceService.SetInstanceParameterAsync(1, "folder", folder, ParameterType.String, true);
+            await instanceService.SetInstanceParameterAsync(1, "password", "s3cret", ParameterType.Password, true);
+            await instanceService.SetInstanceParameterAsync(1, "since", new DateTime(2024, 1, 2), ParameterType.Date, false);
+            await instanceService.SetInstanceParameterAsync(1, "filter", "<ids><id>1</id></ids>", ParameterType.XML, false);
+            var datasource = await Given.CsvDatasourceAsync(host, "orders", "", "id:INT32,amount:DECIMAL", "{{folder}}/orders.csv");
+            var test = await Given.TestAsync(host, "ExactEqual", datasource, ProbeExtraction.FirstCell, "SELECT SUM(amount) FROM [FILE]", "SELECT 30");
+
+            var result = await Given.ExecutionAsync(host, test.TestId);
+
+            Assert.Equal((int)TestResultStatusEnum.Success, result.StatusId);
+            Assert.Equal(new decimal?[] { 30m, 30m }, result.ProbeValues.Select(pv => pv.ValueNumeric).ToArray());
         }
 
         [Fact]

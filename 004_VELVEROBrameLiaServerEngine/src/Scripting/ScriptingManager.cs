@@ -493,7 +493,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
             var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
             foreach (var instanceParam in instanceParameters)
             {
-                var paramValue = this.getInstanceParameterValue(instanceParam);
+                var paramValue = instanceService.GetInstanceParameterValue(instanceParam);
                 globals.SetParameter(instanceParam.Name, paramValue);
             }
 

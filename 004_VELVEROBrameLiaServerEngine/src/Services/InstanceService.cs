@@ -100,7 +100,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 
             if (isEncrypted)
                 jsonValue = System.Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
-                           System.Text.Encoding.ASCII.GetBytes(jsonValue),
+                           System.Text.Encoding.UTF8.GetBytes(jsonValue),
                            null,
                            System.Security.Cryptography.DataProtectionScope.LocalMachine));
 
@@ -142,7 +142,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                        null,
                        System.Security.Cryptography.DataProtectionScope.LocalMachine);
 
-                    jsonValue = System.Text.Encoding.ASCII.GetString(tmpByte);
+                    jsonValue = System.Text.Encoding.UTF8.GetString(tmpByte);
                 }
                 catch (System.Security.Cryptography.CryptographicException cex)
                 {

@@ -194,7 +194,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                         var parameters = new Dictionary<string, object>();
                         foreach (var parameter in await instanceService.GetInstanceParametersAsync(1))
                         {
-                            var parameterValue = queryHelper.GetInstanceParameterValue(parameter);
+                            var parameterValue = instanceService.GetInstanceParameterValue(parameter);
                             parameters.Add(parameter.Name, parameterValue);
                         }
                         impersonationContext = ImpersonationHelper.Impersonate(datasource, parameters);
@@ -300,7 +300,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                         var parameters = new Dictionary<string, object>();
                         foreach (var parameter in await instanceService.GetInstanceParametersAsync(1))
                         {
-                            var parameterValue = queryHelper.GetInstanceParameterValue(parameter);
+                            var parameterValue = instanceService.GetInstanceParameterValue(parameter);
                             parameters.Add(parameter.Name, parameterValue);
                         }
                         impersonationContext = ImpersonationHelper.Impersonate(datasource, parameters);
@@ -410,7 +410,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                         var parameters = new Dictionary<string, object>();
                         foreach (var parameter in await instanceService.GetInstanceParametersAsync(1))
                         {
-                            var parameterValue = queryHelper.GetInstanceParameterValue(parameter);
+                            var parameterValue = instanceService.GetInstanceParameterValue(parameter);
                             parameters.Add(parameter.Name, parameterValue);
                         }
                         impersonationContext = ImpersonationHelper.Impersonate(datasource, parameters);
@@ -483,7 +483,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                         var parameters = new Dictionary<string, object>();
                         foreach (var parameter in await instanceService.GetInstanceParametersAsync(1))
                         {
-                            var parameterValue = queryHelper.GetInstanceParameterValue(parameter);
+                            var parameterValue = instanceService.GetInstanceParameterValue(parameter);
                             parameters.Add(parameter.Name, parameterValue);
                         }
                         impersonationContext = ImpersonationHelper.Impersonate(datasource, parameters);

@@ -62,7 +62,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb
                 var parameters = new Dictionary<string, object>();
                 foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
                 {
-                    parameters.Add(instanceParameter.Name, helper.GetInstanceParameterValue(instanceParameter));
+                    parameters.Add(instanceParameter.Name, svcInstance.GetInstanceParameterValue(instanceParameter));
                 }
 
                 Impersonation impersonationContext = null;

@@ -245,7 +245,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
 
                         foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
-                            object value = helper.GetInstanceParameterValue(instanceParameter);
+                            object value = instanceService.GetInstanceParameterValue(instanceParameter);
 
                             parameters.Add(instanceParameter.Name, value);
                         }
@@ -426,7 +426,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
 
                         foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
-                            object value = helper.GetInstanceParameterValue(instanceParameter);
+                            object value = instanceService.GetInstanceParameterValue(instanceParameter);
 
                             parameters.Add(instanceParameter.Name, value);
                         }
@@ -559,7 +559,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
 
                         foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
-                            object value = helper.GetInstanceParameterValue(instanceParameter);
+                            object value = instanceService.GetInstanceParameterValue(instanceParameter);
 
                             parameters.Add(instanceParameter.Name, value);
                         }
@@ -654,7 +654,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
 
                         foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
-                            object value = helper.GetInstanceParameterValue(instanceParameter);
+                            object value = instanceService.GetInstanceParameterValue(instanceParameter);
 
                             parameters.Add(instanceParameter.Name, value);
                         }

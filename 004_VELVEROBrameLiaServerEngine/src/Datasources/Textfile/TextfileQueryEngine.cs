@@ -388,7 +388,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                         IList<InstanceParameter>  instanceParams = await instanceService.GetInstanceParametersAsync(1);
                         foreach(var instancyParam in instanceParams)
                         {
-                            var instanceParamVal = queryHelper.GetInstanceParameterValue(instancyParam);
+                            var instanceParamVal = instanceService.GetInstanceParameterValue(instancyParam);
                             parameters.Add(instancyParam.Name, instanceParamVal);
                         }
 

@@ -250,7 +250,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             foreach (var p in instanceParamters)
             {
               //Get typed parameter value
-              object pValue = helper.GetInstanceParameterValue(p);
+              object pValue = instanceService.GetInstanceParameterValue(p);
               parameters.Add(p.Name, pValue);
             }
 
@@ -367,7 +367,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             foreach (var p in instanceParamters)
             {
               //Get typed parameter value
-              object pValue = helper.GetInstanceParameterValue(p);
+              object pValue = instanceService.GetInstanceParameterValue(p);
               parameters.Add(p.Name, pValue);
             }
 
@@ -479,7 +479,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             foreach (var p in instanceParamters)
             {
               //Get typed parameter value
-              object pValue = helper.GetInstanceParameterValue(p);
+              object pValue = instanceService.GetInstanceParameterValue(p);
               parameters.Add(p.Name, pValue);
             }
 
@@ -583,7 +583,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             foreach (var p in instanceParamters)
             {
               //Get typed parameter value
-              object pValue = helper.GetInstanceParameterValue(p);
+              object pValue = instanceService.GetInstanceParameterValue(p);
               parameters.Add(p.Name, pValue);
             }
 

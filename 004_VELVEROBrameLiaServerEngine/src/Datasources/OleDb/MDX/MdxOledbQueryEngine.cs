@@ -568,7 +568,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
                         foreach (var instanceParameter in instanceParameters)
                         {
-                            var parameterValue = queryHelper.GetInstanceParameterValue(instanceParameter);
+                            var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, parameterValue);
                         }
 
@@ -752,7 +752,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
                         foreach (var instanceParameter in instanceParameters)
                         {
-                            var parameterValue = queryHelper.GetInstanceParameterValue(instanceParameter);
+                            var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, parameterValue);
                         }
 
@@ -942,7 +942,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
                         foreach (var instanceParameter in instanceParameters)
                         {
-                            var parameterValue = queryHelper.GetInstanceParameterValue(instanceParameter);
+                            var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, parameterValue);
                         }
 
@@ -1034,7 +1034,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
                         foreach (var instanceParameter in instanceParameters)
                         {
-                            var parameterValue = queryHelper.GetInstanceParameterValue(instanceParameter);
+                            var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, parameterValue);
                         }
 

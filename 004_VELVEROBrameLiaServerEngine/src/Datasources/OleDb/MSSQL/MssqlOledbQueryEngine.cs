@@ -228,7 +228,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         var parameters = new Dictionary<string, object>();
                         foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
                         {
-                            object value = helper.GetInstanceParameterValue(instanceParameter);
+                            object value = svcInstance.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, value);
                         }
 
@@ -337,7 +337,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         var parameters = new Dictionary<string, object>();
                         foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
                         {
-                            object value = helper.GetInstanceParameterValue(instanceParameter);
+                            object value = svcInstance.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, value);
                         }
 
@@ -452,7 +452,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         var parameters = new Dictionary<string, object>();
                         foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
                         {
-                            object value = helper.GetInstanceParameterValue(instanceParameter);
+                            object value = svcInstance.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, value);
                         }
 
@@ -532,7 +532,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         var parameters = new Dictionary<string, object>();
                         foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
                         {
-                            object value = helper.GetInstanceParameterValue(instanceParameter);
+                            object value = svcInstance.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, value);
                         }
 

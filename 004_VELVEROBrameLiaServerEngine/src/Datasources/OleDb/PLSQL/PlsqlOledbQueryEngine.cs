@@ -613,7 +613,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                         var parameters = new Dictionary<string, object>();
                         foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
                         {
-                            var instanceParameterValue = queryHelper.GetInstanceParameterValue(instanceParameter);
+                            var instanceParameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, instanceParameterValue);
                         }
 
@@ -765,7 +765,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                         var parameters = new Dictionary<string, object>();
                         foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
                         {
-                            var instanceParameterValue = queryHelper.GetInstanceParameterValue(instanceParameter);
+                            var instanceParameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, instanceParameterValue);
                         }
 
@@ -921,7 +921,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                         var parameters = new Dictionary<string, object>();
                         foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
                         {
-                            var instanceParameterValue = queryHelper.GetInstanceParameterValue(instanceParameter);
+                            var instanceParameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, instanceParameterValue);
                         }
 
@@ -1046,7 +1046,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                         var parameters = new Dictionary<string, object>();
                         foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
                         {
-                            var instanceParameterValue = queryHelper.GetInstanceParameterValue(instanceParameter);
+                            var instanceParameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, instanceParameterValue);
                         }
 

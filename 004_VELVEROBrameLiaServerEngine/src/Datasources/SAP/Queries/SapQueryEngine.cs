@@ -143,7 +143,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				// add public static parameters (Defined in Instance)
 				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
 				{
-					var value = queryHelper.GetInstanceParameterValue(parameter);
+					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
 				}
 
@@ -249,7 +249,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				// add public static parameters (Defined in Instance)
 				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
 				{
-					var value = queryHelper.GetInstanceParameterValue(parameter);
+					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
 				}
 
@@ -481,7 +481,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				// add public static parameters (Defined in Instance)
 				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
 				{
-					var value = queryHelper.GetInstanceParameterValue(parameter);
+					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
 				}
 
@@ -533,7 +533,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				// add public static parameters (Defined in Instance)
 				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
 				{
-					var value = queryHelper.GetInstanceParameterValue(parameter);
+					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
 				}
 
@@ -577,7 +577,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				// add public static parameters (Defined in Instance)
 				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
 				{
-					var value = queryHelper.GetInstanceParameterValue(parameter);
+					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
 				}
 
@@ -621,7 +621,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				// add public static parameters (Defined in Instance)
 				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
 				{
-					var value = queryHelper.GetInstanceParameterValue(parameter);
+					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
 				}
 
