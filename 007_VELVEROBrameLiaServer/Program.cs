@@ -83,7 +83,8 @@ namespace VELVERO.BrameLia.Server
             builder.Services.AddDbContext<DomainContext>(options => options.UseSqlite(connection));
             builder.Services.Configure<DatabaseOptions>(configuration.GetSection("Database"));
             builder.Services.AddHttpContextAccessor();
-            builder.Services.AddIdentity<User, Role>()
+            // the directory import makes user names of any characters a directory takes, such as DOMAIN\name
+            builder.Services.AddIdentity<User, Role>(options => options.User.AllowedUserNameCharacters = null)
                 .AddEntityFrameworkStores<DomainContext>()
                 .AddDefaultTokenProviders();
             builder.Services.AddIdentityServer()

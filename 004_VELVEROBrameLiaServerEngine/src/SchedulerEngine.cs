@@ -160,7 +160,7 @@ namespace VELVERO.BrameLia.Server.Engine
             try
             {
                 suite.Schedulings.Where(s => s.IsActive).ToList()
-               .ForEach(async scheduling => await this.scheduleSuiteSchedulingAsync(suite, scheduling));
+               .ForEach(scheduling => this.scheduleSuiteSchedulingAsync(suite, scheduling).Wait());
             }
             catch (Exception ex)
             {

@@ -81,6 +81,22 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task ANewParameterListWithoutPrimaryKeyInstallsItsItems()
+        {
+            await using var running = await RunningHost.StartAsync();
+            var host = running.Start;
+            var package = await host.Resolve<IPackageService>().ImportPackageAsync(PackageZip(ParameterListPipe));
+
+            var command = await InstallAsync(host, package.PackageId);
+
+            Assert.Equal(CommandStatus.Succeeded, command.Status);
+            var parameterListManager = host.Resolve<IParameterListManager>();
+            var units = await parameterListManager.GetParameterListByCodeAsync("UNITS");
+            var items = await parameterListManager.GetAllParameterListItemsAsync(units.ParameterListId);
+            Assert.Equal(new[] { "EU:Europe", "US:Americas" }, items.OrderBy(i => i.Sort).Select(i => i["code"] + ":" + i["label"]).ToArray());
+        }
+
+        [Fact]
         public async Task AConflictWithFailStopsTheInstallAndAnAnswerToAskResolvesIt()
         {
             await using var running = await RunningHost.StartAsync();
@@ -207,6 +223,26 @@ stages:
               name: Orders
               controlScript: package://scripts/suite.cs
               conflictResolution: {conflictResolution}
+";
+
+        private const string ParameterListPipe = @"
+stages:
+  - stage: install
+    jobs:
+      - job: settings
+        activities:
+          - activity: ArtifactInstaller
+            inputs:
+              artifactType: ParameterList
+              globalId: list.units
+              code: UNITS
+              name: Units
+              fields:
+                - field: code
+                  dataType: STRING
+                - field: label
+                  dataType: STRING
+              items: package://data/regions.csv
 ";
 
         private static string FullPipe() => $@"

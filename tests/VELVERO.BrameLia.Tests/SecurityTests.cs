@@ -94,6 +94,7 @@ namespace VELVERO.BrameLia.Tests
             Assert.Equal("jane.roe@example.local", found.Email);
             Assert.Equal("Roe", imported.Lastname);
             Assert.True(await securityService.UserExistsAsync(imported.Id));
+            Assert.Equal(new[] { "User" }, await host.Resolve<Microsoft.AspNetCore.Identity.UserManager<VELVERO.BrameLia.Server.Domain.User>>().GetRolesAsync(imported));
             await Assert.ThrowsAnyAsync<Exception>(() => securityService.SearchUserInDirectoryAsync("nobody"));
             File.Delete(entries);
         }

@@ -62,13 +62,14 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
-        public async Task ASchedulingFiresItsSuiteWhileOneWithABadCronIsNotScheduled()
+        public async Task ASchedulingFiresItsSuiteWhileABadCronIsRefused()
         {
             using var host = StartHost.Licensed();
             var suiteService = host.Resolve<ISuiteService>();
             var suite = await suiteService.CreateSuiteAsync("every second", "", "ExecuteActiveTests();");
-            var bad = await suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "bad", "", "not a cron", "Etc/UTC");
+            await Assert.ThrowsAsync<ArgumentException>(() => suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "bad", "", "75 * * * * ?", "Etc/UTC"));
             var good = await suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "good", "", "* * * * * ?", "Etc/UTC");
+            await Assert.ThrowsAsync<ArgumentException>(() => suiteService.UpdateSuiteSchedulingAsync(good.SuiteSchedulingId, "good", "", "not a cron", "Etc/UTC", true));
 
             var scheduler = await new StdSchedulerFactory().GetScheduler();
             using var scope = host.Scope();
@@ -78,7 +79,7 @@ namespace VELVERO.BrameLia.Tests
 
             Assert.True(domainContext.Runs.Any(r => r.RunTypeId == (int)RunTypeEnum.Scheduled && r.RunScopeIdentifier == suite.SuiteId));
             Assert.True(await scheduler.CheckExists(new JobKey($"{suite.SuiteId}.{good.SuiteSchedulingId}", "SuiteSchedulings")));
-            Assert.False(await scheduler.CheckExists(new JobKey($"{suite.SuiteId}.{bad.SuiteSchedulingId}", "SuiteSchedulings")));
+            Assert.Equal("* * * * * ?", domainContext.SuiteSchedulings.Single(s => s.SuiteId == suite.SuiteId).CronExpression);
         }
     }
 }

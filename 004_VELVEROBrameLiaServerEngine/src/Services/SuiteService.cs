@@ -158,6 +158,8 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         {
            if(string.IsNullOrWhiteSpace(timeZoneIanaId))
                throw new ArgumentNullException(nameof(timeZoneIanaId));
+           if (!Quartz.CronExpression.IsValidExpression(cronExpression))
+               throw new ArgumentException("The CRON expression '" + cronExpression + "' is invalid!", nameof(cronExpression));
    
 	        var suite = await this.GetSuiteByIdAsync(suiteId, true);
             if(suite.Schedulings.Any(s => s.CronExpression.Equals(cronExpression, StringComparison.InvariantCultureIgnoreCase)))
@@ -200,6 +202,8 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 		public async Task<SuiteScheduling> UpdateSuiteSchedulingAsync(int suiteSchedulingId, string name, string description, string cronExpression, string timeZoneIanaId, bool isActive)
         {
 			var scheduling = await this.GetSuiteSchedulingByIdAsync(suiteSchedulingId);
+			if (!Quartz.CronExpression.IsValidExpression(cronExpression))
+				throw new ArgumentException("The CRON expression '" + cronExpression + "' is invalid!", nameof(cronExpression));
 
 			var cronExists = this.domainContext.SuiteSchedulings.Any(s => s.SuiteId.Equals(scheduling.SuiteId) && s.SuiteSchedulingId != scheduling.SuiteSchedulingId && s.CronExpression.ToLower() == cronExpression.ToLower());
 			if (cronExists)

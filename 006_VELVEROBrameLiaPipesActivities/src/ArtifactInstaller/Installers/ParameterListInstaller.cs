@@ -320,7 +320,6 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                 if (this.primaryKey.Count == 0)
                 {
                     // ... then just delete existing items and add the new ones, regardless of whether the parameter list to install is new or not
-                    if (conflictResolution == ConflictResolution.Overwrite || conflictResolution == ConflictResolution.New)
                     {
                         // delete existing items
                         var existingItems = await _ParameterListManager.GetAllParameterListItemsAsync(parameterList.ParameterListId);
@@ -333,10 +332,6 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                             // add item
                             await _ParameterListManager.AddParameterListItemAsync(parameterList.ParameterListId, itemIndex, values);
                         }
-                    }
-                    else
-                    {
-                        // do nothing, the item list handling has already been taken care of by checking whether a same named parameter list exists, e.g. skipping or failing etc.
                     }
                 }
                 else
