@@ -411,9 +411,8 @@ namespace VELVERO.BrameLia.Tests
                 Assert.Equal(nameof(Feature.WebhookAlerts), refused.Scope);
             }
 
-            using var host = StartHost.Licensed(Feature.WebhookAlerts);
+            using var host = StartHost.Licensed(Feature.WebhookAlerts, Feature.PowerAutomateIntegration);
             var (_, failing) = await TestsAsync(host);
-            // Make and Power Automate name a feature that the engine's switch has no case for: its default lets them through
             await AlertAsync(host, Finished("TESTSTANDALONE", "FAILED"),
                 Handler<MakeAlertHandlerImplementation>(("Url", http.Url + "make")),
                 Handler<PowerAutomateAlertHandlerImplementation>(("Url", http.Url + "powerautomate")),

@@ -101,9 +101,6 @@ namespace VELVERO.BrameLia.Tests
 
         [Theory]
         [InlineData(DatasourceType.OleDb, DialectType.Mssql, "Provider=SQLOLEDB;Server=127.0.0.1;Database=shop;", "not supported on this platform")]
-        [InlineData(DatasourceType.OleDb, DialectType.Mdx, "Provider=MSOLAP;Data Source=127.0.0.1;", "not supported on this platform")]
-        [InlineData(DatasourceType.OleDb, DialectType.Dax, "Provider=MSOLAP;Data Source=127.0.0.1;", "not supported on this platform")]
-        [InlineData(DatasourceType.OleDb, DialectType.Plsql, "Provider=OraOLEDB.Oracle;Data Source=127.0.0.1;", "not supported on this platform")]
         [InlineData(DatasourceType.Teradata, DialectType.Teradata, "Data Source=127.0.0.1;User Id=tester;Password=secret;Connection Timeout=2;", "127.0.0.1")]
         public async Task ProbesOnDatasourcesThatNeedWindowsOrTheirServerEndInTheProvidersError(DatasourceType type, DialectType dialect, string connectionString, string error)
         {

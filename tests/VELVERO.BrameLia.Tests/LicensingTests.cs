@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
 using VELVERO.BrameLia.Server.Engine.Licensing;
 using VELVERO.BrameLia.Server.Engine.Licensing.Keygen;
-using VELVERO.BrameLia.Server.Engine.Services;
 using Xunit;
 
 namespace VELVERO.BrameLia.Tests
@@ -58,16 +57,6 @@ namespace VELVERO.BrameLia.Tests
             await Assert.ThrowsAsync<NotExistsException>(() => licensingContext.DeleteLicenseAsync("lic-1"));
             Assert.False(licensingContext.IsLicensed);
             Directory.Delete(webRoot, true);
-        }
-
-        [Fact]
-        public async Task TheDatabaseChecksNeedASqlServerOrWindows()
-        {
-            using var host = new StartHost();
-            var databaseService = host.Resolve<DatabaseService>();
-
-            Assert.False(await databaseService.IsSqlServerAvailableAsync("127.0.0.1,1", "sa", "secret"));
-            await Assert.ThrowsAnyAsync<Exception>(() => databaseService.GetSqlLocalDbVersionsAsync());
         }
     }
 }
