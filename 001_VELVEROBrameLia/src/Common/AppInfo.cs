@@ -31,7 +31,7 @@ namespace VELVERO.BrameLia.Common
             {
                 if (verTokens.Length == 4)
                 {
-                    ver = string.Join(".", new[] { verTokens[0], verTokens[1], verTokens[2], verTokens[3] });
+                    ver = string.Join(".", new[] { verTokens[0], verTokens[1], verTokens[2] });
                 }
                 else
                 {
