@@ -57,7 +57,7 @@ namespace VELVERO.BrameLia.Data
 
         public bool IsNull
         {
-            get { return _data == null; }
+            get { return _data == null || _data is DBNull; }
         }
         public bool IsNotNull
         {
@@ -72,7 +72,7 @@ namespace VELVERO.BrameLia.Data
                     return string.IsNullOrEmpty(str);
                 }
 
-                return _data == null;
+                return IsNull;
 
             }
         }
