@@ -50,7 +50,7 @@ namespace VELVERO.BrameLia.Server.Domain
                 }
                 catch(CryptographicException ex)
                 {
-                    Log.Logger.Error("Cannot decrypt SMTP Username because a CryptographicException occured! Please reset this information in the application settings.", ex);
+                    Log.Logger.Error(ex, "Cannot decrypt SMTP Username because a CryptographicException occured! Please reset this information in the application settings.");
                     return null;
                 }
             }
@@ -85,7 +85,7 @@ namespace VELVERO.BrameLia.Server.Domain
                 }
                 catch (CryptographicException ex)
                 {
-                    Log.Logger.Error("Cannot decrypt SMTP Password because a CryptographicException occured! Please reset this information in the application settings.", ex);
+                    Log.Logger.Error(ex, "Cannot decrypt SMTP Password because a CryptographicException occured! Please reset this information in the application settings.");
                     return null;
                 }
             }
