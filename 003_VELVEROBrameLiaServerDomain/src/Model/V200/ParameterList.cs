@@ -43,7 +43,9 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
                 Code = domainObject.Code,
                 Name = domainObject.Name,
                 Description = domainObject.Description,
-                CreatedAt = domainObject.CreatedAt
+                CreatedAt = domainObject.CreatedAt,
+                Fields = new List<ParameterListField>(),
+                Items = new List<ParameterListItem>()
             };
 
             if (domainObject.Fields != null)
