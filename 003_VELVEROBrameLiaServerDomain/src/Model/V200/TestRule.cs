@@ -50,7 +50,7 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
         public int FaultToleranceType { get; set; }
         
         [DataType(DataType.DateTime)]
-        [JsonProperty(Required = Required.AllowNull)]
+        [JsonProperty(Required = Required.AllowNull, NullValueHandling = NullValueHandling.Ignore)]
         public DateTime CreatedAt { get; set; }
 
         public static TestRule FromDomainObject(VELVERO.BrameLia.Server.Domain.TestRule domainObject)
