@@ -14,7 +14,12 @@ namespace VELVERO.BrameLia.Server.Domain
             var normalizedPath = Path.GetFullPath(rootPath);
             while (normalizedPath.ToLower().EndsWith(@"source\") == false)
             {
-                normalizedPath = Path.GetFullPath(normalizedPath + @"..\");
+                var parentPath = Path.GetFullPath(normalizedPath + @"..\");
+                if (parentPath == normalizedPath)
+                {
+                    throw new DirectoryNotFoundException("No ancestor folder named 'source' was found.");
+                }
+                normalizedPath = parentPath;
             }
 
             var configFilePath = Path.GetFullPath(normalizedPath + @"VELVERO.BrameLia.Server\appsettings.json");
