@@ -203,7 +203,7 @@ namespace VELVERO.BrameLia.Server.Domain
                 attEl.Add(el);
             }
 
-            el.Add(new XCData(strValue));
+            el.ReplaceNodes(new XCData(strValue));
 
             PayloadXml = doc;
         }
