@@ -73,8 +73,13 @@ namespace VELVERO.BrameLia.Server.Domain
         {
             var migrationsAssembly = typeof(PersistedGrantDbContextFactory).GetTypeInfo().Assembly.GetName().Name;
 
-            var path = Path.GetFullPath(Directory.GetCurrentDirectory());
-            while(!path.ToLower().EndsWith("source\\")) path = Path.GetFullPath(path + "..\\");
+            var path = Path.GetFullPath(Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar);
+            while(!path.ToLower().EndsWith("source\\"))
+            {
+                var parent = Path.GetFullPath(path + ".." + Path.DirectorySeparatorChar);
+                if (parent == path) throw new DirectoryNotFoundException("No 'source' folder found above " + Directory.GetCurrentDirectory());
+                path = parent;
+            }
 
             var jsonFile = Path.GetFullPath(path + "VELVERO.BrameLia.Server\\appsettings.json");
             var userJsonFile = Path.GetFullPath(
