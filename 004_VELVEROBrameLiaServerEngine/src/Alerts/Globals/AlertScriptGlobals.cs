@@ -263,10 +263,10 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Globals
 
         private void validateEventScope(params EventScopes[] expectedEventScopes)
         {
-            if (expectedEventScopes.Contains(eventContext.EventScope.Value))
+            if (eventContext.EventScope.HasValue && expectedEventScopes.Contains(eventContext.EventScope.Value))
                 return;
 
-            throw new WrongEventScopeException(eventContext.EventScope.Value, expectedEventScopes);
+            throw new WrongEventScopeException(eventContext.EventScope.GetValueOrDefault(), expectedEventScopes);
         }
     }
 }
