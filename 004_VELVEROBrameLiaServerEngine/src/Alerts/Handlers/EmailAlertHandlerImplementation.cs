@@ -133,7 +133,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers
 
                     fileStream.Seek(0, SeekOrigin.Begin);
 
-                    var attachment = new MimePart("application", "xlsx")
+                    var attachment = new MimePart("application", "vnd.openxmlformats-officedocument.spreadsheetml.sheet")
                     {
                         Content = new MimeContent(fileStream, ContentEncoding.Binary),
                         ContentDisposition = new ContentDisposition(ContentDisposition.Attachment),
@@ -197,7 +197,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers
                         message.To.Clear();
                         message.To.Add(recipient);
 
-                        var subject = subjectTemplateCompiled.Invoke(globals);
+                        var subject = System.Net.WebUtility.HtmlDecode(subjectTemplateCompiled.Invoke(globals));
                         message.Subject = subject;
 
                         var body = bodyTemplateCompiled.Invoke(globals);
@@ -311,7 +311,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers
             }
 
             var invalidAddresses = new List<MailboxAddress>();
-            var regexMailboxAddress = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$", RegexOptions.Compiled | RegexOptions.Singleline);
+            var regexMailboxAddress = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$", RegexOptions.Compiled | RegexOptions.Singleline);
 
             foreach (var recipient in recipients)
             {
