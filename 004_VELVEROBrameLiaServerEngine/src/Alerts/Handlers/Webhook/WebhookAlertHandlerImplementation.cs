@@ -132,7 +132,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Webhook
                 {
                     // if 'GetResponseStream' is called but the streaming is empty, 'ProtocolViolationException' gets thrown
 
-                    var encoding = System.Text.ASCIIEncoding.ASCII;
+                    var encoding = System.Text.Encoding.UTF8;
                     using (var reader = new System.IO.StreamReader(response.GetResponseStream(), encoding))
                     {
                         responseContent = reader.ReadToEnd();
@@ -174,8 +174,8 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Webhook
                 logResponse.Add(new JProperty("content", JToken.FromObject(responseContent ?? "")));
 
                 logPayload.Add(new JProperty("response", logResponse));
-                if (httpWebResponse.StatusCode == HttpStatusCode.OK ||
-                    httpWebResponse.StatusCode == HttpStatusCode.Accepted)
+                if ((int)httpWebResponse.StatusCode >= 200 &&
+                    (int)httpWebResponse.StatusCode < 300)
                 {
                     await _alertActionLogService.LogAsync(new AlertActionLog
                     {
@@ -197,6 +197,15 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Webhook
             }
             catch (Exception ex)
             {
+                if (response == null && ex is WebException webEx && webEx.Response != null)
+                {
+                    response = webEx.Response;
+                    if (webEx.Response is HttpWebResponse errorResponse)
+                    {
+                        logPayload["response"] = new JObject(
+                            new JProperty("statusCode", JToken.FromObject(errorResponse.StatusCode)));
+                    }
+                }
                 Exception currentEx = ex;
                 JObject currentLogPayload = logPayload;
                 while (currentEx != null)
