@@ -454,7 +454,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
 
             if (dynamicProbe.Function.ToUpper().Trim() == "COUNT")
             {
-                result = allRows.Rows.Count;
+                result = allRows.Select(dynamicProbe.Filter).Length;
             }
             else
             {
@@ -463,7 +463,20 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
                     throw new Exception("The column-property must be set when using the function " + dynamicProbe.Function + "!");
                 }
 
-                var column = allRows.Columns[dynamicProbe.Column];
+                var columnName = dynamicProbe.Column.Trim();
+                if (columnName.StartsWith("["))
+                {
+                    columnName = columnName.Substring(1);
+                }
+
+                if (columnName.EndsWith("]"))
+                {
+                    columnName = columnName.Substring(0, columnName.Length - 1);
+                }
+
+                var column = int.TryParse(columnName, out var columnIndex) && columnIndex >= 0 && columnIndex < allRows.Columns.Count
+                    ? allRows.Columns[columnIndex]
+                    : allRows.Columns[columnName];
                 if (column == null)
                 {
                     throw new Exception("The result doesn't contain a column with the name '" + dynamicProbe.Column + "!");
@@ -474,7 +487,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
                     throw new Exception("The column '" + dynamicProbe.Column + "' must be numeric to apply the function!");
                 }
 
-                string expression = dynamicProbe.Function + "(" + column.ColumnName + ")";
+                string expression = dynamicProbe.Function + "([" + column.ColumnName.Replace("\\", "\\\\").Replace("]", "\\]") + "])";
                 result = allRows.Compute(expression, dynamicProbe.Filter);
             }
 
