@@ -510,7 +510,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
 
             if (dynamicProbe.Function.ToUpper().Trim() == "COUNT")
             {
-                retVal = dataTable.Rows.Count;
+                retVal = string.IsNullOrWhiteSpace(dynamicProbe.Filter) ? dataTable.Rows.Count : dataTable.Select(dynamicProbe.Filter).Length;
             }
             else
             {
@@ -519,7 +519,20 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
                     throw new Exception("The column-property must be set when using the function " + dynamicProbe.Function + "!");
                 }
 
-                var dataColumn = dataTable.Columns[dynamicProbe.Column];
+                var columnName = dynamicProbe.Column.Trim();
+                if (columnName.StartsWith("["))
+                {
+                    columnName = columnName.Substring(1);
+                }
+
+                if (columnName.EndsWith("]"))
+                {
+                    columnName = columnName.Substring(0, columnName.Length - 1);
+                }
+
+                var dataColumn = int.TryParse(columnName, out var columnIndex) && columnIndex >= 0 && columnIndex < dataTable.Columns.Count
+                    ? dataTable.Columns[columnIndex]
+                    : dataTable.Columns[columnName];
                 if (dataColumn == null)
                 {
                     throw new Exception($"The result doesn't contain a column with the name '{ dynamicProbe.Column }!");
@@ -530,7 +543,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
                     throw new Exception($"The column '{dynamicProbe.Column}' must be numeric to apply the function!");
                 }
 
-                var functionExpression = dynamicProbe.Function + "(" + dataColumn.ColumnName + ")";
+                var functionExpression = dynamicProbe.Function + "([" + dataColumn.ColumnName.Replace("\\", "\\\\").Replace("]", "\\]") + "])";
 
                 retVal = dataTable.Compute(functionExpression, dynamicProbe.Filter);
             }
