@@ -9,12 +9,12 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
 
 		public String FormatString(String value)
 		{
-			return "'" + value + "'";
+			return "'" + (value ?? String.Empty).Replace("'", "''") + "'";
 		}
 
 		public String FormatDateTime(DateTime value)
 		{
-			return value.ToString("yyyyMMddHH:mm:ss.ffffff", System.Globalization.CultureInfo.InvariantCulture);
+			return value.ToString("yyyyMMdd HH:mm:ss.ffffff", System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		public String FormatDate(DateTime value)
