@@ -78,16 +78,17 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
             Timekeeper timekeeperExtranct = new Timekeeper();
             timekeeperTotal.Start();
 
+            WorkspaceTable table = null;
+            bool addingRows = false;
             try
             {
                 QueryHelper helper = lifetimeScope.Resolve<QueryHelper>();
-
-                WorkspaceTable table = null;
 
                 // Applying the query parameters to the query
                 string query = helper.ApplyQueryParameters(dynamicProbe.Query, DialectType.Xlsx, options.Parameters);
 
                 Impersonation impersonation = null;
+                IWorkbook workbook = null;
                 try
                 {
                     // Impersonate if set as property
@@ -131,7 +132,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                     
                     timekeeperTransferRead.Start();
                     // Loading the excel-file into a region
-                    IWorkbook workbook = WorkbookFactory.Create(filename);
+                    workbook = WorkbookFactory.Create(filename);
                     ISheet workSheet = null;
                     if(Common.ObjectExtensions.IsNumber(sheet))
                     {
@@ -146,6 +147,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                     else
                     {
                         workSheet = workbook.GetSheet(sheet);
+                        if (workSheet == null)
+                        {
+                            throw new NotExistsException($"The worksheet '{sheet}' doesn't exist within the Excel-file!");
+                        }
                     }
 
                     AreaReference dataRegion = new AreaReference(area);
@@ -158,11 +163,12 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
 
                     timekeeperTransferCache.Resume();
                     await workspace.BeginAddRows(table);
+                    addingRows = true;
                     timekeeperTransferCache.Pause();
 
                     int linesRead = 0;
 
-                    for (int loopI = rowIndex; loopI <= Math.Min(dataRegion.LastCell.Row, workSheet.PhysicalNumberOfRows-1); loopI++)
+                    for (int loopI = rowIndex; loopI <= Math.Min(dataRegion.LastCell.Row, workSheet.PhysicalNumberOfRows == 0 ? -1 : workSheet.LastRowNum); loopI++)
                     {
                         if(cancellationToken.IsCancellationRequested)
                         {
@@ -281,6 +287,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
 
                     timekeeperTransferCache.Resume();
                     await workspace.EndAddRows(table);
+                    addingRows = false;
                     timekeeperTransferCache.Pause();
                     timekeeperTransferRead.Pause();
 
@@ -293,6 +300,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                         impersonation.Dispose();
                         impersonation = null;
                     }
+                    workbook?.Close();
                 }
 
 
@@ -354,6 +362,19 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
             }
             catch (Exception e)
             {
+                if (table != null)
+                {
+                    try
+                    {
+                        if (addingRows)
+                            await workspace.CancelAddRows(table);
+                        await workspace.DeleteTableAsync(table);
+                    }
+                    catch (Exception cleanupEx)
+                    {
+                        logger.Error(cleanupEx, "An exception occured while removing the temporary table.");
+                    }
+                }
                 throw new TakeProbeException($"An exception occured while taking the probe {dynamicProbe.ProbeId}!", e)
                 {
                     Query = dynamicProbe.Query,
