@@ -24,7 +24,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                         {
                             if (item.Trim().Length > 0 && item.Contains("="))
                             {
-                                var temp = item.Trim().Split('=');
+                                var temp = item.Trim().Split(new[] { '=' }, 2);
                                 var propertyName = temp[0];
                                 var propertyValue = temp[1];
                                 if (sensitiveParameter.Contains(propertyName.Trim().ToLower()))
