@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.Odbc;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
@@ -346,7 +347,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                         }
                     }
 
-                    var result = (IList<TResult>)valueObject;
+                    IList<TResult> result = valueObject?.Cast<TResult>().ToList();
                     return new QueryResult<IList<TResult>>()
                     {
                         Result = result,
