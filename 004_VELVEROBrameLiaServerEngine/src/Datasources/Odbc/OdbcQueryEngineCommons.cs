@@ -62,8 +62,9 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                     var stepSize = length;
                     while (count < length)                                       //get array
                     {
-                        count += reader.GetBytes(columnIndex, startIndex, result, startIndex, stepSize);
-                        startIndex += stepSize;
+                        var read = reader.GetBytes(columnIndex, startIndex, result, startIndex, stepSize - startIndex);
+                        count += read;
+                        startIndex += (int)read;
                     }
 
                     return result;
