@@ -427,7 +427,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
           }
         }
 
-        var castedObject = (IList<TResult>)valueObject;
+        var castedObject = (IList<TResult>)valueObject?.Cast<TResult>().ToList();
         return new QueryResult<IList<TResult>>
         {
           Result = castedObject,
@@ -796,7 +796,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
         }
         else
         {
-          requestedColumn = convertColumnName(requestedColumnString);
+          requestedColumn = convertColumnName(requestedColumnName);
         }
 
 
