@@ -8,7 +8,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
     {
         public string FormatString(string value)
         {
-            return "\"" + value + "\"";
+            return "\"" + value?.Replace("\"", "\"\"") + "\"";
         }
 
         public string FormatDateTime(DateTime value)
