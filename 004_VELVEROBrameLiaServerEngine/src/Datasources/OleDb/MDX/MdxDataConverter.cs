@@ -54,7 +54,17 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
 
             if (fieldType == typeof(double))
             {
-                return (typeof(Decimal), input => Convert.ToDecimal(input));
+                return (typeof(Decimal), input =>
+                {
+                    try
+                    {
+                        return Convert.ToDecimal(input);
+                    }
+                    catch (OverflowException)
+                    {
+                        return DBNull.Value;
+                    }
+                });
             }
 
             if (fieldType == typeof(float))
@@ -190,7 +200,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
 
             if (type == "System.Double")
             {
-                return (typeof(Decimal), input => Convert.ToDecimal(input));
+                return GetAbstractionFromType(typeof(double));
             }
 
             if (type == "System.DateTime")
