@@ -178,6 +178,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             }
 
             var dtFirstResultRow = new DataTable();
+            var hasRow = reader.Read();
             var columnIndizes = new List<int>();
             var columnNames = dynamicProbe.Column.Split(';').Where(tkn => !string.IsNullOrWhiteSpace(tkn)).ToList();
             var conversionFuncList = new List<(Type conversionType, Func<object, object> conversionFunc)>();
@@ -214,7 +215,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     {
                         columnIndizes.Add(i);
                         fieldType = reader.GetFieldType(i);
-                        fieldValue = reader.GetValue(i);
+                        fieldValue = hasRow ? reader.GetValue(i) : null;
                         found = true;
                         break;
                     }
@@ -241,7 +242,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             }
 
             // Does the query have at least one result row?
-            if (reader.Read())
+            if (hasRow)
             {
                 // Iterate over each found column (specified column)
                 var firstRowValues = dtFirstResultRow.NewRow();
@@ -326,6 +327,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             }
 
             var dtColumns = new DataTable();
+            var hasRow = reader.Read();
             var identityColumns = getIdentityColumns(reader, dynamicProbe);
             var identityColumnsFound = new List<string>();
 
@@ -369,7 +371,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     {
                         columnIndizes.Add(i);
                         fieldType = reader.GetFieldType(i);
-                        fieldValue = reader.GetValue(i);
+                        fieldValue = hasRow ? reader.GetValue(i) : null;
                         found = true;
                         break;
                     }
@@ -403,7 +405,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                 dtColumns.Columns.Add(dataCol);
             }
 
-            while (reader.Read())
+            while (hasRow)
             {
                 // Iterate over each found column (specified column)
                 var firstRowValues = dtColumns.NewRow();
@@ -424,6 +426,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                 }
 
                 dtColumns.Rows.Add(firstRowValues);
+                hasRow = reader.Read();
             }
 
             return dtColumns;
@@ -439,6 +442,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
         public object ExtractAllRows(IDataReader reader, DynamicProbe dynamicProbe)
         {
             var dtRows = new DataTable();
+            var hasRow = reader.Read();
             var identityColumns = getIdentityColumns(reader, dynamicProbe);
 
             // First, generate the appropriate data-table columns
@@ -449,7 +453,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             {
                 var fieldName = reader.GetName(i);
                 var lastTokenOfFieldName = getLastTokenOfName(fieldName);
-                var fieldValue = reader.GetValue(i);
+                var fieldValue = hasRow ? reader.GetValue(i) : null;
                 var fieldType = reader.GetFieldType(i);
                 (Type conversionType, Func<object, object> conversionFunc) conversion;
                 if (fieldValue != DBNull.Value && fieldValue != null)
@@ -477,7 +481,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             // Validate the availability of all specified identity columns
             checkIdentityColumnsAvailability(identityColumns, identityColumnsFound);
 
-            while (reader.Read())
+            while (hasRow)
             {
                 // Iterate over each found column (specified column)
                 var rowsOfColumn = new List<object>();
@@ -497,6 +501,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                 }
 
                 dtRows.Rows.Add(rowsOfColumn.ToArray());
+                hasRow = reader.Read();
             }
 
             return dtRows;
@@ -524,7 +529,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             object result = null;
             if (dynamicProbe.Function.ToUpper().Trim() == "COUNT")
             {
-                result = dt.Rows.Count;
+                result = string.IsNullOrWhiteSpace(dynamicProbe.Filter) ? dt.Rows.Count : dt.Select(dynamicProbe.Filter).Length;
             }
             else
             {
@@ -545,7 +550,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     throw new Exception($"The column '{dynamicProbe.Column}' must be numeric to apply the function!");
                 }
 
-                var applyFunc = dynamicProbe.Function + "(" + dataColumn.ColumnName + ")";
+                var applyFunc = dynamicProbe.Function + "([" + dataColumn.ColumnName.Replace("\\", "\\\\").Replace("]", "\\]") + "])";
                 result = dt.Compute(applyFunc, dynamicProbe.Filter);
             }
 
