@@ -677,7 +677,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         if (valueType == typeof(string))
                             valueString = reader.GetString(columnIndex);
 
-                        if (valueType == typeof(object))
+                        if (valueType != typeof(string))
                             valueObject = reader.GetValue(columnIndex);
 
                         break;
@@ -811,7 +811,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         }
                     }
 
-                    var value = (IList<TResult>)valueObject;
+                    var value = valueObject?.Cast<TResult>().ToList();
 
                     return new QueryResult<IList<TResult>>
                     {
@@ -865,7 +865,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                             if (valueType == typeof(string))
                                 valueString = reader.GetString(columnIndex);
 
-                            if (valueType == typeof(object))
+                            if (valueType != typeof(string))
                                 valueObject = reader.GetValue(columnIndex);
 
                             break;
