@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
@@ -279,7 +280,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         }
                     }
 
-                    var result = (TResult)valueObject;
+                    var result = valueObject == null ? default(TResult) : (TResult)valueObject;
 
 
                     return new QueryResult<TResult>
@@ -388,7 +389,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         }
                     }
 
-                    var result = (IList<TResult>) valueObject;
+                    var result = valueObject?.Select(v => v == null ? default(TResult) : (TResult)v).ToList();
 
                     return new QueryResult<IList<TResult>>
                     {
