@@ -86,11 +86,13 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                     var connection = new OleDbConnection(connectionString);
                     var command = new OleDbCommand(query, connection);
                     command.CommandTimeout = dynamicProbe.QueryTimeout;
+                    var cancellationRegistration = cancellationToken.Register(() => command.Cancel());
 
                     try
                     {
                         watch.Start();
                         connection.Open();
+                        cancellationToken.ThrowIfCancellationRequested();
 
                         OleDbDataReader reader = command.ExecuteReader();
                         watch.Stop();
@@ -144,6 +146,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         }
 
                         watchDuration = (int)watch.ElapsedMilliseconds;
+                        cancellationRegistration.Dispose();
 
                         if (connection.State == ConnectionState.Open)
                         {
@@ -170,7 +173,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         Query = query
                     };
                 }
-            });
+            }, cancellationToken);
 
         }
         #endregion
