@@ -103,6 +103,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb
             {
                 throw new ArgumentException("The provided datatype must be an integer or an OleDbDataType enum!");
             }
+            else if (!(datatype is String))
+            {
+                number = Convert.ToInt32(datatype);
+            }
 
             if (!Enum.IsDefined(typeof(OleDbDataType), number))
             {
@@ -144,6 +148,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb
             else if (datatype is OleDbDataType)
             {
                 dataType = (OleDbDataType)datatype;
+            }
+            else if (datatype is Int32)
+            {
+                dataType = (OleDbDataType)(Int32)datatype;
             }
             else
             {
