@@ -45,7 +45,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb
                             // Be sure the part is not empty and contains a '=' !
                             if (token.Trim().Length > 0 && token.Contains("="))
                             {
-                                String[] pair = token.Trim().Split('=');
+                                String[] pair = token.Trim().Split(new[] { '=' }, 2);
                                 String keyword = pair[0];
                                 String valor = pair[1];
 
