@@ -40,21 +40,21 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
         private IQueryEngine resolveSapQueryEngine(string query)
         {
             var queryTypeIndex = query.IndexOf("type:");
-            var queryType = query.Substring(queryTypeIndex + 5);
+            var queryType = queryTypeIndex == -1 ? query : query.Substring(queryTypeIndex + 5);
             if (queryTypeIndex == -1)
             {
                 queryTypeIndex = query.IndexOf("type :");
-                queryType = query.Substring(queryTypeIndex + 5);
+                queryType = queryTypeIndex == -1 ? query : query.Substring(queryTypeIndex + 5);
             }
             if (queryTypeIndex == -1)
             {
                 queryTypeIndex = query.IndexOf("\"type\":");
-                queryType = query.Substring(queryTypeIndex + 7);
+                queryType = queryTypeIndex == -1 ? query : query.Substring(queryTypeIndex + 7);
             }
             if (queryTypeIndex == -1)
             {
                 queryTypeIndex = query.IndexOf("\"type\" :");
-                queryType = query.Substring(queryTypeIndex + 7);
+                queryType = queryTypeIndex == -1 ? query : query.Substring(queryTypeIndex + 7);
             }
 
             if (queryTypeIndex == -1)
@@ -72,7 +72,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
             else
             {
                 queryType = queryType.Substring(queryType.IndexOf("\"") + 1);
-                queryType = queryType.Substring(0, queryType.IndexOf("\""));
+                queryType = queryType.IndexOf("\"") >= 0 ? queryType.Substring(0, queryType.IndexOf("\"")) : "";
                 sqType = queryType;
             }
 
