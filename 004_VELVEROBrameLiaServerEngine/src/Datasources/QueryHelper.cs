@@ -82,10 +82,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
 										val = parameter.ToString();
 										break;
 									case "DATE":
-										val = codeProvider.FormatDate((DateTime)parameter);
+										val = codeProvider.FormatDate(DateTime.Parse(parameter.ToString(), CultureInfo.GetCultureInfo(String.IsNullOrEmpty(formatValue) ? "en-US" : formatValue)));
 										break;
 									case "DATETIME":
-										val = codeProvider.FormatDateTime((DateTime)parameter);
+										val = codeProvider.FormatDateTime(DateTime.Parse(parameter.ToString(), CultureInfo.GetCultureInfo(String.IsNullOrEmpty(formatValue) ? "en-US" : formatValue)));
 										break;
 									case "STRING":
 										val = codeProvider.FormatString(parameter.ToString());
@@ -129,7 +129,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
 						val = pars[1];
 						if (val.ToLower().Contains(" as "))
 						{
-							var t = val.ToLower().Split(new String[] { " as " }, StringSplitOptions.None);
+							var t = Regex.Split(val, " as ", RegexOptions.IgnoreCase);
 							val = t[0].Trim();
 							format = t[1];
 							if (format.Contains("("))
@@ -166,12 +166,12 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
 								case "PLAINTEXT"://not possible here because there is nothing to parse in plaintext
 									break;
 								case "DATE":
-									cultureInfo = CultureInfo.GetCultureInfo(formatValue ?? "en-US");
+									cultureInfo = CultureInfo.GetCultureInfo(String.IsNullOrEmpty(formatValue) ? "en-US" : formatValue);
 									DateTime dt = DateTime.Parse(val, cultureInfo);
 									val = codeProvider.FormatDate(dt);
 									break;
 								case "DATETIME":
-									cultureInfo = CultureInfo.GetCultureInfo(formatValue ?? "en-US");
+									cultureInfo = CultureInfo.GetCultureInfo(String.IsNullOrEmpty(formatValue) ? "en-US" : formatValue);
 									DateTime dt2 = DateTime.Parse(val, cultureInfo);
 									val = codeProvider.FormatDateTime(dt2);
 									break;
