@@ -32,7 +32,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
         /// </returns>
         public String FormatDateTime(DateTime value)
         {
-            return value.ToString("yyyyMMddHH:mm:ss.ffffff", CultureInfo.InvariantCulture);
+            return value.ToString("yyyyMMdd HH:mm:ss.ffffff", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
