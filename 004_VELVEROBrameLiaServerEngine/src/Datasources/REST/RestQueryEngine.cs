@@ -109,7 +109,8 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
 
                     //Execute the request and get the response
                     String response = String.Empty;
-                    using (HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse())
+                    using (cancellationToken.Register(() => request.Abort()))
+                    using (HttpWebResponse webResponse = (HttpWebResponse)await request.GetResponseAsync())
                     {
                         //Get the stream containing content returned by the server.
                         Stream dataStream = webResponse.GetResponseStream();
@@ -230,7 +231,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
             object parsedResponse = null;
 
             // Deserialize the response based on the content-type
-            if (responseContentType.ToUpper() == "APPLICATION/JSON")
+            if (responseContentType?.ToUpper() == "APPLICATION/JSON")
             {
                 parsedResponse = JsonConvert.DeserializeObject<object>(responseString);
             }
@@ -323,8 +324,8 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
                     Type type = typeof(String);
                     if (arr.GetLength(0) > 0)
                     {
-                        var obj = convertJsonValue(arr[0, colIndex]);
-                        type = obj.GetType();
+                        var obj = Enumerable.Range(0, arr.GetLength(0)).Select(r => convertJsonValue(arr[r, colIndex])).FirstOrDefault(o => o != null);
+                        type = obj?.GetType() ?? typeof(String);
                     }
 
                     String colName = $"Column {colIndex}";
