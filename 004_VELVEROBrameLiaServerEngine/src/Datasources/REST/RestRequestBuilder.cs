@@ -36,7 +36,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
                 endpoint = endpoint.Substring(0, endpoint.Length - 1);
             }
 
-            String path = getPropertyValue(jQuery, "path", (String)null)?.Trim();
+            String path = getPropertyValue(jQuery, "path", (String)null)?.Trim() ?? "";
             if (!path.StartsWith("/")) path = "/" + path;
 
             if (path.Contains("?") && !path.EndsWith("&"))
@@ -63,7 +63,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
             String authHeaderName = "";
             String authHeaderValue = "";
 
-            switch (authType.ToUpper())
+            switch (authType?.ToUpper())
             {
                 case "BASIC":
                     //Add an authorization header based on username and password. Username and password are concatenated into one string and encoded using the Base64 standard
@@ -100,7 +100,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
 
             var method = getPropertyValue(jQuery, "method", (String)null);
 
-            request.Method = method.ToUpper();
+            request.Method = method?.ToUpper() ?? request.Method;
             if (!String.IsNullOrWhiteSpace(authHeaderName))
             {
                 request.Headers[authHeaderName] = authHeaderValue;
