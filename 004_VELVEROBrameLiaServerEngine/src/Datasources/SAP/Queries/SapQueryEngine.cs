@@ -38,9 +38,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 		public async Task<QueryResult<TResult>> QueryValueAsync<TResult>(Datasource datasource, string query, int timeout = 3600, CancellationToken cancellationToken = default(CancellationToken))
 		{
 			Stopwatch stopwatch = new Stopwatch();
+			R3Connection connection = null;
 			try
 			{
-				R3Connection connection = new R3Connection(datasource.ConnectionStringProtected);
+				connection = new R3Connection(datasource.ConnectionStringProtected);
 
 				connection.Open(false);
 				Query q = connection.CreateQuery(default(WorkSpace), "MM", "MM001");
@@ -53,6 +54,11 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 			catch (Exception ex)
 			{
 				throw new Exception("An exception occured while querying an SAP datasource.", ex);
+			}
+			finally
+			{
+				if (connection != null && connection.IsOpen)
+					connection.Close();
 			}
 		}
 
@@ -427,6 +433,9 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 			var column = table.Columns[dynamicProbe.Column];
 			if (column == null)
 				throw new Exception($"The result doesn't contain a column with the name '{dynamicProbe.Column}!");
+
+			if (table.Rows.Count == 0)
+				throw new Exception("There query to the datasource didn't return any rows!");
 
 			object value = table.Rows[0][column.ColumnName];
 
