@@ -24,9 +24,9 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                         {
                             if (s.Trim().Length > 0 && s.Contains("="))
                             {
-                                var kvp = s.Trim().Split('=');
+                                var kvp = s.Trim().Split(new[] { '=' }, 2);
 
-                                String key = kvp[0];
+                                String key = kvp[0].Trim();
                                 String value = kvp[1];
 
                                 if (passwordCandidates.Contains(key.ToLower()))
