@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
@@ -108,6 +109,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                     Impersonation impersonation = null;
                     TdConnection connection = null;
                     TdTransaction transaction = null;
+                    CancellationTokenRegistration registration = default(CancellationTokenRegistration);
 
                     try
                     {
@@ -128,6 +130,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                         transaction = connection.BeginTransaction();
                         command.Transaction = transaction;
 
+                        registration = cancellationToken.Register(() => command.Cancel());
                         var reader = command.ExecuteReader();
 
                         stopwatch.Stop();
@@ -192,6 +195,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                         if (connection != null && connection.State == ConnectionState.Open)
                             connection.Close();
 
+                        registration.Dispose();
                         transaction?.Dispose();
                         connection?.Dispose();
                         impersonation?.Dispose();
@@ -212,7 +216,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                 {
                     throw new TakeProbeException("An unhandled exception occured while taking the Teradata-probe.", e) { Query = commandText };
                 }
-            });
+            }, cancellationToken);
 
             return task;
         }
@@ -267,12 +271,14 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                         command.Transaction = tx;
 
                         var reader = await command.ExecuteReaderAsync(CommandBehavior.SingleRow, cancellationToken);
-                        tx.Commit();
 
                         stopwatch.Stop();
 
                         if (reader != null && reader.Read())
                             valueObject = getValueFromTERADATAresult(reader);
+
+                        reader?.Close();
+                        tx.Commit();
                     }
                     catch (Exception e)
                     {
@@ -385,8 +391,9 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                 int iBufferLength = (int)blobLength;
                 while (readPos < blobLength)
                 {
-                    readPos = readPos + reader.GetBytes(columnIndex, iReadStartPos, data, iReadStartPos, iBufferLength);
-                    iReadStartPos += iBufferLength;
+                    var read = reader.GetBytes(columnIndex, iReadStartPos, data, iReadStartPos, iBufferLength - iReadStartPos);
+                    readPos = readPos + read;
+                    iReadStartPos += (int)read;
                 }
 
                 return data;
@@ -448,12 +455,14 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                         command.Transaction = tx;
 
                         var reader = await command.ExecuteReaderAsync(CommandBehavior.Default, cancellationToken);
-                        tx.Commit();
 
                         stopwatch.Stop();
 
                         if (reader != null && reader.Read())
                             valueObject = getListFromTERADATAresult(reader);
+
+                        reader?.Close();
+                        tx.Commit();
                     }
                     catch (Exception e)
                     {
@@ -486,7 +495,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                         impersonationContext?.Dispose();
                     }
 
-                    var values = (IList<TResult>)valueObject;
+                    IList<TResult> values = valueObject?.Cast<TResult>().ToList();
 
                     return new QueryResult<IList<TResult>>() { Result = values, QueryDuration = TimeSpan.FromMilliseconds(durationMs) };
                 }
