@@ -23,7 +23,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
 
 		public string FormatDateTime(DateTime value)
 		{
-			return value.ToString("yyyyMMddHH:mm:ss.ffffff", CultureInfo.InvariantCulture);
+			return value.ToString("yyyyMMdd HH:mm:ss.ffffff", CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
