@@ -68,13 +68,14 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
             Timekeeper timekeeperFilter = new Timekeeper(); // time for filtering
             timekeeperTotal.Start();
 
+            WorkspaceTable intermediateWorkspaceTable = null;
+            bool addingRows = false;
             try
             {
                 QueryHelper queryHelper = lifetimeScope.Resolve<QueryHelper>();
                 string query = queryHelper.ApplyQueryParameters(dynamicProbe.Query, DialectType.Csv, options.Parameters);
 
                 Impersonation impersonationContext = null;
-                WorkspaceTable intermediateWorkspaceTable;
                 try
                 {
                     impersonationContext = ImpersonationHelper.Impersonate(datasource, options.Parameters);
@@ -127,7 +128,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                     if (stringQualifier.Length > 0)
                         csvConfig.Quote = stringQualifier[0];
 
-                    using (TextReader csvTextReader = new StreamReader(filename))
+                    using (TextReader csvTextReader = new StreamReader(filename, getEncoding(encoding)))
                     {
                         CsvReader csv = new CsvReader(csvTextReader, csvConfig);
 
@@ -142,6 +143,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                         timekeeperRead.Pause();
                         timekeeperCache.Resume();
                         await workspace.BeginAddRows(intermediateWorkspaceTable);
+                        addingRows = true;
                         timekeeperCache.Pause();
 
                         int countRows = 0;
@@ -200,6 +202,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
 
                         timekeeperCache.Resume();
                         await workspace.EndAddRows(intermediateWorkspaceTable);
+                        addingRows = false;
                         timekeeperCache.Pause();
                     }
                 }
@@ -278,6 +281,19 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
             }
             catch (Exception ex)
             {
+                if (intermediateWorkspaceTable != null)
+                {
+                    try
+                    {
+                        if (addingRows)
+                            await workspace.CancelAddRows(intermediateWorkspaceTable);
+                        await workspace.DeleteTableAsync(intermediateWorkspaceTable);
+                    }
+                    catch (Exception cleanupEx)
+                    {
+                        logger.Error(cleanupEx, "An exception occured while removing the intermediate table.");
+                    }
+                }
                 throw new TakeProbeException($"An exception occured while taking the probe {dynamicProbe.ProbeId}!", ex)
                 {
                     Query = dynamicProbe.Query,
@@ -442,7 +458,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                         if (stringQualifier.Length > 0)
                             csvConfig.Quote = stringQualifier[0];
 
-                        using (TextReader csvTextReader = new StreamReader(filename))
+                        using (TextReader csvTextReader = new StreamReader(filename, getEncoding(encoding)))
                         {
                             CsvReader csv = new CsvReader(csvTextReader, csvConfig);
 
@@ -554,6 +570,23 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
         #endregion
 
         #region Helpers
+
+        Encoding getEncoding(string encoding)
+        {
+            if (string.IsNullOrWhiteSpace(encoding))
+                return Encoding.UTF8;
+
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            try
+            {
+                return Encoding.GetEncoding(encoding);
+            }
+            catch (ArgumentException)
+            {
+                logger.Warning("The encoding '{Encoding}' is unknown, the textfile is read as UTF-8.", encoding);
+                return Encoding.UTF8;
+            }
+        }
 
         object getTypedValueFromCsvReader(CsvReader csv, int colIndex, ColumnDefinition colDef)
         {
