@@ -53,6 +53,7 @@ namespace VELVERO.BrameLia.Server.Engine.Factories
                 serializer.Formatting = Formatting.Indented;
                 serializer.ContractResolver = new CamelCasePropertyNamesContractResolver();
                 serializer.TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple;
+                serializer.SerializationBinder = new DomainModelSerializationBinder();
                 serializer.TypeNameHandling = TypeNameHandling.Objects;
                 serializer.MissingMemberHandling = MissingMemberHandling.Ignore;
 
@@ -65,6 +66,27 @@ namespace VELVERO.BrameLia.Server.Engine.Factories
             }
 
             return testModel;
+        }
+
+        private class DomainModelSerializationBinder : DefaultSerializationBinder
+        {
+            private const string AllowedNamespace = "VELVERO.BrameLia.Server.Domain.Model";
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName == null || !typeName.StartsWith(AllowedNamespace + ".", StringComparison.Ordinal))
+                {
+                    throw new JsonSerializationException("Type '" + typeName + "' is not allowed in a test model.");
+                }
+
+                Type type = base.BindToType(assemblyName, typeName);
+                if (type.Namespace == null || !(type.Namespace == AllowedNamespace || type.Namespace.StartsWith(AllowedNamespace + ".", StringComparison.Ordinal)))
+                {
+                    throw new JsonSerializationException("Type '" + typeName + "' is not allowed in a test model.");
+                }
+
+                return type;
+            }
         }
     }
 }
