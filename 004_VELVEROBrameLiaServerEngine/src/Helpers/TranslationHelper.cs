@@ -13,7 +13,14 @@ namespace VELVERO.BrameLia.Server.Engine.Helpers
             where TTx : EntityTranslationBase<TEntityKey, TEntity>
         {
             Language language = languageService.ResolveLanguage(culture);
-            return collection.Where(tx => tx.LanguageId.Equals(language.LanguageId)).First();
+            TTx translation = collection.Where(tx => tx.LanguageId.Equals(language.LanguageId)).FirstOrDefault();
+            if (translation == null)
+            {
+                // return english translation
+                Language english = languageService.ResolveLanguage(new CultureInfo("en"));
+                translation = collection.Where(tx => tx.LanguageId.Equals(english.LanguageId)).First();
+            }
+            return translation;
         }
 
         public static string Translate(Dictionary<string, string> translations, ILanguageService languageService)
