@@ -33,6 +33,7 @@ namespace VELVERO.BrameLia.Server.Engine.Jobs
                 using (ILifetimeScope localLifetimeScope = lifetimeScope.BeginLifetimeScope($"Job Key: {context.JobDetail.Key}"))
                 {
                     this.context = context;
+                    cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
                     executeAsync(localLifetimeScope).Wait();
                 }
             }
@@ -73,7 +74,11 @@ namespace VELVERO.BrameLia.Server.Engine.Jobs
                 SuiteId = suite.SuiteId,
                 RunType = RunTypeEnum.Scheduled
             };
-            commandDispatcher.DispatchCommandAsync(command, false);
+            if (cancellationTokenSource.IsCancellationRequested)
+            {
+                return;
+            }
+            await commandDispatcher.DispatchCommandAsync(command, false);
         }
 
         public void Interrupt()
