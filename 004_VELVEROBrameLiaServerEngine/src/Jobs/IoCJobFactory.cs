@@ -31,10 +31,10 @@ namespace VELVERO.BrameLia.Server.Engine.Jobs
             {
                 return (IJob)componentContext.Resolve(bundle.JobDetail.JobType);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                logger.Fatal("The job-type {Name} couldn't be instanciated!", bundle.JobDetail.JobType.Name);
-                throw new JobExecutionException($"The job-type {bundle.JobDetail.JobType.Name} couldn't be instanciated!");
+                logger.Fatal(ex, "The job-type {Name} couldn't be instanciated!", bundle.JobDetail.JobType.Name);
+                throw new JobExecutionException($"The job-type {bundle.JobDetail.JobType.Name} couldn't be instanciated!", ex);
             }
         }
 
