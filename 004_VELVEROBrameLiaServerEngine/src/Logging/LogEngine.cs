@@ -69,8 +69,8 @@ namespace VELVERO.BrameLia.Server.Engine.Logging
                     if (sourceContext.EndsWith("*"))
                     {
                         // we support the * wildcard
-                        var regexString = sourceContext.Replace(".", "\\."); // escape the . special character
-                        regexString = regexString.Replace("*", ".*");
+                        var regexString = Regex.Escape(sourceContext); // escape the special characters
+                        regexString = regexString.Replace("\\*", ".*");
                         regexString = $"^{regexString}$"; // beginning and end of line
                         var regex = new Regex(regexString);
                         query = query.Where(le => le.Properties.Keys.Contains("SourceContext") && regex.IsMatch(((ScalarValue)le.Properties["SourceContext"]).Value.ToString()));
