@@ -150,8 +150,8 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
                 var numericProbeValues = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueNumeric.HasValue).ToList();
                 average = numericProbeValues.Average(pv => pv.ValueNumeric.Value);
                 var notWithin = numericProbeValues.Where(pv => 
-                    pv.ValueNumeric.Value > average + (average * maxDeviation) || 
-                    pv.ValueNumeric.Value < average - (average * maxDeviation)).ToList();
+                    pv.ValueNumeric.Value > average + (Math.Abs(average) * maxDeviation) || 
+                    pv.ValueNumeric.Value < average - (Math.Abs(average) * maxDeviation)).ToList();
 
                 if (notWithin.Count >= 1)
                 {
