@@ -511,6 +511,15 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
                         }
 
                         var keyComposite = stringBuilder.ToString();
+                        if (tableHashed.ContainsKey(keyComposite))
+                        {
+                            return Task.FromResult(new EvaluateTestResult
+                            {
+                                Status = TestResultStatusEnum.Error,
+                                Message = "The test couldn't be evaluated because the key '" + keyComposite + "' occurs more than once in a probe.",
+                                MessageId = 190
+                            });
+                        }
                         tableHashed.Add(keyComposite, row);
                     }
 
