@@ -179,6 +179,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
                     context.TestResult.Defects = new List<TestResultDefect>();
                     context.TestResult.RuleResults = new List<TestRuleResult>();
+                    EvaluateTestResult erroredResult = null;
 
                     foreach (TestRule rule in rules)
                     {
@@ -203,6 +204,11 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
                         //dispose unneeded big entity graph
                         ruleResult.RuleResult.TestRule = null;
+
+                        if (ruleResult.RuleResult.Status == TestRuleResultStatus.Error && erroredResult == null)
+                        {
+                            erroredResult = ruleResult.Result;
+                        }
                     }
 
                     int succeededRules = context.TestResult.RuleResults.Count(rr => rr.Status == TestRuleResultStatus.Success);
@@ -232,6 +238,15 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                             Message = invalidRulesMessage,
                             MessageId = 103
                         };
+                    }
+                    else if (erroredRules > 0)
+                    {
+                        result = erroredResult;
+                        result.Status = TestResultStatusEnum.Error;
+                        result.Defects = context.TestResult.RuleResults
+                            .SelectMany(rr => rr.Defects).ToList();
+                        result.DefectStats = context.TestResult.RuleResults
+                            .SelectMany(rr => rr.DefectStats).ToList();
                     }
                     else
                     {
@@ -1106,10 +1121,10 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                                             defaultValue = parameterValue.ToString();
                                             break;
                                         case "DATE":
-                                            defaultValue = codeProvider.FormatDate((DateTime) parameterValue);
+                                            defaultValue = codeProvider.FormatDate(DateTime.Parse((string) parameterValue, CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeOpt) ? "en-US" : typeOpt)));
                                             break;
                                         case "DATETIME":
-                                            defaultValue = codeProvider.FormatDateTime((DateTime) parameterValue);
+                                            defaultValue = codeProvider.FormatDateTime(DateTime.Parse((string) parameterValue, CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeOpt) ? "en-US" : typeOpt)));
                                             break;
                                         case "STRING":
                                             defaultValue = codeProvider.FormatString(parameterValue.ToString());
@@ -1121,6 +1136,10 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                                             throw new NotImplementedException("The datatype '" + typeName +
                                                                               "' is not implemented yet!");
                                     }
+                                }
+                                else
+                                {
+                                    defaultValue = codeProvider.FormatString(parameterValue.ToString());
                                 }
                             }
                             else
@@ -1153,7 +1172,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                             if (defaultValue.ToLower().Contains(" as "))
                             {
 
-                                string[] subparts = defaultValue.Split(new[] {" as "}, StringSplitOptions.None);
+                                string[] subparts = Regex.Split(defaultValue, " as ", RegexOptions.IgnoreCase);
                                 defaultValue = subparts[0].Trim();
                                 string typeName = subparts[1];
                                 string typeOpt = String.Empty;
@@ -1194,7 +1213,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                                             defaultValue = defaultValue.Substring(0, defaultValue.Length - 1);
                                         }
 
-                                        CultureInfo cultureInfo = CultureInfo.GetCultureInfo(typeOpt ?? "en-US");
+                                        CultureInfo cultureInfo = CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeOpt) ? "en-US" : typeOpt);
                                         DateTime dateValue = DateTime.Parse(defaultValue, cultureInfo); 
                                         defaultValue = codeProvider.FormatDate(dateValue);
                                         break;
@@ -1210,7 +1229,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                                             defaultValue = defaultValue.Substring(0, defaultValue.Length - 1);
                                         }
 
-                                        CultureInfo cultureInfo2 = CultureInfo.GetCultureInfo(typeOpt ?? "en-US");
+                                        CultureInfo cultureInfo2 = CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeOpt) ? "en-US" : typeOpt);
                                         DateTime dateTimeValue = DateTime.Parse(defaultValue, cultureInfo2);
                                         defaultValue = codeProvider.FormatDateTime(dateTimeValue);
                                         break;
@@ -1278,7 +1297,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
             DataTable dataTable;
 
-            Type type = null;
+            Type type = typeof(string);
             object value = null;
 
             if (boundProbeValue.ValueBoolean != null)
