@@ -65,7 +65,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Adding the scriptmethod {{Id}}.", item.Id);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"INSERT INTO dbo.ScriptMethods (ScriptMethodId, Imports, Name, Description, Body, IsDeleted, CreatedAt, GlobalId) VALUES (@ScriptMethodId, @Imports, @Name, @Description, @Body, 0, @CreatedAt, @GlobalId)";
                 cmd.UseIdentityInsert("dbo.ScriptMethods");
@@ -84,7 +84,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Setting the scriptmethod {{ScriptMethodId}} as deleted.", item.ScriptMethodId);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"UPDATE dbo.ScriptMethods SET IsDeleted=1, DeletedAt=GETUTCDATE() WHERE ScriptMethodId = @ScriptMethodId";
                 cmd.Parameters.AddWithValue(cmd, "ScriptMethodId", item.ScriptMethodId);
@@ -96,7 +96,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Updating the scriptmethod {{SnippetId}}.", mItem.Item2.ScriptMethodId);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"UPDATE dbo.ScriptMethods SET 
                                           Imports       = @Imports 
@@ -137,7 +137,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Adding the parameterlist {{Id}}.", item.Id);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"INSERT INTO dbo.ParameterLists (ParameterListId, Code, Name, Description, IsDeleted, CreatedAt, GlobalId) VALUES (@ParameterListId, @Code, @Name, @Description, 0, @CreatedAt, @GlobalId)";
                 cmd.UseIdentityInsert("dbo.ParameterLists");
@@ -155,7 +155,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Setting the parameterlist {{ParameterListId}} as deleted.", item.ParameterListId);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"UPDATE dbo.ParameterLists SET IsDeleted=1, DeletedAt=GETUTCDATE() WHERE ParameterListId = @ParameterListId";
                 cmd.Parameters.AddWithValue(cmd, "ParameterListId", item.ParameterListId);
@@ -167,7 +167,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Updating the parameterlist {{ParameterListId}}.", mItem.Item2.ParameterListId);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"UPDATE dbo.ParameterLists SET 
                                           Code          = @Code 
@@ -206,7 +206,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Adding the parameterlist-field {{Id}}.", item.Id);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"INSERT INTO dbo.ParameterListFields (ParameterListFieldId, ParameterListId, Name, Description, DataType, Sort, AllowedValues) VALUES (@ParameterListFieldId, @ParameterListId, @Name, @Description, @DataType, @Sort, @AllowedValues)";
                 cmd.UseIdentityInsert("dbo.ParameterListFields");
@@ -225,7 +225,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Deleting the parameterlist-field {{ParameterListFieldId}}.", item.ParameterListFieldId);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"DELETE dbo.ParameterListFields WHERE ParameterListFieldId = @ParameterListFieldId";
                 cmd.Parameters.AddWithValue(cmd, "ParameterListFieldId", item.ParameterListFieldId);
@@ -237,7 +237,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Updating the parameterlist-field {{ParameterListFieldId}}.", mItem.Item2.ParameterListFieldId);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"UPDATE dbo.ParameterListFields SET 
                                           ParameterListId = @ParameterListId
@@ -279,7 +279,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Adding the parameterlist-item {{Id}}.", item.Id);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"INSERT INTO dbo.ParameterListItems (ParameterListItemId, ParameterListId, DataJson, IsActive, Sort, IsDeleted) VALUES (@ParameterListItemId, @ParameterListId, @DataJson, @IsActive, @Sort, 0)";
                 cmd.UseIdentityInsert("dbo.ParameterListItems");
@@ -296,7 +296,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Setting the parameterlist-item {{ParameterListItemId}} as deleted.", item.ParameterListItemId);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"UPDATE dbo.ParameterListItems SET IsDeleted=1, DeletedAt=GETUTCDATE() WHERE ParameterListItemId = @ParameterListItemId";
                 cmd.Parameters.AddWithValue(cmd, "ParameterListItemId", item.ParameterListItemId);
@@ -308,7 +308,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
                 this.logger.Verbose($"Updating the parameterlist-item {{ParameterListItemId}}.", mItem.Item2.ParameterListItemId);
 
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
                 cmd.CommandText = @"UPDATE dbo.ParameterListItems SET 
                                           ParameterListId = @ParameterListId
