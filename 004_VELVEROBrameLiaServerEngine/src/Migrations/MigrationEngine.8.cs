@@ -111,7 +111,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             {
 
                 logger.Verbose("Adding the datasource {Id}.", newItem.Id);
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
 
                 cmd.CommandText = $@"INSERT INTO dbo.Datasources (DatasourceId, Name, Description, Type, DialectId, IsDeleted, ConnectionString, ConfigurationXml, GlobalId) 
@@ -132,7 +132,7 @@ VALUES (@DatasourceId, @Name, @Description, @Type, @DialectId, 0, @ConnectionStr
             foreach (var missingItem in missingItems.Where(mi => mi.IsDeleted == false))
             {
                 logger.Verbose("Setting the datasource {DatasourceId} as deleted.", missingItem.DatasourceId);
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
 
                 cmd.CommandText = $@"UPDATE dbo.Datasources SET IsDeleted=1 WHERE DatasourceId = @DatasourceId";
@@ -144,7 +144,7 @@ VALUES (@DatasourceId, @Name, @Description, @Type, @DialectId, 0, @ConnectionStr
             foreach (var existingItem in existingItems)
             {
                 logger.Verbose("Updating the datasource {DatasourceId}.", existingItem.Item2.DatasourceId);
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
 
                 cmd.CommandText = $@"UPDATE dbo.Datasources SET  Name              = @Name 
@@ -188,7 +188,7 @@ VALUES (@DatasourceId, @Name, @Description, @Type, @DialectId, 0, @ConnectionStr
                 logger.Verbose("Adding the test {Id}.", newItem.Id);
 
                 var issueProcessingString = ((Domain.IssueProcessingMode)newItem.IssueProcessing).ToString().ToUpper();
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
 
                 cmd.CommandText = $@"INSERT INTO dbo.Tests (TestId, Name, Description, IsActive, IsDeleted, CreatedAt, DeletedAt, MethodId, ControlScript, Tags, Status, IssueProcessing, GlobalId, IsTemplate, DocumentationUrl) 
@@ -215,7 +215,7 @@ VALUES (@TestId, @Name, @Description, @IsActive, 0, @CreatedAt, NULL, @MethodId,
             foreach (var missingItem in missingItems.Where(mi => mi.IsDeleted == false))
             {
                 logger.Verbose("Setting the test {TestId} as deleted.", missingItem.TestId);
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
 
                 cmd.CommandText = $@"UPDATE dbo.Tests SET IsDeleted=1, DeletedAt=GETUTCDATE() WHERE TestId = @TestId";
@@ -228,7 +228,7 @@ VALUES (@TestId, @Name, @Description, @IsActive, 0, @CreatedAt, NULL, @MethodId,
             {
                 logger.Verbose("Updating the test {TestId}.", existingItem.Item2.TestId);
                 var issueProcessingString = ((Domain.IssueProcessingMode)existingItem.Item1.IssueProcessing).ToString().ToUpper();
-                var cmd = dbTx.Connection.CreateCommand();
+                using var cmd = dbTx.Connection.CreateCommand();
                 cmd.Transaction = dbTx;
 
                 cmd.CommandText = $@"UPDATE dbo.Tests SET  Name          = @Name 
