@@ -50,6 +50,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValueNullable(command, "Name", newItem.Name);
                 command.Parameters.AddWithValueNullable(command, "GlobalId", newItem.GlobalId);
                 await command.ExecuteNonQueryAsync();
+                command.Dispose();
 
                 if (newItem is Domain.Model.V200.StaticProbe)
                 {
@@ -66,6 +67,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                     command.Parameters.AddWithValueNullable(command, "ValueNumeric", sprobe.ValueNumeric);
                     command.Parameters.AddWithValueNullable(command, "ValueDateTime", sprobe.ValueDateTime);
                     await command.ExecuteNonQueryAsync();
+                    command.Dispose();
 
                 }
                 else if (newItem is Domain.Model.V200.DynamicProbe)
@@ -88,6 +90,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                     command.Parameters.AddWithValueNullable(command, "Filter", dprobe.Filter);
                     command.Parameters.AddWithValueNullable(command, "IdentityColumn", dprobe.IdentityColumn);
                     await command.ExecuteNonQueryAsync();
+                    command.Dispose();
                 }
 
             }
@@ -103,6 +106,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.CommandText = "UPDATE dbo.Probes SET IsDeleted=1, DeletedAt=GETUTCDATE() WHERE ProbeId = @ProbeId";
                 command.Parameters.AddWithValue(command, "ProbeId", missingItem.ProbeId);
                 await command.ExecuteNonQueryAsync();
+                command.Dispose();
 
                 //set static / dynamic details as deleted if it has
                 command = dbTx.Connection.CreateCommand();
@@ -110,12 +114,14 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.CommandText = "UPDATE dbo.Probes_Static SET IsDeleted=1, DeletedAt=GETUTCDATE() WHERE ProbeId = @ProbeId";
                 command.Parameters.AddWithValue(command, "ProbeId", missingItem.ProbeId);
                 await command.ExecuteNonQueryAsync();
+                command.Dispose();
 
                 command = dbTx.Connection.CreateCommand();
                 command.Transaction = dbTx;
                 command.CommandText = "UPDATE dbo.Probes_Dynamic SET IsDeleted=1, DeletedAt=GETUTCDATE() WHERE ProbeId = @ProbeId";
                 command.Parameters.AddWithValue(command, "ProbeId", missingItem.ProbeId);
                 await command.ExecuteNonQueryAsync();
+                command.Dispose();
             }
 
             /** UPDATE EXISTING ITEMS */
@@ -155,6 +161,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValueNullable(command, "Name", existingItem.Item1.Name);
                 command.Parameters.AddWithValueNullable(command, "GlobalId", existingItem.Item1.GlobalId);
                 await command.ExecuteNonQueryAsync();
+                command.Dispose();
 
                 if (existingItem.Item1 is Domain.Model.V200.StaticProbe)
                 {
@@ -177,6 +184,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                     command.Parameters.AddWithValueNullable(command, "ValueNumeric", sprobe.ValueNumeric);
                     command.Parameters.AddWithValueNullable(command, "ValueDateTime", sprobe.ValueDateTime);
                     await command.ExecuteNonQueryAsync();
+                    command.Dispose();
                 }
                 else if (existingItem.Item1 is Domain.Model.V200.DynamicProbe)
                 {
@@ -208,6 +216,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                     command.Parameters.AddWithValueNullable(command, "Filter", dprobe.Filter);
                     command.Parameters.AddWithValueNullable(command, "IdentityColumn", dprobe.IdentityColumn);
                     await command.ExecuteNonQueryAsync();
+                    command.Dispose();
                 }
 
             }
@@ -251,6 +260,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValueNullable(command, "ValueNumeric", newItem.ValueNumeric);
                 command.Parameters.AddWithValueNullable(command, "ValueString", newItem.ValueString);
                 await command.ExecuteNonQueryAsync();
+                command.Dispose();
             }
 
             /** DELETE MISSING ITEMS*/
@@ -264,6 +274,7 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.CommandText = "DELETE dbo.Parameters WHERE ParameterId = @ParameterId";
                 command.Parameters.AddWithValue(command, "ParameterId", missingItem.ParameterId);
                 await command.ExecuteNonQueryAsync();
+                command.Dispose();
             }
 
             /** UPDATE EXISTING ITEMS */
@@ -282,11 +293,12 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                                       ",ValueString       = @ValueString " +
                                       "WHERE ParameterId = @ParameterId";
                 command.Parameters.AddWithValue(command, "ParameterId", existingItem.Item2.ParameterId);
-                command.Parameters.AddWithValue(command, "MethodParameterId", existingItem.Item2.MethodParameterId);
-                command.Parameters.AddWithValue(command, "TestId", existingItem.Item2.TestId);
+                command.Parameters.AddWithValue(command, "MethodParameterId", existingItem.Item1.MethodParameterId);
+                command.Parameters.AddWithValue(command, "TestId", model.Tests.FirstOrDefault(t => t.Parameters.Any(p => p.Id.Equals(existingItem.Item1.Id)))?.Id ?? existingItem.Item2.TestId);
                 command.Parameters.AddWithValueNullable(command, "ValueNumeric", existingItem.Item1.ValueNumeric);
                 command.Parameters.AddWithValueNullable(command, "ValueString", existingItem.Item1.ValueString);
                 await command.ExecuteNonQueryAsync();
+                command.Dispose();
             }
 
             this.logger.Information("Parameters imported.");
