@@ -31,9 +31,9 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
         {
             options = copy(options);
 
-            parameters = options.Parameters;
+            parameters = options.Parameters ?? new Dictionary<string, object>();
             comment = options.Comment;
-            parameterListFilters = options.ParameterListFilters;
+            parameterListFilters = options.ParameterListFilters ?? new Dictionary<string, ParameterListFilter>();
         }
 
         public ExecutionOptionsBuilder SetParameter(string parameterName, object parameterValue)
