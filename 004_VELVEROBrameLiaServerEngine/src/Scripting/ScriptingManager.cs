@@ -319,13 +319,13 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                         ruleScript += ";";
 
                     var usedImports = new List<String>();
-                    this.AttachScriptMethodsToControlScript(ruleScript, ref usedImports);
+                    var scriptWithScriptMethods = this.AttachScriptMethodsToControlScript(ruleScript, ref usedImports);
                     if (!String.IsNullOrWhiteSpace(imports))
                         usedImports = this.MergeImports(imports, usedImports);
 
                     var options = ScriptOptions.Default.WithImports(usedImports).WithReferences(typeof(Startup).Assembly, typeof(DomainContext).Assembly);
 
-                    var compiledScript = CSharpScript.Create<Object>(ruleScript, options, typeof(UnboundScriptGlobals));
+                    var compiledScript = CSharpScript.Create<Object>(scriptWithScriptMethods, options, typeof(UnboundScriptGlobals));
                     var errors = compiledScript.Compile(cancellationToken).Where(msg => msg.Severity == DiagnosticSeverity.Error).ToList();
                     if (errors.Count > 0)
                     {
@@ -791,10 +791,10 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                                             replacement = arguValue.ToString();
                                             break;
                                         case "DATE":
-                                            replacement = codeProvider.FormatDate((DateTime)arguValue);
+                                            replacement = codeProvider.FormatDate(DateTime.Parse(arguValue.ToString(), System.Globalization.CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeFormat) ? "en-US" : typeFormat)));
                                             break;
                                         case "DATETIME":
-                                            replacement = codeProvider.FormatDateTime((DateTime)arguValue);
+                                            replacement = codeProvider.FormatDateTime(DateTime.Parse(arguValue.ToString(), System.Globalization.CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeFormat) ? "en-US" : typeFormat)));
                                             break;
                                         case "STRING":
                                             replacement = codeProvider.FormatString(arguValue.ToString());
@@ -806,6 +806,8 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                                             throw new NotImplementedException($"The datatype '{typeDesc}' is not implemented yet!");
                                     }
                                 }
+                                else
+                                    replacement = codeProvider.FormatString(arguValue.ToString());
                             }
                         }
                         else if (arguValue.IsNumber())
@@ -828,7 +830,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
                             if (replacement.ToLower().Contains(" as "))
                             {
-                                String[] replacementParts = replacement.Split(new String[] { " as " }, StringSplitOptions.None);
+                                String[] replacementParts = System.Text.RegularExpressions.Regex.Split(replacement, " as ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                 replacement = replacementParts[0].Trim();
                                 var typeDesc = replacementParts[1];
                                 var typeFormat = String.Empty;
@@ -856,7 +858,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                                             replacement = replacement.Substring(1);
                                         if (replacement.EndsWith("\""))
                                             replacement = replacement.Substring(0, replacement.Length - 1);
-                                        var culture = System.Globalization.CultureInfo.GetCultureInfo(typeFormat ?? "en-US");
+                                        var culture = System.Globalization.CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeFormat) ? "en-US" : typeFormat);
                                         var date = DateTime.Parse(replacement, culture);
                                         replacement = codeProvider.FormatDate(date);
                                         break;
@@ -865,7 +867,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                                             replacement = replacement.Substring(1);
                                         if (replacement.EndsWith("\""))
                                             replacement = replacement.Substring(0, replacement.Length - 1);
-                                        var cultureDateTime = System.Globalization.CultureInfo.GetCultureInfo(typeFormat ?? "en-US");
+                                        var cultureDateTime = System.Globalization.CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeFormat) ? "en-US" : typeFormat);
                                         var datetime = DateTime.Parse(replacement, cultureDateTime);
                                         replacement = codeProvider.FormatDateTime(datetime);
                                         break;
