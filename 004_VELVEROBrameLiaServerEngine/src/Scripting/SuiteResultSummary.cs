@@ -35,7 +35,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
             {
                 var totalFinal = SucceededCount + FailedCount + ExceptionsCount;
 
-                return totalFinal > 0 ?  (float)SucceededCount/(float)totalFinal * 100 : 1;
+                return totalFinal > 0 ?  (float)SucceededCount/(float)totalFinal * 100 : 100;
             }
         }
     }
