@@ -24,7 +24,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// An entry of the directory, bound by its ADs path ("LDAP://RootDSE", "LDAP://CN=...,DC=...").
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private PropertyCollection properties;
 
@@ -40,6 +40,10 @@ namespace System.DirectoryServices
         }
 
         internal string Path { get; }
+
+        public void Dispose()
+        {
+        }
 
         public PropertyCollection Properties
         {
@@ -94,7 +98,7 @@ namespace System.DirectoryServices
         public object Value => values.Count == 0 ? null : values.Count == 1 ? values[0] : values.ToArray();
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry searchRoot;
 
@@ -126,6 +130,10 @@ namespace System.DirectoryServices
                 : DirectoryStandIn.RootDse().Values("defaultNamingContext").FirstOrDefault()?.ToString();
             var entry = DirectoryStandIn.Search(rootDn, (int)SearchScope, Filter).FirstOrDefault();
             return entry == null ? null : new SearchResult(entry, PropertiesToLoad.Cast<string>().ToList());
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -184,7 +192,7 @@ namespace System.DirectoryServices
 
 namespace System.DirectoryServices.ActiveDirectory
 {
-    public class Domain
+    public class Domain : IDisposable
     {
         private Domain(string name)
         {
@@ -208,6 +216,10 @@ namespace System.DirectoryServices.ActiveDirectory
                 .Where(rdn => rdn.StartsWith("DC=", StringComparison.OrdinalIgnoreCase))
                 .Select(rdn => rdn.Substring(3).Trim()));
             return new Domain(name);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -135,6 +135,14 @@ namespace VELVERO.BrameLia.Stubs
                 {
                     dn = dn.Substring(slash + 1);
                 }
+                else if (!dn.Contains('=') && !dn.Equals("RootDSE", StringComparison.OrdinalIgnoreCase))
+                {
+                    // a domain bound by its name (DNS or NetBIOS): the root of that domain
+                    var dnsName = dn.Contains('.') ? dn : LoadEntries()
+                        .FirstOrDefault(e => e.Values("netBIOSName").Any(v => string.Equals(v?.ToString(), dn, StringComparison.OrdinalIgnoreCase)))
+                        ?.Values("dnsRoot").FirstOrDefault()?.ToString() ?? dn;
+                    dn = string.Join(",", dnsName.Split('.').Select(part => "DC=" + part));
+                }
             }
 
             return dn;

@@ -34,38 +34,45 @@ namespace VELVERO.BrameLia.Server.Engine.Security.LDAP
 
                 try
                 {
-                    var d = Domain.GetCurrentDomain();
-                    _logger.Verbose("AD-Domain {Domain} found", d.Name);
+                    using (var d = Domain.GetCurrentDomain())
+                    {
+                        _logger.Verbose("AD-Domain {Domain} found", d.Name);
+                    }
                 }
                 catch (Exception ex)
                 {
                     throw new Exception("An exception occured while getting the current domain!", ex);
                 }
 
-                var searcher = new DirectorySearcher();
-                searcher.Filter = "(&(objectCategory=person)(sAMAccountName=" + escapeLdapFilterValue(username) + "))";
-                var result = searcher.FindOne();
-
-                if (result == null)
+                using (var searchRoot = new DirectoryEntry("LDAP://" + domain))
+                using (var searcher = new DirectorySearcher(searchRoot))
                 {
-                    _logger.Debug("A user with the username {LoginName} couldn't be found in the LDAP-directory!",
-                        loginname);
-                    _logger.Verbose("The following LDAP-filter was used to find the user: {Filter}", searcher.Filter);
-                    throw new NotExistsException(
-                        $"A user with the username {loginname} couldn't be found in the LDAP-directory!");
+                    searcher.Filter = "(&(objectCategory=person)(sAMAccountName=" + escapeLdapFilterValue(username) + "))";
+                    var result = searcher.FindOne();
+
+                    if (result == null)
+                    {
+                        _logger.Debug("A user with the username {LoginName} couldn't be found in the LDAP-directory!",
+                            loginname);
+                        _logger.Verbose("The following LDAP-filter was used to find the user: {Filter}", searcher.Filter);
+                        throw new NotExistsException(
+                            $"A user with the username {loginname} couldn't be found in the LDAP-directory!");
+                    }
+
+                    using (var entry = result.GetDirectoryEntry())
+                    {
+                        var id = new Guid(getPropertyBytes(entry, "objectGUID")).ToString("n");
+                        var email = getPropertyString(entry, "mail");
+                        var firstname = getPropertyString(entry, "givenname");
+                        var lastname = getPropertyString(entry, "sn");
+                        username = domain + "\\" + username;
+
+                        var ret = (id, domain, username, email, firstname, lastname);
+                        _logger.Verbose("The user was found (objectGUID={Id}, Domainname={Domainname}, Username={Username}, Email={Email}, Firstname={Firstname}, Lastname={Lastname})",
+                            id, domain, username, email, firstname, lastname);
+                        return Task.FromResult(ret);
+                    }
                 }
-
-                var entry = result.GetDirectoryEntry();
-                var id = new Guid(getPropertyBytes(entry, "objectGUID")).ToString("n");
-                var email = getPropertyString(entry, "mail");
-                var firstname = getPropertyString(entry, "givenname");
-                var lastname = getPropertyString(entry, "sn");
-                username = domain + "\\" + username;
-
-                var ret = (id, domain, username, email, firstname, lastname);
-                _logger.Verbose("The user was found (objectGUID={Id}, Domainname={Domainname}, Username={Username}, Email={Email}, Firstname={Firstname}, Lastname={Lastname})",
-                    id, domain, username, email, firstname, lastname);
-                return Task.FromResult(ret);
             }
             catch (NotExistsException)
             {
@@ -115,19 +122,25 @@ namespace VELVERO.BrameLia.Server.Engine.Security.LDAP
         {
             var result = string.Empty;
 
-            var rootDSE = new DirectoryEntry("LDAP://RootDSE");
-            var configurationNamingContext = rootDSE.Properties["configurationNamingContext"][0].ToString();
-
-            var sarch = new DirectorySearcher(new DirectoryEntry("LDAP://cn=Partitions," + configurationNamingContext));
-            sarch.SearchScope = SearchScope.OneLevel;
-            sarch.PropertiesToLoad.Add("netbiosname");
-            sarch.Filter = string.Format("(&(objectcategory=Crossref)(dnsRoot={0})(netBIOSName=*))", dnsDomainName);
-
-            var searchResult = sarch.FindOne();
-
-            if (searchResult != null)
+            string configurationNamingContext;
+            using (var rootDSE = new DirectoryEntry("LDAP://RootDSE"))
             {
-                result = searchResult.Properties["netbiosname"][0].ToString();
+                configurationNamingContext = rootDSE.Properties["configurationNamingContext"][0].ToString();
+            }
+
+            using (var partitions = new DirectoryEntry("LDAP://cn=Partitions," + configurationNamingContext))
+            using (var sarch = new DirectorySearcher(partitions))
+            {
+                sarch.SearchScope = SearchScope.OneLevel;
+                sarch.PropertiesToLoad.Add("netbiosname");
+                sarch.Filter = string.Format("(&(objectcategory=Crossref)(dnsRoot={0})(netBIOSName=*))", dnsDomainName);
+
+                var searchResult = sarch.FindOne();
+
+                if (searchResult != null)
+                {
+                    result = searchResult.Properties["netbiosname"][0].ToString();
+                }
             }
 
             return result;
