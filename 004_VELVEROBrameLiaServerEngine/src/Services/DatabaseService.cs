@@ -58,6 +58,10 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                 SqlLocalDbApi.CreateInstance(instanceName);
                 return Task.FromResult(0);
             }
+            catch (AlreadyExistsException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 throw new Exception("Couldn't create SQL LocalDb instance!", e);
