@@ -233,6 +233,12 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                     sheetName = $"{defectName} - {probeId} - {dataSourceIdentifier}";
                 if (sheetName.Length > 31)
                     sheetName = sheetName.Substring(0, 31);
+                var baseSheetName = sheetName;
+                for (var n = 2; workbook.GetSheet(sheetName) != null; n++)
+                {
+                    var suffix = $" ({n})";
+                    sheetName = baseSheetName.Substring(0, Math.Min(baseSheetName.Length, 31 - suffix.Length)) + suffix;
+                }
                 var sheet = workbook.CreateSheet(sheetName);
 
                 // Build styles
@@ -314,8 +320,8 @@ namespace VELVERO.BrameLia.Server.Engine.Services
                 logger.Verbose("Building defect-sheet of rule {Rule} for testresult {TestResultId}.", stats.TestRuleResult.TestRule.Name, testResult.TestResultId);
 
                 // Create a sheet for each defect
-                var sheetName = stats.TestRuleResult.TestRule.Name;
-                if (sheetName.Length > 31)
+                var sheetName = Regex.Replace(stats.TestRuleResult.TestRule.Name, @"[\\/?*\[\]:]+", "").Trim('\'');
+                if (string.IsNullOrWhiteSpace(sheetName) || sheetName.Length > 31)
                     sheetName = stats.TestRuleResult.TestRule.TestRuleId.ToString();
                 var sheet = workbook.CreateSheet(sheetName);
 
