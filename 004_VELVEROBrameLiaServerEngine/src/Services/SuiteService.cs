@@ -92,6 +92,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             if (string.IsNullOrWhiteSpace(name))
                 throw new ArgumentNullException(nameof(name));
 
+            name = name.Trim();
             int result = this.domainContext.Suites.Count(s => s.Name.Equals(name));
             if (result > 0)
                 throw new AlreadyExistsException();
@@ -117,6 +118,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             if (string.IsNullOrWhiteSpace(name))
                 throw new ArgumentNullException(nameof(name));
 
+            name = name.Trim();
             int result = this.domainContext.Suites.Count(s => s.Name.Equals(name) && !s.SuiteId.Equals(suiteId));
             if (result > 0)
                 throw new AlreadyExistsException();
@@ -210,6 +212,8 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 				throw new AlreadyExistsException("Another scheduling with the same CRON expression already exists!");
 
 			string timeZoneWindowsId = timeZoneService.IanaToWindows(timeZoneIanaId);
+			if (timeZoneWindowsId == null)
+				throw new ArgumentException("Couldn't find the windows timezone corresponding to the IANA timezone " + timeZoneIanaId + "!", nameof(timeZoneIanaId));
 			
 	        System.Collections.Generic.List<string> changedProperties = new System.Collections.Generic.List<string>(); 
 	        if (scheduling.Name != name)
