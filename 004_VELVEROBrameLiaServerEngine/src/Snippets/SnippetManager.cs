@@ -234,7 +234,7 @@ namespace VELVERO.BrameLia.Server.Engine.Snippets
         /// <param name="globalId">A global ID that allows grouping of <see cref="Snippet"/> instances.</param>
         /// <returns>A <see cref="Task"/> that represents the asynchronous operation, containing the updated <see cref="Snippet"/> instance.</returns>
         /// <exception cref="NotExistsException">Gets thrown if no matching <see cref="Snippet"/> or <see cref="SnippetCategory"/> instance was found for the given parameters.</exception>
-        /// <exception cref="AlreadyExistsException">Gets thrown if there is already a <see cref="Snippet"/> instance created with the given <see cref="Snippet.Code"/>.</exception>
+        /// <exception cref="AlreadyExistsException">Gets thrown if there is already a <see cref="Snippet"/> instance created with the given <see cref="Snippet.Code"/> or <see cref="Snippet.Name"/>.</exception>
         public async Task<Snippet> UpdateSnippetAsync(int snippetId, string code, string name, string description, string body, int snippetCategoryId, string globalId = null)
         {
             // Trim the code (just to be sure)
@@ -265,6 +265,15 @@ namespace VELVERO.BrameLia.Server.Engine.Snippets
             if (otherSnippet != null)
             {
                 throw new AlreadyExistsException($"Another snippet with the code '{code}' already exists!");
+            }
+
+            // Check if the snippet's new name already exists
+            otherSnippet = await domainContext.Snippets
+                .FirstOrDefaultAsync(sn => sn.SnippetId != snippetId && sn.Name.Equals(name) && !sn.IsDeleted);
+
+            if (otherSnippet != null)
+            {
+                throw new AlreadyExistsException($"Another snippet with the name '{name}' already exists!");
             }
 
             // Update the snippet
@@ -308,6 +317,10 @@ namespace VELVERO.BrameLia.Server.Engine.Snippets
 
                 // Write changes to the database
                 await domainContext.SaveChangesAsync();
+            }
+            catch (NotExistsException)
+            {
+                throw;
             }
             catch (Exception e)
             {
