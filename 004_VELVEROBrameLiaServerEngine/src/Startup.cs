@@ -265,7 +265,7 @@ namespace VELVERO.BrameLia.Server.Engine
             builderOptions.UseSqlite(configuration["Database:Connection"]);
 
             // load all methods from storage and register the corresponding implementation types
-            var context = new DomainContext(builderOptions.Options, environmentInfo);
+            using var context = new DomainContext(builderOptions.Options, environmentInfo);
             foreach (var method in context.Methods)
             {
                 var methodImplementationType = Type.GetType(method.Implementation);
@@ -316,8 +316,8 @@ namespace VELVERO.BrameLia.Server.Engine
             {
                 // set current url to configuration value
                 var configuration = serviceProvider.GetService<IConfigurationRoot>();
-                var urls = configuration["server:urls"].Split(';');
-                if (urls.Length >= 1)
+                var urls = configuration?["server:urls"]?.Split(';');
+                if (urls != null && urls.Length >= 1)
                 {
                     instance.FrontendUrl = urls[0];
                     // append trailing slash if necessary
