@@ -39,6 +39,10 @@ namespace VELVERO.BrameLia.Server.Engine
             var setting = await GetUserSettingAsync(userId, key);
             if (setting == null)
             {
+                if (value == null)
+                {
+                    return null;
+                }
                 setting = new UserSetting
                 {
                     UserId = userId,
