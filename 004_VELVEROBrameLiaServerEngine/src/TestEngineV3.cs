@@ -114,6 +114,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         exception = new Exception(message, parameterExeption);
                     }
 
+                    if (exception == null)
                     try
                     {
                         canConnect = await queryEngine.TestConnectivityAsync(datasource,options);
@@ -1260,6 +1261,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     else
                     {
                         this.logger.Error(aex, "An error occured while executing tests within run {RunId}!", run.RunId);
+                        throw;
                     }
                 }
             }
@@ -1516,7 +1518,7 @@ namespace VELVERO.BrameLia.Server.Engine
                                     string format = string.Empty;
                                     if (datatype.Contains("("))
                                     {
-                                        var dummy = datatype.Substring(datatype.IndexOf("(") + 1).Replace(")", "");
+                                        format = datatype.Substring(datatype.IndexOf("(") + 1).Replace(")", "");
                                         datatype = datatype.Substring(0, datatype.IndexOf("(")).ToUpper();
                                     }
                                     else
@@ -1529,10 +1531,10 @@ namespace VELVERO.BrameLia.Server.Engine
                                             value = pValue.ToString();
                                             break;
                                         case "DATE":
-                                            value = codeProvider.FormatDate((DateTime)pValue);
+                                            value = codeProvider.FormatDate(DateTime.Parse(pValue.ToString(), CultureInfo.GetCultureInfo(String.IsNullOrEmpty(format) ? "en-US" : format)));
                                             break;
                                         case "DATETIME":
-                                            value = codeProvider.FormatDateTime((DateTime)pValue);
+                                            value = codeProvider.FormatDateTime(DateTime.Parse(pValue.ToString(), CultureInfo.GetCultureInfo(String.IsNullOrEmpty(format) ? "en-US" : format)));
                                             break;
                                         case "STRING":
                                             value = codeProvider.FormatString(pValue.ToString());
@@ -1543,6 +1545,10 @@ namespace VELVERO.BrameLia.Server.Engine
                                         default:
                                             throw new NotImplementedException($"The datatype '{datatype}' is not implemented yet!");
                                     }
+                                }
+                                else
+                                {
+                                    value = codeProvider.FormatString(pValue.ToString());
                                 }
                             }
                             else
@@ -1571,7 +1577,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         value = matchParam[1];
                         if (value.ToLower().Contains(" as "))
                         {
-                            var oparts = value.Split(new[] { " as " }, StringSplitOptions.None);
+                            var oparts = Regex.Split(value, " as ", RegexOptions.IgnoreCase);
                             value = oparts[0].Trim();
                             var datatype = oparts[1];
                             string format = string.Empty;
@@ -1608,7 +1614,7 @@ namespace VELVERO.BrameLia.Server.Engine
                                     {
                                         value = value.Substring(0, value.Length - 1);
                                     }
-                                    culture = CultureInfo.GetCultureInfo(format ?? "en-US");
+                                    culture = CultureInfo.GetCultureInfo(String.IsNullOrEmpty(format) ? "en-US" : format);
                                     var date = DateTime.Parse(value, culture);
                                     value = codeProvider.FormatDate(date);
                                     break;
@@ -1621,7 +1627,7 @@ namespace VELVERO.BrameLia.Server.Engine
                                     {
                                         value = value.Substring(0, value.Length - 1);
                                     }
-                                    culture = CultureInfo.GetCultureInfo(format ?? "en-US");
+                                    culture = CultureInfo.GetCultureInfo(String.IsNullOrEmpty(format) ? "en-US" : format);
                                     var dateTime = DateTime.Parse(value, culture);
                                     value = codeProvider.FormatDateTime(dateTime);
                                     break;
