@@ -83,6 +83,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         exception = new Exception(message, ex);
                     }
 
+                    if (exception == null)
                     try
                     {
                         canConnect = await queryEngine.TestConnectivityAsync(datasource, options);
