@@ -265,7 +265,7 @@ namespace VELVERO.BrameLia.Server.Engine.Workspaces
             preparedQuery = preparedQuery.Replace("\r", " ");
             preparedQuery = preparedQuery.Replace("\n", " ");
 
-            System.Text.RegularExpressions.Regex fromClauseRegex = new Regex(@"(?<FromClause>FROM\s*\[.*\]|FROM\s*(?:\d*|\w*))(?:\s|$)", RegexOptions.IgnoreCase);
+            System.Text.RegularExpressions.Regex fromClauseRegex = new Regex(@"(?<FromClause>\bFROM\s*\[.*\]|\bFROM\s*(?:\d*|\w*))(?:\s|$)", RegexOptions.IgnoreCase);
             string fromClause = "FROM " + quoteIdentifier(workspaceTable.Name);
             preparedQuery = fromClauseRegex.Replace(preparedQuery, m => fromClause);
 
@@ -435,10 +435,12 @@ namespace VELVERO.BrameLia.Server.Engine.Workspaces
                 DbDataReader readerTable = await selectTableCommand.ExecuteReaderAsync();
                 if (!await readerTable.ReadAsync())
                 {
+                    readerTable.Close();
                     throw new Exception("The workspace-table '" + tablename + "' couldn't be found in the metadata!");
                 }
 
                 DateTime createdAt = readerTable.GetDateTime(1);
+                readerTable.Close();
 
                 const string selectColumnsSql = "SELECT name, position, clr_type, db_type FROM MetaColumns WHERE tbl_name=@tbl_name ORDER BY position";
                 SQLiteCommand selectColumnsCommand = this.connection.CreateCommand();
@@ -462,6 +464,7 @@ namespace VELVERO.BrameLia.Server.Engine.Workspaces
                     };
                     columns.Add(column);
                 }
+                readerColumns.Close();
 
                 DbCommand countCommand = this.connection.CreateCommand();
                 countCommand.CommandText = "SELECT COUNT(*) FROM " + quoteIdentifier(tablename);
@@ -513,7 +516,7 @@ namespace VELVERO.BrameLia.Server.Engine.Workspaces
                                             .Select(tkn =>
                                             {
                                                 var attributes = tkn.Split(' ').Select(s => s.Trim()).Where(s => !String.IsNullOrWhiteSpace(s)).ToList();
-                                                return (attributes[0], attributes[1]);
+                                                return (attributes[0], attributes.Count > 1 ? attributes[1] : String.Empty);
                                             })
                                             .ToList());
             }
