@@ -45,7 +45,12 @@ namespace VELVERO.BrameLia.Pipes.Activities
 
     public async Task<Filesystem.File> GetFileFromFilesystemAsync(string filename, IPipeRunContext context)
     {
-      var fsname = filename.Substring(0, filename.IndexOf(":"));
+      var separator = filename.IndexOf(":");
+      if(separator < 0)
+      {
+        throw new NotExistsException("The file '" + filename + "' doesn't name a filesystem. Therefore finding the file is not possible!");
+      }
+      var fsname = filename.Substring(0, separator);
       Filesystem.IFilesystem filesystem;
       if(!context.Filesystems.TryGetValue(fsname, out filesystem))
       {
