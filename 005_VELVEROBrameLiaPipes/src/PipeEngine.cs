@@ -227,7 +227,7 @@ namespace VELVERO.BrameLia.Pipes
 
         internal Task<Activity> FindFirstActivityAsync(PipeRun pipeRun)
         {
-            return Task.FromResult(pipeRun.Pipe.Stages[0].Jobs[0].Activities[0]);
+            return Task.FromResult(pipeRun.Pipe.Stages.SelectMany(s => s.Jobs).SelectMany(j => j.Activities).FirstOrDefault());
         }
     }
 }
