@@ -79,26 +79,10 @@ namespace VELVERO.BrameLia.Pipes
 
         internal Task<Activity> FindNextActivityWithinScopeAsync()
         {
-            var index = CurrentActivity.Job.Activities.IndexOf(CurrentActivity);
-            var index2 = CurrentActivity.Job.Stage.Jobs.IndexOf(CurrentActivity.Job);
+            var activities = PipeRun.Pipe.Stages.SelectMany(s => s.Jobs).SelectMany(j => j.Activities).ToList();
+            var index = activities.IndexOf(CurrentActivity);
 
-            if (index == CurrentActivity.Job.Activities.Count - 1 && index2 == CurrentActivity.Job.Stage.Jobs.Count - 1)
-            {
-                var index3 = PipeRun.Pipe.Stages.IndexOf(CurrentActivity.Stage);
-                return Task.FromResult(index3 < PipeRun.Pipe.Stages.Count - 1 ? PipeRun.Pipe.Stages[index3 + 1].Jobs[0].Activities[0] : null);
-            }
-
-            if (index == CurrentActivity.Job.Activities.Count - 1 && index2 < CurrentActivity.Job.Stage.Jobs.Count - 1)
-            {
-                index2++;
-                index = 0;
-            }
-            else if (index < CurrentActivity.Job.Activities.Count - 1)
-            {
-                index++;
-            }
-
-            return Task.FromResult(CurrentActivity.Job.Stage.Jobs[index2].Activities[index]);
+            return Task.FromResult(index < activities.Count - 1 ? activities[index + 1] : null);
         }
 
         internal Task<PipeProcessState> EvaluateAndSetStateAsync()
