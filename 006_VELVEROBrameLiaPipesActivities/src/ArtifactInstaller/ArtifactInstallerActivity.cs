@@ -32,6 +32,11 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
 
             var yamlInputs = yamlActivity.Children.Where(kv => ((YamlScalarNode) kv.Key).Value.Equals("inputs", StringComparison.InvariantCultureIgnoreCase)).Select(kv => (YamlMappingNode) kv.Value).FirstOrDefault();
 
+            if (yamlInputs == null)
+            {
+                throw new Exception("No inputs defined!");
+            }
+
             var artifactTypeKv = yamlInputs.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("artifactType", StringComparison.InvariantCultureIgnoreCase));
 
             if (artifactTypeKv.Key == null)
@@ -678,7 +683,10 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
             }
             else
             {
-                Enum.TryParse(conflictResolutionKv.Value.ToString(), out ConflictResolution conflictResolution);
+                if (!Enum.TryParse(conflictResolutionKv.Value.ToString(), true, out ConflictResolution conflictResolution))
+                {
+                    throw new Exception($"The conflictResolution '{conflictResolutionKv.Value}' is unknown!");
+                }
                 result.Inputs.Add("ConflictResolution", conflictResolution);
             }
 
