@@ -158,6 +158,12 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         _Logger.Information("Updating already existing Datasource {DataSourceId}", datasource.DatasourceId);
                         await _DatasourceService.UpdateDatasourceAsync(datasource.DatasourceId, name, description, type, dialectId, connectionString, properties, globalId);
                     }
+                    else
+                    {
+                        var error = $"A Datasource with the name '{name}' already exists and the conflict resolution '{conflictResolution}' couldn't be applied!";
+                        _Logger.Error(error);
+                        throw new Exception(error);
+                    }
                 }
                 else
                 {
@@ -201,7 +207,10 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                 throw new ArgumentException("Cannot be null or empty string.", "inputs.type");
             }
 
-            Enum.TryParse(ty, out type);
+            if (!Enum.TryParse(ty, out type))
+            {
+                throw new ArgumentException("Not a valid datasource type.", "inputs.type");
+            }
 
             properties = (Dictionary<string, Tuple<object, bool>>)inputs["Properties"];
 
