@@ -201,6 +201,10 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         await this._SnippetManager.UpdateSnippetAsync(existingSnippet.SnippetId, this.code, this.name, this.description, this.body, this.snippetCategoryId);
                         return;
                     }
+
+                    var unresolvedMessage = $"A snippet with the code '{this.code}' or name '{this.name}' already exists and the conflict resolution '{this.conflictResolution}' could not be applied!";
+                    this._Logger.Error(unresolvedMessage);
+                    throw new Exception(unresolvedMessage);
                 }
                 else
                 {
