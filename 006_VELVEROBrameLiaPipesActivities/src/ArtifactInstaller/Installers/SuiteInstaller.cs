@@ -169,6 +169,12 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         this._Logger.Information("Updating already existing Suite {SuiteId}", existingSuite.SuiteId);
                         await this._SuiteService.UpdateSuiteAsync(existingSuite.SuiteId, this.name, this.description, this.controlScript, this.globalId);
                     }
+                    else
+                    {
+                        var message = $"A suite with the name '{this.name}' already exists and the conflict resolution '{this.conflictResolution}' couldn't be applied!";
+                        this._Logger.Error(message);
+                        throw new Exception(message);
+                    }
                 }
                 else
                 {
