@@ -236,6 +236,13 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                             isTemplate: this.isTemplate
                         );
                     }
+                    else
+                    {
+                        string errorMessage = "A " + artifactLabel + " with the name '" + this.name + "' already exists and the conflict resolution '" + this.conflictResolution + "' couldn't be applied!";
+
+                        _Logger.Error(errorMessage);
+                        throw new Exception(errorMessage);
+                    }
                 }
                 else
                 {
@@ -304,7 +311,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
             // Delete probes that are not part of the definition
             var probesToDelete = existingProbes
                 .Where(p => 
-                    !probeDefinitions.Select(pd => pd["GlobalId"].ToString()).ToList().Contains(p.GlobalId) && String.IsNullOrWhiteSpace(p.GlobalId)
+                    !probeDefinitions.Select(pd => pd["GlobalId"].ToString()).ToList().Contains(p.GlobalId) && !String.IsNullOrWhiteSpace(p.GlobalId)
                 ).ToList();
             if (probesToDelete.Count > 0)
             {
@@ -503,7 +510,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
             // Delete rules that are not part of the definition
             var rulesToDelete = existingRules
                 .Where(p =>
-                    !ruleDefinitions.Select(rd => rd["Name"].ToString()).ToList().Contains(p.Name) && String.IsNullOrWhiteSpace(p.Name)
+                    !ruleDefinitions.Select(rd => rd["Name"].ToString()).ToList().Contains(p.Name) && !String.IsNullOrWhiteSpace(p.Name)
                 ).ToList();
             if (rulesToDelete.Count > 0)
             {
