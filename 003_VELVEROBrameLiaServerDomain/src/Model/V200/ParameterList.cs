@@ -24,7 +24,7 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
         [JsonProperty("Description", Required = Required.AllowNull)]
         public string Description { get; set; }
 
-        [JsonProperty("CreatedAt", Required = Required.AllowNull)]
+        [JsonProperty("CreatedAt", Required = Required.AllowNull, NullValueHandling = NullValueHandling.Ignore)]
         [DataType(DataType.DateTime)]
         public DateTime CreatedAt { get; set; }
 

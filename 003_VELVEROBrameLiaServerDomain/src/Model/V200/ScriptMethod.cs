@@ -28,7 +28,7 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
         public string Body { get; set; }
 
         [DataType(DataType.DateTime)]
-        [JsonProperty(Required = Required.AllowNull)]
+        [JsonProperty(Required = Required.AllowNull, NullValueHandling = NullValueHandling.Ignore)]
         public DateTime CreatedAt { get; set; }
 
         public static ScriptMethod FromDomainObject(VELVERO.BrameLia.Server.Domain.ScriptMethod domainObject)

@@ -31,7 +31,7 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
         public int SnippetCategoryId { get; set; }
 
         [DataType(DataType.DateTime)]
-        [JsonProperty(Required = Required.AllowNull)]
+        [JsonProperty(Required = Required.AllowNull, NullValueHandling = NullValueHandling.Ignore)]
         public DateTime CreatedAt { get; set; }
 
         public static Snippet FromDomainObject(VELVERO.BrameLia.Server.Domain.Snippet domainObject)

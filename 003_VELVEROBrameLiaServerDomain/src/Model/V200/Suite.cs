@@ -28,7 +28,7 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
         public string ControlScript { get; set; }
 
         [DataType(DataType.DateTime)]
-        [JsonProperty(Required = Required.AllowNull)]
+        [JsonProperty(Required = Required.AllowNull, NullValueHandling = NullValueHandling.Ignore)]
         public DateTime CreatedAt { get; set; }
 
         [JsonProperty(Required = Required.Always)]

@@ -36,7 +36,7 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
         public string Status { get; set; }
         
         [DataType(DataType.DateTime)]
-        [JsonProperty(Required = Required.AllowNull)]
+        [JsonProperty(Required = Required.AllowNull, NullValueHandling = NullValueHandling.Ignore)]
         public DateTime CreatedAt { get; set; }
 
         [JsonProperty(Required = Required.Always)]
