@@ -56,6 +56,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValueNullable(command, "PreExecuteScript", newItem.PreExecuteScript);
 
                 await command.ExecuteNonQueryAsync();
+
+                command.Dispose();
             }
 
             foreach (var missingItem in missingItems)
@@ -68,6 +70,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValue(command, "TestRuleId", missingItem.TestRuleId);
 
                 await command.ExecuteNonQueryAsync();
+
+                command.Dispose();
             }
 
             foreach (var existingItem in existingItems)
@@ -107,6 +111,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValueNullable(command, "PreExecuteScript", existingItem.Item1.PreExecuteScript);
 
                 await command.ExecuteNonQueryAsync();
+
+                command.Dispose();
             }
 
             logger.Information("Test-rules imported.");
@@ -140,6 +146,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
 
                 await command.ExecuteNonQueryAsync();
 
+                command.Dispose();
+
                 foreach (var testId in newItem.Tests)
                 {
                     command = dbTx.Connection.CreateCommand();
@@ -149,6 +157,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                     command.Parameters.AddWithValue(command, "TestId", testId);
 
                     await command.ExecuteNonQueryAsync();
+
+                    command.Dispose();
                 }
             }
 
@@ -163,6 +173,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
 
                 await command.ExecuteNonQueryAsync();
 
+                command.Dispose();
+
                 command = dbTx.Connection.CreateCommand();
                 command.Transaction = dbTx;
                 command.CommandText = "DELETE dbo.SuiteTests WHERE SuiteId = @SuiteId";
@@ -170,12 +182,16 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
 
                 await command.ExecuteNonQueryAsync();
 
+                command.Dispose();
+
                 command = dbTx.Connection.CreateCommand();
                 command.Transaction = dbTx;
                 command.CommandText = "DELETE dbo.Suites WHERE SuiteId = @SuiteId";
                 command.Parameters.AddWithValue(command, "SuiteId", missingItem.SuiteId);
 
                 await command.ExecuteNonQueryAsync();
+
+                command.Dispose();
             }
 
             foreach (var existingItem in existingItems)
@@ -200,6 +216,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
 
                 await command.ExecuteNonQueryAsync();
 
+                command.Dispose();
+
 
                 command = dbTx.Connection.CreateCommand();
                 command.Transaction = dbTx;
@@ -207,6 +225,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValue(command, "SuiteId", existingItem.Item2.SuiteId);
 
                 await command.ExecuteNonQueryAsync();
+
+                command.Dispose();
 
                 foreach (var testId in existingItem.Item1.Tests)
                 {
@@ -217,6 +237,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                     command.Parameters.AddWithValue(command, "TestId", testId);
 
                     await command.ExecuteNonQueryAsync();
+
+                    command.Dispose();
                 }
             }
 
@@ -251,6 +273,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValue(command, "SnippetCategoryId", newItem.SnippetCategoryId);
 
                 await command.ExecuteNonQueryAsync();
+
+                command.Dispose();
             }
 
             foreach (var missingItem in missingItems.Where(mi => !mi.IsDeleted))
@@ -265,6 +289,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValue(command, "SnippetId", missingItem.SnippetId);
 
                 await command.ExecuteNonQueryAsync();
+
+                command.Dispose();
             }
 
             foreach (var existingItem in existingItems)
@@ -291,6 +317,8 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 command.Parameters.AddWithValue(command, "SnippetCategoryId", existingItem.Item1.SnippetCategoryId);
 
                 await command.ExecuteNonQueryAsync();
+
+                command.Dispose();
             }
 
             logger.Information("Snippets imported.");
