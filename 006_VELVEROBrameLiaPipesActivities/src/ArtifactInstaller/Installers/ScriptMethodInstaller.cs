@@ -160,6 +160,12 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         await this._ScriptingManager.UpdateScriptMethodAsync(existingMethod.ScriptMethodId, this.description, this.imports, this.body);
                         return;
                     }
+                    else
+                    {
+                        var message = $"A ScriptMethod with the name '{this.name}' already exists and the conflict resolution '{this.conflictResolution}' couldn't be applied!";
+                        this._Logger.Error(message);
+                        throw new Exception(message);
+                    }
                 }
                 else
                 {
