@@ -167,6 +167,12 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         await _InstanceService.SetInstanceParameterAsync(instanceObj.InstanceId, name, value, type, isEncrypted);
                         return;
                     }
+                    else
+                    {
+                        var error = $"An InstanceParameter with the name '{name}' already exists and the conflict resolution '{conflictResolution}' couldn't be applied!";
+                        _Logger.Error(error);
+                        throw new Exception(error);
+                    }
                 }
                 else
                 {
