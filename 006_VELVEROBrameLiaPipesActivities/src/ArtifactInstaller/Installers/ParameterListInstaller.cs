@@ -208,6 +208,12 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                         this._Logger.Information("Updating already existing parameter list {ParameterListId}", existingParameterList.ParameterListId);
                         parameterList = await _ParameterListManager.UpdateParameterListAsync(existingParameterList.ParameterListId, code, name, description);
                     }
+                    else
+                    {
+                        string reason = "A parameter list with the code '" + code + "' or name '" + name + "' already exists and the conflict resolution '" + conflictResolution + "' couldn't be applied!";
+                        this._Logger.Error(reason);
+                        throw new Exception(reason);
+                    }
                 }
                 else
                 {
