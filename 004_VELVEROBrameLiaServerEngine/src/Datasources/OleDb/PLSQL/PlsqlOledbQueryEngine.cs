@@ -854,7 +854,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                     }
                 }
 
-                var valueAsGenericType = (IList<TResult>)valueObject;
+                var valueAsGenericType = valueObject?.Select(v => v == null ? default(TResult) : (TResult)v).ToList();
                 return new QueryResult<IList<TResult>>()
                 { Result = valueAsGenericType, QueryDuration = TimeSpan.FromMilliseconds(duration) };
             }
