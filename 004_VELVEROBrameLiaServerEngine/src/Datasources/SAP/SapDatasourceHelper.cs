@@ -28,7 +28,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP
                         {
                             if (keyValueString.Trim().Length > 0 && keyValueString.Contains("="))
                             {
-                                var keyValue = keyValueString.Trim().Split('=');
+                                var keyValue = keyValueString.Trim().Split(new[] { '=' }, 2);
 
                                 string key =keyValue[0];
                                 string value = keyValue[1];
