@@ -12,7 +12,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP
 
         public string FormatDateTime(DateTime value)
         {
-            return value.ToString("yyyyMMddHH:mm:ss.ffffff", CultureInfo.InvariantCulture);
+            return value.ToString("yyyyMMdd HH:mm:ss.ffffff", CultureInfo.InvariantCulture);
         }
 
         public string FormatDate(DateTime value)
