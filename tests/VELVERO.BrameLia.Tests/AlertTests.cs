@@ -271,6 +271,7 @@ namespace VELVERO.BrameLia.Tests
             await Given.ExecutionAsync(host, passing.TestId);
             await Given.ExecutionAsync(host, failing.TestId);
             var failed = http.Next();
+            http.StatusCode = HttpStatusCode.NoContent;
 
             read.Triggers.Single().Graph = Finished("TESTSTANDALONE", "SUCCESSFUL").ToString();
             await alertsEngine.UpdateAlertAsync(read, CancellationToken.None);

@@ -115,6 +115,27 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task ATeradataDatasourceHidesItsPasswordAlsoWhenASpaceStandsBeforeTheEqualsSign()
+        {
+            using var host = StartHost.Licensed(Feature.HABOOH_DATASOURCES);
+            var datasource = await host.Resolve<IDatasourceService>().CreateDatasourceAsync("remote", "", DatasourceType.Teradata, (int)DialectType.Teradata,
+                "Data Source=127.0.0.1;User Id=tester;Password =secret;");
+
+            Assert.DoesNotContain("secret", (await host.Resolve<IDatasourceService>().GetDatasourceByIdAsync(datasource.DatasourceId)).ConnectionString);
+        }
+
+        [Fact]
+        public async Task AnOdbcDatasourceShowsAConnectionStringValueThatContainsAnEqualsSignWhole()
+        {
+            using var host = StartHost.Licensed();
+            var datasource = await host.Resolve<IDatasourceService>().CreateDatasourceAsync("shop", "", DatasourceType.Odbc, (int)DialectType.Csv,
+                "Driver=SQLite3;Database=file:shop.db?mode=ro;PWD=secret;");
+
+            Assert.Equal("Driver=SQLite3; Database=file:shop.db?mode=ro; PWD=*******;",
+                (await host.Resolve<IDatasourceService>().GetDatasourceByIdAsync(datasource.DatasourceId)).ConnectionString);
+        }
+
+        [Fact]
         public async Task FromTheStartTheLicenceRefusesTheGatedDatasourceTypes()
         {
             using var host = new StartHost();

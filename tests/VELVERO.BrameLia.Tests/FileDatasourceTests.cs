@@ -49,6 +49,38 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task ACountFunctionProbeCountsOnlyTheRowsOfItsFilter()
+        {
+            using var host = StartHost.Licensed();
+            var datasource = await Given.CsvDatasourceAsync(host, "orders", "id,amount,region\n" + string.Join("\n", Rows.Select(r => string.Join(",", r))) + "\n", "id:INT32,amount:DECIMAL,region:STRING");
+            var testService = host.Resolve<ITestService>();
+            var test = await testService.CreateTestAsync("count", "", null, Given.MethodId(host, "ExactEqual"), "");
+            var probe = await testService.CreateDynamicProbeAsync(test.TestId, "north", "", datasource.DatasourceId, "SELECT * FROM [FILE]", ProbeExtraction.Function, "COUNT", null, null, "region = 'north'");
+
+            var command = new TakeProbeTransientCommand { ProbeId = probe.Item1.ProbeId };
+            await host.Resolve<ICommandDispatcher>().DispatchCommandAndWaitAsync(command);
+
+            Assert.Null(command.Exception);
+            Assert.Equal(2, Convert.ToInt32(command.Result.TransientProbeValue));
+        }
+
+        [Fact]
+        public async Task AWorkbookRowAfterABlankRowInsideTheAreaIsImported()
+        {
+            using var host = StartHost.Licensed();
+            var datasource = await workbookDatasourceAsync(host, blankRowBeforeLast: true);
+            var testService = host.Resolve<ITestService>();
+            var test = await testService.CreateTestAsync("sum", "", null, Given.MethodId(host, "ExactEqual"), "");
+            var probe = await testService.CreateDynamicProbeAsync(test.TestId, "sum", "", datasource.DatasourceId, "SELECT SUM(amount) FROM [Sheet]", ProbeExtraction.FirstCell, null, null, null, null);
+
+            var command = new TakeProbeTransientCommand { ProbeId = probe.Item1.ProbeId };
+            await host.Resolve<ICommandDispatcher>().DispatchCommandAndWaitAsync(command);
+
+            Assert.Null(command.Exception);
+            Assert.Equal(60.5m, Convert.ToDecimal(command.Result.TransientProbeValue));
+        }
+
+        [Fact]
         public async Task APermanentWorkspaceKeepsItsRowsInAFileOfTheWorkspaceDirectory()
         {
             using var host = new StartHost(null, "--Workspace:Directory=" + Path.GetTempPath().TrimEnd('/') + "/bramelia-workspace-" + Guid.NewGuid().ToString("n"));
@@ -65,7 +97,7 @@ namespace VELVERO.BrameLia.Tests
             Directory.Delete(directory, true);
         }
 
-        private static Task<Datasource> workbookDatasourceAsync(StartHost host)
+        private static Task<Datasource> workbookDatasourceAsync(StartHost host, bool blankRowBeforeLast = false)
         {
             var workbook = new XSSFWorkbook();
             var sheet = workbook.CreateSheet("orders");
@@ -73,7 +105,7 @@ namespace VELVERO.BrameLia.Tests
             new[] { "id", "amount", "region" }.Select((name, i) => header.CreateCell(i)).ToList().ForEach(c => c.SetCellValue(new[] { "id", "amount", "region" }[c.ColumnIndex]));
             for (var i = 0; i < Rows.Length; i++)
             {
-                var row = sheet.CreateRow(i + 1);
+                var row = sheet.CreateRow(i + 1 + (blankRowBeforeLast && i == Rows.Length - 1 ? 1 : 0));
                 row.CreateCell(0).SetCellValue(Convert.ToDouble(Rows[i][0]));
                 row.CreateCell(1).SetCellValue(Convert.ToDouble(Rows[i][1]));
                 row.CreateCell(2).SetCellValue((string)Rows[i][2]);
@@ -87,7 +119,7 @@ namespace VELVERO.BrameLia.Tests
             {
                 ["EXCEL.FILENAME"] = Tuple.Create<object, bool>(path, false),
                 ["EXCEL.WORKSHEET"] = Tuple.Create<object, bool>("orders", false),
-                ["EXCEL.AREA"] = Tuple.Create<object, bool>("A1:C4", false),
+                ["EXCEL.AREA"] = Tuple.Create<object, bool>(blankRowBeforeLast ? "A1:C5" : "A1:C4", false),
                 ["EXCEL.HASHEADER"] = Tuple.Create<object, bool>(true, false),
                 ["EXCEL.COLUMNDEFINITIONS"] = Tuple.Create<object, bool>(Given.ColumnDefinitions("id:INT32,amount:DECIMAL,region:STRING"), false)
             });

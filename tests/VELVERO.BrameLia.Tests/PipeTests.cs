@@ -8,6 +8,7 @@ using MassTransit;
 using Microsoft.Extensions.DependencyInjection;
 using VELVERO.BrameLia.Pipes;
 using VELVERO.BrameLia.Pipes.Messages;
+using VELVERO.BrameLia.Server.Engine.Licensing;
 using VELVERO.BrameLia.Server.Engine.Logging;
 using VELVERO.BrameLia.Server.Engine.Services;
 using Xunit;
@@ -131,6 +132,83 @@ stages:
             Assert.Contains("AllWarningsAccepted parameter is not present", refused.Message);
             Assert.Contains("not accepted", unaccepted.Message);
             Assert.Equal("// new", (await suiteService.GetSuiteByNameAsync("nightly")).ControlScript);
+        }
+
+        [Fact]
+        public async Task JobsWithoutActivitiesAreSkippedAndTheNextStageRuns()
+        {
+            await using var host = await RunningHost.StartAsync();
+            var tag = Guid.NewGuid().ToString("n");
+            var pipeEngine = host.Start.Resolve<IPipeEngine>();
+            var pipe = await pipeEngine.BuildPipeFromYamlAsync(Encoding.UTF8.GetBytes($@"
+stages:
+  - stage: first
+    jobs:
+      - job: empty
+      - job: one
+        activities:
+          - activity: SayHello
+            inputs:
+              firstname: Ada{tag}
+      - job: none
+  - stage: second
+    jobs:
+      - job: two
+        activities:
+          - activity: SayHello
+            inputs:
+              firstname: Linus{tag}
+"));
+
+            var run = await pipeEngine.RunPipeAsync(pipe);
+
+            Assert.Equal(PipeProcessState.Finalized, run.State);
+            Assert.Equal(new[] { "Ada", "Linus" }, await GreetingsAsync(host.Start, tag));
+        }
+
+        [Fact]
+        public async Task ReinstallingATestDeletesTheProbesNoLongerDefined()
+        {
+            // the test's method TestRules is offered with the licence feature TestCaseRuleAssignment only
+            await using var host = await RunningHost.StartAsync(StartHost.Licensed(Feature.TestCaseRuleAssignment));
+            var pipeEngine = host.Start.Resolve<IPipeEngine>();
+            string TestPipe(string probes) => @"
+stages:
+  - stage: install
+    jobs:
+      - job: tests
+        activities:
+          - activity: ArtifactInstaller
+            inputs:
+              artifactType: Test
+              globalId: test.amounts
+              name: Amounts
+              method: TestRules
+              status: Active
+              controlScript: // test
+              conflictResolution: Overwrite
+              tags: []
+              suites: []
+              probes:" + probes;
+            const string Expected = @"
+                - probe: probe.expected
+                  name: expected
+                  type: static
+                  staticType: decimal
+                  staticValue: 60.5";
+            const string Limit = @"
+                - probe: probe.limit
+                  name: limit
+                  type: static
+                  staticType: decimal
+                  staticValue: 100";
+
+            await pipeEngine.RunPipeAsync(await pipeEngine.BuildPipeFromYamlAsync(Encoding.UTF8.GetBytes(TestPipe(Expected + Limit))), Accept(true));
+            await pipeEngine.RunPipeAsync(await pipeEngine.BuildPipeFromYamlAsync(Encoding.UTF8.GetBytes(TestPipe(Expected))), Accept(true));
+
+            var testService = host.Start.Resolve<ITestService>();
+            var test = await testService.GetTestByNameAsync("Amounts");
+            Assert.Equal(new[] { "probe.expected" }, (await testService.GetProbesOfTestAsync(test.TestId)).Select(p => p.GlobalId).ToArray());
         }
 
         private static List<ParameterValue> Accept(bool accepted) => new List<ParameterValue> { new ParameterValue { Name = "AllWarningsAccepted", Value = accepted } };

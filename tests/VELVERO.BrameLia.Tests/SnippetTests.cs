@@ -44,5 +44,16 @@ namespace VELVERO.BrameLia.Tests
             Assert.Equal("first", (await snippetManager.CreateSnippetAsync("first", "First", "", "1 again", 1)).Code);
             await Assert.ThrowsAsync<NotExistsException>(() => snippetManager.GetSnippetByCodeAsync("nothing"));
         }
+
+        [Fact]
+        public async Task ASnippetCannotBeRenamedToTheNameOfAnotherSnippet()
+        {
+            using var host = new StartHost();
+            var snippetManager = host.Resolve<ISnippetManager>();
+            await snippetManager.CreateSnippetAsync("first", "First", "", "1", 1);
+            var second = await snippetManager.CreateSnippetAsync("second", "Second", "", "2", 1);
+
+            await Assert.ThrowsAsync<AlreadyExistsException>(() => snippetManager.UpdateSnippetAsync(second.SnippetId, "second", "First", "", "2", 1));
+        }
     }
 }

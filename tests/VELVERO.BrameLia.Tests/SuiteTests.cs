@@ -38,6 +38,18 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task ASuiteNameWithSurroundingSpacesIsTakenIfTheTrimmedNameIs()
+        {
+            using var host = new StartHost();
+            var suiteService = host.Resolve<ISuiteService>();
+            await suiteService.CreateSuiteAsync("nightly", "", "");
+            var weekly = await suiteService.CreateSuiteAsync("weekly", "", "");
+
+            await Assert.ThrowsAsync<AlreadyExistsException>(() => suiteService.CreateSuiteAsync("nightly ", "", ""));
+            await Assert.ThrowsAsync<AlreadyExistsException>(() => suiteService.UpdateSuiteAsync(weekly.SuiteId, " nightly", "", ""));
+        }
+
+        [Fact]
         public async Task ASuiteRunsItsControlScriptOverItsTests()
         {
             using var host = StartHost.Licensed();

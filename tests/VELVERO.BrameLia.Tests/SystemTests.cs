@@ -52,6 +52,17 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task RemovingAUserSettingThatWasNeverSetStoresNothing()
+        {
+            using var host = new StartHost();
+            var systemEngine = host.Resolve<ISystemEngine>();
+
+            await systemEngine.SetUserSettingAsync("user-1", "theme", null);
+
+            Assert.Empty(await systemEngine.GetUserSettingsAsync("user-1"));
+        }
+
+        [Fact]
         public async Task ACultureResolvesToOneOfTheLanguagesEvenTheInvariantOne()
         {
             using var host = new StartHost();

@@ -121,6 +121,31 @@ namespace VELVERO.BrameLia.Tests
             Assert.Equal(TestResultStatusEnum.Failed, (TestResultStatusEnum)result.StatusId);
         }
 
+        [Fact]
+        public async Task ARuleThatDoesNotCompileBesidePassingRulesGivesAnErrorResult()
+        {
+            using var host = Host();
+            var test = await RulesTestAsync(host, 0, FaultToleranceType.AbsoluteRows, null, true, "= Data(\"amount\").NoSuchMember", "= Data(\"amount\").Decimal > 0");
+
+            var result = await Given.ExecutionAsync(host, test.TestId);
+
+            Assert.Equal(TestResultStatusEnum.Error, (TestResultStatusEnum)result.StatusId);
+            Assert.Equal(101, result.MessageId);
+            Assert.Equal(2, result.RuleResults.Count);
+        }
+
+        [Fact]
+        public async Task AStringParameterFillsAQueryPlaceholderWithAnUntypedDefault()
+        {
+            using var host = Host();
+            var test = await RulesTestAsync(host, 0, FaultToleranceType.AbsoluteRows, "SetParameter(\"id\", \"2\");", true,
+                "= Convert.ToInt64(QueryValue(\"orders\", \"SELECT amount FROM [FILE] WHERE id = {{id:1}}\")) == 20");
+
+            var result = await Given.ExecutionAsync(host, test.TestId);
+
+            Assert.Equal(TestResultStatusEnum.Success, (TestResultStatusEnum)result.StatusId);
+        }
+
         [Theory]
         [InlineData(new[] { SmallAmounts, "throw new System.InvalidOperationException(\"boom\");" }, true, "boom")]
         [InlineData(new[] { "= 42" }, true, "must return a boolean")]
