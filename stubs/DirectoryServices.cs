@@ -22,7 +22,7 @@ namespace System.DirectoryServices
     }
 
     /// <summary>
-    /// An entry of the directory, bound by its ADs path ("LDAP://RootDSE", "LDAP://CN=...,DC=...").
+    /// An entry of the directory, bound by its ADs path ("LDAP://RootDSE", "LDAP://CN=...,DC=...", "LDAP://EXAMPLE" for the root of a domain).
     /// </summary>
     public class DirectoryEntry : IDisposable
     {

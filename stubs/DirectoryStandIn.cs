@@ -122,7 +122,7 @@ namespace VELVERO.BrameLia.Stubs
         }
 
         /// <summary>
-        /// The distinguished name of an ADs path ("LDAP://RootDSE", "LDAP://server/CN=...,DC=...", "CN=...").
+        /// The distinguished name of an ADs path ("LDAP://RootDSE", "LDAP://server/CN=...,DC=...", "CN=...", or a domain's DNS or NetBIOS name for its root).
         /// </summary>
         internal static string DnOfPath(string path)
         {
