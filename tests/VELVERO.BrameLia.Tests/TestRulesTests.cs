@@ -146,6 +146,31 @@ namespace VELVERO.BrameLia.Tests
             Assert.Equal(TestResultStatusEnum.Success, (TestResultStatusEnum)result.StatusId);
         }
 
+        [Fact]
+        public async Task ARuleSeesADatabaseNullCellAsNull()
+        {
+            using var host = Host();
+            var file = System.IO.Path.Combine(host.Folder, "shop.db");
+            using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + file))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = "CREATE TABLE orders (id INTEGER, amount REAL); INSERT INTO orders VALUES (1, 10), (2, NULL), (3, 30);";
+                command.ExecuteNonQuery();
+            }
+            var datasource = await host.Resolve<IDatasourceService>().CreateDatasourceAsync("shop", "", DatasourceType.Odbc, (int)DialectType.Csv, $"Driver=SQLite3;Database={file};");
+            var testService = host.Resolve<ITestService>();
+            var test = await testService.CreateTestAsync("null rule", "", null, Given.MethodId(host, "TestRules"), "");
+            var probe = await testService.CreateDynamicProbeAsync(test.TestId, "orders", "", datasource.DatasourceId, "SELECT id, amount FROM orders", ProbeExtraction.AllRows, null, null, "id", null);
+            await testService.CreateTestRuleAsync(test.TestId, "rule", "", true, 0, FaultToleranceType.AbsoluteRows, null, null, "= Data(\"amount\").IsNull || " + SmallAmounts.Substring(2), null, probe.Item1.ProbeId);
+            await testService.ActivateTestAsync(test.TestId);
+
+            var result = await Given.ExecutionAsync(host, test.TestId);
+
+            Assert.Equal(TestResultStatusEnum.Failed, (TestResultStatusEnum)result.StatusId);
+            Assert.Equal("3", Assert.Single(result.Defects).Key);
+        }
+
         [Theory]
         [InlineData(new[] { SmallAmounts, "throw new System.InvalidOperationException(\"boom\");" }, true, "boom")]
         [InlineData(new[] { "= 42" }, true, "must return a boolean")]
