@@ -28,11 +28,11 @@ namespace VELVERO.BrameLia.Pipes.Activities
       // A missing activity key throws before any registry lookup.
       if (typeTuple.Key == null)
         throw new Exception("The activity needs a type-descriptor (e.g. - activity: ActivityType)");
-      var actitivyType = typeTuple.Value.ToString();
+      var activityType = typeTuple.Value.ToString();
 
       // find corresponding activity type in registry
 
-      var methodInfo = _ActivitiesRegistry.GetActivityByName(actitivyType).GetMethod("FromYamlAsync", BindingFlags.Static | BindingFlags.Public);
+      var methodInfo = _ActivitiesRegistry.GetActivityByName(activityType).GetMethod("FromYamlAsync", BindingFlags.Static | BindingFlags.Public);
       var task = (Task)methodInfo.Invoke(null, new object[] { yamlActivity });
       await task.ConfigureAwait(false);
 
