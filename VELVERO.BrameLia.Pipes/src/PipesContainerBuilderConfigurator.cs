@@ -6,11 +6,11 @@ namespace VELVERO.BrameLia.Pipes
 {
     public class PipesContainerBuilderConfigurator
     {
-        internal readonly List<Assembly> ActivitesAssemblies = new List<Assembly>();
+        internal readonly List<Assembly> ActivitiesAssemblies = new List<Assembly>();
 
         public PipesContainerBuilderConfigurator RegisterActivities(Assembly assembly)
         {
-            ActivitesAssemblies.Add(assembly);
+            ActivitiesAssemblies.Add(assembly);
             return this;
         }
     }

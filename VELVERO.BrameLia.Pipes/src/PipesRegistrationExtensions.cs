@@ -46,8 +46,8 @@ namespace VELVERO.BrameLia.Pipes
     {
       var assemblies = new List<System.Reflection.Assembly>();
       assemblies.Add(typeof(PipesRegistrationExtensions).Assembly); // Scan our assembly for activities and activityhandlers 
-      if(configurator.ActivitesAssemblies != null && configurator.ActivitesAssemblies.Count > 0)
-        assemblies.AddRange(configurator.ActivitesAssemblies);
+      if(configurator.ActivitiesAssemblies != null && configurator.ActivitiesAssemblies.Count > 0)
+        assemblies.AddRange(configurator.ActivitiesAssemblies);
 
       foreach (var asm in assemblies)
       {
