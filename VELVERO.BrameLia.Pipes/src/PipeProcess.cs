@@ -34,7 +34,7 @@ namespace VELVERO.BrameLia.Pipes
         public PipeProcess Parent { get; set; }
         public List<PipeProcess> Children { get; set; }
         public PipeProcessState State { get; set; }
-        public Activity StartActiviy { get; set; }
+        public Activity StartActivity { get; set; }
         public Activity CurrentActivity { get; set; }
 
         internal async Task RunAsync(Activity activity, IPipeRunContext context)
@@ -42,7 +42,7 @@ namespace VELVERO.BrameLia.Pipes
             await SetStateAsync(PipeProcessState.Running);
             var allWarningsAccepted = context.Parameters.Any(p => p.Name.Equals("AllWarningsAccepted", StringComparison.InvariantCultureIgnoreCase) && Convert.ToBoolean(p.Value));
 
-            StartActiviy = activity;
+            StartActivity = activity;
             CurrentActivity = activity;
             while (CurrentActivity != null)
             {
