@@ -33,9 +33,7 @@ namespace VELVERO.BrameLia.Pipes
             var input = new StreamReader(new MemoryStream(yamlData), detectEncodingFromByteOrderMarks: true);
             var yaml = new YamlStream();
             yaml.Load(input);
-            var pipe = await Pipe.FromYamlAsync((YamlMappingNode)yaml.Documents[0].RootNode, activityFactory);
-
-            return pipe;
+            return await Pipe.FromYamlAsync((YamlMappingNode)yaml.Documents[0].RootNode, activityFactory);
         }
 
         public async Task<PipeRun> RunPipeAsync(Pipe pipe, List<ParameterValue> parameters = null, Dictionary<string, IFilesystem> filesystems = null)
