@@ -54,8 +54,8 @@ namespace VELVERO.BrameLia.Server.Domain
                     throw new Exception($"The field '{name}' doesn't exist on ParameterListItem {this.ParameterListItemId}!");
                 }
 
-                var initialcolist = ParameterList.Fields.OrderBy(f=>f.Sort).ToList();
-                var index = initialcolist.IndexOf(field);
+                var sortedFields = ParameterList.Fields.OrderBy(f=>f.Sort).ToList();
+                var index = sortedFields.IndexOf(field);
                 
                 var array = JArray.Parse(DataJson);
 
