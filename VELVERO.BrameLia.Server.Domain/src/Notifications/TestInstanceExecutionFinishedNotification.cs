@@ -16,7 +16,7 @@ namespace VELVERO.BrameLia.Server.Domain.Notifications
         {
             var runType = (RunTypeEnum)run.RunTypeId;
 
-            var notification = new TestInstanceExecutionFinishedNotification
+            return new TestInstanceExecutionFinishedNotification
             {
                 TestId = test.TestId,
                 TestName = test.Name,
@@ -27,7 +27,6 @@ namespace VELVERO.BrameLia.Server.Domain.Notifications
                 Sequence = sequence,
                 TestResult = testResult
             };
-            return notification;
         }
     }
 }
