@@ -46,7 +46,7 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
         public string ConfigurationXml { get; set; }
         public static Datasource FromDomainObject(Domain.Datasource domainObject)
         {
-            var result = new Datasource
+            return new Datasource
             {
                 Id = domainObject.DatasourceId,
                 Name = domainObject.Name,
@@ -57,7 +57,6 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
                 GlobalId = domainObject.GlobalId,
                 ConfigurationXml = domainObject.ConfigurationXmlString
             };
-            return result;
         }
     }
 }

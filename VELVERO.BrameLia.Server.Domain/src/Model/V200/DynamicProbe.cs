@@ -35,7 +35,7 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
         {
             try
             {
-                var result = new DynamicProbe
+                return new DynamicProbe
                 {
                     Id = probe.ProbeId,
                     GlobalId = probe.GlobalId,
@@ -54,7 +54,6 @@ namespace VELVERO.BrameLia.Server.Domain.Model.V200
                     Filter = dynamicProbe.Filter,
                     IdentityColumn = dynamicProbe.IdentityColumn
                 };
-                return result;
             }
             catch (Exception e)
             {
