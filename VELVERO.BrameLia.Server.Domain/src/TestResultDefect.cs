@@ -77,8 +77,7 @@ namespace VELVERO.BrameLia.Server.Domain
         {
             get
             {
-                var parts = LocationString.Split(',').Select(token => token.Trim()).Where(token => !string.IsNullOrWhiteSpace(token)).Select(token => long.Parse(token)).ToList();
-                return parts;
+                return LocationString.Split(',').Select(token => token.Trim()).Where(token => !string.IsNullOrWhiteSpace(token)).Select(token => long.Parse(token)).ToList();
             }
             set {
                 if(value == null || value.Count == 0) LocationString = string.Empty;
