@@ -129,23 +129,23 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Script
                     {
                         if (!justSimulate)
                         {
-                            var foo = new JObject(
+                            var jLog = new JObject(
                     new JProperty("timestamp", DateTime.UtcNow),
                                 new JProperty("message", message),
                                 new JProperty("severity", "error"));
-                            jLogs.Add(foo);
-                            var wsException = exception;
-                            var foo2 = foo;
-                            while (wsException != null)
+                            jLogs.Add(jLog);
+                            var currentException = exception;
+                            var currentJLog = jLog;
+                            while (currentException != null)
                             {
-                                var foo3 = new JObject(
-                                    new JProperty("type", wsException.GetType().FullName),
-                                    new JProperty("message", wsException.Message),
-                                    new JProperty("stackTrace", wsException.StackTrace)
+                                var nextJException = new JObject(
+                                    new JProperty("type", currentException.GetType().FullName),
+                                    new JProperty("message", currentException.Message),
+                                    new JProperty("stackTrace", currentException.StackTrace)
                                 );
-                                foo2.Add(new JProperty("exception", foo3));
-                                wsException = wsException.InnerException;
-                                foo2 = foo3;
+                                currentJLog.Add(new JProperty("exception", nextJException));
+                                currentException = currentException.InnerException;
+                                currentJLog = nextJException;
                             }
                             _logger.Error(exception, message);
                         }
@@ -168,18 +168,18 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Script
 
                     try
                     {
-                        var jCompilerErrors = scr.Compile(cancellationToken).Where(msg => msg.Severity == DiagnosticSeverity.Error).ToList();
-                        if (jCompilerErrors.Count > 0)
+                        var compilerErrors = scr.Compile(cancellationToken).Where(msg => msg.Severity == DiagnosticSeverity.Error).ToList();
+                        if (compilerErrors.Count > 0)
                         {
                             //define an array to store errors
-                            var jCompilerErrors2 = new JArray();
-                            logPayload.Add(new JProperty("compilerErrors", jCompilerErrors2));
+                            var jCompilerErrors = new JArray();
+                            logPayload.Add(new JProperty("compilerErrors", jCompilerErrors));
 
                             //map the diagnostic list..
-                            jCompilerErrors.ForEach(error =>
+                            compilerErrors.ForEach(error =>
                             {
                                 var errorMessage = error.GetMessage();
-                                var foo = new JObject(
+                                var jError = new JObject(
                                             new JProperty("id", error.Id),
                                             new JProperty("message", errorMessage)
                                         );
@@ -192,7 +192,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Script
                                     var end_line = lineSpan.EndLinePosition.Line;
                                     var end_char = lineSpan.EndLinePosition.Character;
 
-                                    var bar = new JObject(
+                                    var jLocation = new JObject(
                                         new JProperty("kind", error.Location.Kind.ToString().ToUpper()),
                                         new JProperty("start", new JObject(
                                             new JProperty("line", start_line),
@@ -203,13 +203,13 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Script
                                             new JProperty("character", end_char)
                                         ))
                                     );
-                                    foo.Add("location", bar);
+                                    jError.Add("location", jLocation);
                                 }
                                 //push the error item to the error stack..
-                                jCompilerErrors2.Add(foo);
+                                jCompilerErrors.Add(jError);
                                 _logger.Error("Script-Error: {Message}", errorMessage);
                             });
-                            throw new ScriptCompilationException("Cannot execute the script because there are script errors that need to be fixed.", jCompilerErrors);
+                            throw new ScriptCompilationException("Cannot execute the script because there are script errors that need to be fixed.", compilerErrors);
                         }
                     }
                     catch (ScriptCompilationException)
