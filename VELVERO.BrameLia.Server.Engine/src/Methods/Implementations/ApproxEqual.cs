@@ -120,16 +120,16 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             }
 
 
-            var numericProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueNumeric.HasValue).Count();
-            var booleanProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueBoolean.HasValue).Count();
-            var dateTimeProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueDateTime.HasValue).Count();
-            var stringProbeValuesAttritbutes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => !string.IsNullOrWhiteSpace(pv.ValueString)).Count();
+            var numericProbeValuesAttributes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueNumeric.HasValue).Count();
+            var booleanProbeValuesAttributes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueBoolean.HasValue).Count();
+            var dateTimeProbeValuesAttributes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueDateTime.HasValue).Count();
+            var stringProbeValuesAttributes = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => !string.IsNullOrWhiteSpace(pv.ValueString)).Count();
             var probeValuesAttributes = new[]
             {
-                numericProbeValuesAttritbutes,
-                booleanProbeValuesAttritbutes,
-                dateTimeProbeValuesAttritbutes,
-                stringProbeValuesAttritbutes
+                numericProbeValuesAttributes,
+                booleanProbeValuesAttributes,
+                dateTimeProbeValuesAttributes,
+                stringProbeValuesAttributes
             };
 
             if (probeValuesAttributes.Count(c => c > 0) > 1)
@@ -145,7 +145,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
 
             parameter = getParameter(context.TestResult, "MaxDeviation");            
             decimal maxDeviation = parameter.ValueNumeric.Value;
-            if (numericProbeValuesAttritbutes >= 2)
+            if (numericProbeValuesAttributes >= 2)
             {
                 var numericProbeValues = context.TestResult.ProbeValues.Where(pv => pv.StatusId == (int)ProbeValueStatusEnum.Success).Where(pv => pv.ValueNumeric.HasValue).ToList();
                 average = numericProbeValues.Average(pv => pv.ValueNumeric.Value);
