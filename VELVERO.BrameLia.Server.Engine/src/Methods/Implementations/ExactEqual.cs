@@ -461,8 +461,8 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             _4StoreDiff = _4StoreDiff == -1 ? int.MaxValue : _4StoreDiff;
 
             // Retrieve MaxDefectsStoredMissingKeys
-            var maxDefectsStoredMissingKeysparameter = getParameter(context.TestResult, "MaxDefectsStoredMissingKeys");
-            var _4StoreMissingKeys = (int)(maxDefectsStoredMissingKeysparameter?.ValueNumeric ?? DEFAULT_4STORE_MISSINGKEYS);
+            var maxDefectsStoredMissingKeysParameter = getParameter(context.TestResult, "MaxDefectsStoredMissingKeys");
+            var _4StoreMissingKeys = (int)(maxDefectsStoredMissingKeysParameter?.ValueNumeric ?? DEFAULT_4STORE_MISSINGKEYS);
             _4StoreMissingKeys = _4StoreMissingKeys == -1 ? int.MaxValue : _4StoreMissingKeys;
 
             if (dataProtectionLevel == "NOPERSISTENCE")
@@ -472,7 +472,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
             }
 
             // Statistics thresholds
-            var defectsThreshodlByCode = new Dictionary<int, int?>
+            var defectsThresholdByCode = new Dictionary<int, int?>
             {
                 [103] = _4StoreDiff,
                 [104] = _4StoreMissingKeys
@@ -572,7 +572,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
                         statistic.Total++;
 
 
-                        if (defectsThreshodlByCode[104] != null && current >= defectsThreshodlByCode[104])
+                        if (defectsThresholdByCode[104] != null && current >= defectsThresholdByCode[104])
                         {
                             continue;
                         }
@@ -636,7 +636,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations
 
                                     int current = statistic.Total;
                                     statistic.Total++;
-                                    if (defectsThreshodlByCode[103] != null && current >= defectsThreshodlByCode[103])
+                                    if (defectsThresholdByCode[103] != null && current >= defectsThresholdByCode[103])
                                     {
                                         continue;
                                     }
