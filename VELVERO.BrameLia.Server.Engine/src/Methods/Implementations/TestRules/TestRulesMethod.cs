@@ -323,41 +323,41 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
             //serial everything that shall go into the environment of the control script like this:
             //var string MyVar = (string)_variables["MyVar"];
 
-            foreach (var var in preExecutionState.Variables)
+            foreach (var variable in preExecutionState.Variables)
             {
-                string typeName = $"{var.Type.Namespace}.{var.Type.Name}";
+                string typeName = $"{variable.Type.Namespace}.{variable.Type.Name}";
                 if (typeName.Contains("`"))
                 {
                     typeName = typeName.Substring(0, typeName.IndexOf("`"));
                 }
 
-                if (var.Type.IsGenericType)
+                if (variable.Type.IsGenericType)
                 {
                     typeName += "<";
                     int ix = 0;
-                    foreach (var geneticArg in var.Type.GenericTypeArguments)
+                    foreach (var genericArg in variable.Type.GenericTypeArguments)
                     {
                         if (ix > 0)
                         {
                             typeName += ",";
                         }
 
-                        var geneticArgName = $"{geneticArg.Namespace}.{geneticArg.Name}";
-                        if (geneticArgName.Contains("`"))
+                        var genericArgName = $"{genericArg.Namespace}.{genericArg.Name}";
+                        if (genericArgName.Contains("`"))
                         {
-                            geneticArgName = geneticArgName.Substring(0, geneticArgName.IndexOf("`"));
+                            genericArgName = genericArgName.Substring(0, genericArgName.IndexOf("`"));
                         }
 
-                        typeName += geneticArgName;
+                        typeName += genericArgName;
                         ix++;
                     }
 
                     typeName += ">";
                 }
 
-                globals._variables[var.Name] = var.Value;
+                globals._variables[variable.Name] = variable.Value;
                 variableTranslationCode +=
-                    $"{typeName} {var.Name} = ({typeName})_variables[\"{var.Name}\"];\r\n";
+                    $"{typeName} {variable.Name} = ({typeName})_variables[\"{variable.Name}\"];\r\n";
             }
 
             // and prepend all translated variables at the beginning of the control script.
