@@ -456,7 +456,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
             if (boundProbeValue.ValueJson == null)
             {
                 // probe-value is scalar, wrap it into a DataTable
-                boundTable = buildDataTableFromSkalarProbeValue(boundProbeValue);
+                boundTable = buildDataTableFromScalarProbeValue(boundProbeValue);
             }
             else
             {
@@ -1291,7 +1291,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
             }
         }
 
-        private static DataTable buildDataTableFromSkalarProbeValue(BrameLia.Server.Domain.ProbeValue boundProbeValue)
+        private static DataTable buildDataTableFromScalarProbeValue(BrameLia.Server.Domain.ProbeValue boundProbeValue)
         {
             // Wrap scalar probe-value into a datatable. All data-types available should be probed!
 
