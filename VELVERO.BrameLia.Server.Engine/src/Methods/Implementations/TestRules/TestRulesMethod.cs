@@ -707,12 +707,12 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
             globals.QueryValue = (datasourceName, query) =>
             {
-                ExecutionOptions optionsRegularExpressionExecutionOptions =
+                ExecutionOptions executionOptions =
                     optionsBuilder.Build();
 
                 Task<object> task =
                     queryValueAsync<object>(datasourceName, query,
-                        optionsRegularExpressionExecutionOptions, innerLifetimeScope, 3600,
+                        executionOptions, innerLifetimeScope, 3600,
                         cancellationToken);
 
                 return task.Result;
@@ -720,12 +720,12 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
             globals.QueryList = (datasourceName, query) =>
             {
-                ExecutionOptions optionsRegularExpressionExecutionOptions =
+                ExecutionOptions executionOptions =
                     optionsBuilder.Build();
 
                 Task<IList<object>> task = queryListAsync<object>(
                     datasourceName,
-                    query, innerLifetimeScope, optionsRegularExpressionExecutionOptions, 3600, cancellationToken
+                    query, innerLifetimeScope, executionOptions, 3600, cancellationToken
                 );
 
                 return task.Result;
@@ -733,11 +733,11 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
             globals.QueryTable = (datasourceName, query) =>
             {
-                ExecutionOptions optionsRegularExpressionExecutionOptions =
+                ExecutionOptions executionOptions =
                     optionsBuilder.Build();
 
                 Task<DataTable> task =
-                    queryTableAsync(datasourceName, query, innerLifetimeScope, optionsRegularExpressionExecutionOptions, 3600,
+                    queryTableAsync(datasourceName, query, innerLifetimeScope, executionOptions, 3600,
                         cancellationToken);
 
                 return task.Result;
@@ -745,12 +745,12 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
             globals.ExecuteCommand = (datasourceName, command) =>
             {
-                ExecutionOptions optionsRegularExpressionExecutionOptions =
+                ExecutionOptions executionOptions =
                     optionsBuilder.Build();
 
                 Task task =
                     executeCommandAsync(datasourceName, command, innerLifetimeScope,
-                        optionsRegularExpressionExecutionOptions, 3600, cancellationToken);
+                        executionOptions, 3600, cancellationToken);
 
                 task.Wait();
             };
