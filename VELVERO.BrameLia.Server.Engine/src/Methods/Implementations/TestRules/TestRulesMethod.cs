@@ -1082,13 +1082,13 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
 
                     string defaultValue = String.Empty;
 
-                    object paramValue = parameters != null
+                    object parameterKey = parameters != null
                         ? parameters.Keys.FirstOrDefault(key => key.ToUpper().Equals(paramName.ToUpper()))
                         : null;
 
-                    if (paramValue != null)
+                    if (parameterKey != null)
                     {
-                        var parameterValue = parameters[(string) paramValue];
+                        var parameterValue = parameters[(string) parameterKey];
                         if (parameterValue is string)
                         {
 
