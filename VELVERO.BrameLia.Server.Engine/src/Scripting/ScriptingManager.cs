@@ -408,7 +408,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
             globals.ReplacePlaceholder = (body, key, value) =>
             {
-                var replatedBody = this.replacePlacholder(body, key, value, currentLifetimeScope);
+                var replatedBody = this.replacePlaceholder(body, key, value, currentLifetimeScope);
 
                 return replatedBody;
             };
@@ -540,7 +540,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
         }
 
 
-        private string replacePlacholder(string body, string key, object value, ILifetimeScope currentLifetimeScope)
+        private string replacePlaceholder(string body, string key, object value, ILifetimeScope currentLifetimeScope)
         {
             var placeholder = $"{{{{{key}}}}}"; //  {{PlaceholderName}}
 

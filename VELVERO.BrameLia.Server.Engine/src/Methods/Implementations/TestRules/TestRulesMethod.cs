@@ -762,7 +762,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
                 return task.Result;
             };
 
-            globals.ReplacePlaceholder = (body, key, value) => { return replacePlacholder(body, key, value, innerLifetimeScope); };
+            globals.ReplacePlaceholder = (body, key, value) => { return replacePlaceholder(body, key, value, innerLifetimeScope); };
             globals.SetParameter = (name, value) => { setParameter(name, value, optionsBuilder, innerLifetimeScope); };
             globals.GetParameter = name => { return getParameter(name, optionsBuilder, innerLifetimeScope); };
             globals.GetParameterListItems = code => { return getParameterListItems(code, optionsBuilder, innerLifetimeScope); };
@@ -969,7 +969,7 @@ namespace VELVERO.BrameLia.Server.Engine.Methods.Implementations.TestRules
             }
         }
 
-        private string replacePlacholder(string body, string key, object value, ILifetimeScope currentLifetimeScope)
+        private string replacePlaceholder(string body, string key, object value, ILifetimeScope currentLifetimeScope)
         {
             string keyWithBraces = "{{" + key + "}}";
 
