@@ -761,12 +761,12 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                     var parameterKey = parameters?.Keys.FirstOrDefault(key => key.ToUpper().Equals(paramName.ToUpper()));
                     if (parameterKey != null)
                     {
-                        var arguValue = parameters[parameterKey];
+                        var parameterValue = parameters[parameterKey];
 
-                        if (arguValue is string)
+                        if (parameterValue is string)
                         {
                             if (paramParts.Length < 2)
-                                replacement = codeProvider.FormatString(arguValue.ToString());
+                                replacement = codeProvider.FormatString(parameterValue.ToString());
                             else
                             {
                                 var datatypePart = paramParts[1];
@@ -788,33 +788,33 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                                     switch (typeDesc)
                                     {
                                         case "PLAINTEXT":
-                                            replacement = arguValue.ToString();
+                                            replacement = parameterValue.ToString();
                                             break;
                                         case "DATE":
-                                            replacement = codeProvider.FormatDate(DateTime.Parse(arguValue.ToString(), System.Globalization.CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeFormat) ? "en-US" : typeFormat)));
+                                            replacement = codeProvider.FormatDate(DateTime.Parse(parameterValue.ToString(), System.Globalization.CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeFormat) ? "en-US" : typeFormat)));
                                             break;
                                         case "DATETIME":
-                                            replacement = codeProvider.FormatDateTime(DateTime.Parse(arguValue.ToString(), System.Globalization.CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeFormat) ? "en-US" : typeFormat)));
+                                            replacement = codeProvider.FormatDateTime(DateTime.Parse(parameterValue.ToString(), System.Globalization.CultureInfo.GetCultureInfo(String.IsNullOrEmpty(typeFormat) ? "en-US" : typeFormat)));
                                             break;
                                         case "STRING":
-                                            replacement = codeProvider.FormatString(arguValue.ToString());
+                                            replacement = codeProvider.FormatString(parameterValue.ToString());
                                             break;
                                         case "OBJECTNAME":
-                                            replacement = codeProvider.FormatObjectName(arguValue.ToString());
+                                            replacement = codeProvider.FormatObjectName(parameterValue.ToString());
                                             break;
                                         default:
                                             throw new NotImplementedException($"The datatype '{typeDesc}' is not implemented yet!");
                                     }
                                 }
                                 else
-                                    replacement = codeProvider.FormatString(arguValue.ToString());
+                                    replacement = codeProvider.FormatString(parameterValue.ToString());
                             }
                         }
-                        else if (arguValue.IsNumber())
-                            replacement = arguValue.ToString();
-                        else if (arguValue is DateTime)
+                        else if (parameterValue.IsNumber())
+                            replacement = parameterValue.ToString();
+                        else if (parameterValue is DateTime)
                         {
-                            replacement = codeProvider.FormatDateTime((DateTime)arguValue);
+                            replacement = codeProvider.FormatDateTime((DateTime)parameterValue);
                         }
                         else
                             throw new NotImplementedException();
