@@ -584,10 +584,10 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
             using (var innerLifetimeScope = currentLifetimeScope.BeginLifetimeScope())
             {
-                var pgManager = innerLifetimeScope.Resolve<IParameterListManager>();
-                var pList = await pgManager.GetParameterListByCodeAsync(code);
+                var parameterListManager = innerLifetimeScope.Resolve<IParameterListManager>();
+                var pList = await parameterListManager.GetParameterListByCodeAsync(code);
 
-                return await pgManager.GetParameterListItemsFilteredAsync(pList.ParameterListId, filters);
+                return await parameterListManager.GetParameterListItemsFilteredAsync(pList.ParameterListId, filters);
             }
         }
         private IList<ParameterListItem> getParameterListItems(string code, ExecutionOptionsBuilder optionsBuilder, ILifetimeScope currentLifetimeScope)
