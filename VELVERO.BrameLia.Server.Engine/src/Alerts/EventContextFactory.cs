@@ -126,11 +126,11 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
             if (testResults == null || (testResults.Length == 1 && testResults[0] == null))
                 return null;
 
-            var statusses = testResults.Select(tr => (TestResultStatusEnum)tr.StatusId).ToList();
-            var executedCount = statusses.Count(s => s == TestResultStatusEnum.Success || s == TestResultStatusEnum.Failed || s == TestResultStatusEnum.Error);
-            var successfulCount = statusses.Count(s => s == TestResultStatusEnum.Success);
-            var failedCount = statusses.Count(s => s == TestResultStatusEnum.Failed);
-            var errorCount = statusses.Count(s => s == TestResultStatusEnum.Error);
+            var statuses = testResults.Select(tr => (TestResultStatusEnum)tr.StatusId).ToList();
+            var executedCount = statuses.Count(s => s == TestResultStatusEnum.Success || s == TestResultStatusEnum.Failed || s == TestResultStatusEnum.Error);
+            var successfulCount = statuses.Count(s => s == TestResultStatusEnum.Success);
+            var failedCount = statuses.Count(s => s == TestResultStatusEnum.Failed);
+            var errorCount = statuses.Count(s => s == TestResultStatusEnum.Error);
             var successRate = executedCount > 0 ? (float)successfulCount / (float)executedCount * 100 : 1;
 
             return new Statistics
