@@ -33,7 +33,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 		private readonly CancellationTokenSource cancellationTokenSource;
 
 		private object alertsMutex = new object();
-		private ConcurrentDictionary<int, CompiledAlert> alertsBlocking = new ConcurrentDictionary<int, CompiledAlert>();
+		private ConcurrentDictionary<int, CompiledAlert> compiledAlerts = new ConcurrentDictionary<int, CompiledAlert>();
 
 		private BlockingCollection<AlertAction> actions = new BlockingCollection<AlertAction>();
 		private int numThreadsActionQueue = 1;
@@ -564,7 +564,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 						);
 
 					// Precompile all alert scripts to prepare them for later processing
-					alertsBlocking.Clear();
+					compiledAlerts.Clear();
 
 					alerts.ForEach
 					(
@@ -589,7 +589,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 								compiledAlert.CompiledTriggerScripts.Add(compiledTriggerScript);
 							}
 
-							alertsBlocking.TryAdd(alert.AlertId, compiledAlert);
+							compiledAlerts.TryAdd(alert.AlertId, compiledAlert);
 						}
 					);
 				}
@@ -621,7 +621,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 					var alertHandlerImplementationFactory = processingLifetimeScope.Resolve<AlertHandlerImplementationFactory>();
 					var eventContext = await eventContextFactory.Build(message);
 
-					foreach (var compiledAlert in alertsBlocking.Values)
+					foreach (var compiledAlert in compiledAlerts.Values)
 					{
 						var trigger = await isAlertTriggeredAsync(compiledAlert, eventContext);
 
