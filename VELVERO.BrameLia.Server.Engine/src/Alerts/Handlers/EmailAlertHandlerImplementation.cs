@@ -251,16 +251,16 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers
             catch (Exception e)
             {
                 var exception = e;
-                var currentException = logPayload;
+                var currentJObject = logPayload;
                 while (exception != null)
                 {
-                    var nextException = new JObject(
+                    var nextJException = new JObject(
                         new JProperty("type", exception.GetType().FullName),
                         new JProperty("message", exception.Message),
                         new JProperty("stackTrace", exception.StackTrace)
                         );
-                    currentException.Add(new JProperty("exception", nextException));
-                    currentException = nextException;
+                    currentJObject.Add(new JProperty("exception", nextJException));
+                    currentJObject = nextJException;
                     exception = exception.InnerException;
                 }
 
