@@ -400,17 +400,13 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
             globals.GetSnippet = (code) =>
             {
-                var snippetBody = this.getSnippetAsync(code, currentLifetimeScope).Result;
-
-                return snippetBody;
+                return this.getSnippetAsync(code, currentLifetimeScope).Result;
             };
 
 
             globals.ReplacePlaceholder = (body, key, value) =>
             {
-                var replatedBody = this.replacePlaceholder(body, key, value, currentLifetimeScope);
-
-                return replatedBody;
+                return this.replacePlaceholder(body, key, value, currentLifetimeScope);
             };
 
             #endregion
@@ -424,9 +420,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
             globals.GetParameter = (name) =>
             {
-                var result = this.getParameter(name, optionsBuilder, currentLifetimeScope);
-
-                return result;
+                return this.getParameter(name, optionsBuilder, currentLifetimeScope);
             };
 
             #endregion
@@ -435,9 +429,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
             globals.GetParameterListItems = (code) =>
             {
-                var result = this.getParameterListItems(code, optionsBuilder, currentLifetimeScope);
-
-                return result;
+                return this.getParameterListItems(code, optionsBuilder, currentLifetimeScope);
             };
 
             globals.FilterParameterListById = (code, id) =>
@@ -551,9 +543,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
 
         private object getParameter(string name, ExecutionOptionsBuilder optionsBuilder, ILifetimeScope currentLifetimeScope)
         {
-            var parameter = optionsBuilder.GetParameter(name);
-
-            return parameter;
+            return optionsBuilder.GetParameter(name);
         }
         private void setParameter(string name, object value, ExecutionOptionsBuilder optionsBuilder, ILifetimeScope currentLifetimeScope)
         {
