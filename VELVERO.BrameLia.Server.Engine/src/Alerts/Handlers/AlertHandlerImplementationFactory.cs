@@ -29,13 +29,11 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers
 
         public IAlertHandlerImplementation Get(Type implementationType)
         {
-            var impl = this.lifetimeScope.ResolveKeyed<IAlertHandlerImplementation>(implementationType);
-            return impl;
+            return this.lifetimeScope.ResolveKeyed<IAlertHandlerImplementation>(implementationType);
         }
 
         public List<KeyValuePair<string, Type>> GetTypeMap()
         {
-            var cb = this.lifetimeScope.Resolve<Autofac.IComponentContext>();
             var components = this.lifetimeScope.ComponentRegistry.Registrations;
 
             var handlerImpls = (from component in components
@@ -44,9 +42,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers
                                 select this.lifetimeScope.ResolveKeyed<IAlertHandlerImplementation>(service.ServiceKey))
                                 .ToList();
 
-            var keyedHandlerImpls = handlerImpls.Select(hi => new KeyValuePair<string, Type>(hi.Identifier, hi.GetType())).ToList();
-            
-            return keyedHandlerImpls;
+            return handlerImpls.Select(hi => new KeyValuePair<string, Type>(hi.Identifier, hi.GetType())).ToList();
         }
 
         public Type GetHandlerTypeByIdentifier(string identifier)

@@ -89,7 +89,7 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Webhook
                 }
             }
 
-            var message = new WebhookMessage
+            return new WebhookMessage
             {
                 EventGroup = eventContext.EventGroup.ToString().ToUpper(),
                 Event = eventContext.Event.ToString().ToUpper(),
@@ -102,7 +102,6 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts.Handlers.Webhook
                 TestResults = testResults,
                 Issues = issues
             };
-            return message;
         }
     }
 }
