@@ -740,11 +740,11 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                 var codeProvider = currentLifetimeScope.ResolveKeyed<ICodeProvider>(dialect);
 
                 var regexParameter = new System.Text.RegularExpressions.Regex("{{\\s*([^}]+)\\s*}}", System.Text.RegularExpressions.RegexOptions.Compiled);
-                var matches = regexParameter.Match(query);
+                var match = regexParameter.Match(query);
 
-                while (matches.Success)
+                while (match.Success)
                 {
-                    string[] paramParts = System.Text.RegularExpressions.Regex.Matches(matches.Groups[0].Value.Trim().Replace("{{", "").Replace("}}", ""), "([^:]*\"[^\"]+\"[^:]*)|\\w+").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToArray();
+                    string[] paramParts = System.Text.RegularExpressions.Regex.Matches(match.Groups[0].Value.Trim().Replace("{{", "").Replace("}}", ""), "([^:]*\"[^\"]+\"[^:]*)|\\w+").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToArray();
                     var paramName = paramParts[0].Trim();
                     var replacement = String.Empty;
 
@@ -882,8 +882,8 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                         }
                     }
 
-                    query = query.Substring(0, matches.Index) + replacement + query.Substring(matches.Index + matches.Length);
-                    matches = regexParameter.Match(query);
+                    query = query.Substring(0, match.Index) + replacement + query.Substring(match.Index + match.Length);
+                    match = regexParameter.Match(query);
                 }
 
                 return query;
