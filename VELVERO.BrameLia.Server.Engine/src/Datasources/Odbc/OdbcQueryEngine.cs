@@ -193,7 +193,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        foreach (var parameter in await instanceService.GetInstanceParametersAsync(1))
+                        foreach (var parameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(parameter);
                             parameters.Add(parameter.Name, parameterValue);
@@ -299,7 +299,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        foreach (var parameter in await instanceService.GetInstanceParametersAsync(1))
+                        foreach (var parameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(parameter);
                             parameters.Add(parameter.Name, parameterValue);
@@ -409,7 +409,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        foreach (var parameter in await instanceService.GetInstanceParametersAsync(1))
+                        foreach (var parameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(parameter);
                             parameters.Add(parameter.Name, parameterValue);
@@ -482,7 +482,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Odbc
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        foreach (var parameter in await instanceService.GetInstanceParametersAsync(1))
+                        foreach (var parameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(parameter);
                             parameters.Add(parameter.Name, parameterValue);

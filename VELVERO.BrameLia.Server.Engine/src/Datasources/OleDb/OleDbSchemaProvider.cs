@@ -60,7 +60,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb
                 var datatypeConverter = innerLifetimeScope.ResolveKeyed<IDatatypeConverter>(DatasourceType.OleDb);
 
                 var parameters = new Dictionary<string, object>();
-                foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
+                foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                 {
                     parameters.Add(instanceParameter.Name, svcInstance.GetInstanceParameterValue(instanceParameter));
                 }

@@ -401,7 +401,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                         //Get all Instance-Parameters from the repository
                         //and set them as parameters
                         Dictionary<string, object> parameters = new Dictionary<string, object>();
-                        IList<InstanceParameter>  instanceParams = await instanceService.GetInstanceParametersAsync(1);
+                        IList<InstanceParameter>  instanceParams = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                         foreach(var instancyParam in instanceParams)
                         {
                             var instanceParamVal = instanceService.GetInstanceParameterValue(instancyParam);

@@ -244,7 +244,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             var parameters = new Dictionary<string, object>();
 
             //Get the the currently-selected instance id:
-            var instanceParamters = await instanceService.GetInstanceParametersAsync(1);
+            var instanceParamters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
 
             //Iterate parameters
             foreach (var p in instanceParamters)
@@ -361,7 +361,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             var parameters = new Dictionary<string, object>();
 
             //Get the the currently-selected instance id:
-            var instanceParamters = await instanceService.GetInstanceParametersAsync(1);
+            var instanceParamters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
 
             //Iterate parameters
             foreach (var p in instanceParamters)
@@ -473,7 +473,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             var parameters = new Dictionary<string, object>();
 
             //Get the the currently-selected instance id:
-            var instanceParamters = await instanceService.GetInstanceParametersAsync(1);
+            var instanceParamters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
 
             //Iterate parameters
             foreach (var p in instanceParamters)
@@ -577,7 +577,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             var parameters = new Dictionary<string, object>();
 
             //Get the the currently-selected instance id:
-            var instanceParamters = await instanceService.GetInstanceParametersAsync(1);
+            var instanceParamters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
 
             //Iterate parameters
             foreach (var p in instanceParamters)

@@ -565,7 +565,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
+                        var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                         foreach (var instanceParameter in instanceParameters)
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
@@ -749,7 +749,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
+                        var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                         foreach (var instanceParameter in instanceParameters)
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
@@ -939,7 +939,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
+                        var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                         foreach (var instanceParameter in instanceParameters)
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
@@ -1031,7 +1031,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
+                        var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                         foreach (var instanceParameter in instanceParameters)
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);

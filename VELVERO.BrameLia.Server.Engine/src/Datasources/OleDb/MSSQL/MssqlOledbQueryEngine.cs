@@ -227,7 +227,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
+                        foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             object value = svcInstance.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, value);
@@ -336,7 +336,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
+                        foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             object value = svcInstance.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, value);
@@ -451,7 +451,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
+                        foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             object value = svcInstance.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, value);
@@ -531,7 +531,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                     try
                     {
                         var parameters = new Dictionary<string, object>();
-                        foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync(1))
+                        foreach (var instanceParameter in await svcInstance.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             object value = svcInstance.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, value);

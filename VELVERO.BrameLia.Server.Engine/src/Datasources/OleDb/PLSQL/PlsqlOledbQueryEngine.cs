@@ -611,7 +611,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                         // Create the query parameters based on instance-parameters (mainly used for analyses)
                         //
                         var parameters = new Dictionary<string, object>();
-                        foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
+                        foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             var instanceParameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, instanceParameterValue);
@@ -763,7 +763,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                         // Create the query parameters based on instance-parameters (mainly used for analyses)
                         //
                         var parameters = new Dictionary<string, object>();
-                        foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
+                        foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             var instanceParameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, instanceParameterValue);
@@ -919,7 +919,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                         // Create the query parameters based on instance-parameters (mainly used for analyses)
                         //
                         var parameters = new Dictionary<string, object>();
-                        foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
+                        foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             var instanceParameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, instanceParameterValue);
@@ -1044,7 +1044,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
                         // Create the query parameters based on instance-parameters (mainly used for analyses)
                         //
                         var parameters = new Dictionary<string, object>();
-                        foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
+                        foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                         {
                             var instanceParameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                             parameters.Add(instanceParameter.Name, instanceParameterValue);

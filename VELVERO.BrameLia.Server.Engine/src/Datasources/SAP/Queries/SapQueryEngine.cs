@@ -147,7 +147,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				Dictionary<string, object> parameters = new Dictionary<string, object>();
 
 				// add public static parameters (Defined in Instance)
-				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
+				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
 				{
 					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
@@ -253,7 +253,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				Dictionary<string, object> parameters = new Dictionary<string, object>();
 
 				// add public static parameters (Defined in Instance)
-				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
+				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
 				{
 					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
@@ -488,7 +488,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				Dictionary<string, object> parameters = new Dictionary<string, object>();
 
 				// add public static parameters (Defined in Instance)
-				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
+				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
 				{
 					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
@@ -540,7 +540,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				Dictionary<string, object> parameters = new Dictionary<string, object>();
 
 				// add public static parameters (Defined in Instance)
-				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
+				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
 				{
 					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
@@ -584,7 +584,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				Dictionary<string, object> parameters = new Dictionary<string, object>();
 
 				// add public static parameters (Defined in Instance)
-				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
+				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
 				{
 					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
@@ -628,7 +628,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				Dictionary<string, object> parameters = new Dictionary<string, object>();
 
 				// add public static parameters (Defined in Instance)
-				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync(1))
+				foreach (InstanceParameter parameter in await _instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
 				{
 					var value = _instanceService.GetInstanceParameterValue(parameter);
 					parameters.Add(parameter.Name, value);
