@@ -54,7 +54,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
             }
             else if (fieldType == typeof(Object))
             {
-                return (typeof(String), (input) => { return Convert.ToString((Object)input); });
+                return (typeof(String), (input) => { return Convert.ToString(input); });
             }
             else if (fieldType == typeof(Byte[]))
             {

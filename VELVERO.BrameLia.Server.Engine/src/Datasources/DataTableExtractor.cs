@@ -241,7 +241,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
                         }
                         else
                         {
-                            retVal = colEvalInfos[evalColumnIndex].ConversionFunc((object)retVal);
+                            retVal = colEvalInfos[evalColumnIndex].ConversionFunc(retVal);
                         }
 
                         row[evalColumnIndex] = retVal;
@@ -419,7 +419,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
                         }
                         else
                         {
-                            retVal = colEvalInfos[columnIndex].ConversionFunc((object)retVal);
+                            retVal = colEvalInfos[columnIndex].ConversionFunc(retVal);
                         }
 
                         row[columnIndex] = retVal;
@@ -487,7 +487,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
                     }
                     else
                     {
-                        retVal = colEvalInfos[j].ConversionFunc((object)retVal);
+                        retVal = colEvalInfos[j].ConversionFunc(retVal);
                     }
 
                     row.Add(retVal);

@@ -106,8 +106,8 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                     }
 
                     // Extracting and parsing all the configuration from the probe
-                    string sheet = ((object)datasource.GetProperty("EXCEL.WORKSHEET")).ToString();
-                    string area = ((object)datasource.GetProperty("EXCEL.AREA")).ToString();
+                    string sheet = datasource.GetProperty("EXCEL.WORKSHEET").ToString();
+                    string area = datasource.GetProperty("EXCEL.AREA").ToString();
                     bool firstLineHasHeader = Convert.ToBoolean(datasource.GetProperty("EXCEL.HASHEADER"));
 
                     JArray columnDefinitionJson = (JArray)datasource.GetProperty("EXCEL.COLUMNDEFINITIONS");

@@ -96,7 +96,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
 
 
             //Create the web-request
-            HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(new Uri(url));
+            HttpWebRequest request = WebRequest.CreateHttp(new Uri(url));
 
             var method = getPropertyValue(jQuery, "method", (String)null);
 

@@ -271,7 +271,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 					JObject jQuery = JObject.Parse(query);
 					Query sapQuery = buildQuery(jQuery, connection);
 					sapQuery.Execute();
-					takeProbeResult = this.extractResult(jQuery, dynamicProbe, (DataTable)sapQuery.Result);
+					takeProbeResult = this.extractResult(jQuery, dynamicProbe, sapQuery.Result);
 					stopwatch.Stop();
 
 				}
