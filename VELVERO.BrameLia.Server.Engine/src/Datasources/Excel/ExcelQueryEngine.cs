@@ -75,7 +75,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
             Timekeeper timekeeperTransferRead = new Timekeeper();
             Timekeeper timekeeperTransferCache = new Timekeeper();
             Timekeeper timekeeperTransferConvert = new Timekeeper();
-            Timekeeper timekeeperExtranct = new Timekeeper();
+            Timekeeper timekeeperExtract = new Timekeeper();
             timekeeperTotal.Start();
 
             WorkspaceTable table = null;
@@ -122,8 +122,8 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                     {
                         if (colDef.IsEnabled)
                         {
-                            Type coumnType = this.getCoumnType(colDef);
-                            workspaceTableColumns.Add(new WorkspaceTableColumn() { Name = colDef.Name, DataType = coumnType });
+                            Type columnType = this.getColumnType(colDef);
+                            workspaceTableColumns.Add(new WorkspaceTableColumn() { Name = colDef.Name, DataType = columnType });
                         }
                     }
 
@@ -154,7 +154,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                     }
 
                     AreaReference dataRegion = new AreaReference(area);
-                    short startColumzn = dataRegion.FirstCell.Col;
+                    short startColumn = dataRegion.FirstCell.Col;
                     int rowIndex = dataRegion.FirstCell.Row;
                     if (firstLineHasHeader)
                     {
@@ -189,7 +189,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
 
                                 if (colDef.IsEnabled)
                                 {
-                                    int colIndex = loopJ + startColumzn;
+                                    int colIndex = loopJ + startColumn;
                                     ICell cell = row?.GetCell(colIndex);
                                     if (cell == null)
                                     {
@@ -304,7 +304,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
                 }
 
 
-                timekeeperExtranct.Start();
+                timekeeperExtract.Start();
                 // Applying the query to the table within the workspace
                 if (string.IsNullOrWhiteSpace(query))
                 {
@@ -351,7 +351,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
 
                 await workspace.DeleteTableAsync(table);
 
-                timekeeperExtranct.Stop();
+                timekeeperExtract.Stop();
                 timekeeperTotal.Stop();
 
             }
@@ -502,7 +502,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Excel
         }
 
 
-        private Type getCoumnType(ColumnDefinition colDef)
+        private Type getColumnType(ColumnDefinition colDef)
         {
             switch (colDef.DataType.ToLower())
             {

@@ -104,7 +104,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                     {
                         if (colDef.IsEnabled)
                         {
-                            Type dataType = getCoumnType(colDef);
+                            Type dataType = getColumnType(colDef);
                             intermediateTableColumns.Add(new WorkspaceTableColumn()
                             {
                                 Name = colDef.Name,
@@ -402,10 +402,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                         //and set them as parameters
                         Dictionary<string, object> parameters = new Dictionary<string, object>();
                         IList<InstanceParameter>  instanceParams = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
-                        foreach(var instancyParam in instanceParams)
+                        foreach(var instanceParam in instanceParams)
                         {
-                            var instanceParamVal = instanceService.GetInstanceParameterValue(instancyParam);
-                            parameters.Add(instancyParam.Name, instanceParamVal);
+                            var instanceParamVal = instanceService.GetInstanceParameterValue(instanceParam);
+                            parameters.Add(instanceParam.Name, instanceParamVal);
                         }
 
                         //set impersonation
@@ -436,7 +436,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                         {
                             if(colDef.IsEnabled)
                             {
-                                Type dataType = getCoumnType(colDef);
+                                Type dataType = getColumnType(colDef);
                                 intermediateTableColumns.Add(new WorkspaceTableColumn()
                                 {
                                     Name = colDef.Name,
@@ -658,7 +658,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
             return value;
         }
 
-        Type getCoumnType(ColumnDefinition colDef)
+        Type getColumnType(ColumnDefinition colDef)
         {
             switch (colDef.DataType.ToLower())
             {
