@@ -27,15 +27,15 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Dataverse
 
                 if (datasource != null)
                 {
-                    var protectedConnectinString = JObject.Parse(datasource.ConnectionStringProtected);
+                    var protectedConnectionString = JObject.Parse(datasource.ConnectionStringProtected);
                     foreach (var key in relevantKeys)
                     {
-                        var password = protectedConnectinString.OfType<JProperty>()
+                        var password = protectedConnectionString.OfType<JProperty>()
                             .Where(p => p.Name.Equals(key, System.StringComparison.InvariantCultureIgnoreCase))
                             .FirstOrDefault();
                         if (password != null && password.Value != null) password.Value = "*******";
                     }
-                    string wipedConnectionString = protectedConnectinString.ToString();
+                    string wipedConnectionString = protectedConnectionString.ToString();
                     datasource.ConnectionString = wipedConnectionString;
                 }
 

@@ -244,10 +244,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             var parameters = new Dictionary<string, object>();
 
             //Get the the currently-selected instance id:
-            var instanceParamters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
+            var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
 
             //Iterate parameters
-            foreach (var p in instanceParamters)
+            foreach (var p in instanceParameters)
             {
               //Get typed parameter value
               object pValue = instanceService.GetInstanceParameterValue(p);
@@ -361,10 +361,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             var parameters = new Dictionary<string, object>();
 
             //Get the the currently-selected instance id:
-            var instanceParamters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
+            var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
 
             //Iterate parameters
-            foreach (var p in instanceParamters)
+            foreach (var p in instanceParameters)
             {
               //Get typed parameter value
               object pValue = instanceService.GetInstanceParameterValue(p);
@@ -473,10 +473,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             var parameters = new Dictionary<string, object>();
 
             //Get the the currently-selected instance id:
-            var instanceParamters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
+            var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
 
             //Iterate parameters
-            foreach (var p in instanceParamters)
+            foreach (var p in instanceParameters)
             {
               //Get typed parameter value
               object pValue = instanceService.GetInstanceParameterValue(p);
@@ -577,10 +577,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.DAX
             var parameters = new Dictionary<string, object>();
 
             //Get the the currently-selected instance id:
-            var instanceParamters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
+            var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
 
             //Iterate parameters
-            foreach (var p in instanceParamters)
+            foreach (var p in instanceParameters)
             {
               //Get typed parameter value
               object pValue = instanceService.GetInstanceParameterValue(p);
