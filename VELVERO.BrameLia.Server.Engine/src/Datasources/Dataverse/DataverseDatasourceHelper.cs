@@ -30,10 +30,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Dataverse
                     var protectedConnectionString = JObject.Parse(datasource.ConnectionStringProtected);
                     foreach (var key in relevantKeys)
                     {
-                        var password = protectedConnectionString.OfType<JProperty>()
+                        var property = protectedConnectionString.OfType<JProperty>()
                             .Where(p => p.Name.Equals(key, System.StringComparison.InvariantCultureIgnoreCase))
                             .FirstOrDefault();
-                        if (password != null && password.Value != null) password.Value = "*******";
+                        if (property != null && property.Value != null) property.Value = "*******";
                     }
                     string wipedConnectionString = protectedConnectionString.ToString();
                     datasource.ConnectionString = wipedConnectionString;

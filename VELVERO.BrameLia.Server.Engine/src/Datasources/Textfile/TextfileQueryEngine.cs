@@ -57,7 +57,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
 
             DataTableExtractor extractor = lifetimeScope.Resolve<DataTableExtractor>();
 
-            string workspaceId = Guid.NewGuid().ToString("n").ToUpper();
+            string intermediateTableName = Guid.NewGuid().ToString("n").ToUpper();
             string datasetId = Guid.NewGuid().ToString("n").ToUpper();
 
             TakeProbeResult result = new TakeProbeTransientResult();
@@ -112,7 +112,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                             });
                         }
                     }
-                    intermediateWorkspaceTable = await workspace.CreateTableAsync(workspaceId, intermediateTableColumns);
+                    intermediateWorkspaceTable = await workspace.CreateTableAsync(intermediateTableName, intermediateTableColumns);
                     timekeeperCache.Pause();
 
 

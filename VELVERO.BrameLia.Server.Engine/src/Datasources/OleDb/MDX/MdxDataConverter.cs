@@ -126,7 +126,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     object returnValue = DBNull.Value;
                     string formatString = null;
 
-                    var en_us = CultureInfo.CurrentCulture;
+                    var currentCulture = CultureInfo.CurrentCulture;
 
                     string val0 = input.ToString();
                     
@@ -138,7 +138,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     {
                         returnValue = parsedDecimal;
                     }
-                    else if (!string.IsNullOrWhiteSpace(formatString) && DateTime.TryParseExact(val0, formatString, en_us, DateTimeStyles.None, out DateTime parsedDate0))
+                    else if (!string.IsNullOrWhiteSpace(formatString) && DateTime.TryParseExact(val0, formatString, currentCulture, DateTimeStyles.None, out DateTime parsedDate0))
                     {
                         returnValue = parsedDate0;
                     }
@@ -146,7 +146,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     {
                         returnValue = parsedDate1;
                     }
-                    else if (DateTime.TryParse(val0, en_us, DateTimeStyles.None, out DateTime parsedDate2))
+                    else if (DateTime.TryParse(val0, currentCulture, DateTimeStyles.None, out DateTime parsedDate2))
                     {
                         returnValue = parsedDate2;
                     }

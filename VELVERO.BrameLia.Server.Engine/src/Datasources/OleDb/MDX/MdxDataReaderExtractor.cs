@@ -73,7 +73,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             var columnIndex = -1;
             var validColumnIndex = int.TryParse(columnName, out columnIndex);
 
-            var containsRow = false;
+            var containsColumn = false;
 
             if (validColumnIndex && columnIndex >= 0)
             {
@@ -83,7 +83,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     throw new Exception($"The column index {columnIndex} is out of the boundary. The query result only contains {reader.FieldCount} column(s). Therefore specify a column index between 0 and {reader.FieldCount - 1}!");
                 }
 
-                containsRow = true;
+                containsColumn = true;
                 if (hasRows)
                 {
                     singleValue = reader.GetValue(columnIndex);
@@ -107,7 +107,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                 {
                     if (reader.GetName(i).Equals(columnName, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        containsRow = true;
+                        containsColumn = true;
                         if (!hasRows)
                         {
                             break;
@@ -119,7 +119,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                 }
 
                 // Search a specified column by its name ... (simple match)
-                if (!containsRow)
+                if (!containsColumn)
                 {
                     for (var i = 0; i < reader.FieldCount; i++)
                     {
@@ -127,7 +127,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         var currentSimpleColumnName = getLastTokenOfName(currentColumnName);
                         if (currentSimpleColumnName.Equals(simpleColumnName, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            containsRow = true;
+                            containsColumn = true;
                             if (!hasRows)
                             {
                                 break;
@@ -139,7 +139,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                     }
                 }
 
-                if (containsRow)
+                if (containsColumn)
                 {
                     if (singleValue == null || singleValue == DBNull.Value)
                     {
@@ -154,7 +154,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                 }
             }
 
-            if (!containsRow)
+            if (!containsColumn)
             {
                 throw new Exception($"The query result doesn't contain a column with the name '{dynamicProbe.Column}'!");
             }
@@ -408,7 +408,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             while (hasRow)
             {
                 // Iterate over each found column (specified column)
-                var firstRowValues = dtColumns.NewRow();
+                var rowValues = dtColumns.NewRow();
                 for (var i = 0; i < columnIndizes.Count; i++)
                 {
                     var columnIndex = columnIndizes[i];
@@ -422,10 +422,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         v = conversionFuncList[i].conversionFunc(v);
                     }
 
-                    firstRowValues[i] = v;
+                    rowValues[i] = v;
                 }
 
-                dtColumns.Rows.Add(firstRowValues);
+                dtColumns.Rows.Add(rowValues);
                 hasRow = reader.Read();
             }
 
@@ -484,7 +484,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             while (hasRow)
             {
                 // Iterate over each found column (specified column)
-                var rowsOfColumn = new List<object>();
+                var rowValues = new List<object>();
                 for (var i = 0; i < reader.FieldCount; i++)
                 {
                     object v = reader.GetValue(i);
@@ -497,10 +497,10 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                         v = valueConversionFunctions[i].conversionFunc(v);
                     }
 
-                    rowsOfColumn.Add(v);
+                    rowValues.Add(v);
                 }
 
-                dtRows.Rows.Add(rowsOfColumn.ToArray());
+                dtRows.Rows.Add(rowValues.ToArray());
                 hasRow = reader.Read();
             }
 

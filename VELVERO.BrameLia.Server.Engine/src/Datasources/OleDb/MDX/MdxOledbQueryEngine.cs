@@ -405,7 +405,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
             DataTable resultTable = new DataTable();
             var primaryKeys = getIdentityColumnsFromMDX(reader, dynamicProbe);
 
-            var fieldNames = new List<string>();
+            var identityColumnsFound = new List<string>();
 
             for (var fieldIndex = 0; fieldIndex < reader.FieldCount; fieldIndex++)
             {
@@ -430,13 +430,13 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
                 {
                     var hashKeyIndex = primaryKeys.FindIndex(kc => kc.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase));
                     column.ExtendedProperties.Add("KeyOrdinal", hashKeyIndex);
-                    fieldNames.Add(originalFieldName);
+                    identityColumnsFound.Add(originalFieldName);
                 }
 
                 resultTable.Columns.Add(column);
             }
 
-            OdbcQueryEngineCommons.CheckIdentityColumnsAvailability(primaryKeys, fieldNames);
+            OdbcQueryEngineCommons.CheckIdentityColumnsAvailability(primaryKeys, identityColumnsFound);
 
             do
             {
