@@ -263,8 +263,8 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
 
                 // --- TRANSLATE TO REGULAR .NET TYPES ---
                 var columnName = dataTable.Columns[i].ColumnName;
-                var columnEvenType = dataTable.Columns[i].DataType;
-                var evalConversionInfo = dataConverter.GetAbstractionFromType(columnEvenType);
+                var evalColumnType = dataTable.Columns[i].DataType;
+                var evalConversionInfo = dataConverter.GetAbstractionFromType(evalColumnType);
                 Type columnType = evalConversionInfo.Item1;
                 Func<object, object> converterFunc = evalConversionInfo.Item2;
 
@@ -446,8 +446,8 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
             {
                 // --- TRANSLATE TO REGULAR .NET TYPES ---
                 var columnName = dataTable.Columns[i].ColumnName;
-                var columnEvenType = dataTable.Columns[i].DataType;
-                var evalConversionInfo = dataConverter.GetAbstractionFromType(columnEvenType);
+                var evalColumnType = dataTable.Columns[i].DataType;
+                var evalConversionInfo = dataConverter.GetAbstractionFromType(evalColumnType);
                 colEvalInfos.Add(evalConversionInfo);
 
                 // --- EXTRACT COLUMN INFORMATION ---

@@ -47,14 +47,14 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb
                             {
                                 String[] pair = token.Trim().Split(new[] { '=' }, 2);
                                 String keyword = pair[0];
-                                String valor = pair[1];
+                                String value = pair[1];
 
                                 // If the keyword is on the hidden list, hide it!
                                 if (hiddenKeywords.Contains(keyword.Trim().ToLower()))
                                 {
-                                    valor = "*******";
+                                    value = "*******";
                                 }
-                                datasource.ConnectionString += $"{keyword}={valor}; ";
+                                datasource.ConnectionString += $"{keyword}={value}; ";
                             }
                         }
                         // Remove the trailing whitespace

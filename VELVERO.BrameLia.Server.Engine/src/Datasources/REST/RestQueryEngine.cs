@@ -275,8 +275,8 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
             try
             {
                 // Run Syntaxtree ScriptSheet
-                var result2 = await script.RunAsync(globals);
-                result = result2.ReturnValue;
+                var scriptState = await script.RunAsync(globals);
+                result = scriptState.ReturnValue;
             }
             catch (Exception ex)
             {
