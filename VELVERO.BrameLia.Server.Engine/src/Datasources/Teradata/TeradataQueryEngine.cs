@@ -88,7 +88,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
             TakeProbeMode mode = TakeProbeMode.Permanent, string permanentStorageUri = null, int? maxRows = null, CancellationToken cancellationToken = default(CancellationToken))
         {
 
-            Task<TakeProbeResult> task = Task.Factory.StartNew<TakeProbeResult>(() =>
+            return Task.Factory.StartNew<TakeProbeResult>(() =>
             {
                 var helper = this.lifetimeScope.Resolve<QueryHelper>();
                 var extractor = this.lifetimeScope.Resolve<DataReaderExtractor>();
@@ -217,8 +217,6 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Teradata
                     throw new TakeProbeException("An unhandled exception occured while taking the Teradata-probe.", e) { Query = commandText };
                 }
             }, cancellationToken);
-
-            return task;
         }
 
         /// <summary>

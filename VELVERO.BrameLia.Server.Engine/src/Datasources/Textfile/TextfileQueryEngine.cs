@@ -322,12 +322,11 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
             QueryResult<DataTable> qr = await querySourceAsync(datasource, query, 1, cancellationToken);
 
             TResult value = (TResult)qr.Result.Rows[0][0];
-            QueryResult<TResult> result = new QueryResult<TResult>()
+            return new QueryResult<TResult>()
             {
                 Result = value,
                 QueryDuration = qr.QueryDuration
             };
-            return result;
         }
 
         public async Task<QueryResult<IList<TResult>>> QueryListAsync<TResult>(Datasource datasource, string query, int timeout = 3600, CancellationToken cancellationToken = default)
@@ -343,26 +342,22 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                 resultList.Add(value);
             }
 
-            QueryResult<IList<TResult>> result = new QueryResult<IList<TResult>>()
+            return new QueryResult<IList<TResult>>()
             {
                 Result = resultList,
                 QueryDuration = qr.QueryDuration
             };
-
-            return result;
         }
 
         public async Task<QueryResult<DataTable>> QueryTableAsync(Datasource datasource, string query, int timeout = 3600, CancellationToken cancellationToken = default)
         {
 
-            QueryResult<DataTable> result = await querySourceAsync(
+            return await querySourceAsync(
                 datasource: datasource,
                 query: query,
                 maxRows: null,
                 cancellationToken: cancellationToken
             );
-
-            return result;
         }
 
         public Task<CommandResult> ExecuteCommandAsync(Datasource datasource, string command, int timeout = 3600, CancellationToken cancellationToken = default)
@@ -539,13 +534,11 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
 
                     timekeeperTotal.Stop();
 
-                    QueryResult<DataTable> result = new QueryResult<DataTable>()
+                    return new QueryResult<DataTable>()
                     {
                         Result = resultTable,
                         QueryDuration = TimeSpan.FromMilliseconds(timekeeperTotal.ElapsedMilliseconds)
                     };
-
-                    return result;
                 }
                 catch (OperationCanceledException)
                 {

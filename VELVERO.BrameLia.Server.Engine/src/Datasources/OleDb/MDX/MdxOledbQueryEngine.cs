@@ -237,9 +237,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MDX
 
         private object extractFirstCellFromMDXresult(IDataReader reader, DynamicProbe dynamicProbe)
         {
-            object transientProbeValue = getTypedMDXProbeValue(reader, 0);
-
-            return transientProbeValue;
+            return getTypedMDXProbeValue(reader, 0);
         }
 
         private object extractSpecificCellFromMDXresult(IDataReader reader, DynamicProbe dynamicProbe)

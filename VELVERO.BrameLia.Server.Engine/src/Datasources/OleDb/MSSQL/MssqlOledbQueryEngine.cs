@@ -184,14 +184,12 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.MSSQL
                         }
                     }
 
-                    var probeResult = new TakeProbeTransientResult
+                    return new TakeProbeTransientResult
                     {
                         TotalDuration = duration,
                         TransientProbeValue = probeValue,
                         Query = query
                     };
-
-                    return probeResult;
 
                 }
                 catch (TakeProbeException)

@@ -423,9 +423,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 
 			object value = table.Rows[0][0];
 
-			var result = new Results.TakeProbeTransientResult() { TransientProbeValue = value };
-
-			return result;
+			return new Results.TakeProbeTransientResult() { TransientProbeValue = value };
 		}
 
 		private Results.TakeProbeTransientResult extractSpecificCell(DynamicProbe dynamicProbe, DataTable table)
@@ -439,9 +437,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 
 			object value = table.Rows[0][column.ColumnName];
 
-			var result = new Results.TakeProbeTransientResult() { TransientProbeValue = value };
-
-			return result;
+			return new Results.TakeProbeTransientResult() { TransientProbeValue = value };
 		}
 
 		private Results.TakeProbeTransientResult extractFunction(DynamicProbe dynamicProbe, DataTable table)
@@ -469,9 +465,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.SAP.Queries
 				value = table.Compute(expression, dynamicProbe.Filter);
 			}
 
-			var result = new Results.TakeProbeTransientResult() { TransientProbeValue = value };
-
-			return result;
+			return new Results.TakeProbeTransientResult() { TransientProbeValue = value };
 		}
 
 		public async Task<List<SapUserGroup>> ListUserGroupsAsync(Datasource datasource, WorkSpace workspace, string searchPattern)
