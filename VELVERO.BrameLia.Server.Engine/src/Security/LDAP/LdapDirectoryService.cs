@@ -129,13 +129,13 @@ namespace VELVERO.BrameLia.Server.Engine.Security.LDAP
             }
 
             using (var partitions = new DirectoryEntry("LDAP://cn=Partitions," + configurationNamingContext))
-            using (var sarch = new DirectorySearcher(partitions))
+            using (var searcher = new DirectorySearcher(partitions))
             {
-                sarch.SearchScope = SearchScope.OneLevel;
-                sarch.PropertiesToLoad.Add("netbiosname");
-                sarch.Filter = string.Format("(&(objectcategory=Crossref)(dnsRoot={0})(netBIOSName=*))", dnsDomainName);
+                searcher.SearchScope = SearchScope.OneLevel;
+                searcher.PropertiesToLoad.Add("netbiosname");
+                searcher.Filter = string.Format("(&(objectcategory=Crossref)(dnsRoot={0})(netBIOSName=*))", dnsDomainName);
 
-                var searchResult = sarch.FindOne();
+                var searchResult = searcher.FindOne();
 
                 if (searchResult != null)
                 {
