@@ -27,9 +27,7 @@ namespace VELVERO.BrameLia.Server.Engine.Security
                 }
 
                 // impersonate the identity
-                var carrier = Impersonation.LogonUser(domain, username, password, LogonType.NewCredentials);
-
-                activeImpersonation = carrier;
+                activeImpersonation = Impersonation.LogonUser(domain, username, password, LogonType.NewCredentials);
             }
 
             return activeImpersonation;
