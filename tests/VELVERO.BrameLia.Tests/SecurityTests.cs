@@ -30,7 +30,7 @@ namespace VELVERO.BrameLia.Tests
             Assert.Equal(new[] { "Admin" }, await host.Resolve<Microsoft.AspNetCore.Identity.UserManager<VELVERO.BrameLia.Server.Domain.User>>().GetRolesAsync(found));
             await Assert.ThrowsAnyAsync<Exception>(() => securityService.CreateUserAsync("jdoe", "other@example.local", "J", "D", "Passw0rd!", true, new[] { "User" }));
 
-            await securityService.DeleteUserAsnyc(user.Id);
+            await securityService.DeleteUserAsync(user.Id);
             Assert.False(await securityService.UserExistsAsync(user.Id));
         }
 

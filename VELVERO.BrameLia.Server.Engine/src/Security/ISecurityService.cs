@@ -13,7 +13,7 @@ namespace VELVERO.BrameLia.Server.Engine.Security
         Task<User> FindUserAsync(string search);
         Task<User> UpdateUserAsync(string userId, string username, string email, string firstname, string lastname, string password, bool isEnabled, string[] roles);
         Task<User> CreateUserAsync(string username, string email, string firstname, string lastname, string password, bool isEnabled, string[] roles);
-        Task DeleteUserAsnyc(string userId);
+        Task DeleteUserAsync(string userId);
         Task<bool> UserExistsAsync(string userId);
         Task<User> ImportUserFromDirectoryAsync(string loginname);
         Task<User> SearchUserInDirectoryAsync(string loginname);

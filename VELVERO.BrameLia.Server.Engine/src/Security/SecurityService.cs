@@ -205,7 +205,7 @@ namespace VELVERO.BrameLia.Server.Engine.Security
             return user;
         }
 
-        public async Task DeleteUserAsnyc(string userId)
+        public async Task DeleteUserAsync(string userId)
         {
             User user = await this.userManager.FindByIdAsync(userId);
             if (user == null)
