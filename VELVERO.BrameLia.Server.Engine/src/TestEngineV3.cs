@@ -181,7 +181,7 @@ namespace VELVERO.BrameLia.Server.Engine
             var testService = lifetimeScope.Resolve<ITestService>();
             var instanceService = lifetimeScope.Resolve<IInstanceService>();
             var workspaceFactory = lifetimeScope.Resolve<WorkspaceFactory>();
-            var workspace = workspaceFactory.GetWorksapce(WorkspaceMode.Transient);
+            var workspace = workspaceFactory.GetWorkspace(WorkspaceMode.Transient);
             var probe = await testService.GetProbeByIdAsync(probeId);
             if (probe == null)
             {
@@ -236,7 +236,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 var testService = innerLifetimeScope.Resolve<ITestService>();
                 var instanceService = innerLifetimeScope.Resolve<IInstanceService>();
                 var workspaceFactory = innerLifetimeScope.Resolve<WorkspaceFactory>();
-                var workspace = workspaceFactory.GetWorksapce(WorkspaceMode.Transient);
+                var workspace = workspaceFactory.GetWorkspace(WorkspaceMode.Transient);
 
                 //get test
                 var test = await testService.GetTestByIdAsync(testId, true);
@@ -593,7 +593,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 var suiteService = innerLifetimeScope.Resolve<ISuiteService>();
                 var instanceService = innerLifetimeScope.Resolve<IInstanceService>();
                 var workspaceFactory = innerLifetimeScope.Resolve<WorkspaceFactory>();
-                var workspace = workspaceFactory.GetWorksapce(WorkspaceMode.Transient);
+                var workspace = workspaceFactory.GetWorkspace(WorkspaceMode.Transient);
                 var suite = await suiteService.GetSuiteByIdAsync(suiteId, false, true);
 
                 logger.Information("Starting execution of suite {SuiteId}.", suite.SuiteId);

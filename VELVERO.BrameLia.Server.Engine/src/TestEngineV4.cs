@@ -163,7 +163,7 @@ namespace VELVERO.BrameLia.Server.Engine
         public async Task<TakeProbeResult> TakeProbeV3Async(int probeId, int takeRows = 10, CancellationToken cancellationToken = default(CancellationToken))
         {
             var workspaceFactory = this.lifetimeScope.Resolve<WorkspaceFactory>();
-            var workspace = workspaceFactory.GetWorksapce(WorkspaceMode.Transient);
+            var workspace = workspaceFactory.GetWorkspace(WorkspaceMode.Transient);
              
             var probe = await this.testService.GetProbeByIdAsync(probeId);
 

@@ -85,7 +85,7 @@ namespace VELVERO.BrameLia.Tests
         {
             using var host = new StartHost(null, "--Workspace:Directory=" + Path.GetTempPath().TrimEnd('/') + "/bramelia-workspace-" + Guid.NewGuid().ToString("n"));
             var directory = host.Resolve<Microsoft.Extensions.Configuration.IConfiguration>()["Workspace:Directory"];
-            var workspace = host.Resolve<WorkspaceFactory>().GetWorksapce(WorkspaceMode.Permanent);
+            var workspace = host.Resolve<WorkspaceFactory>().GetWorkspace(WorkspaceMode.Permanent);
 
             var table = await workspace.CreateTableAsync("orders", new List<WorkspaceTableColumn> { new WorkspaceTableColumn { Name = "id", DataType = typeof(int) } });
             await workspace.BeginAddRows(table);

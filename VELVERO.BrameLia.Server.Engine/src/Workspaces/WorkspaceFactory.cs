@@ -11,7 +11,7 @@ namespace VELVERO.BrameLia.Server.Engine.Workspaces
             this.lifetimeScope = lifetimeScope;
         }
 
-        public IWorkspace GetWorksapce(WorkspaceMode mode)
+        public IWorkspace GetWorkspace(WorkspaceMode mode)
         {
             return this.lifetimeScope.Resolve<IWorkspace>(new NamedParameter("mode", mode));
         }

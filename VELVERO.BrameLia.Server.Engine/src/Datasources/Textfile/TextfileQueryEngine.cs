@@ -378,7 +378,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.Textfile
                 var instanceService = innerLifetimeScope.Resolve<IInstanceService>();
                 var queryHelper = innerLifetimeScope.Resolve<QueryHelper>();
                 var workspaceFactory = innerLifetimeScope.Resolve<WorkspaceFactory>();
-                IWorkspace workspace = workspaceFactory.GetWorksapce(WorkspaceMode.Transient);
+                IWorkspace workspace = workspaceFactory.GetWorkspace(WorkspaceMode.Transient);
                 string intermediateTableName = Guid.NewGuid().ToString("n").ToUpper();
                 string datasetId = Guid.NewGuid().ToString("n").ToUpper();
 
