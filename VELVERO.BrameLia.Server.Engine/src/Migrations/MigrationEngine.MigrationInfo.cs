@@ -25,10 +25,10 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
 
             var probeIds = domainContext.Probes.Where(p => !p.IsDeleted && p.TestId == domainTest.TestId)
                 .Select(p => p.ProbeId).ToList();
-            var dynamicProbeIds = domainContext.DynamicProbes
+            var dynamicProbes = domainContext.DynamicProbes
                 .Where(p => probeIds.Contains(p.ProbeId))
                 .ToList();
-            var staticProbeIds = domainContext.StaticProbes
+            var staticProbes = domainContext.StaticProbes
                 .Where(p => probeIds.Contains(p.ProbeId))
                 .ToList();
 
@@ -64,11 +64,11 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                     switch (existing.Item2.Type)
                     {
                         case "DYNAMIC":
-                            var dynProbe = dynamicProbeIds.FirstOrDefault(p => p.ProbeId == existing.Item2.ProbeId);
+                            var dynProbe = dynamicProbes.FirstOrDefault(p => p.ProbeId == existing.Item2.ProbeId);
                             subValueCompResult = subValueComparer.Compare(existing.Item1, dynProbe);
                             break;
                         case "STATIC":
-                            var stProbe = staticProbeIds.FirstOrDefault(p => p.ProbeId == existing.Item2.ProbeId);
+                            var stProbe = staticProbes.FirstOrDefault(p => p.ProbeId == existing.Item2.ProbeId);
                             subValueCompResult = subValueComparer.Compare(existing.Item1, stProbe);
                             break;                            
                     }
@@ -325,18 +325,18 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
                 info.Messages.Add(snippetMessage);
             }
 
-            foreach (var missingProbe in getMissingSnippets(model, domainContext)) // we ignore removed elements
+            foreach (var missingSnippet in getMissingSnippets(model, domainContext)) // we ignore removed elements
             {
-                var probeMessage = new MigrationMessage
+                var snippetMessage = new MigrationMessage
                 {
                     SubjectType = SubjectType.Snippet,
-                    SubjectId = missingProbe.SnippetId.ToString(), // we will use the domain id
-                    SubjectName = missingProbe.Name,
+                    SubjectId = missingSnippet.SnippetId.ToString(), // we will use the domain id
+                    SubjectName = missingSnippet.Name,
                     MessageType = MessageType.Warning,
                     MigrationMessageType = MigrationMessageType.Delete
                 };
 
-                info.Messages.Add(probeMessage);
+                info.Messages.Add(snippetMessage);
             }
         }
 
@@ -348,20 +348,20 @@ namespace VELVERO.BrameLia.Server.Engine.Migrations
             scriptMethodComparer.Config.MembersToIgnore.AddRange(new List<string> { "Id","ScriptMethodId", "CreatedAt" });
             scriptMethodComparer.Config.IgnoreObjectTypes = true;
 
-            foreach (var existingSandbox in
+            foreach (var existingScriptMethod in
                 getExistingScriptMethods(model, domainContext)) // we ignore removed elements
             {
                 var scriptMethodMessage = new MigrationMessage
                 {
                     SubjectType = SubjectType.ScriptMethod,
                     SubjectId =
-                        existingSandbox.Item1.Id.ToString(), // we will use the model id
-                    SubjectName = existingSandbox.Item1.Name,
+                        existingScriptMethod.Item1.Id.ToString(), // we will use the model id
+                    SubjectName = existingScriptMethod.Item1.Name,
                 };
 
                 info.Messages.Add(scriptMethodMessage);
 
-                if (scriptMethodComparer.Compare(existingSandbox.Item1, existingSandbox.Item2).AreEqual)
+                if (scriptMethodComparer.Compare(existingScriptMethod.Item1, existingScriptMethod.Item2).AreEqual)
                 {
                     scriptMethodMessage.MessageType = MessageType.Info;
                     scriptMethodMessage.MigrationMessageType = MigrationMessageType.AreEqual;
