@@ -104,7 +104,7 @@ public class IssueService : IIssueService {
 
         // check if an issue for the identifier already exists
         var issue = await domainContext.Issues.FirstOrDefaultAsync(f => f.Identifier.Equals(identifier));
-        if (issue == null && testResult.StatusId == 2) {
+        if (issue == null && testResult.StatusId == (int)TestResultStatusEnum.Success) {
             logger.Verbose("The test-result {TestResultId} was successful and there's no existing issue for the identifier {Identifier}. No need to create an issue.", testResult.TestResultId, identifier);
             return issues;
         }
@@ -229,7 +229,7 @@ public class IssueService : IIssueService {
 
             // check if an issue for the identifier already exists
             var issue = await domainContext.Issues.FirstOrDefaultAsync(f => f.Identifier.Equals(identifier));
-            if (issue == null && testResult.StatusId == 2) {
+            if (issue == null && testResult.StatusId == (int)TestResultStatusEnum.Success) {
                 logger.Verbose("The test-result {TestResultId} was successful and there's no existing issue for the identifier {Identifier}. No need to create an issue.", testResult.TestResultId, identifier);
                 continue;
             }
@@ -352,7 +352,7 @@ public class IssueService : IIssueService {
 
             // check if an issue for the identifier already exists
             var issue = await domainContext.Issues.FirstOrDefaultAsync(f => f.Identifier.Equals(identifier));
-            if (issue == null && testResult.StatusId == 2) {
+            if (issue == null && testResult.StatusId == (int)TestResultStatusEnum.Success) {
                 logger.Verbose("The test-result {TestResultId} was successful and there's no existing issue for the identifier {Identifier}. No need to create an issue.", testResult.TestResultId, identifier);
                 continue;
             }
