@@ -777,10 +777,10 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             Datasource datasource = domainContext.Datasources
                                                 .FirstOrDefault(ds => ds.DatasourceId.Equals(datasourceId));
             
-            // isTransactionnal indicates if a Dependency Injection Container exists and the transaction can be handled by BrameLia instead by the DB
-            bool isTransactionnal = (componentContext != null);
+            // isTransactional indicates if a Dependency Injection Container exists and the transaction can be handled by BrameLia instead by the DB
+            bool isTransactional = (componentContext != null);
 
-            using (IDbContextTransaction transaction = isTransactionnal ? domainContext.Database.BeginTransaction() : null)
+            using (IDbContextTransaction transaction = isTransactional ? domainContext.Database.BeginTransaction() : null)
             {
                 // Determine the ProbeNumber
                 int probeNumber = 1;
@@ -890,10 +890,10 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         {
             var test = await GetTestByIdAsync(testId);
 
-            // isTransactionnal indicates if a Dependency Injection Container exists and the transaction can be handled by BrameLia instead by the DB
-            bool isTransactionnal = (componentContext != null);
+            // isTransactional indicates if a Dependency Injection Container exists and the transaction can be handled by BrameLia instead by the DB
+            bool isTransactional = (componentContext != null);
 
-            using (IDbContextTransaction transaction = isTransactionnal ? domainContext.Database.BeginTransaction() : null)
+            using (IDbContextTransaction transaction = isTransactional ? domainContext.Database.BeginTransaction() : null)
             {
                 // Determine the ProbeNumber
                 int probeNumber = 1;
