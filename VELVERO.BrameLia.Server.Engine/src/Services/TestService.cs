@@ -235,9 +235,9 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             // Validate uniquness of global id, if not null
             if (!string.IsNullOrWhiteSpace(globalId))
             {
-                var allTests = await domainContext.Tests.AnyAsync(t => !string.IsNullOrWhiteSpace(t.GlobalId) && t.GlobalId.Equals(globalId) && !t.IsDeleted);
+                var globalIdExists = await domainContext.Tests.AnyAsync(t => !string.IsNullOrWhiteSpace(t.GlobalId) && t.GlobalId.Equals(globalId) && !t.IsDeleted);
 
-                if (allTests == true)
+                if (globalIdExists == true)
                 {
                     throw new AlreadyExistsException("Another test with the globalId '" + globalId + "' already exists!");
                 }
@@ -500,12 +500,12 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 
             // 2) Copy all testrules, each is bound to a different probe, adjust the probeid!
             // Testrules should never be bound to another test!
-            List<TestRule> tests = await domainContext.TestRules
+            List<TestRule> testRules = await domainContext.TestRules
                 .AsNoTracking()
                 .Where(tr => tr.TestId.Equals(testId) && !tr.IsDeleted)
                 .ToListAsync();
 
-            foreach (TestRule testRule in tests)
+            foreach (TestRule testRule in testRules)
             {
                 int oldTestRuleId = testRule.TestRuleId;
                 testRule.TestRuleId = 0;
@@ -1289,9 +1289,9 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             // Validate uniqness of global id, if not null
             if (!string.IsNullOrWhiteSpace(globalId))
             {
-                var allTestRules = await domainContext.TestRules.Where(sn => !string.IsNullOrWhiteSpace(sn.GlobalId)).AnyAsync(sn => sn.GlobalId.ToLower() == globalId.ToLower());
+                var globalIdExists = await domainContext.TestRules.Where(sn => !string.IsNullOrWhiteSpace(sn.GlobalId)).AnyAsync(sn => sn.GlobalId.ToLower() == globalId.ToLower());
 
-                if (allTestRules == true)
+                if (globalIdExists == true)
                 {
                     throw new AlreadyExistsException("Another rule with the globalId '" + globalId + "' already exists!");
                 }
