@@ -274,7 +274,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         /// <exception cref="AlreadyExistsException">Thrown when another test with the same name already exists.</exception>
         /// <exception cref="NotExistsException">Thrown when no test or method exists with the given ID.</exception>
         public async Task<Test> UpdateTestAsync(int testId, string name, string description, string documentationUrl, Guid methodId,
-                                                string controlScript, string tags, TestStatus status, IssueProcessingMode faultProcessingMode,
+                                                string controlScript, string tags, TestStatus status, IssueProcessingMode issueProcessing,
                                                 string globalId = null, bool isTemplate = false)
         {
             if (string.IsNullOrWhiteSpace(name))
@@ -313,7 +313,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             test.ControlScript = controlScript;
             test.Tags = (tags ?? "").Trim();
             test.Status = status.ToString().ToUpper();
-            test.IssueProcessing = faultProcessingMode;
+            test.IssueProcessing = issueProcessing;
 
             // Set global id only if not null
             if (!string.IsNullOrWhiteSpace(globalId))
