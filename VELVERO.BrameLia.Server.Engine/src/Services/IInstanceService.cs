@@ -9,7 +9,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         Task<Instance> GetInstanceAsync(int instanceId);
         Task<Instance> GetInstanceByNameAsync(string name);
         Task<List<Instance>> GetAllInstancesAsync();
-        Task<Instance> UpdateInstanceSettings(Instance modeLockSetting);
+        Task<Instance> UpdateInstanceSettings(Instance instance);
         Task<List<InstanceParameter>> GetInstanceParametersAsync(int instanceId);
         Task<InstanceParameter> GetInstanceParameterByNameAsync(int instanceId, string name);
         Task<InstanceParameter> SetInstanceParameterAsync(int instanceId, string name, object value, ParameterType type, bool isEncrypted);
