@@ -47,7 +47,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 
         Task<List<Probe>> GetProbesOfTestAsync(int testId);
 
-        Task<Probe> ProbExistsByTestIdAsync(int testId);
+        Task<Probe> GetLastProbeOfTestAsync(int testId);
 
         Task<Probe> GetProbeByIdAsync(int probeId);
 

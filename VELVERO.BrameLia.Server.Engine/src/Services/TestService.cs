@@ -611,7 +611,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         }
 
         /// <inheritdoc />
-        public Task<Probe> ProbExistsByTestIdAsync(int testId)
+        public Task<Probe> GetLastProbeOfTestAsync(int testId)
         {
             Probe probe = domainContext.Probes.FirstOrDefault(ds => ds.TestId.Equals(testId));
 
@@ -784,7 +784,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             {
                 // Determine the ProbeNumber
                 int probeNumber = 1;
-                Probe lastProbe = await ProbExistsByTestIdAsync(testId);
+                Probe lastProbe = await GetLastProbeOfTestAsync(testId);
 
                 if (lastProbe != null)
                 {
@@ -897,7 +897,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
             {
                 // Determine the ProbeNumber
                 int probeNumber = 1;
-                Probe lastProbe = await ProbExistsByTestIdAsync(testId);
+                Probe lastProbe = await GetLastProbeOfTestAsync(testId);
 
                 if (lastProbe != null)
                 {
