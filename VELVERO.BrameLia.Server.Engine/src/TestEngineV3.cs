@@ -107,11 +107,11 @@ namespace VELVERO.BrameLia.Server.Engine
                             options.Parameters.Add(instanceParameter.Name, parameterValue);
                         }
                     }
-                    catch (Exception parameterExeption)
+                    catch (Exception parameterException)
                     {
                         message = "Couldn't collect parameters needed for testing connectivity because an unhandled exception occured!";
                         code = "EXCEPTION";
-                        exception = new Exception(message, parameterExeption);
+                        exception = new Exception(message, parameterException);
                     }
 
                     if (exception == null)
@@ -295,7 +295,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     globals.GetSnippet = funcGetSnippet;
                     Func<string, string, object, string> funcReplacePlaceholder = (body, key, value) =>
                     {
-                        return replacePlacholder(body, key, value, innerLifetimeScope);
+                        return replacePlaceholder(body, key, value, innerLifetimeScope);
                     };
                     globals.ReplacePlaceholder = funcReplacePlaceholder;
 
@@ -631,7 +631,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     suiteGlobals.Context = scriptContext;
                     Func<string, string, object, string> funcReplacePlaceholder = (body, key, value) =>
                     {
-                        return replacePlacholder(body, key, value, innerLifetimeScope);
+                        return replacePlaceholder(body, key, value, innerLifetimeScope);
                     };
                     suiteGlobals.ReplacePlaceholder = funcReplacePlaceholder;
 
@@ -699,7 +699,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         }
                     };
                     suiteGlobals.GetTestIdsByTag = funcGetTestIdsByTag;
-                    int degreeOfParralelism = 1;
+                    int degreeOfParallelism = 1;
                     Func<List<int>, int, Task<SuiteResultSummary>> funcExecuteTestsByIdsAsync = async (testIds, maxDegreeOfParallelism) =>
                     {
                         return await Task.Run(async () =>
@@ -723,7 +723,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     };
                     Func<List<int>, SuiteResultSummary> funcExecuteTestsByIds = (testIds) =>
                     {
-                        return funcExecuteTestsByIdsAsync(testIds, degreeOfParralelism).Result;
+                        return funcExecuteTestsByIdsAsync(testIds, degreeOfParallelism).Result;
                     };
                     suiteGlobals.ExecuteTestsByIdsAsync = funcExecuteTestsByIdsAsync;
                     suiteGlobals.ExecuteTestsByIds = funcExecuteTestsByIds;
@@ -740,7 +740,7 @@ namespace VELVERO.BrameLia.Server.Engine
                      };
                     Func<List<Test>, SuiteResultSummary> funcExecuteTests = (tests) =>
                     {
-                        return funcExecuteTestsAsync(tests, degreeOfParralelism).Result;
+                        return funcExecuteTestsAsync(tests, degreeOfParallelism).Result;
                     };
                     suiteGlobals.ExecuteTestsAsync = funcExecuteTestsAsync;
                     suiteGlobals.ExecuteTests = funcExecuteTests;
@@ -761,7 +761,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     };
                     Func<SuiteResultSummary> funcExecuteActiveTests = () =>
                     {
-                        return funcExecuteActiveTestsAsync(degreeOfParralelism).Result;
+                        return funcExecuteActiveTestsAsync(degreeOfParallelism).Result;
                     };
                     suiteGlobals.ExecuteActiveTestsAsync = funcExecuteActiveTestsAsync;
                     suiteGlobals.ExecuteActiveTests = funcExecuteActiveTests;
@@ -773,7 +773,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     suiteGlobals.ExecuteTestsByTagAsync = funcExecuteTestsByTagAsync;
                     Func<string, SuiteResultSummary> funcExecuteTestsByTag = (tag) =>
                     {
-                        return suiteGlobals.ExecuteTestsByTagAsync(tag, degreeOfParralelism).Result;
+                        return suiteGlobals.ExecuteTestsByTagAsync(tag, degreeOfParallelism).Result;
                     };
                     suiteGlobals.ExecuteTestsByTag = funcExecuteTestsByTag;
                     Func<string, string> funcGetSnippet = (code) =>
@@ -1015,7 +1015,7 @@ namespace VELVERO.BrameLia.Server.Engine
                             globals.GetSnippet = funcGetSnippet;
                             Func<string, string, object, string> funcReplacePlaceholder = (body, key, value) =>
                             {
-                                return replacePlacholder(body, key, value, iterationLifetimeScope);
+                                return replacePlaceholder(body, key, value, iterationLifetimeScope);
                             };
                             globals.ReplacePlaceholder = funcReplacePlaceholder;
 
@@ -1276,7 +1276,7 @@ namespace VELVERO.BrameLia.Server.Engine
             return Task.FromResult<List<TestResultSummary>>(testResultSummaries.ToList());
         }
 
-        private string replacePlacholder(string body, string key, object value, ILifetimeScope currentLifetimeScope)
+        private string replacePlaceholder(string body, string key, object value, ILifetimeScope currentLifetimeScope)
         {
             string placeholder = $"{{{{{key}}}}}";
             body = body.Replace(placeholder, value.ToString());
@@ -1396,7 +1396,7 @@ namespace VELVERO.BrameLia.Server.Engine
                             }
                             catch (TakeProbeException taex)
                             {
-                                var dbProbeValue = saveErrornousTakeProbeResultAsync(taex, probe, testResult, taex.Query, innerLifetimeScope).Result;
+                                var dbProbeValue = saveErroneousTakeProbeResultAsync(taex, probe, testResult, taex.Query, innerLifetimeScope).Result;
                                 this.logger.Error(taex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                 exceptions.Enqueue(taex);
                             }
@@ -1405,20 +1405,20 @@ namespace VELVERO.BrameLia.Server.Engine
                                 if (aex.InnerExceptions.Count == 1 && aex.InnerException is TakeProbeException)
                                 {
                                     var taex = (TakeProbeException)aex.InnerException;
-                                    var dbProbeValue = saveErrornousTakeProbeResultAsync(taex, probe, testResult, taex.Query, innerLifetimeScope).Result;
+                                    var dbProbeValue = saveErroneousTakeProbeResultAsync(taex, probe, testResult, taex.Query, innerLifetimeScope).Result;
                                     this.logger.Error(taex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                     exceptions.Enqueue(taex);
                                 }
                                 else
                                 {
-                                    var dbProbeValue = saveErrornousTakeProbeResultAsync(aex, probe, testResult, query, innerLifetimeScope).Result;
+                                    var dbProbeValue = saveErroneousTakeProbeResultAsync(aex, probe, testResult, query, innerLifetimeScope).Result;
                                     this.logger.Error(aex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                     exceptions.Enqueue(aex);
                                 }
                             }
                             catch (Exception ex)
                             {
-                                var dbProbeValue2 = saveErrornousTakeProbeResultAsync(ex, probe, testResult, query, innerLifetimeScope).Result;
+                                var dbProbeValue2 = saveErroneousTakeProbeResultAsync(ex, probe, testResult, query, innerLifetimeScope).Result;
                                 this.logger.Error(ex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                 exceptions.Enqueue(ex);
                             }
@@ -1713,7 +1713,7 @@ namespace VELVERO.BrameLia.Server.Engine
                             }
                             catch (TakeProbeException taex)
                             {
-                                var dbProbeValue = saveErrornousTakeProbeResultAsync(taex, probe, testResult, taex.Query, innerLifetimeScope).Result;
+                                var dbProbeValue = saveErroneousTakeProbeResultAsync(taex, probe, testResult, taex.Query, innerLifetimeScope).Result;
                                 this.logger.Error(taex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                 exceptions.Enqueue(taex);
                             }
@@ -1722,20 +1722,20 @@ namespace VELVERO.BrameLia.Server.Engine
                                 if (aex.InnerExceptions.Count == 1 && aex.InnerException is TakeProbeException)
                                 {
                                     var taex = (TakeProbeException)aex.InnerException;
-                                    var dbProbeValue = saveErrornousTakeProbeResultAsync(taex, probe, testResult, taex.Query, innerLifetimeScope).Result;
+                                    var dbProbeValue = saveErroneousTakeProbeResultAsync(taex, probe, testResult, taex.Query, innerLifetimeScope).Result;
                                     this.logger.Error(taex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                     exceptions.Enqueue(taex);
                                 }
                                 else
                                 {
-                                    var dbProbeValue = saveErrornousTakeProbeResultAsync(aex, probe, testResult, query, innerLifetimeScope).Result;
+                                    var dbProbeValue = saveErroneousTakeProbeResultAsync(aex, probe, testResult, query, innerLifetimeScope).Result;
                                     this.logger.Error(aex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                     exceptions.Enqueue(aex);
                                 }
                             }
                             catch (Exception ex)
                             {
-                                var dbProbeValue = saveErrornousTakeProbeResultAsync(ex, probe, testResult, query, innerLifetimeScope).Result;
+                                var dbProbeValue = saveErroneousTakeProbeResultAsync(ex, probe, testResult, query, innerLifetimeScope).Result;
                                 this.logger.Error(ex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                 exceptions.Enqueue(ex);
                             }
@@ -2103,7 +2103,7 @@ namespace VELVERO.BrameLia.Server.Engine
             }
         }
 
-        private async Task<ProbeValue> saveErrornousTakeProbeResultAsync(Exception exception, Probe probe, TestResult testResult, string query, ILifetimeScope currentLifetimeScope)
+        private async Task<ProbeValue> saveErroneousTakeProbeResultAsync(Exception exception, Probe probe, TestResult testResult, string query, ILifetimeScope currentLifetimeScope)
         {
             using (var innerLifetimeScope = currentLifetimeScope.BeginLifetimeScope())
             {
