@@ -558,7 +558,6 @@ namespace VELVERO.BrameLia.Server.Engine
                         // Status "Running" fest. Es gib zwar eine weitere Möglichkeit dies Transaktionell zurückzuführen
                         // immer mit dem RunId des letzten durchgeführten Runs. Wenn aber ein Fehler vorliegt, steckt dieser Test im "Running"-Status fest.
 
-                        // #869
                         throw;
                     }
 
@@ -2088,7 +2087,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     logger.Error(ex, "Couldn't convert the probe-value of type '{Name}' because an exception occured!", takeProbeResult.TransientProbeValue.GetType().Name);
                     throw;
                 }
-                // Savechanges to test if the conversion of the TransientProbeValue is successful #1029
+                // Savechanges to test if the conversion of the TransientProbeValue is successful
                 try
                 {
                     domainContext.ProbeValues.Add(probeValue);

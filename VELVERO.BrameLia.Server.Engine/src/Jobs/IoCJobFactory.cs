@@ -6,9 +6,6 @@ using System;
 
 namespace VELVERO.BrameLia.Server.Engine.Jobs
 {
-    /// <summary>
-    /// This is only needed until https://github.com/aspnet/DependencyInjection/issues/305 is fixed
-    /// </summary>
     public class IoCJobFactory : IJobFactory
     {
         private readonly ILogger logger;
