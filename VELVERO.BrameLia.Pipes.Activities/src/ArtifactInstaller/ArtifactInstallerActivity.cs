@@ -332,14 +332,14 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
                         dictProbe.Add("GlobalId", probeNameKv.Value.ToString());
 
                         //Name
-                        var existOtherNameKv = yamlProbe.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("name", StringComparison.InvariantCultureIgnoreCase));
-                        if (existOtherNameKv.Key == null)
+                        var nameProbeKv = yamlProbe.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("name", StringComparison.InvariantCultureIgnoreCase));
+                        if (nameProbeKv.Key == null)
                         {
                             dictProbe.Add("Name", string.Empty);
                         }
                         else
                         {
-                            dictProbe.Add("Name", existOtherNameKv.Value.ToString());
+                            dictProbe.Add("Name", nameProbeKv.Value.ToString());
                         }
 
                         // type
@@ -609,12 +609,12 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
                         var yamlField = (YamlMappingNode) node;
                         var dictField = new Dictionary<string, object>();
 
-                        var fieldNamefKv = yamlField.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("field", StringComparison.InvariantCultureIgnoreCase));
-                        if (fieldNamefKv.Key == null)
+                        var fieldNameKv = yamlField.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("field", StringComparison.InvariantCultureIgnoreCase));
+                        if (fieldNameKv.Key == null)
                         {
                             throw new Exception("No field name defined!");
                         }
-                        dictField.Add("Name", fieldNamefKv.Value.ToString());
+                        dictField.Add("Name", fieldNameKv.Value.ToString());
 
                         var descKv = yamlField.Children.FirstOrDefault(kv => ((YamlScalarNode) kv.Key).Value.Equals("description", StringComparison.InvariantCultureIgnoreCase));
                         if (descKv.Key == null)
