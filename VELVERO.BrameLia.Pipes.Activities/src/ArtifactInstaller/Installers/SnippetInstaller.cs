@@ -146,8 +146,8 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                             for (var number = 1; number < 999; number++)
                             {
                                 newName = $"{existingSnippetByName.Name}_{number.ToString("#000")}";
-                                var existingSnippetByNewCode = await this._SnippetManager.GetSnippetByNameAsync(newName, false);
-                                if (existingSnippetByNewCode == null)
+                                var existingSnippetByNewName = await this._SnippetManager.GetSnippetByNameAsync(newName, false);
+                                if (existingSnippetByNewName == null)
                                 {
                                     break;
                                 }

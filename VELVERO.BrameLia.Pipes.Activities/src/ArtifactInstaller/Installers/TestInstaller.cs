@@ -514,10 +514,10 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                 ).ToList();
             if (rulesToDelete.Count > 0)
             {
-                foreach (TestRule pToDelete in rulesToDelete)
+                foreach (TestRule ruleToDelete in rulesToDelete)
                 {
-                    _Logger.Debug("Deleting Rule {TestRuleId} because it's not part of the definition.", pToDelete.TestRuleId);
-                    await _TestService.DeleteTestRuleAsync(pToDelete.TestRuleId);
+                    _Logger.Debug("Deleting Rule {TestRuleId} because it's not part of the definition.", ruleToDelete.TestRuleId);
+                    await _TestService.DeleteTestRuleAsync(ruleToDelete.TestRuleId);
                 }
 
                 // Refetch existing rules
