@@ -15,12 +15,12 @@ namespace VELVERO.BrameLia.Server.Engine.Handlers
 
         public override async Task HandleAsync(CommandBase command)
         {
-            var take = command as TestConnectivityCommand;
+            var testConnectivityCommand = command as TestConnectivityCommand;
 
             try
             {
-                var result = await testEngine.TestConnectivityAsync(take.DatasourceId, take.CancellationTokenSource.Token).ConfigureAwait(true);
-                take.Result = result;
+                var result = await testEngine.TestConnectivityAsync(testConnectivityCommand.DatasourceId, testConnectivityCommand.CancellationTokenSource.Token).ConfigureAwait(true);
+                testConnectivityCommand.Result = result;
             }
             catch (OperationCanceledException)
             {
