@@ -110,7 +110,7 @@ namespace VELVERO.BrameLia.Server.Engine
             var commands = new List<TCommand>();
 
             var busCommands = commandBus.OfType<TCommand>().Where(cmd => status.Count == 0 || (status.Count > 0 && status.Contains(cmd.Status))).ToList();
-            var storeCommands = commandStore.Select(c => c.Value).OfType<TCommand>().Where(cmd => status.Count == 0 || (status.Count > 0 && status.Contains(cmd.Status))).Cast<TCommand>().ToList();
+            var storeCommands = commandStore.Select(c => c.Value).OfType<TCommand>().Where(cmd => status.Count == 0 || (status.Count > 0 && status.Contains(cmd.Status))).ToList();
             commands = busCommands.Union(storeCommands).Distinct().ToList();
 
             logger.Verbose("{Count} commands of type {CommandType} (status={status}) found.", commands.Count, typeof(TCommand).Name, status);

@@ -284,7 +284,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                 if (!String.IsNullOrWhiteSpace(itemsFileName) && itemsFileName.Contains("://")) // a valid VELVERO URI
                 {
                     _Logger.Verbose("Loading items from file {FilePath}.", itemsFileName);
-                    var csvFi = await ((ActivityHandler)activityHandler).GetFileFromFilesystemAsync(itemsFileName, context);
+                    var csvFi = await activityHandler.GetFileFromFilesystemAsync(itemsFileName, context);
                     using (var ms = new MemoryStream(csvFi.Data))
                     {
                         using (var sr = new StreamReader(ms, true))

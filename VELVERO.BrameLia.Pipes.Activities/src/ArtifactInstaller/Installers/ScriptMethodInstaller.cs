@@ -202,7 +202,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
             }
 
             var importsList = (List<String>)inputs["Imports"];
-            this.imports = string.Join(",", importsList.Cast<string>());
+            this.imports = string.Join(",", importsList);
             this.name = await this._ScriptingManager.ParseScriptMethodNameFromBodyAsync(this.body);
             this.conflictResolution = inputs.ContainsKey("ConflictResolution") ? (ConflictResolution)inputs["ConflictResolution"] : ConflictResolution.Overwrite;
             if (this.conflictResolution == ConflictResolution.New) // currently New conflict resolution is not supported
