@@ -203,8 +203,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
                     options.Parameters.Add(instanceParameter.Name, parameterValue);
                 }
-                var probeResult = await takeProbeAsyncV3(probe, null, options, workspace, lifetimeScope, takeRows, TakeProbeMode.Transient, null, cancellationToken);
-                return probeResult;
+                return await takeProbeAsyncV3(probe, null, options, workspace, lifetimeScope, takeRows, TakeProbeMode.Transient, null, cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -2197,8 +2196,7 @@ namespace VELVERO.BrameLia.Server.Engine
             {
                 var parameterListManager = innerLifetimeScope.Resolve<IParameterListManager>();
                 var parameterList = await parameterListManager.GetParameterListByCodeAsync(code, true);
-                var listItems = await parameterListManager.GetParameterListItemsFilteredAsync(parameterList.ParameterListId, filters);
-                return listItems;
+                return await parameterListManager.GetParameterListItemsFilteredAsync(parameterList.ParameterListId, filters);
             }
         }
 

@@ -192,9 +192,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     options.Parameters.Add(instanceParameter.Name, value);
                 }
 
-                var takeProbeResult = await this.takeProbeAsync(probe, null, options, workspace, this.lifetimeScope, maxRows: takeRows, mode: TakeProbeMode.Transient, cancellationToken: cancellationToken);
-
-                return takeProbeResult;               
+                return await this.takeProbeAsync(probe, null, options, workspace, this.lifetimeScope, maxRows: takeRows, mode: TakeProbeMode.Transient, cancellationToken: cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -306,10 +304,8 @@ namespace VELVERO.BrameLia.Server.Engine
                 var queryEngineFactory = innerLifetimeScope.Resolve<IQueryEngineFactory>();
                 var queryEngine = queryEngineFactory.Get(datasource, dynamicProbe.Item2.Query);
 
-                var result = await queryEngine.TakeProbeAsync(datasource, dynamicProbe.Item1, dynamicProbe.Item2, 
+                return await queryEngine.TakeProbeAsync(datasource, dynamicProbe.Item1, dynamicProbe.Item2, 
                     options, workspace, mode: mode, permanentStorageUri: permanentStorageUri, maxRows: maxRows, cancellationToken: cancellationToken);
-
-                return result;
             }
         }
     }

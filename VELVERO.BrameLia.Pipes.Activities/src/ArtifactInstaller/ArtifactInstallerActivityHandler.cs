@@ -73,9 +73,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller
             }
 
             applyConflictResolutionAnswer(context);
-            var result = await GetArtifactInstaller().ValidateAsync(this, context);
-
-            return result;
+            return await GetArtifactInstaller().ValidateAsync(this, context);
         }
 
         public override Task ExecuteAsync(IPipeRunContext context)

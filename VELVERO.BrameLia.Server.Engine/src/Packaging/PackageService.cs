@@ -194,8 +194,7 @@ namespace VELVERO.BrameLia.Server.Engine.Packaging
 
 					// Deserialize the contents of the yaml-file into the defined object.	
 					var deserializer = new DeserializerBuilder().WithNamingConvention(UnderscoredNamingConvention.Instance).WithNamingConvention(CamelCaseNamingConvention.Instance).Build();
-					var manifest = deserializer.Deserialize<Manifest>(content);
-					return manifest;
+					return deserializer.Deserialize<Manifest>(content);
 				}
 			}
 			catch (Exception ex)
