@@ -710,11 +710,11 @@ namespace VELVERO.BrameLia.Server.Engine
                                     .ToListAsync();
                                 var optionsExec = optionsBuilder.Build();
                                 ScriptContext scriptContextExec = JsonConvert.DeserializeObject<ScriptContext>(JsonConvert.SerializeObject(scriptContext));
-                                var testExecutionResults2 = await executeTestsAsync(tests, run, maxDegreeOfParallelism, optionsExec, scriptContextExec, workspace, cancellationToken, execLifetimeScope);
+                                var testExecutionResults = await executeTestsAsync(tests, run, maxDegreeOfParallelism, optionsExec, scriptContextExec, workspace, cancellationToken, execLifetimeScope);
                                 return new SuiteResultSummary()
                                 {
                                     RunId = run.RunId,
-                                    TestResults = testExecutionResults2
+                                    TestResults = testExecutionResults
                                 };
                             }
                         });  
@@ -1416,7 +1416,7 @@ namespace VELVERO.BrameLia.Server.Engine
                             }
                             catch (Exception ex)
                             {
-                                var dbProbeValue2 = saveErroneousTakeProbeResultAsync(ex, probe, testResult, query, innerLifetimeScope).Result;
+                                var dbProbeValue = saveErroneousTakeProbeResultAsync(ex, probe, testResult, query, innerLifetimeScope).Result;
                                 this.logger.Error(ex, "An error occured while getting the probe {ProbeId}!", probe.ProbeId);
                                 exceptions.Enqueue(ex);
                             }
