@@ -1679,7 +1679,6 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 
             if (includeTestResults)
             {
-                // https://github.com/aspnet/EntityFramework/issues/4660
                 run = domainContext.Runs
                     .Include(r => r.TestResults)
                     .ThenInclude(tr => tr.Test)
