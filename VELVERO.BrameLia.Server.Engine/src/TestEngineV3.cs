@@ -100,7 +100,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         options = new ExecutionOptions();
                         var instanceService = innerLifetimeScope.Resolve<IInstanceService>();
                         options.Parameters = new Dictionary<string, object>();
-                        var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
+                        var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                         foreach (var instanceParameter in instanceParameters)
                         {
                             var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
@@ -197,7 +197,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 //Run taken not connected to run
                 ExecutionOptions options = new ExecutionOptions();
                 options.Parameters = new Dictionary<string, object>();
-                var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
+                var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                 foreach (var instanceParameter in instanceParameters)
                 {
                     var parameterValue = instanceService.GetInstanceParameterValue(instanceParameter);
@@ -487,7 +487,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     });
                     globals.LogError = actionLogError;
 
-                    foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync(1))
+                    foreach (var instanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                     {
                         var Value = instanceService.GetInstanceParameterValue(instanceParameter);
                         globals.SetParameter.Invoke(instanceParameter.Name, Value);
@@ -858,7 +858,7 @@ namespace VELVERO.BrameLia.Server.Engine
                     suiteGlobals.LogError = actionLogError;
 
 
-                    foreach (var InstanceParameter in await instanceService.GetInstanceParametersAsync(1))
+                    foreach (var InstanceParameter in await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global))
                     {
                         var Value = instanceService.GetInstanceParameterValue(InstanceParameter);
                         suiteGlobals.SetParameter.Invoke(InstanceParameter.Name, Value);

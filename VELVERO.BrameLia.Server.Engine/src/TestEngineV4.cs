@@ -69,7 +69,7 @@ namespace VELVERO.BrameLia.Server.Engine
                         options = new ExecutionOptions();
                         var instanceParameterService = innerLifetimeScope.Resolve<IInstanceService>();
                         options.Parameters = new Dictionary<string, object>();
-                        var instanceParameters = await instanceParameterService.GetInstanceParametersAsync(1);
+                        var instanceParameters = await instanceParameterService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                         foreach (var instanceParameter in instanceParameters)
                         {
                             var value = instanceParameterService.GetInstanceParameterValue(instanceParameter);
@@ -185,7 +185,7 @@ namespace VELVERO.BrameLia.Server.Engine
             {
                 var options = new ExecutionOptions();
                 options.Parameters = new Dictionary<string, object>();
-                var instanceParameters = await instanceParameterService.GetInstanceParametersAsync(1);
+                var instanceParameters = await instanceParameterService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
                 foreach (var instanceParameter in instanceParameters)
                 {
                     var value = instanceParameterService.GetInstanceParameterValue(instanceParameter);

@@ -482,7 +482,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
             #region Initialize Instance-Parameters
 
             var instanceService = currentLifetimeScope.Resolve<IInstanceService>();
-            var instanceParameters = await instanceService.GetInstanceParametersAsync(1);
+            var instanceParameters = await instanceService.GetInstanceParametersAsync((int)InstanceParameterScope.Global);
             foreach (var instanceParam in instanceParameters)
             {
                 var paramValue = instanceService.GetInstanceParameterValue(instanceParam);
