@@ -40,16 +40,8 @@ namespace VELVERO.BrameLia.Tests
         public async Task AnOdbcDatasourceAnswersProbesOfSeveralKindsAndItsConnectivityCheck()
         {
             using var host = StartHost.Licensed();
-            var file = Path.Combine(host.Folder, "shop.db");
-            using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + file))
-            {
-                connection.Open();
-                var command = connection.CreateCommand();
-                command.CommandText = "CREATE TABLE orders (id INTEGER, amount REAL, region TEXT); INSERT INTO orders VALUES (1, 10.5, 'north'), (2, 20, 'south'), (3, 30, 'north');";
-                command.ExecuteNonQuery();
-            }
+            var datasource = await Given.OdbcDatasourceAsync(host, "shop", "CREATE TABLE orders (id INTEGER, amount REAL, region TEXT); INSERT INTO orders VALUES (1, 10.5, 'north'), (2, 20, 'south'), (3, 30, 'north');");
             var datasourceService = host.Resolve<IDatasourceService>();
-            var datasource = await datasourceService.CreateDatasourceAsync("shop", "", DatasourceType.Odbc, (int)DialectType.Csv, $"Driver=SQLite3;Database={file};");
             var broken = await datasourceService.CreateDatasourceAsync("broken", "", DatasourceType.Odbc, (int)DialectType.Csv, "Driver=NoSuchDriver;Database=x;");
 
             Assert.Equal(2L, Convert.ToInt64(await takeAsync(host, datasource, "SELECT COUNT(*) FROM orders WHERE region = {{region}}", ProbeExtraction.FirstCell, ("region", "north"))));

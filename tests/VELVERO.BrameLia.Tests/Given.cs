@@ -41,6 +41,22 @@ namespace VELVERO.BrameLia.Tests
             });
         }
 
+        /// <summary>
+        /// An ODBC datasource over a new SQLite file (SQLite ODBC driver) that the given SQL fills.
+        /// </summary>
+        public static Task<Datasource> OdbcDatasourceAsync(StartHost host, string name, string sql)
+        {
+            var file = System.IO.Path.Combine(host.Folder, name + ".db");
+            using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + file))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = sql;
+                command.ExecuteNonQuery();
+            }
+            return host.Resolve<IDatasourceService>().CreateDatasourceAsync(name, "", DatasourceType.Odbc, (int)DialectType.Csv, $"Driver=SQLite3;Database={file};");
+        }
+
         public static JArray ColumnDefinitions(string columns)
         {
             return new JArray(columns.Split(',').Select(c => new JObject { ["Name"] = c.Split(':')[0], ["DataType"] = c.Split(':')[1], ["IsEnabled"] = true }));

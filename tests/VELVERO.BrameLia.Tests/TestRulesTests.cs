@@ -150,15 +150,7 @@ namespace VELVERO.BrameLia.Tests
         public async Task ARuleSeesADatabaseNullCellAsNull()
         {
             using var host = Host();
-            var file = System.IO.Path.Combine(host.Folder, "shop.db");
-            using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + file))
-            {
-                connection.Open();
-                var command = connection.CreateCommand();
-                command.CommandText = "CREATE TABLE orders (id INTEGER, amount REAL); INSERT INTO orders VALUES (1, 10), (2, NULL), (3, 30);";
-                command.ExecuteNonQuery();
-            }
-            var datasource = await host.Resolve<IDatasourceService>().CreateDatasourceAsync("shop", "", DatasourceType.Odbc, (int)DialectType.Csv, $"Driver=SQLite3;Database={file};");
+            var datasource = await Given.OdbcDatasourceAsync(host, "shop", "CREATE TABLE orders (id INTEGER, amount REAL); INSERT INTO orders VALUES (1, 10), (2, NULL), (3, 30);");
             var testService = host.Resolve<ITestService>();
             var test = await testService.CreateTestAsync("null rule", "", null, Given.MethodId(host, "TestRules"), "");
             var probe = await testService.CreateDynamicProbeAsync(test.TestId, "orders", "", datasource.DatasourceId, "SELECT id, amount FROM orders", ProbeExtraction.AllRows, null, null, "id", null);
