@@ -209,6 +209,8 @@ namespace VELVERO.BrameLia.Server.Engine
                 catch (Exception ex)
                 {
                     logger.Error(ex, "An error occured while preparing the " + command.GetType().Name + "-command \"" + command.Id + "\"! Putting it back to the command bus");
+                    command.StatusChanged -= command_StatusChanged;
+                    commandStore.TryRemove(command.Id, out _);
                     command.Status = CommandStatus.Queued;
                     await DispatchCommandAsync(command, true);
                 }
