@@ -505,8 +505,6 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.OleDb.PLSQL
             for (var i = 0; i < reader.FieldCount; i++)
             {
                 var fieldName = reader.GetName(i);
-                var value = OdbcQueryEngineCommons.GetTypedValue(reader,
-                    i);
                 var columnDatatype = reader.GetFieldType(i);
                 var tableColumn = new DataColumn
                 {
