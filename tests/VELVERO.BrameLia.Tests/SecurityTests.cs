@@ -35,6 +35,21 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task APasswordThatFailsTheRulesIsRefusedAndChangesNoUser()
+        {
+            using var host = new StartHost();
+            var securityService = host.Resolve<ISecurityService>();
+            var userManager = host.Resolve<Microsoft.AspNetCore.Identity.UserManager<VELVERO.BrameLia.Server.Domain.User>>();
+            var user = await securityService.CreateUserAsync("jdoe", "jdoe@example.local", "John", "Doe", "Passw0rd!", true, new[] { "User" });
+
+            await Assert.ThrowsAnyAsync<Exception>(() => securityService.CreateUserAsync("asmith", "asmith@example.local", "Anna", "Smith", "short", true, new[] { "User" }));
+            await Assert.ThrowsAnyAsync<Exception>(() => securityService.UpdateUserAsync(user.Id, "jdoe", "jdoe@example.local", "John", "Doe", "short", true, new[] { "User" }));
+
+            Assert.Null(await userManager.FindByNameAsync("asmith"));
+            Assert.True(await userManager.CheckPasswordAsync(await userManager.FindByIdAsync(user.Id), "Passw0rd!"));
+        }
+
+        [Fact]
         public async Task TheAccessChecksReadThePrincipalOfTheHttpContext()
         {
             using var host = new StartHost();

@@ -144,6 +144,7 @@ namespace VELVERO.BrameLia.Server.Engine.Security
                 var errors = result.Errors.Select(e => $"{e.Code}: {e.Description}").ToList();
                 var errorsText = String.Join(" | ", errors);
 
+                await this.userManager.DeleteAsync(user);
                 throw new Exception($"Couldn't set the users password because one or more errors occured: {errorsText}");
             }
 
@@ -186,8 +187,7 @@ namespace VELVERO.BrameLia.Server.Engine.Security
             user = await this.userManager.FindByIdAsync(user.Id);
             if (!String.IsNullOrWhiteSpace(password))
             {
-                result = await this.userManager.RemovePasswordAsync(user);
-                result = await this.userManager.AddPasswordAsync(user, password);
+                result = await this.userManager.ResetPasswordAsync(user, await this.userManager.GeneratePasswordResetTokenAsync(user), password);
                 if (!result.Succeeded)
                 {
                     var errors = result.Errors.Select(e => $"{e.Code}: {e.Description}").ToList();
