@@ -185,6 +185,7 @@ namespace VELVERO.BrameLia.Server.Domain
             else if (ObjectExtensions.IsNumber(value)) strValue = Convert.ToDecimal(value).ToString();
             else if (value is DateTime) strValue = ((DateTime)value).ToString("o");
             else if (value is bool) strValue = ((bool)value).ToString();
+            else strValue = Convert.ToString(value);
 
             var doc = PayloadXml;
             if(doc == null) doc = new XDocument();

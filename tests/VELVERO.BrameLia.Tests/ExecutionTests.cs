@@ -38,10 +38,13 @@ namespace VELVERO.BrameLia.Tests
             using var host = StartHost.Licensed();
             var datasource = await Given.CsvDatasourceAsync(host, "orders", Orders, "id:INT32,amount:DECIMAL");
             var test = await Given.TestAsync(host, "ExactEqual", datasource, ProbeExtraction.FirstCell, "SELECT SUM(amount) FROM [FILE]", "SELECT 60.5");
+            await host.Resolve<ITestService>().UpdateTestAsync(test.TestId, test.Name, test.Description, test.DocumentationUrl, test.MethodId,
+                "var summary = await ExecuteAsync(); AttachToTestResult(summary.TestResultId, \"checked\", System.Guid.Empty);", test.Tags, TestStatus.Approved, test.IssueProcessing);
 
             var result = await Given.ExecutionAsync(host, test.TestId);
 
             Assert.Equal((int)TestResultStatusEnum.Success, result.StatusId);
+            Assert.Contains($"<![CDATA[{Guid.Empty}]]>", result.PayloadXmlString);
             Assert.Equal(new decimal?[] { 60.5m, 60.5m }, result.ProbeValues.Select(pv => pv.ValueNumeric).ToArray());
             var run = await host.Resolve<ITestService>().GetRunByIdAsync(result.RunId, true);
             Assert.NotNull(run.FinishedAt);
