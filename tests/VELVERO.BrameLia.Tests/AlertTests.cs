@@ -393,6 +393,8 @@ namespace VELVERO.BrameLia.Tests
         {
             using var host = StartHost.Licensed();
             var (_, failing) = await TestsAsync(host);
+            // a customized trigger whose script gives no bool is skipped, and the alerts after it are still evaluated
+            await host.Resolve<IAlertsEngine>().CreateAlertAsync(new Alert { Name = "customized", Description = "", IsActive = true, CreatedAt = DateTime.UtcNow, Triggers = new List<AlertTrigger> { new AlertTrigger { IsCustomized = true, Script = "1" } }, Handlers = new List<AlertHandler>() }, CancellationToken.None);
             await AlertAsync(host, Finished("TESTSTANDALONE", "FAILED"), Handler<ScriptAlertHandlerImplementation>(("Script", "LogInfo($\"{Test.Name} {Outcome} {Statistics.FailedCount} of {Statistics.ExecutedCount}\");")));
 
             await Given.ExecutionAsync(host, failing.TestId);

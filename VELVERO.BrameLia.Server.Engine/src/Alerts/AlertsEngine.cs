@@ -623,7 +623,16 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 
 					foreach (var compiledAlert in compiledAlerts.Values)
 					{
-						var trigger = await isAlertTriggeredAsync(compiledAlert, eventContext);
+						AlertTrigger trigger;
+						try
+						{
+							trigger = await isAlertTriggeredAsync(compiledAlert, eventContext);
+						}
+						catch (Exception ex)
+						{
+							logger.Error(ex, "An exception occured while evaluating the triggers of the alert {AlertId}.", compiledAlert.Alert.AlertId);
+							continue;
+						}
 
 						if (trigger != null)
 						{
@@ -675,17 +684,38 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 
 		private async Task processAlertCreated(AlertCreated message)
 		{
-			await loadAllAlertsAsync();
+			try
+			{
+				await loadAllAlertsAsync();
+			}
+			catch (Exception ex)
+			{
+				logger.Error(ex, "An exception occured while reloading the alerts after a change of the alert {AlertId}.", message.AlertId);
+			}
 		}
 
 		private async Task processAlertChange(AlertChanged message)
 		{
-			await loadAllAlertsAsync();
+			try
+			{
+				await loadAllAlertsAsync();
+			}
+			catch (Exception ex)
+			{
+				logger.Error(ex, "An exception occured while reloading the alerts after a change of the alert {AlertId}.", message.AlertId);
+			}
 		}
 
 		private async Task processAlertDeleted(AlertDeleted message)
 		{
-			await loadAllAlertsAsync();
+			try
+			{
+				await loadAllAlertsAsync();
+			}
+			catch (Exception ex)
+			{
+				logger.Error(ex, "An exception occured while reloading the alerts after a change of the alert {AlertId}.", message.AlertId);
+			}
 		}
 
 		private async void ActionQueueProcessor()
@@ -706,6 +736,8 @@ namespace VELVERO.BrameLia.Server.Engine.Alerts
 					var alert = await domainContext.Alerts.FindAsync(action.AlertId);
 					var alertHandler = await domainContext.AlertHandlers.FindAsync(action.AlertHandlerId);
 					var alertTrigger = await domainContext.AlertTriggers.FindAsync(action.AlertTriggerId);
+					if (alert == null || alertHandler == null)
+						continue;
 
 					var alertHandlerImplementation = alertHandlerImplementationFactory.Get(alertHandler);
 					var allowed = true;
