@@ -118,7 +118,14 @@ namespace VELVERO.BrameLia.Server.Engine
         {
             logger.Debug("SuiteScheduling {SuiteSchedulingId} was created.", message.SuiteSchedulingId);
 
-            await this.scheduleSuiteSchedulingAsync(message.SuiteId, message.SuiteSchedulingId);
+            try
+            {
+                await this.scheduleSuiteSchedulingAsync(message.SuiteId, message.SuiteSchedulingId);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "The creation of SuiteScheduling {SuiteSchedulingId} couldn't be handled.", message.SuiteSchedulingId);
+            }
         }
 
         private async Task handleSuiteSchedulingDeletedMessage(SuiteSchedulingDeleted message)
@@ -132,14 +139,28 @@ namespace VELVERO.BrameLia.Server.Engine
         {
             logger.Debug("CronExpression of SuiteScheduling {SuiteSchedulingId} was changed.", message.SuiteSchedulingId);
 
-            await this.reloadSuiteSchedulingAsync(message.SuiteId, message.SuiteSchedulingId);
+            try
+            {
+                await this.reloadSuiteSchedulingAsync(message.SuiteId, message.SuiteSchedulingId);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "The change of SuiteScheduling {SuiteSchedulingId} couldn't be handled.", message.SuiteSchedulingId);
+            }
         }
 
         private async Task handleSuiteSchedulingIsActiveChangedMessage(SuiteSchedulingChanged message)
         {
             logger.Debug("IsActive-flag of SuiteScheduling {SuiteSchedulingId} was changed.", message.SuiteSchedulingId);
 
-            await this.reloadSuiteSchedulingAsync(message.SuiteId, message.SuiteSchedulingId);
+            try
+            {
+                await this.reloadSuiteSchedulingAsync(message.SuiteId, message.SuiteSchedulingId);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "The change of SuiteScheduling {SuiteSchedulingId} couldn't be handled.", message.SuiteSchedulingId);
+            }
         }
 
         private async Task loadAllSuitesAsync()

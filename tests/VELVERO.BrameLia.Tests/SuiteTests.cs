@@ -80,6 +80,9 @@ namespace VELVERO.BrameLia.Tests
             var suiteService = host.Resolve<ISuiteService>();
             var suite = await suiteService.CreateSuiteAsync("every second", "", "ExecuteActiveTests();");
             await Assert.ThrowsAsync<ArgumentException>(() => suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "bad", "", "75 * * * * ?", "Etc/UTC"));
+            // a cron that never fires again is valid but cannot be scheduled; off xunit's synchronization context, as in the program, that must not stop it
+            var past = await Task.Run(() => suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "past", "", "0 0 0 1 1 ? 2000", "Etc/UTC"));
+            await Task.Run(() => suiteService.UpdateSuiteSchedulingAsync(past.SuiteSchedulingId, "past", "", "0 0 0 2 1 ? 2000", "Etc/UTC", true));
             var good = await suiteService.CreateSuiteSchedulingAsync(suite.SuiteId, "good", "", "* * * * * ?", "Etc/UTC");
             await Assert.ThrowsAsync<ArgumentException>(() => suiteService.UpdateSuiteSchedulingAsync(good.SuiteSchedulingId, "good", "", "not a cron", "Etc/UTC", true));
 
@@ -91,7 +94,8 @@ namespace VELVERO.BrameLia.Tests
 
             Assert.True(domainContext.Runs.Any(r => r.RunTypeId == (int)RunTypeEnum.Scheduled && r.RunScopeIdentifier == suite.SuiteId));
             Assert.True(await scheduler.CheckExists(new JobKey($"{suite.SuiteId}.{good.SuiteSchedulingId}", "SuiteSchedulings")));
-            Assert.Equal("* * * * * ?", domainContext.SuiteSchedulings.Single(s => s.SuiteId == suite.SuiteId).CronExpression);
+            Assert.False(await scheduler.CheckExists(new JobKey($"{suite.SuiteId}.{past.SuiteSchedulingId}", "SuiteSchedulings")));
+            Assert.Equal("* * * * * ?", domainContext.SuiteSchedulings.Single(s => s.SuiteSchedulingId == good.SuiteSchedulingId).CronExpression);
         }
     }
 }
