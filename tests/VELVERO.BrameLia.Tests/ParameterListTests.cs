@@ -65,5 +65,22 @@ namespace VELVERO.BrameLia.Tests
             Assert.Null(await manager.GetParameterListByGlobalIdAsync("global-2", false));
             Assert.Equal("regions", (await manager.GetAllParameterListsAsync()).Single().Code);
         }
+
+        [Fact]
+        public async Task ItemsAreUpdatedAndDeletedOnlyThroughTheirOwnParameterList()
+        {
+            using var host = new StartHost();
+            var manager = host.Resolve<IParameterListManager>();
+            var regions = await manager.CreateParameterListAsync("regions", "Regions");
+            var cities = await manager.CreateParameterListAsync("cities", "Cities");
+            await manager.AddParameterListFieldAsync(regions.ParameterListId, "name", "", typeof(string), "");
+            var north = await manager.AddParameterListItemAsync(regions.ParameterListId, 1, "north");
+
+            await Assert.ThrowsAsync<NotExistsException>(() => manager.UpdateParameterListItemAsync(cities.ParameterListId, north.ParameterListItemId, 1, true, "south"));
+            await Assert.ThrowsAsync<NotExistsException>(() => manager.DeleteParameterListItemAsync(cities.ParameterListId, north.ParameterListItemId));
+            await manager.DeleteParameterListItemsAsync(cities.ParameterListId, new List<long> { north.ParameterListItemId });
+
+            Assert.Equal("north", (await manager.GetAllParameterListItemsAsync(regions.ParameterListId)).Single()["name"]);
+        }
     }
 }

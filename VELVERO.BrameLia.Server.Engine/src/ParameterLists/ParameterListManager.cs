@@ -948,7 +948,7 @@ namespace VELVERO.BrameLia.Server.Engine.ParameterLists
 					throw new NotExistsException($"The parameterlist with the ID {parameterListId} either doesn't exist or was deleted!");
 				}
 
-				var item = await domainContext.ParameterListItems.FirstOrDefaultAsync(i => i.ParameterListItemId.Equals(parameterListItemId) && !i.IsDeleted);
+				var item = await domainContext.ParameterListItems.FirstOrDefaultAsync(i => i.ParameterListItemId.Equals(parameterListItemId) && i.ParameterListId.Equals(parameterListId) && !i.IsDeleted);
 				if (item == null)
 				{
 					throw new NotExistsException($"The item {parameterListItemId} doesn't exist or was deleted!");
@@ -987,7 +987,7 @@ namespace VELVERO.BrameLia.Server.Engine.ParameterLists
 					throw new NotExistsException($"The parameterlist with the ID {parameterListId} either doesn't exist or was deleted!");
 				}
 
-				var item = await domainContext.ParameterListItems.FirstOrDefaultAsync(i => i.ParameterListItemId.Equals(parameterListItemId) && !i.IsDeleted);
+				var item = await domainContext.ParameterListItems.FirstOrDefaultAsync(i => i.ParameterListItemId.Equals(parameterListItemId) && i.ParameterListId.Equals(parameterListId) && !i.IsDeleted);
 				if (item == null)
 				{
 					throw new NotExistsException($"The item {parameterListItemId} doesn't exist or was deleted!");
@@ -1022,7 +1022,7 @@ namespace VELVERO.BrameLia.Server.Engine.ParameterLists
 					throw new NotExistsException($"The parameterlist with the ID {parameterListId} either doesn't exist or was deleted!");
 				}
 
-				var items = await domainContext.ParameterListItems.Where(i => parameterListItemIds.Contains(i.ParameterListItemId) && !i.IsDeleted).ToListAsync();
+				var items = await domainContext.ParameterListItems.Where(i => parameterListItemIds.Contains(i.ParameterListItemId) && i.ParameterListId.Equals(parameterListId) && !i.IsDeleted).ToListAsync();
 				foreach (var item in items)
 				{
 					item.IsDeleted = true;
