@@ -97,6 +97,24 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task OverwritingAParameterListKeepsAFieldWhoseNameDiffersOnlyInCase()
+        {
+            await using var running = await RunningHost.StartAsync();
+            var host = running.Start;
+            var parameterListManager = host.Resolve<IParameterListManager>();
+            var existing = await parameterListManager.CreateParameterListAsync("list.units", "UNITS", "Units");
+            await parameterListManager.AddParameterListFieldAsync(existing.ParameterListId, "CODE", "", typeof(string), "");
+            await parameterListManager.AddParameterListFieldAsync(existing.ParameterListId, "label", "", typeof(string), "");
+            var package = await host.Resolve<IPackageService>().ImportPackageAsync(PackageZip(ParameterListPipe));
+
+            var command = await InstallAsync(host, package.PackageId, new List<ParameterValue> { new ParameterValue { Name = "list.units.Update", Value = "Overwrite" }, new ParameterValue { Name = "AllWarningsAccepted", Value = true } });
+
+            Assert.Equal(CommandStatus.Succeeded, command.Status);
+            var items = await parameterListManager.GetAllParameterListItemsAsync(existing.ParameterListId);
+            Assert.Equal(new[] { "EU:Europe", "US:Americas" }, items.OrderBy(i => i.Sort).Select(i => i["code"] + ":" + i["label"]).ToArray());
+        }
+
+        [Fact]
         public async Task AConflictWithFailStopsTheInstallAndAnAnswerToAskResolvesIt()
         {
             await using var running = await RunningHost.StartAsync();

@@ -267,7 +267,7 @@ namespace VELVERO.BrameLia.Pipes.Activities.ArtifactInstaller.Installers
                 }
             }
 
-            List<ParameterListField> fieldsToRemove = parameterList.Fields.Where(f => !fieldDefinitions.Select(fd => fd["Name"].ToString()).ToList().Contains(f.Name)).ToList();
+            List<ParameterListField> fieldsToRemove = parameterList.Fields.Where(f => !fieldDefinitions.Select(fd => fd["Name"].ToString()).ToList().Contains(f.Name, StringComparer.InvariantCultureIgnoreCase)).ToList();
             if (fieldsToRemove.Count > 0)
             {
                 await _ParameterListManager.DeleteParameterListFieldsAsync(parameterList.ParameterListId, fieldsToRemove.Select(f => f.ParameterListFieldId).ToList());
