@@ -32,6 +32,18 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task AnUpdateKeepsTheConnectionStringGivenForANewType()
+        {
+            using var host = new StartHost();
+            var datasourceService = host.Resolve<IDatasourceService>();
+            var odbc = await Given.CsvDatasourceAsync(host, "odbc", "id\n1\n", "id:INT32");
+
+            await datasourceService.UpdateDatasourceAsync(odbc.DatasourceId, "odbc", "", DatasourceType.Odbc, (int)DialectType.Csv, "Driver=SQLite3;Database=orders.db;");
+
+            Assert.Equal("Driver=SQLite3;Database=orders.db;", (await datasourceService.GetDatasourceByIdAsync(odbc.DatasourceId)).ConnectionStringProtected);
+        }
+
+        [Fact]
         public async Task TheConnectivityCommandReportsWhetherTheDatasourceCanBeChecked()
         {
             using var host = new StartHost();

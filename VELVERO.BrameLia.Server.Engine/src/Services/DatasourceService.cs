@@ -241,7 +241,7 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         {
           throw new NotExistsException();
         }
-        if (type != datasource.Type)
+        if (type != datasource.Type && string.IsNullOrWhiteSpace(connectionString))
         {
           if (type == DatasourceType.Rest)
           {
