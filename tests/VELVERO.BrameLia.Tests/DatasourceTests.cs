@@ -4,6 +4,7 @@ using VELVERO.BrameLia.Server.Domain;
 using VELVERO.BrameLia.Server.Engine;
 using VELVERO.BrameLia.Server.Engine.Commands;
 using VELVERO.BrameLia.Server.Engine.Exceptions;
+using VELVERO.BrameLia.Server.Engine.Licensing;
 using VELVERO.BrameLia.Server.Engine.Services;
 using Xunit;
 
@@ -32,15 +33,18 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
-        public async Task AnUpdateKeepsTheConnectionStringGivenForANewType()
+        public async Task AnUpdateKeepsTheConnectionStringGivenForANewTypeAndForcesItsDialect()
         {
-            using var host = new StartHost();
+            using var host = StartHost.Licensed(Feature.HABOOH_DATASOURCES);
             var datasourceService = host.Resolve<IDatasourceService>();
             var odbc = await Given.CsvDatasourceAsync(host, "odbc", "id\n1\n", "id:INT32");
+            var teradata = await Given.CsvDatasourceAsync(host, "teradata", "id\n1\n", "id:INT32");
 
             await datasourceService.UpdateDatasourceAsync(odbc.DatasourceId, "odbc", "", DatasourceType.Odbc, (int)DialectType.Csv, "Driver=SQLite3;Database=orders.db;");
+            await datasourceService.UpdateDatasourceAsync(teradata.DatasourceId, "teradata", "", DatasourceType.Teradata, (int)DialectType.Csv, "Data Source=127.0.0.1;");
 
             Assert.Equal("Driver=SQLite3;Database=orders.db;", (await datasourceService.GetDatasourceByIdAsync(odbc.DatasourceId)).ConnectionStringProtected);
+            Assert.Equal((int)DialectType.Teradata, (await datasourceService.GetDatasourceByIdAsync(teradata.DatasourceId)).DialectId);
         }
 
         [Fact]

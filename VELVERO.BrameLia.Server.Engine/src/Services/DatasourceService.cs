@@ -213,11 +213,19 @@ namespace VELVERO.BrameLia.Server.Engine.Services
         {
           throw new ArgumentNullException("The connectionString-parameter must be set if the type of the datasource is 'Teradata'!", nameof(connectionString));
         }
+        if (type == DatasourceType.Teradata)
+        {
+          dialectId = (int)DialectType.Teradata;
+        }
         if (type == DatasourceType.Rest)
         {
           dialectId = (int)DialectType.RestGet;
         }
         if (type == DatasourceType.Sap)
+        {
+          dialectId = (int)DialectType.SapRfc;
+        }
+        if (type == DatasourceType.SAPTable)
         {
           dialectId = (int)DialectType.SapRfc;
         }
