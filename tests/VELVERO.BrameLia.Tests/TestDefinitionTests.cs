@@ -64,5 +64,24 @@ namespace VELVERO.BrameLia.Tests
             Assert.Single(await testService.GetProbesOfTestAsync(test.TestId));
             Assert.Empty(await testService.GetRulesOfTestAsync(test.TestId));
         }
+
+        [Fact]
+        public async Task ATestWhoseRuleIsBoundToADeletedProbeIsCopiedWithThatRuleUnbound()
+        {
+            using var host = new StartHost();
+            var testService = host.Resolve<ITestService>();
+            var datasource = await Given.CsvDatasourceAsync(host, "orders", "id\n1\n", "id:INT32");
+            var test = await testService.CreateTestAsync("rules", "", null, Given.MethodId(host, "TestRules"), "");
+            var orders = await testService.CreateDynamicProbeAsync(test.TestId, "orders", "", datasource.DatasourceId, "SELECT * FROM [FILE]", ProbeExtraction.AllRows, null, null, "id", null);
+            var expected = await testService.CreateStaticProbeAsync(test.TestId, "expected", "", null, null, 3m, null);
+            await testService.CreateTestRuleAsync(test.TestId, "positive", "", true, 0m, FaultToleranceType.AbsoluteRows, "", "", "return Data(\"id\").Integer > 0;", "", orders.Item1.ProbeId);
+            await testService.CreateTestRuleAsync(test.TestId, "expected", "", true, 0m, FaultToleranceType.AbsoluteRows, "", "", "return true;", "", expected.Item1.ProbeId);
+            await testService.DeleteProbeAsync(expected.Item1.ProbeId);
+
+            var copy = await testService.CopyTestAsync(test.TestId);
+
+            var copiedProbe = Assert.Single(await testService.GetProbesOfTestAsync(copy.TestId));
+            Assert.Equal(new int?[] { null, copiedProbe.ProbeId }, (await testService.GetRulesOfTestAsync(copy.TestId)).OrderBy(r => r.Name).Select(r => r.BoundToProbeId));
+        }
     }
 }

@@ -514,8 +514,8 @@ namespace VELVERO.BrameLia.Server.Engine.Services
 
                 if (testRule.BoundToProbeId != null)
                 {
-                    // Assign mapped probe id!
-                    testRule.BoundToProbeId = probeIdMapping[testRule.BoundToProbeId.Value];
+                    // Assign mapped probe id, a rule bound to a deleted probe is left unbound!
+                    testRule.BoundToProbeId = probeIdMapping.TryGetValue(testRule.BoundToProbeId.Value, out int newProbeId) ? newProbeId : (int?)null;
                 }
 
                 // Persist copied rule
