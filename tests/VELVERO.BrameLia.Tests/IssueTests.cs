@@ -91,6 +91,8 @@ namespace VELVERO.BrameLia.Tests
             await issueService.SetIssueStatusAsync(mine, IssueStatus.InProgress);
             await issueService.SetIssuePriorityAsync(mine, IssuePriority.High);
             await issueService.SetIssueTitleAsync(mine, "amounts differ");
+            // the editor's empty placeholder is no description
+            await issueService.UpdateIssueAsync(mine, "amounts differ", "<p><span></span></p>", alice.Id, bob.Id, IssueStatus.InProgress, IssuePriority.High);
             var updated = await issueService.UpdateIssueAsync(mine, "amounts of orders differ", "see the shipments", alice.Id, bob.Id, IssueStatus.Resolved, IssuePriority.High);
             var listed = await issueService.GetIssuesOfListAsync("all", null, "orders", null, new List<IssueStatus> { IssueStatus.Resolved }, null, null, null, new List<string> { "alice" }, "desc(CreatedAt)");
 

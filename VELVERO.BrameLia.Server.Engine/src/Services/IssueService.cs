@@ -647,7 +647,7 @@ public class IssueService : IIssueService {
             hasChanges = true;
         }
 
-        if (!issue.Description.Equals("<p><span></span></p>") && !issue.Description.Equals(description)) {
+        if (description != "<p><span></span></p>" && !issue.Description.Equals(description)) {
             var oldDescription = issue.Description;
             issue.Description = description;
             issue.HistoryItems.Add(new IssueHistoryItem() {
