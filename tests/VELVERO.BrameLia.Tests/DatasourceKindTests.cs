@@ -37,6 +37,19 @@ namespace VELVERO.BrameLia.Tests
         }
 
         [Fact]
+        public async Task ARestKeyOnTheQueryStringReachesTheEndpointWhole()
+        {
+            using var server = new LoopbackHttpServer(request => "{\"total\": 2}");
+            using var host = StartHost.Licensed(Feature.HABOOH_DATASOURCES);
+            var datasource = await host.Resolve<IDatasourceService>().CreateDatasourceAsync("shop", "", DatasourceType.Rest, (int)DialectType.RestGet,
+                "{\"endpoint\": \"" + server.Url + "\", \"authenticationType\": \"KEY\", \"authenticationKeyPosition\": \"QUERY\", \"authenticationKeyName\": \"key\", \"authenticationKeyValue\": \"a+b/c==&d\"}");
+
+            await takeAsync(host, datasource, "{\"path\": \"orders\", \"method\": \"GET\", \"responseContentType\": \"application/json\", \"extractScript\": \"return (long)((Newtonsoft.Json.Linq.JObject)Response)[\\\"total\\\"];\"}", ProbeExtraction.FirstCell);
+
+            Assert.Equal("a+b/c==&d", server.Requests.Single().QueryString["key"]);
+        }
+
+        [Fact]
         public async Task AnOdbcDatasourceAnswersProbesOfSeveralKindsAndItsConnectivityCheck()
         {
             using var host = StartHost.Licensed();

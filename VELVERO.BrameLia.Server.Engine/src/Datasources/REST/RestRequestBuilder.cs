@@ -81,7 +81,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources.REST
                     }
                     else
                     {
-                        url = url + keyName + "=" + keyValue + "&";
+                        url = url + keyName + "=" + Uri.EscapeDataString(keyValue ?? "") + "&";
                     }
                     break;
                 case "NOAUTH":
