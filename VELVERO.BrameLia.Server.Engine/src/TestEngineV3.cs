@@ -952,7 +952,7 @@ namespace VELVERO.BrameLia.Server.Engine
                 // The Secret is going to be encrypt in this way:
                 byte[] secretArray = Convert.FromBase64String(unencryptedJson.ToString());
                 byte[] decryptArray = System.Security.Cryptography.ProtectedData.Unprotect(secretArray, null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
-                unencryptedJson = Encoding.ASCII.GetString(decryptArray);
+                unencryptedJson = Encoding.UTF8.GetString(decryptArray);
             }
             var valueJson = JObject.Parse(unencryptedJson);
             switch (parameter.Type)

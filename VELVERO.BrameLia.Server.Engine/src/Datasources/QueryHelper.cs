@@ -236,7 +236,7 @@ namespace VELVERO.BrameLia.Server.Engine.Datasources
 					return null;
 				}
 				var decryptedBytes = ProtectedData.Unprotect(Convert.FromBase64String(encryptedString.ToString()), null, DataProtectionScope.LocalMachine);
-				valueString = Encoding.ASCII.GetString(decryptedBytes);
+				valueString = Encoding.UTF8.GetString(decryptedBytes);
 			}
 			var jObj = JObject.Parse(valueString);
 			switch (parameter.Type)

@@ -507,7 +507,7 @@ namespace VELVERO.BrameLia.Server.Engine.Scripting
                 var data = System.Convert.FromBase64String(processedValueJson.ToString());
 
                 var decodedBytes = System.Security.Cryptography.ProtectedData.Unprotect(data, null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
-                var decodedString = System.Text.Encoding.ASCII.GetString(decodedBytes);
+                var decodedString = System.Text.Encoding.UTF8.GetString(decodedBytes);
 
                 jsonValue = decodedString;
             }
